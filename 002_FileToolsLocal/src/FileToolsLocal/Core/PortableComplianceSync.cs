@@ -1,0 +1,21 @@
+namespace FileToolsLocal.Core;
+
+/// <summary>
+/// Signs snapshot payloads for OwnerId.
+/// </summary>
+public interface IPortableSnapshotSigner
+{
+    string OwnerId { get; }
+    string PublicKey { get; }
+    byte[] Sign(byte[] payload);
+}
+
+/// <summary>
+/// Unknown is the default value.
+/// </summary>
+public enum ChatArchiveMembership
+{
+    Unknown,
+    Standalone,
+    Project
+}
