@@ -380,12 +380,12 @@ public static class LicenseValidator
                 }
 
                 var secrets = await SecretsApiClient.TryGetSecretsAsync(token.Token).ConfigureAwait(false);
-                if (!secrets.Success || secrets.Secrets is null)
+                if (!secrets.Success || secrets.Result is null)
                 {
                     throw new InvalidOperationException("Central Brain could not load licensed service settings.");
                 }
 
-                ApplySecrets(secrets.Secrets, licenseKey);
+                ApplySecrets(secrets.Result, licenseKey);
                 return _licensedSecrets;
             }
             finally

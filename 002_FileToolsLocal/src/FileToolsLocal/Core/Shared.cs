@@ -1,7 +1,7 @@
 namespace FileToolsLocal.Core;
 
-public enum ActivityOverlayMode { Activity, TrayOnly, ErrorsOnly }
-public enum ActivityState { Idle, Working, Paused, Completed, Failed, NeedsAttention }
+public enum ActivityOverlayMode { ActiveJobs, TrayOnly, ErrorsOnly }
+public enum ActivityState { Idle, Working, Paused, Completed, Failed, NeedsAttention, Active = Working, Preparing = Working, Complete = Completed, Warning = NeedsAttention, Error = Failed }
 /// <summary>
 /// ServiceUnavailable lets a failed licence check be told apart from a real denial.
 /// </summary>
