@@ -1,0 +1,13 @@
+// Stands in for PdfiumViewer's PdfRenderFlags (the PdfiumViewer package is not served): only the flags
+// 003_FileToolsLocal's Program.cs passes.
+namespace PdfiumViewer;
+
+[Flags]
+public enum PdfRenderFlags
+{
+    None = 0,
+    /// <summary>Draws the page's annotations too.</summary>
+    Annotations = 0x1,
+    /// <summary>The width and height asked for are pixels already worked out from the dpi.</summary>
+    CorrectFromDpi = 0x2
+}
