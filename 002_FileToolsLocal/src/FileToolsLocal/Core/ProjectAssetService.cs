@@ -8,8 +8,8 @@ using System.Text.Json;
 /// </summary>
 public sealed partial class ProjectAssetService(string projectRoot)
 {
-    private readonly string root = Path.Combine(NormalizePath(projectRoot), ".neuroaigent", "assets");
-    private readonly string catalogPath = Path.Combine(NormalizePath(projectRoot), ".neuroaigent", "assets", "catalog.json");
+    private readonly string root = Path.Combine(NormalizePath(projectRoot), FenviTiaDefaults.ProjectFolderName, "assets");
+    private readonly string catalogPath = Path.Combine(NormalizePath(projectRoot), FenviTiaDefaults.ProjectFolderName, "assets", "catalog.json");
 
     public string ProjectRoot { get; } = NormalizePath(projectRoot);
     public static StringComparer PathComparer => OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
@@ -511,6 +511,124 @@ public sealed partial class ProjectAssetService(string projectRoot)
         IEnumerable<ProjectAssetWatch>? watches = null,
         string? workflowUndoJson = null)
         => await CommitCoreAsync(decisions, false, cancellationToken, watches, workflowUndoJson).ConfigureAwait(false);
+
+    /// <summary>
+    /// Applies new watches and decisions under the lock as one operation. Each decision succeeds
+    /// or fails on its own; the operation is recorded only when something changed, so a batch
+    /// that changed nothing returns no operation id. Automatic batches are never undo targets.
+    /// </summary>
+    private async Task<ProjectAssetBatchResult> CommitCoreAsync(
+        IEnumerable<ProjectAssetDecision> decisions,
+        bool automatic,
+        CancellationToken cancellationToken,
+        IEnumerable<ProjectAssetWatch>? watches = null,
+        string? workflowUndoJson = null)
+    {
+        var requested = decisions.ToList();
+        var newWatches = (watches ?? []).ToList();
+        foreach (var watch in newWatches) ValidateWatch(watch.SourcePath);
+        await using var lease = await LockAsync(cancellationToken).ConfigureAwait(false);
+        var catalog = Read();
+        var operation = NewOperation(catalog);
+        operation.IsAutomatic = automatic;
+        operation.WorkflowUndoJson = workflowUndoJson;
+        var result = new ProjectAssetBatchResult();
+        var changed = false;
+        foreach (var watch in newWatches.Select(w => new ProjectAssetWatch { SourcePath = NormalizePath(w.SourcePath), StorageMode = w.StorageMode }))
+        {
+            if (catalog.Watches.Any(w => PathComparer.Equals(w.SourcePath, watch.SourcePath))) continue;
+            catalog.Watches.Add(watch);
+            changed = true;
+        }
+        foreach (var decision in requested)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var source = NormalizePath(decision.SourcePath);
+            var outcome = new ProjectAssetOutcome { SourcePath = source, Action = decision.Action, AssetId = decision.ExistingAssetId };
+            result.Outcomes.Add(outcome);
+            try
+            {
+                switch (decision.Action)
+                {
+                    case ProjectAssetAction.Add:
+                        if (catalog.Exclusions.Contains(source, PathComparer))
+                        {
+                            // An exclusion keeps automatic imports out; only an explicit add lifts it.
+                            if (automatic) { outcome.Action = ProjectAssetAction.Skip; break; }
+                            catalog.Exclusions.RemoveAll(path => PathComparer.Equals(path, source));
+                        }
+                        var id = Guid.NewGuid().ToString("N");
+                        var added = await StageAsync(source, id, decision.ExpectedContentHash, cancellationToken).ConfigureAwait(false);
+                        catalog.Assets.Add(new()
+                        {
+                            Id = id,
+                            Name = Path.GetFileName(source),
+                            SourcePath = source,
+                            DeviceName = Environment.MachineName,
+                            AddedUtc = DateTime.UtcNow,
+                            StorageMode = decision.StorageMode,
+                            CurrentRevisionId = added.Id,
+                            Revisions = [added],
+                            WatchRoot = decision.WatchRoot is null ? null : NormalizePath(decision.WatchRoot)
+                        });
+                        operation.AddedAssetIds.Add(id);
+                        outcome.AssetId = id;
+                        changed = true;
+                        break;
+                    case ProjectAssetAction.Replace:
+                    {
+                        var asset = FindLive(catalog, decision.ExistingAssetId);
+                        // The revision seen at preview must still be current, or a newer change
+                        // would be overwritten unseen.
+                        if (decision.ExpectedRevisionId is not null && decision.ExpectedRevisionId != asset.CurrentRevisionId)
+                            throw new InvalidOperationException("The project asset changed after preview; preview again.");
+                        var revision = await StageAsync(source, asset.Id, decision.ExpectedContentHash, cancellationToken).ConfigureAwait(false);
+                        KeepPrevious(operation, asset);
+                        asset.Revisions.Add(revision);
+                        asset.CurrentRevisionId = revision.Id;
+                        changed = true;
+                        break;
+                    }
+                    case ProjectAssetAction.Remove:
+                    {
+                        var asset = FindLive(catalog, decision.ExistingAssetId);
+                        KeepPrevious(operation, asset);
+                        asset.IsRemoved = true;
+                        // Removed assets stay excluded until they are added again, so watches and
+                        // folder adoption do not bring them back.
+                        foreach (var path in new[] { asset.SourcePath, asset.Revisions.Single(r => r.Id == asset.CurrentRevisionId).SourcePath })
+                            if (!catalog.Exclusions.Contains(path, PathComparer)) catalog.Exclusions.Add(path);
+                        changed = true;
+                        break;
+                    }
+                }
+                outcome.Succeeded = true;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                outcome.Error = ex.Message;
+            }
+        }
+        if (!changed) return result;
+        catalog.Operations.Add(operation);
+        Write(catalog);
+        result.OperationId = operation.Id;
+        return result;
+    }
+
+    private static ProjectAsset FindLive(ProjectAssetCatalog catalog, string? assetId)
+        => catalog.Assets.SingleOrDefault(a => a.Id == assetId && !a.IsRemoved)
+            ?? throw new InvalidOperationException("The project asset no longer exists; preview again.");
+
+    /// <summary>
+    /// Undo restores the first saved state of each changed asset; assets added by the same
+    /// operation are removed by undo instead.
+    /// </summary>
+    private static void KeepPrevious(ProjectAssetOperation operation, ProjectAsset asset)
+    {
+        if (!operation.AddedAssetIds.Contains(asset.Id) && operation.PreviousAssets.All(a => a.Id != asset.Id))
+            operation.PreviousAssets.Add(Clone(asset));
+    }
 
     /// <summary>
     /// Hashes a file after verifying it is not being modified. The length check
