@@ -40,7 +40,7 @@ public static class AssetBatchReviewDialog
             Text = candidates.Count + " selected file(s) · " + project.Name, FontSize = 20,
             Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap
         });
-        root.Children.Add(InfoText(kind == ProjectAssetSelectionKind.WatchFolder
+        root.Children.Add(InfoText(kind == ProjectAssetSelectionKind.FolderWatch
             ? "Watch this folder for future additions. Removed assets stay excluded until you add them again."
             : "Only the listed files will be added. Their parent folders will not be watched."));
         var modeBox = new ComboBox
@@ -56,9 +56,9 @@ public static class AssetBatchReviewDialog
         {
             var status = candidate.Error ?? candidate.Conflict switch
             {
-                ProjectAssetConflict.SameContentSameName => "Identical content already in project",
+                ProjectAssetConflict.IdenticalContent => "Identical content already in project",
                 ProjectAssetConflict.SameNameDifferentContent => "Same name, different content",
-                ProjectAssetConflict.SameSourceDifferentSelection => "Source already in project",
+                ProjectAssetConflict.SourceAlreadyPresent => "Source already in project",
                 _ => "New asset"
             };
             // Index 0 is "Add" for new files but "Don't add" for files matching an existing asset,
@@ -75,7 +75,7 @@ public static class AssetBatchReviewDialog
             };
             // Candidates whose source is already in the project lose "Add as separate asset", so
             // the same source is never added twice; indexes 0 and 1 still mean skip and replace.
-            if (candidate.Conflict == ProjectAssetConflict.SameSourceDifferentSelection)
+            if (candidate.Conflict == ProjectAssetConflict.SourceAlreadyPresent)
                 action.ItemsSource = new[] { "Don't add", "Replace project version", "Remove from project" };
             rows.Add((candidate, action));
             root.Children.Add(Section(Path.GetFileName(candidate.SourcePath),
@@ -110,13 +110,13 @@ public static class AssetBatchReviewDialog
                 ExpectedContentHash = row.Candidate.ContentHash,
                 ExpectedRevisionId = row.Candidate.ExpectedRevisionId,
                 WatchRoot = row.Candidate.WatchRoot,
-                StorageMode = modeBox.SelectedIndex == 1 ? ProjectAssetStorageMode.Referenced : ProjectAssetStorageMode.Managed,
+                StorageMode = modeBox.SelectedIndex == 1 ? ProjectAssetStorageMode.TrackedOriginal : ProjectAssetStorageMode.ManagedCopy,
                 Action = row.Candidate.Error != null
                     ? ProjectAssetAction.Skip
                     : (row.Action.SelectedItem as string) switch
                     {
                         "Add" or "Add as separate asset" => ProjectAssetAction.Add,
-                        "Replace project version" => ProjectAssetAction.Update,
+                        "Replace project version" => ProjectAssetAction.Replace,
                         "Remove from project" => ProjectAssetAction.Remove,
                         _ => ProjectAssetAction.Skip
                     }
@@ -126,11 +126,11 @@ public static class AssetBatchReviewDialog
                 decision.ExistingAssetId = null;
             // Watches are built from the selected paths, not the candidates, so each chosen folder
             // gets one watch whatever its file rows decided.
-            var watches = kind == ProjectAssetSelectionKind.WatchFolder
+            var watches = kind == ProjectAssetSelectionKind.FolderWatch
                 ? selectedPaths.Select(path => new ProjectAssetWatch
                 {
                     SourcePath = path,
-                    StorageMode = modeBox.SelectedIndex == 1 ? ProjectAssetStorageMode.Referenced : ProjectAssetStorageMode.Managed
+                    StorageMode = modeBox.SelectedIndex == 1 ? ProjectAssetStorageMode.TrackedOriginal : ProjectAssetStorageMode.ManagedCopy
                 }).ToList()
                 : new List<ProjectAssetWatch>();
             completion.TrySetResult(new AssetBatchReviewDecision { Decisions = decisions, Watches = watches });

@@ -282,8 +282,8 @@ public sealed class AssetQuickAddController : IDisposable
             var selections = paths.Select(path => new ProjectAssetSelection
             {
                 SourcePath = path,
-                Kind = Directory.Exists(path) ? ProjectAssetSelectionKind.Folder : ProjectAssetSelectionKind.File,
-                StorageMode = ProjectAssetStorageMode.Copy
+                Kind = Directory.Exists(path) ? ProjectAssetSelectionKind.FolderSnapshot : ProjectAssetSelectionKind.File,
+                StorageMode = ProjectAssetStorageMode.ManagedCopy
             }).ToList();
             var preview = await Task.Run(() => _workflow.PreviewAssetsAsync(project, selections, _quickAddStopping.Token));
             if (preview.Count == 0)
@@ -298,7 +298,7 @@ public sealed class AssetQuickAddController : IDisposable
             if (needsReview)
             {
                 var review = await ReviewIndividualAssetsAsync(project, preview,
-                    ProjectAssetSelectionKind.Folder, paths.ToList());
+                    ProjectAssetSelectionKind.FolderSnapshot, paths.ToList());
                 if (review is null)
                 {
                     receipt.Text.Text = "Cancelled. Nothing was added.";
@@ -314,7 +314,7 @@ public sealed class AssetQuickAddController : IDisposable
                 {
                     SourcePath = candidate.SourcePath,
                     Action = ProjectAssetAction.Add,
-                    StorageMode = ProjectAssetStorageMode.Copy,
+                    StorageMode = ProjectAssetStorageMode.ManagedCopy,
                     ExpectedContentHash = candidate.ContentHash
                 }).ToList();
             }

@@ -269,7 +269,7 @@ public sealed partial class ProjectHubWindow : Window
                     await StorageProvider.OpenFolderPickerAsync(
                         new FolderPickerOpenOptions
                         {
-                            Title = kind == ProjectAssetSelectionKind.WatchedFolder
+                            Title = kind == ProjectAssetSelectionKind.FolderWatch
                                 ? "Choose a folder to watch"
                                 : "Add this folder's current files once",
                             AllowMultiple = false
@@ -331,10 +331,10 @@ public sealed partial class ProjectHubWindow : Window
                 // one failure log "3 accepted, 1 skipped, 1 failed".
                 var accepted = batch.Outcomes.Count(
                     outcome => outcome.Succeeded &&
-                        outcome.Action != ProjectAssetAction.Skipped);
+                        outcome.Action != ProjectAssetAction.Skip);
                 var unchanged = batch.Outcomes.Count(
                     outcome => outcome.Succeeded &&
-                        outcome.Action == ProjectAssetAction.Skipped);
+                        outcome.Action == ProjectAssetAction.Skip);
                 var failed = batch.Outcomes.Count(outcome => !outcome.Succeeded);
                 AppendLog(
                     $"Asset changes: {accepted} accepted, {unchanged} skipped, " +

@@ -80,7 +80,7 @@ namespace FileToolsLocal.Core
                     Status = state.Status,
                     PreparedTextPath = state.PreparedTextPath
                 });
-            _ = await assetService.AdoptFolderSourcesAsync(
+            await assetService.AdoptFolderSourcesAsync(
                 GetSupportedSourceFiles(project, includeProjectSources: true),
                 existing,
                 cancellationToken,
@@ -152,7 +152,7 @@ namespace FileToolsLocal.Core
             // of the commit and reported back as failed outcomes. Add and Skip decisions always
             // pass through.
             List<ProjectAssetDecision> rejected = requestedDecisions
-                .Where(decision => decision.Action is ProjectAssetAction.Update or ProjectAssetAction.Remove)
+                .Where(decision => decision.Action is ProjectAssetAction.Replace or ProjectAssetAction.Remove)
                 .Where(decision => !ShouldProcess(project, decision.SourcePath))
                 .ToList();
             List<ProjectAssetDecision> acceptedDecisions = requestedDecisions.Except(rejected).ToList();
