@@ -733,3 +733,89 @@ public sealed class PortableProjectSync
     private sealed record DocumentSnapshot(string ProjectId, string SnapshotId, string PayloadBase64);
     private sealed record Watermark(int Revision, string Hash);
 }
+
+/// <summary>Who wrote a portable event: the signing device and its profile, plus what the client reported.</summary>
+public sealed class PortableAttribution
+{
+    public string DeviceId { get; set; } = "";
+    public string HumanProfileId { get; set; } = "";
+    public string HumanLabel { get; set; } = "";
+    /// <summary>"local-profile" or "owner-bound"; never an externally verified identity.</summary>
+    public string HumanIdentityKind { get; set; } = "local-profile";
+    /// <summary>Assistant details are only ever reported by the client.</summary>
+    public string AgentIdentityKind { get; set; } = "client-reported/unknown";
+    public string MachineId { get; set; } = "";
+    public string MachineName { get; set; } = "";
+    public string Client { get; set; } = "";
+    public string ClientVersion { get; set; } = "";
+    public string Model { get; set; } = "";
+    public string ModelProvider { get; set; } = "";
+    public string Session { get; set; } = "";
+}
+
+/// <summary>One signed record of the portable event log: Memory, Brief, Audit or Approval.</summary>
+public sealed class PortableProjectEvent
+{
+    public string Id { get; set; } = "";
+    public string ProjectId { get; set; } = "";
+    public DateTime Utc { get; set; }
+    public string Kind { get; set; } = "";
+    public string Scope { get; set; } = "Shared";
+    public int PolicyRevision { get; set; }
+    public string Type { get; set; } = "";
+    public string Text { get; set; } = "";
+    public List<string> Tags { get; set; } = new();
+    public string Action { get; set; } = "";
+    public string Resource { get; set; } = "";
+    public string ContentHash { get; set; } = "";
+    public string DocumentVersionId { get; set; } = "";
+    public List<string> SourceReferences { get; set; } = new();
+    public string SupersedesId { get; set; } = "";
+    public List<string> CompactedEventIds { get; set; } = new();
+    public PortableAttribution Attribution { get; set; } = new();
+    public string OriginalAuthorship { get; set; } = "";
+    public string LegacyClient { get; set; } = "";
+    public string LegacyNoteId { get; set; } = "";
+    public DateTime? LegacyUtc { get; set; }
+    public string ApprovalStatus { get; set; } = "Approval not established";
+}
+
+/// <summary>Owner-signed membership list; each revision links to the hash of the one before.</summary>
+public sealed class PortableProjectPolicy
+{
+    public string ProjectId { get; set; } = "";
+    public int Revision { get; set; }
+    public string PreviousHash { get; set; } = "";
+    public string TransportKeyId { get; set; } = "";
+    public List<PortableMembership> Members { get; set; } = new();
+}
+
+public sealed class PortableMembership
+{
+    public string DeviceId { get; set; } = "";
+    public string PublicKey { get; set; } = "";
+    public string HumanProfileId { get; set; } = "";
+    public string HumanLabel { get; set; } = "";
+    public string HumanIdentityKind { get; set; } = "local-profile";
+    /// <summary>Viewer, Contributor or Owner.</summary>
+    public string Role { get; set; } = "Viewer";
+    /// <summary>The transport key encrypted to this member's public key; blank once revoked.</summary>
+    public string EncryptedTransportKey { get; set; } = "";
+    public bool Revoked { get; set; }
+}
+
+/// <summary>A device's self-signed request to join a portable project.</summary>
+public sealed class PortableJoinRequest
+{
+    public string Id { get; set; } = "";
+    public string ProjectId { get; set; } = "";
+    public string DeviceId { get; set; } = "";
+    public string PublicKey { get; set; } = "";
+    public string HumanProfileId { get; set; } = "";
+    public string HumanLabel { get; set; } = "";
+    public string RequestedRole { get; set; } = "";
+}
+
+/// <param name="PendingCount">This device's shared events not yet copied to the shared folder.</param>
+/// <param name="Connected">True only when the shared folder is reachable and the last sync was clean.</param>
+public sealed record PortableSyncStatus(int PendingCount, DateTime? LastSyncUtc, string Message, bool Connected, string Role);
