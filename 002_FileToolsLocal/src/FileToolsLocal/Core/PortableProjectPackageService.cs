@@ -130,7 +130,7 @@ public sealed class PortableProjectPackageService : IDisposable
 
     public PortablePackageInspection Inspect(string archivePath, string password)
     {
-        var package = OpenPayload(ReadArchive(archivePath, password));
+        using var package = OpenPayload(ReadArchive(archivePath, password));
         var m = package.Manifest;
         return new PortablePackageInspection(m.ProjectId, m.Name, package.SnapshotId, m.OwnerId, m.OwnerPublicKey, m.Files.Count, m.Files.Sum(f => f.Length),
             m.Files.Select(f => f.Path).ToList(), m.EmbeddingProvider, m.EmbeddingModel, m.EmbeddingDimensions, m.DocumentVersionId);
@@ -145,7 +145,7 @@ public sealed class PortableProjectPackageService : IDisposable
     /// </summary>
     public PortablePackageImportResult Import(string archivePath, string destination, string password, string? expectedOwnerKey = null, string? expectedSnapshotId = null)
     {
-        var package = OpenPayload(ReadArchive(archivePath, password));
+        using var package = OpenPayload(ReadArchive(archivePath, password));
         var m = package.Manifest;
         if ((!string.IsNullOrEmpty(expectedOwnerKey) && expectedOwnerKey != m.OwnerPublicKey) || (!string.IsNullOrEmpty(expectedSnapshotId) && expectedSnapshotId != package.SnapshotId))
             throw new InvalidDataException("The project copy changed after it was previewed. Preview it again before opening.");
@@ -205,7 +205,7 @@ public sealed class PortableProjectPackageService : IDisposable
         if (latest.Length != 64 || latest.Any(c => !char.IsAsciiHexDigitLower(c) && !char.IsAsciiDigit(c))) throw new InvalidDataException("The shared folder names an invalid snapshot.");
         if (latest == project.Portable.CurrentSnapshotId) return;
         var (payload, snapshotId) = sync.OpenDocumentSnapshot(File.ReadAllBytes(Path.Combine(folder, latest + ".json")));
-        var package = OpenPayload(payload);
+        using var package = OpenPayload(payload);
         if (package.SnapshotId != snapshotId || package.Manifest.OwnerPublicKey != project.Portable.OwnerPublicKey || package.Manifest.ProjectId != project.Portable.ProjectId)
             throw new InvalidDataException("The shared snapshot does not belong to this project's owner.");
         token.ThrowIfCancellationRequested();
@@ -398,7 +398,10 @@ public sealed class PortableProjectPackageService : IDisposable
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 
-    private sealed record OpenedPackage(ZipArchive Zip, PortablePackageManifest Manifest, string SnapshotId, byte[]? SharedMemory);
+    private sealed record OpenedPackage(ZipArchive Zip, PortablePackageManifest Manifest, string SnapshotId, byte[]? SharedMemory) : IDisposable
+    {
+        public void Dispose() => Zip.Dispose();
+    }
 }
 
 /// <summary>Lists the prepared documents of an opened project copy from its verified package manifest.</summary>
