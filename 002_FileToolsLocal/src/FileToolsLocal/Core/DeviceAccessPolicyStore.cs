@@ -45,7 +45,7 @@ public sealed class DeviceAccessPolicyStore
                 ?? throw new InvalidOperationException("Pair and verify this computer before approving project access.");
             if(expectedPairedAtUtc is not null&&identity.PairedAtUtc!=expectedPairedAtUtc.Value)
                 throw new InvalidOperationException("The paired identity changed while access was being reviewed. Reload the current device before saving.");
-            if(identity.KeyAlgorithm!=AuthenticationKeyAlgorithm.Ecdsa256
+            if(identity.KeyAlgorithm!=LanKeyAlgorithm.RsaX509PssSha256
                 ||!string.IsNullOrEmpty(identity.InvitationProjectId))
                 throw new InvalidOperationException("Submission-only and project-invitation pairings cannot receive global device access. Pair this computer through general device pairing first.");
             if(string.IsNullOrWhiteSpace(identity.CertificateSha256)||string.IsNullOrWhiteSpace(identity.DeviceId))
@@ -134,7 +134,7 @@ public sealed class DeviceAccessPolicyStore
             // Each identity field captured at approval must still match the trust store;
             // re-pairing with a new key or at a new time voids the grant until it is saved again.
             if(identity is null||identity.ProjectAccessPending
-                ||identity.KeyAlgorithm!=AuthenticationKeyAlgorithm.Ecdsa256
+                ||identity.KeyAlgorithm!=LanKeyAlgorithm.RsaX509PssSha256
                 ||!string.IsNullOrEmpty(identity.InvitationProjectId)
                 ||identity.CertificateSha256!=grant.CertificateSha256||identity.KeyAlgorithm!=grant.KeyAlgorithm
                 ||(identity.PublicKeyBase64??"")!=grant.PublicKeyBase64||identity.PairedAtUtc!=grant.PairedAtUtc)

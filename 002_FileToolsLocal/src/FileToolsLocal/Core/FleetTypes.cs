@@ -38,7 +38,7 @@ public sealed class FleetJob
     /// <summary>
     /// A job in any of these states is finished and takes no further transitions.
     /// </summary>
-    public bool IsTerminal => State is FleetJobState.Completed or FleetJobState.Failed or FleetJobState.Expired or FleetJobState.Cancelled or FleetJobState.Superseded;
+    public bool IsTerminal => State is FleetJobState.Ready or FleetJobState.Failed or FleetJobState.Stale or FleetJobState.Cancelled or FleetJobState.PermissionRevoked;
 }
 
 public sealed class FleetWirePayload
