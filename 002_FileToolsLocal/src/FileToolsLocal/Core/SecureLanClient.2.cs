@@ -116,7 +116,7 @@ public sealed class SecureLanClientSession : IAsyncDisposable
             MaxResults = maxResults
         }, token);
         SecureLanClient.EnsureSuccess(response);
-        return JsonConvert.DeserializeObject<List<LanTextSearchMatch>>(response.DataJson) ?? [];
+        return JsonConvert.DeserializeObject<LanTextSearchResponse>(response.DataJson)?.Results ?? [];
     }
 
     public async Task DownloadFileAsync(

@@ -38,9 +38,21 @@ public sealed class SecureLanClient
             await session.DisposeAsync();
             (session, response) = await OpenPairSessionAsync(invitation, "", token);
         }
-        try { return CompletePairing(session, response, invitation, endpoint, legacyFallback); }
+        try
+        {
+            var peer = CompletePairing(session, response, invitation, endpoint, legacyFallback);
+            await ConfirmPairingAsync(session, token);
+            return peer;
+        }
         finally { await session.DisposeAsync(); }
     }
+
+    /// <summary>
+    /// The owner keeps this pairing pending until this device confirms that it stored the owner;
+    /// the answer tells this device that the owner committed the pairing too.
+    /// </summary>
+    private static async Task ConfirmPairingAsync(SecureLanClientSession session, CancellationToken token) =>
+        EnsureSuccess(await session.SendAsync(new LanWireRequest { Operation = "pair_confirm" }, token));
 
     private LanKnownPeer CompletePairing(SecureLanClientSession session,
         LanWireResponse response, LanInvitation invitation, string endpoint,
@@ -332,6 +344,7 @@ public sealed class SecureLanClient
                     ? JsonSerializer.Serialize(new { servicePort = servicePort.Value })
                     : "";
                 var peer = CompletePairing(session, response, invitation, endpoint, false);
+                await ConfirmPairingAsync(session, token);
                 _store.Update(current =>
                 {
                     // The code is rotated only if quick-connect is still on and the hash and salt

@@ -55,12 +55,16 @@ public sealed class SecureLanServer : IDisposable
         Func<LanPairingRequest, Task<LanPairingDecision>> pairingApproval,
         Func<LanSessionRequest, Task<bool>> sessionApproval,
         Func<LanPairingRequest, Task> pairingCommitted)
-        : this(store, identity, projects, pairingApproval, sessionApproval, null)
+        : this(store, identity, projects, pairingApproval, sessionApproval, (DeviceAccessPolicyStore?)null)
     {
         _pairingCommitted = pairingCommitted;
     }
 
     public bool IsRunning => _listener is not null;
+    /// <summary>
+    /// The address the service listens on; every interface unless set.
+    /// </summary>
+    public IPAddress ListenAddress { get; init; } = IPAddress.Any;
 
     public Task StartAsync(CancellationToken token = default)
     {
@@ -88,7 +92,7 @@ public sealed class SecureLanServer : IDisposable
         // The linked token lets either the caller or StopAsync end the accept loop and every
         // client session.
         _cancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
-        _listener = new TcpListener(IPAddress.Any, settings.Port);
+        _listener = new TcpListener(ListenAddress, settings.Port);
         // The backlog holds up to 64 connections that have not been accepted yet.
         _listener.Start(64);
         _acceptLoop = Task.Run(() => AcceptLoopAsync(_cancellation.Token));
@@ -187,7 +191,7 @@ public sealed class SecureLanServer : IDisposable
             byte[] publicKey;
             try
             {
-                if (algorithm == LanKeyAlgorithm.RsaPkcs1Sha256)
+                if (algorithm == LanKeyAlgorithm.RsaX509PssSha256)
                 {
                     clientCertificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(first.ClientCertificateBase64))
                         ?? throw new CryptographicException();
@@ -217,7 +221,7 @@ public sealed class SecureLanServer : IDisposable
                     ? Convert.ToHexString(SHA256.HashData(publicKey)).ToLowerInvariant()
                     : SecureLanCrypto.CertificateFingerprint(clientCertificate);
                 var deviceId = SecureLanCrypto.DeviceId(algorithm, publicKey);
-                var proofOk = algorithm == LanKeyAlgorithm.RsaPkcs1Sha256
+                var proofOk = algorithm == LanKeyAlgorithm.RsaX509PssSha256
                     ? SecureLanCrypto.TryVerifyClientProof(first, clientCertificate, out var proofFailure)
                     : SecureLanCrypto.TryVerifyP256ClientProof(first, publicKey, out proofFailure);
                 // TryAdd both records the nonce and rejects a repeat within the retention window.
@@ -456,24 +460,25 @@ public sealed class SecureLanServer : IDisposable
             return;
         }
 
-        var requestedProject = _projects().FirstOrDefault(p => p.ProjectId == request.InvitationProjectId);
-        // A project invitation is accepted only for a locally owned project on which this device
-        // holds DeviceManagement rights. An unknown project id passes this check.
-        if (requestedProject is not null
-            && (!requestedProject.IsLocallyOwned
-                || !DevicePolicies.Authorize(deviceId, requestedProject, DeviceAccessCapability.DeviceManagement, null).Allowed))
+        // The project scope is the one the owner stored with the invitation, never one the pairing
+        // device names.
+        var invitationProjectId = settings.PendingInvitationProjectId ?? "";
+        var requestedProject = _projects().FirstOrDefault(p => p.ProjectId == invitationProjectId);
+        // A project invitation is accepted only for a locally owned project. An unknown project id
+        // passes this check.
+        if (requestedProject is not null && !requestedProject.IsLocallyOwned)
         {
-            await ErrorAsync(tls, request, request.InvitationProjectId == "legacy-scope-unknown"
+            await ErrorAsync(tls, request, invitationProjectId == "legacy-scope-unknown"
                 ? "legacy_project_invitation"
                 : "device_management_not_allowed",
-                request.InvitationProjectId == "legacy-scope-unknown"
+                invitationProjectId == "legacy-scope-unknown"
                     ? "Use the local app to create a new project-scoped invitation for this legacy desktop shortcut."
                     : "This computer may use a project invitation, but only the project owner can invite devices.",
                 token);
             return;
         }
 
-        if (request.ClientKeyAlgorithm == LanKeyAlgorithm.RsaPkcs1Sha256)
+        if (request.ClientKeyAlgorithm == LanKeyAlgorithm.RsaX509PssSha256)
         {
             try
             {
@@ -507,7 +512,8 @@ public sealed class SecureLanServer : IDisposable
             KeyAlgorithm = keyAlgorithm,
             PublicKeyBase64 = Convert.ToBase64String(publicKey),
             ComparisonCode = comparisonCode,
-            InvitationProjectId = request.InvitationProjectId
+            InvitationProjectId = invitationProjectId,
+            InvitationExpiresAtUtc = settings.PendingInvitationExpiresAtUtc
         };
         var decision = await _pairingApproval(pairing);
         if (!decision.Approve)
@@ -520,7 +526,10 @@ public sealed class SecureLanServer : IDisposable
         var pairedAt = DateTime.UtcNow;
         // Only a port in the non-privileged range is recorded as a reverse endpoint. Any other
         // value registers nothing.
-        int? advertisedPort = request.ServicePort is >= 1024 and <= 65535 ? request.ServicePort : null;
+        // The port comes from ServicePort or, from an invitation pairing, from the endpoint JSON the
+        // device sends in JobJson.
+        int? requestedPort = request.ServicePort ?? EndpointPort(request.JobJson);
+        int? advertisedPort = requestedPort is >= 1024 and <= 65535 ? requestedPort : null;
         LanKnownPeer? previousPeer = null;
         try
         {
@@ -591,9 +600,21 @@ public sealed class SecureLanServer : IDisposable
         }
         _store.Audit("device_paired", true, deviceId, "", remoteAddress);
         // Pairing metadata travels in the response's DeviceId field as serialized JSON. It carries
-        // the owner's P-256 device id.
-        var pairingMetadata = new LanPairingApproved { TargetDeviceId = SecureLanCrypto.DeviceId(LanKeyAlgorithm.P256EcdsaSha256, _identity.PublicKey) };
+        // the owner's device id.
+        var pairingMetadata = new LanPairingApproved { TargetDeviceId = _identity.DeviceId };
         var metadataJson = JsonConvert.SerializeObject(pairingMetadata);
+        // The result names the owner's identity and the scope of this pairing, which the device
+        // checks against the TLS certificate before it stores anything.
+        var pairingResult = new LanPairingResult
+        {
+            Approved = true,
+            DeviceId = _identity.DeviceId,
+            DeviceName = _store.Load().DeviceName,
+            CertificateSha256 = _identity.CertificateSha256,
+            PublicKey = Convert.ToBase64String(_identity.PublicKey),
+            DeviceEndpointAccepted = advertisedPort.HasValue,
+            InvitationProjectId = pairing.InvitationProjectId
+        };
         string nonce = "";
         if (!pakeAuthenticated)
         {
@@ -637,7 +658,7 @@ public sealed class SecureLanServer : IDisposable
                 {
                     RequestId = request.RequestId,
                     Ok = true,
-                    DataJson = JsonConvert.SerializeObject(new LanPairingResult { Approved = true, NonceBase64 = key }),
+                    DataJson = JsonConvert.SerializeObject(WithNonce(pairingResult, key)),
                     NonceBase64 = key,
                     DeviceId = metadataJson
                 }, token);
@@ -657,7 +678,7 @@ public sealed class SecureLanServer : IDisposable
             {
                 RequestId = request.RequestId,
                 Ok = true,
-                DataJson = JsonConvert.SerializeObject(new LanPairingResult { Approved = true, NonceBase64 = nonce }),
+                DataJson = JsonConvert.SerializeObject(WithNonce(pairingResult, nonce)),
                 NonceBase64 = nonce,
                 DeviceId = metadataJson
             }, token);
@@ -666,25 +687,19 @@ public sealed class SecureLanServer : IDisposable
         // Confirmation runs after the owner has already sent its approval. If the callbacks or the
         // client's closing message fail, the catch block removes only the entry this attempt
         // created, matched by its exact PairedAtUtc, fingerprint and key.
+        LanWireRequest? confirmation = null;
         try
         {
             if (_pairingCommitted is not null) await _pairingCommitted(pairing);
             if (PairingCommitted is not null) await PairingCommitted(pairing);
-            if (request.ClientKeyAlgorithm == LanKeyAlgorithm.RsaPkcs1Sha256)
+            if (request.ClientKeyAlgorithm == LanKeyAlgorithm.RsaX509PssSha256)
             {
-                if (pakeAuthenticated)
-                {
-                    await SecureLanProtocol.WriteAsync(tls, new LanWireRequest
-                    {
-                        RequestId = Guid.NewGuid().ToString("N"),
-                        ProjectId = "", Operation = "paired", ClientCertificateBase64 = "", NonceBase64 = "", SignatureBase64 = "",
-                        DeviceId = JsonConvert.SerializeObject(new LanPairingFinalized { OwnerCertificateBase64 = Convert.ToBase64String(_identity.Certificate.RawData) })
-                    }, token);
-                    _ = await SecureLanProtocol.ReadAsync<LanWireResponse>(tls, token);
-                }
-                // RSA clients send one more message to confirm they received the approval. The
-                // device's access stays pending until that message arrives.
-                await SecureLanProtocol.ReadAsync<LanWireRequest>(tls, token);
+                // RSA clients send one more message, pair_confirm, once they have stored the
+                // owner. The device's access stays pending until that message arrives, and the
+                // answer to it tells the device the owner committed too.
+                confirmation = await SecureLanProtocol.ReadAsync<LanWireRequest>(tls, token);
+                if (confirmation.Operation != "pair_confirm")
+                    throw new InvalidDataException("The device did not confirm pairing.");
             }
             _store.Update(current =>
             {
@@ -698,12 +713,13 @@ public sealed class SecureLanServer : IDisposable
                 device.ProjectAccessPending = false; device.PairingCommitPending = false;
             });
             _store.Audit("device_pairing_confirmed", true, deviceId, "", remoteAddress);
+            if (confirmation is not null) await SuccessAsync(tls, confirmation, new { Confirmed = true }, token);
         }
         catch (Exception ex)
         {
             if (ex is PairingCommitException commit)
             {
-                try { await ErrorAsync(tls, request, commit.Code, commit.Message, token); } catch { }
+                try { await ErrorAsync(tls, confirmation ?? request, commit.Code, commit.Message, token); } catch { }
                 _store.Audit("device_pairing_commit_rejected", false, deviceId, "", commit.Code);
                 return;
             }
@@ -726,6 +742,22 @@ public sealed class SecureLanServer : IDisposable
             _store.Audit("device_pairing_confirmation_failed", false, deviceId, "", remoteAddress);
             throw;
         }
+    }
+
+    private static int? EndpointPort(string json)
+    {
+        try
+        {
+            return string.IsNullOrWhiteSpace(json) ? null
+                : Newtonsoft.Json.Linq.JObject.Parse(json).Value<int?>("servicePort");
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException or InvalidCastException) { return null; }
+    }
+
+    private static LanPairingResult WithNonce(LanPairingResult result, string nonce)
+    {
+        result.NonceBase64 = nonce;
+        return result;
     }
 
     private static bool SamePairingInvitation(SecureLanSettings current, SecureLanSettings expected)
@@ -873,6 +905,33 @@ public sealed class SecureLanServer : IDisposable
             case "search_text":
                 await SearchTextAsync(tls, request, deviceId, token);
                 break;
+            case "device_capabilities":
+                // Lists the locally owned projects this device may process or use memory in, each
+                // with the grant epoch a job or memory request can pin.
+                var capabilities = new LanDeviceCapabilities
+                {
+                    DeviceId = _identity.DeviceId,
+                    DeviceName = _store.Load().DeviceName,
+                    SupportsProcessing = DeviceJobs is not null,
+                    ProcessingScope = "Locally owned projects this computer approved for the requesting device"
+                };
+                foreach (var owned in _projects().Where(p => p.IsLocallyOwned))
+                {
+                    var name = LocalRedactionVisibility.SanitizeText(owned.ProjectFolder, owned.Name);
+                    var processing = DevicePolicies.Authorize(deviceId, owned, DeviceAccessCapability.Processing);
+                    if (processing.Allowed && DeviceJobs is not null)
+                        capabilities.Projects.Add(new LanDeviceProjectCapability { ProjectId = owned.ProjectId, Name = name, OwnerEpoch = processing.Epoch });
+                    var read = DevicePolicies.Authorize(deviceId, owned, DeviceAccessCapability.MemoryRead);
+                    var contribute = DevicePolicies.Authorize(deviceId, owned, DeviceAccessCapability.MemoryContribute);
+                    if (read.Allowed || contribute.Allowed)
+                        capabilities.MemoryProjects.Add(new LanMemoryProjectCapability
+                        {
+                            ProjectId = owned.ProjectId, Name = name, OwnerEpoch = read.Allowed ? read.Epoch : contribute.Epoch,
+                            CanReadMemory = read.Allowed, CanContributeMemory = contribute.Allowed
+                        });
+                }
+                await SuccessAsync(tls, request, capabilities, token);
+                break;
             case "submission_begin":
             case "submission_chunk":
             case "submission_complete":
@@ -993,7 +1052,7 @@ public sealed class SecureLanServer : IDisposable
         var readPolicy = LocalRedactionVisibility.PolicyVersion(project.ProjectFolder);
         if (!project.Sharing.AllowIndividualDownloads)
         { await ErrorAsync(tls, request, "download_not_allowed", "The owner allowed viewing and search, but not full file contents.", token); return; }
-        var path = SecureLanFileCatalog.ResolveFile(project, request.FileId, allowFinal: false);
+        var path = SecureLanFileCatalog.ResolveFile(project, request.FileId, fullTransfer: false);
         if (path is null || !TextExtensions.Contains(Path.GetExtension(path)))
         { await ErrorAsync(tls, request, "text_file_unavailable", "The requested file is unavailable or is not a supported text file.", token); return; }
         if (!SecureLanFileCatalog.TryDescribeFile(project, request.FileId, path, out var scope, out var relativePath))
@@ -1034,11 +1093,13 @@ public sealed class SecureLanServer : IDisposable
         { await ErrorAsync(tls, request, "invalid_query", "Enter 1 to 2048 characters to search.", token); return; }
         var results = new List<LanTextSearchMatch>();
         bool truncated = false;
-        foreach (var file in SecureLanFileCatalog.Build(project).Where(f => TextExtensions.Contains(f.Extension)))
+        foreach (var file in SecureLanFileCatalog.Build(project, false).Where(f => TextExtensions.Contains(f.Extension)))
         {
             try
             {
-                using var reader = new StreamReader(file.LocalPath);
+                var localPath = SecureLanFileCatalog.ResolveReadOnlyFile(project, file.FileId);
+                if (localPath is null) continue;
+                using var reader = new StreamReader(localPath);
                 var buffer = new char[16_384];
                 long charsRead = 0; int readCount;
                 bool scanTruncated = false, fileCaseSensitive = false;
@@ -1259,7 +1320,7 @@ public sealed class SecureLanServer : IDisposable
             && device.CertificateSha256 == fingerprint
             && device.KeyAlgorithm == keyAlgorithm
             && (device.PublicKeyBase64 == publicKeyBase64
-                || (keyAlgorithm == LanKeyAlgorithm.RsaPkcs1Sha256
+                || (keyAlgorithm == LanKeyAlgorithm.RsaX509PssSha256
                     && string.IsNullOrEmpty(device.PublicKeyBase64)));
     }
 
@@ -1369,37 +1430,38 @@ public sealed class SecureLanServer : IDisposable
         if (DeviceJobs is null) return false;
         switch (request.Operation)
         {
-            case "job_create":
+            case "job_submit":
                 try
                 {
-                    var input = JsonConvert.DeserializeObject<DeviceJobCreate>(request.JobJson)
+                    var input = System.Text.Json.JsonSerializer.Deserialize<DeviceJobRequest>(request.JobJson, DeviceJobJson)
                         ?? throw new JsonException();
-                    var job = await DeviceJobs.CreateAsync(deviceId, input, token);
+                    var job = await DeviceJobs.SubmitAsync(input, deviceId, token);
                     await SuccessAsync(tls, request, SanitizeJobMetadata(job), token);
                 }
-                catch (DeviceAccessDeniedException ex)
-                { await ErrorAsync(tls, request, "access_denied", ex.Decision.Reason, token); }
-                catch (Exception ex) when (ex is JsonException or ArgumentException or IOException)
+                catch (DeviceJobException ex)
+                { await ErrorAsync(tls, request, ex.ErrorCode, ex.Message, token); }
+                catch (Exception ex) when (ex is JsonException or System.Text.Json.JsonException or ArgumentException or IOException)
                 { await ErrorAsync(tls, request, "invalid_job", "The task request is invalid.", token); }
                 catch (Exception) { await ErrorAsync(tls, request, "job_unavailable", "The task could not be accepted.", token); }
                 return true;
-            case "job_get":
+            case "job_status":
                 try
                 {
                     var reference = JsonConvert.DeserializeObject<LanDeviceJobReference>(request.JobJson)
                         ?? throw new JsonException();
-                    await SuccessAsync(tls, request, SanitizeJobMetadata(DeviceJobs.Get(deviceId, reference.JobId)), token);
+                    await SuccessAsync(tls, request, SanitizeJobMetadata(await DeviceJobs.GetAsync(reference.JobId, deviceId, token)
+                        ?? throw new UnauthorizedAccessException()), token);
                 }
                 catch (UnauthorizedAccessException) { await ErrorAsync(tls, request, "job_not_found", "The task was not found.", token); }
                 catch (Exception ex) when (ex is JsonException or ArgumentException)
                 { await ErrorAsync(tls, request, "invalid_job", "The task request is invalid.", token); }
                 catch (Exception) { await ErrorAsync(tls, request, "job_unavailable", "The task could not be read.", token); }
                 return true;
-            case "job_list":
+            case "jobs_list":
                 // Listed jobs are filtered by the current Processing grant, so jobs in projects
-                // where the device has lost access are hidden.
-                var jobs = DeviceJobs.List(deviceId).Where(job => DevicePolicies.Authorize(
-                    deviceId, job.ProjectId, DeviceAccessCapability.Processing).Allowed)
+                // where the device has lost access are hidden. "*" lists every project.
+                var jobs = (await DeviceJobs.ListAsync(deviceId, request.ProjectId is "" or "*" ? null : request.ProjectId, token))
+                    .Where(job => DevicePolicies.Authorize(deviceId, job.ProjectId, DeviceAccessCapability.Processing).Allowed)
                     .Select(SanitizeJobMetadata).ToArray();
                 await SuccessAsync(tls, request, jobs, token);
                 return true;
@@ -1408,27 +1470,13 @@ public sealed class SecureLanServer : IDisposable
                 {
                     var reference = JsonConvert.DeserializeObject<LanDeviceJobReference>(request.JobJson)
                         ?? throw new JsonException();
-                    await SuccessAsync(tls, request, SanitizeJobMetadata(await DeviceJobs.CancelAsync(deviceId, reference.JobId)), token);
+                    await SuccessAsync(tls, request, SanitizeJobMetadata(await DeviceJobs.CancelAsync(reference.JobId, deviceId, token)), token);
                 }
+                catch (DeviceJobException ex) { await ErrorAsync(tls, request, ex.ErrorCode, ex.Message, token); }
                 catch (UnauthorizedAccessException) { await ErrorAsync(tls, request, "job_not_found", "The task was not found.", token); }
                 catch (Exception ex) when (ex is JsonException or ArgumentException)
                 { await ErrorAsync(tls, request, "invalid_job", "The task request is invalid.", token); }
                 catch (Exception) { await ErrorAsync(tls, request, "job_unavailable", "The task could not be cancelled.", token); }
-                return true;
-            case "job_result":
-                try
-                {
-                    var reference = JsonConvert.DeserializeObject<LanDeviceJobReference>(request.JobJson)
-                        ?? throw new JsonException();
-                    var result = await DeviceJobs.ReadResultAsync(deviceId, reference.JobId, token);
-                    await SuccessAsync(tls, request, new DeviceJobResultPayload(
-                        result.Kind, result.FileName, result.ContentType,
-                        Convert.ToBase64String(result.Content)), token);
-                }
-                catch (UnauthorizedAccessException) { await ErrorAsync(tls, request, "job_not_found", "The task was not found or is not finished.", token); }
-                catch (Exception ex) when (ex is JsonException or ArgumentException)
-                { await ErrorAsync(tls, request, "invalid_job", "The task request is invalid.", token); }
-                catch (Exception) { await ErrorAsync(tls, request, "job_unavailable", "The task result could not be read.", token); }
                 return true;
             default:
                 return false;
@@ -1454,48 +1502,41 @@ public sealed class SecureLanServer : IDisposable
     {
         switch (request.Operation)
         {
-            case "memory_create":
+            case "memory_checkpoint":
                 try
                 {
-                    var input = JsonConvert.DeserializeObject<RemoteMemoryCreateRequest>(request.JobJson)
+                    var input = System.Text.Json.JsonSerializer.Deserialize<LanMemoryRequest>(request.JobJson, MemoryJson)
                         ?? throw new JsonException();
-                    EffectiveProject(FindProject(input.ProjectId, deviceId) ?? throw new UnauthorizedAccessException(), deviceId);
-                    await SuccessAsync(tls, request, new RemoteProjectMemoryService(_store)
-                        .Create(input, deviceId), token);
+                    // Memory is authorised by the device's memory grant, which is separate from
+                    // its data access, so the registered project is passed as it is.
+                    var project = _projects().FirstOrDefault(p => p.ProjectId == request.ProjectId)
+                        ?? throw new FileNotFoundException("This project is not shared.");
+                    await SuccessAsync(tls, request, new RemoteProjectMemoryService(DevicePolicies)
+                        .Checkpoint(deviceId, project, input), token);
                 }
-                catch (MemoryPrivacyException ex)
-                { await ErrorAsync(tls, request, "privacy_violation", ex.Message, token); }
+                catch (RemoteMemoryException ex)
+                { await ErrorAsync(tls, request, ex.Code, ex.Message, token); }
                 catch (FileNotFoundException ex)
                 { await ErrorAsync(tls, request, "project_not_shared", ex.Message, token); }
-                catch (InvalidDataException ex)
-                { await ErrorAsync(tls, request, ex.Message, ex.Message, token); }
-                catch (Exception ex) when (ex is JsonException or ArgumentException or InvalidOperationException or IOException)
+                catch (Exception ex) when (ex is JsonException or System.Text.Json.JsonException or ArgumentException or InvalidOperationException or IOException)
                 { await ErrorAsync(tls, request, "invalid_memory", "The memory is invalid or cannot be saved.", token); }
                 return true;
-            case "memory_list":
+            case "memory_recall":
                 try
                 {
-                    var input = JsonConvert.DeserializeObject<RemoteMemoryListRequest>(request.JobJson)
+                    var input = System.Text.Json.JsonSerializer.Deserialize<LanMemoryRequest>(request.JobJson, MemoryJson)
                         ?? throw new JsonException();
-                    EffectiveProject(FindProject(input.ProjectId, deviceId) ?? throw new UnauthorizedAccessException(), deviceId);
-                    var memories = new RemoteProjectMemoryService(_store).List(input, deviceId);
-                    var project = _projects().FirstOrDefault(p => p.ProjectId == request.ProjectId);
-                    if (project is not null && LocalRedactionVisibility.IsProtected(project.ProjectFolder))
-                    {
-                        var labels = LocalRedactionVisibility.SanitizeMetadata(project.ProjectFolder,
-                            memories.Select(x => x.Title).ToList());
-                        for (int i = 0; i < memories.Count; i++) memories[i].Title = labels[i];
-                    }
-                    await SuccessAsync(tls, request, memories, token);
+                    var project = _projects().FirstOrDefault(p => p.ProjectId == request.ProjectId)
+                        ?? throw new FileNotFoundException("This project is not shared.");
+                    await SuccessAsync(tls, request, new RemoteProjectMemoryService(DevicePolicies)
+                        .Recall(deviceId, project, input), token);
                 }
-                catch (MemoryPrivacyException ex)
-                { await ErrorAsync(tls, request, "privacy_violation", ex.Message, token); }
+                catch (RemoteMemoryException ex)
+                { await ErrorAsync(tls, request, ex.Code, ex.Message, token); }
                 catch (FileNotFoundException ex)
                 { await ErrorAsync(tls, request, "project_not_shared", ex.Message, token); }
-                catch (InvalidOperationException ex)
-                { await ErrorAsync(tls, request, "cloud_not_configured", ex.Message, token); }
-                catch (Exception ex) when (ex is JsonException or ArgumentException or IOException)
-                { await ErrorAsync(tls, request, "invalid_memory_query", "Project memories could not be listed.", token); }
+                catch (Exception ex) when (ex is JsonException or System.Text.Json.JsonException or ArgumentException or InvalidOperationException or IOException)
+                { await ErrorAsync(tls, request, "invalid_memory_query", "Project memories could not be recalled.", token); }
                 return true;
             default:
                 return false;
@@ -1510,7 +1551,7 @@ public sealed class SecureLanServer : IDisposable
         // Offers are accepted only from RSA devices, only while pairing mode is open, and only
         // when something is subscribed to receive them.
         var settings = _store.Load();
-        if (algorithm != LanKeyAlgorithm.RsaPkcs1Sha256 || certificate is null || settings.PairingModeExpiresAtUtc is null
+        if (algorithm != LanKeyAlgorithm.RsaX509PssSha256 || certificate is null || settings.PairingModeExpiresAtUtc is null
             || settings.PairingModeExpiresAtUtc <= DateTime.UtcNow || PairingOfferReceived is null)
         { await ErrorAsync(tls, request, "pairing_mode_required", "Open Share Brain and start pairing mode on the other computer.", token); return; }
         try
@@ -1561,43 +1602,29 @@ public sealed class SecureLanServer : IDisposable
             return;
         }
 
-        // This loop runs at most once, because every path inside it returns. The pairing_conflict
-        // reply after it is reached only if that changes.
-        for (int attempt = 0; attempt < 3; attempt++)
-        {
-        string clientNonce;
-        byte[] secret;
         try
         {
             var start = QuickConnectProtocol.Read<QuickConnectPake.Start>(request.JobJson,
-                "Protocol", "ClientNonceBase64", "SrpClientPublicBase64");
-            clientNonce = start.ClientNonceBase64;
-            secret = new byte[32];
-            // The 32-byte random secret is encrypted to the client's RSA key and later passed on
-            // as the pairing's access code.
-            RandomNumberGenerator.Fill(secret);
-            var ownerDeviceId = SecureLanCrypto.DeviceId(LanKeyAlgorithm.P256EcdsaSha256, _identity.PublicKey);
-            string ownerProofKeyBase64;
-            try
-            {
-                if (certificate is null || !QuickConnectPake.Validate(start, settings.QuickConnectTargetDeviceId,
-                        settings.QuickConnectTargetFingerprint)) throw new CryptographicException();
-                using var client = certificate.GetRSAPublicKey() ?? throw new CryptographicException();
-                var ownerProofKey = client.Encrypt(secret, RSAEncryptionPadding.OaepSHA256);
-                ownerProofKeyBase64 = Convert.ToBase64String(ownerProofKey);
-            }
-            catch (Exception ex) when (ex is CryptographicException or FormatException)
+                nameof(QuickConnectPake.Start.Protocol), nameof(QuickConnectPake.Start.ClientNonce),
+                nameof(QuickConnectPake.Start.ServicePort));
+            if (start.Protocol != QuickConnectPake.Protocol)
+                throw new InvalidDataException("Unsupported secure pairing protocol.");
+            QuickConnectProtocol.RequireHex(start.ClientNonce);
+            // Only a computer identity pairs by code. When this computer offered pairing to one
+            // computer (pair_offer), only that computer may answer.
+            if (certificate is null || algorithm != LanKeyAlgorithm.RsaX509PssSha256
+                || !string.IsNullOrEmpty(settings.QuickConnectTargetDeviceId)
+                && (settings.QuickConnectTargetDeviceId != deviceId
+                    || !string.Equals(settings.QuickConnectTargetFingerprint, fingerprint, StringComparison.OrdinalIgnoreCase)))
             {
                 await ErrorAsync(tls, request, "client_identity_required",
                     "A valid device public key is required.", token);
                 return;
             }
-            // The settings are reloaded after the key work, so an expiry that happened meanwhile
-            // is noticed.
+            // The settings are reloaded after the checks, so an expiry that happened meanwhile is
+            // noticed.
             var currentSettings = _store.Load();
-            var currentNow = DateTime.UtcNow;
-            bool accessCodeExpired = currentSettings.PairingModeExpiresAtUtc is null || currentSettings.PairingModeExpiresAtUtc <= currentNow;
-            if (accessCodeExpired)
+            if (currentSettings.PairingModeExpiresAtUtc is null || currentSettings.PairingModeExpiresAtUtc <= DateTime.UtcNow)
             {
                 bool projectInvitation = !string.IsNullOrWhiteSpace(currentSettings.PendingInvitationProjectId);
                 // The settings loaded on entry are passed as the expected invitation, so a code
@@ -1605,85 +1632,26 @@ public sealed class SecureLanServer : IDisposable
                 await DenyExpiredPairingAsync(tls, request, deviceId, projectInvitation, projectInvitation ? "invitation" : "window", token, settings);
                 return;
             }
-            QuickConnectPake.Server server;
-            var nonce = Guid.NewGuid().ToString("N");
-            try
+            var server = new QuickConnectPake.Server(currentSettings.QuickConnectSrpVerifier);
+            var serverNonce = QuickConnectProtocol.NewNonce();
+            await SuccessAsync(tls, request, new QuickConnectPake.Challenge
             {
-                server = SrpPairingProtocol.BeginServer(
-                    currentSettings.QuickConnectSrpSalt, currentSettings.QuickConnectSrpVerifier,
-                    start, currentSettings.QuickConnectTargetDeviceId,
-                    currentSettings.QuickConnectTargetFingerprint,
-                    currentSettings.PairingModeExpiresAtUtc.Value);
-                await SecureLanProtocol.WriteAsync(tls, new LanWireResponse
-                {
-                    RequestId = request.RequestId, Ok = true,
-                    DataJson = JsonConvert.SerializeObject(new
-                    {
-                        ServerNonceBase64 = server.ServerNonceBase64, nonce,
-                    SrpServerPublicBase64 = server.SrpServerPublicBase64,
-                    OwnerDeviceId = ownerDeviceId
-                    })
-                }, token);
-            }
-            catch (Exception ex) when (ex is ArgumentException or FormatException or CryptographicException or InvalidDataException)
-            {
-                await ErrorAsync(tls, request, "client_identity_required",
-                    "A valid device public key is required.", token);
-                return;
-            }
+                Salt = currentSettings.QuickConnectSrpSalt,
+                ServerPublic = server.Public,
+                ServerNonce = serverNonce
+            }, token);
+
             var proof = await SecureLanProtocol.ReadAsync<LanWireRequest>(tls, token);
-            // The client may send a corrected code spelling first. The server then checks it
-            // against the stored code key and verifier and restarts the exchange with that key
-            // before reading the real proof.
-            if (proof.Operation == "pair_srp_case_v4")
-            {
-                string chosenCodeKey;
-                try
-                {
-                    var chosen = JsonConvert.DeserializeObject<SrpCaseCorrection>(proof.JobJson) ?? throw new InvalidDataException();
-                    var canonical = QuickConnectProtocol.CanonicalCode(chosen.Code);
-                    if (QuickConnectProtocol.CodeKey(canonical)
-                            != currentSettings.QuickConnectCodeKey
-                        || !SrpPairingProtocol.VerifierMatches(
-                            SrpPairingProtocol.VerifierDigest(canonical),
-                            currentSettings.QuickConnectSrpSalt,
-                            currentSettings.QuickConnectSrpVerifier))
-                        throw new InvalidDataException();
-                    chosenCodeKey = QuickConnectProtocol.CodeKey(canonical);
-                    server = SrpPairingProtocol.BeginServer(QuickConnectProtocol.CodeKey(canonical),
-                        currentSettings.QuickConnectSrpSalt, currentSettings.QuickConnectSrpVerifier,
-                        start, currentSettings.QuickConnectTargetDeviceId,
-                        currentSettings.QuickConnectTargetFingerprint,
-                        currentSettings.PairingModeExpiresAtUtc.Value);
-                    await SecureLanProtocol.WriteAsync(tls, new LanWireResponse
-                    {
-                        RequestId = Guid.NewGuid().ToString("N"), Ok = true,
-                        DataJson = JsonConvert.SerializeObject(new
-                        {
-                            ServerNonceBase64 = server.ServerNonceBase64, nonce,
-                            SrpServerPublicBase64 = server.SrpServerPublicBase64,
-                            OwnerDeviceId = ownerDeviceId
-                        })
-                    }, token);
-                }
-                catch
-                {
-                    await ErrorAsync(tls, request, "pairing_rejected", "That code does not match the commitment.", token);
-                    return;
-                }
-                proof = await SecureLanProtocol.ReadAsync<LanWireRequest>(tls, token);
-            }
-            if (proof.Operation != "pair_srp_proof") throw new InvalidDataException();
-            string ownerProof;
-            string comparisonCode;
+            if (proof.Operation != "quick_pake_proof") throw new InvalidDataException("Unexpected pairing step.");
+            var answer = QuickConnectProtocol.Read<QuickConnectPake.Proof>(proof.JobJson,
+                nameof(QuickConnectPake.Proof.ClientPublic), nameof(QuickConnectPake.Proof.ClientEvidence));
+            string serverEvidence;
+            byte[] key;
             try
             {
-                var srpProof = JsonConvert.DeserializeObject<SrpPairingProtocol.ClientProof>(proof.JobJson)
-                    ?? throw new JsonException();
-                ownerProof = server.Validate(srpProof, proof.NonceBase64);
-                comparisonCode = server.ComparisonCode;
+                (serverEvidence, key) = server.Confirm(answer.ClientPublic, answer.ClientEvidence);
             }
-            catch (CryptographicException)
+            catch (InvalidDataException)
             {
                 // A wrong proof counts against the invitation that was current at the start. If
                 // that invitation has since changed, the counter is left alone. After 5 counted
@@ -1700,64 +1668,54 @@ public sealed class SecureLanServer : IDisposable
                     else current.QuickConnectAttempts++;
                 });
                 _store.Audit("quick_connect_wrong_code", false, deviceId, "", remoteAddress);
-                await ErrorAsync(tls, request, blocked.Length > 0 ? blocked : "wrong_pairing_string", "The secure code does not match.", token);
+                await ErrorAsync(tls, proof, blocked.Length > 0 ? blocked : "wrong_pairing_string", "The secure code does not match.", token);
                 return;
             }
 
-            // The comparison code derived from the exchange must map to the stored code key. This
-            // ties the session to the code the owner displayed.
-            if (QuickConnectProtocol.CodeKey(comparisonCode)
-                != currentSettings.QuickConnectCodeKey)
+            try
             {
-                await ErrorAsync(tls, request, "pairing_rejected", "That code is not valid for this pairing session.", token);
-                return;
-            }
-
-            // Pairing continues through the normal path with pakeAuthenticated set, which skips
-            // the access-code and rate-limit checks. The RSA-encrypted secret travels in
-            // AccessCode, and the client's own nonce in OwnerNonceBase64.
-            await HandlePairingAsync(tls, new LanWireRequest
+                // The bindings cover the PAKE key, both certificate fingerprints, both nonces and
+                // the service port, so a relay between two TLS sessions cannot complete pairing.
+                var serverFingerprint = _identity.CertificateSha256;
+                await SuccessAsync(tls, proof, new QuickConnectPake.Evidence
                 {
-                    RequestId = request.RequestId,
-                    Version = request.Version,
-                    ProjectId = request.ProjectId,
-                    Operation = "pair",
-                    InvitationProjectId = request.InvitationProjectId,
-                    ClientCertificateBase64 = request.ClientCertificateBase64,
-                    ClientKeyAlgorithm = request.ClientKeyAlgorithm,
-                    ClientPublicKeyBase64 = request.ClientPublicKeyBase64,
-                    ClientNonce = request.ClientNonce,
-                    SignatureBase64 = request.SignatureBase64,
-                    FileId = request.FileId,
-                    Query = request.Query,
-                    Sha256 = "",
-                    TopK = request.TopK,
-                    MaxChars = request.MaxChars,
-                    Offset = request.Offset,
-                    FullTransfer = request.FullTransfer,
-                    FileName = request.FileName,
-                    ContentType = request.ContentType,
-                    TotalLength = request.TotalLength,
-                    SubmissionId = request.SubmissionId,
-                    DataBase64 = request.DataBase64,
-                    OwnerNonceBase64 = request.NonceBase64,
-                    DeviceId = proof.DeviceId,
-                    DeviceName = request.DeviceName,
-                    AccessCode = ownerProofKeyBase64,
-                    CaseSensitive = request.CaseSensitive,
-                    JobJson = "",
-                    ServicePort = request.ServicePort
-                }, certificate, algorithm, publicKey, deviceId, fingerprint, remoteAddress,
-                token, comparisonCode, expectedInvitation: currentSettings, pakeAuthenticated: true);
-            return;
+                    ServerEvidence = serverEvidence,
+                    ChannelBinding = QuickConnectPake.Binding(key, "server", fingerprint, serverFingerprint,
+                        start.ClientNonce, serverNonce, start.ServicePort)
+                }, token);
+                var ready = await SecureLanProtocol.ReadAsync<LanWireRequest>(tls, token);
+                if (ready.Operation != "quick_pake_ready") throw new InvalidDataException("Unexpected pairing step.");
+                var readyBinding = QuickConnectProtocol.Read<QuickConnectPake.Ready>(ready.JobJson,
+                    nameof(QuickConnectPake.Ready.ChannelBinding));
+                if (!QuickConnectPake.VerifyBinding(QuickConnectPake.Binding(key, "client", fingerprint, serverFingerprint,
+                        start.ClientNonce, serverNonce, start.ServicePort), readyBinding.ChannelBinding))
+                {
+                    await ErrorAsync(tls, ready, "pairing_rejected", "That code is not valid for this pairing session.", token);
+                    return;
+                }
+                var comparisonCode = QuickConnectProtocol.Comparison(fingerprint, serverFingerprint, start.ClientNonce, serverNonce);
+
+                // Pairing continues through the normal path with pakeAuthenticated set, which skips
+                // the access-code and rate-limit checks and answers the ready message. The client's
+                // nonce travels in NonceBase64 and its service port in ServicePort.
+                var pairingRequest = JsonConvert.DeserializeObject<LanWireRequest>(JsonConvert.SerializeObject(request))!;
+                pairingRequest.RequestId = ready.RequestId;
+                pairingRequest.Operation = "pair";
+                pairingRequest.ServicePort = start.ServicePort;
+                pairingRequest.NonceBase64 = start.ClientNonce;
+                pairingRequest.JobJson = "";
+                await HandlePairingAsync(tls, pairingRequest, certificate, algorithm, publicKey, deviceId, fingerprint, remoteAddress,
+                    token, comparisonCode, expectedInvitation: currentSettings, pakeAuthenticated: true);
+            }
+            finally
+            {
+                CryptographicOperations.ZeroMemory(key);
+            }
         }
-        catch (Exception ex) when (ex is InvalidDataException or JsonException or FormatException)
+        catch (Exception ex) when (ex is InvalidDataException or JsonException or System.Text.Json.JsonException or FormatException)
         {
             await ErrorAsync(tls, request, "invalid_quick_connect", "The single-code pairing request was invalid.", token);
-            return;
         }
-        }
-        await ErrorAsync(tls, request, "pairing_conflict", "Pairing is busy. Create a new code and try again.", token);
     }
 
     private sealed class PairingCommitException : Exception

@@ -124,26 +124,25 @@ public sealed class LanPairingDecision
     public DeviceAccessGrant? DeviceAccessGrant { get; set; }
 }
 
+/// <summary>
+/// The owner's answer to an approved pairing. Names are camel-case on the wire because the
+/// device reads invitationProjectId by its exact name.
+/// </summary>
 public sealed class LanPairingResult
 {
-    public bool Approved { get; set; }
-    public string NonceBase64 { get; set; } = "";
-    public string DeviceId { get; set; } = "";
-    public string DeviceName { get; set; } = "";
-    public string CertificateSha256 { get; set; } = "";
-    public string PublicKey { get; set; } = "";
-    public bool DeviceEndpointAccepted { get; set; }
-    public string InvitationProjectId { get; set; } = "";
+    [JsonProperty("approved")] public bool Approved { get; set; }
+    [JsonProperty("nonceBase64")] public string NonceBase64 { get; set; } = "";
+    [JsonProperty("deviceId")] public string DeviceId { get; set; } = "";
+    [JsonProperty("deviceName")] public string DeviceName { get; set; } = "";
+    [JsonProperty("certificateSha256")] public string CertificateSha256 { get; set; } = "";
+    [JsonProperty("publicKey")] public string PublicKey { get; set; } = "";
+    [JsonProperty("deviceEndpointAccepted")] public bool DeviceEndpointAccepted { get; set; }
+    [JsonProperty("invitationProjectId")] public string InvitationProjectId { get; set; } = "";
 }
 
 public sealed class LanPairingApproved
 {
     public string TargetDeviceId { get; set; } = "";
-}
-
-public sealed class LanPairingFinalized
-{
-    public string OwnerCertificateBase64 { get; set; } = "";
 }
 
 /// <summary>
