@@ -67,10 +67,10 @@ public sealed class FleetCoordinatorService
         if (settings.Role != FleetRole.Coordinator || !settings.ApprovedWorkerIds.Contains(job.WorkerDeviceId) ||
             job.SettingsEpoch != FleetSettingsStore.ConsentEpoch(settings))
             throw new FleetFault("fleet_permission_revoked", "Fleet participation changed; this task will not be applied.");
-        // The Worker must be fully paired with P-256, have no pending project access, not come
+        // The Worker must be fully paired as a computer (RSA), have no pending project access, not come
         // from a project invitation, and its stored certificate hash must match the known peer's.
         var trusted = _lan.Load().TrustedDevices.SingleOrDefault(p => p.DeviceId == job.WorkerDeviceId && !p.ProjectAccessPending &&
-                       p.KeyAlgorithm == LanIdentityAlgorithm.P256EcdsaSha256 && string.IsNullOrEmpty(p.InvitationProjectId));
+                       p.KeyAlgorithm == LanKeyAlgorithm.RsaX509PssSha256 && string.IsNullOrEmpty(p.InvitationProjectId));
         var peer = _lan.Load().KnownPeers.SingleOrDefault(k => k.DeviceId == job.WorkerDeviceId);
         if (trusted == null || peer == null || !FleetSettingsStore.HashEquals(trusted.CertificateSha256, peer.CertificateSha256))
             throw new FleetFault("fleet_permission_revoked", "The approved Worker's paired identity is unavailable.");

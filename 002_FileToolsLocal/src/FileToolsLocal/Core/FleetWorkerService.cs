@@ -35,7 +35,7 @@ public sealed class FleetWorkerService
     (FleetSettings settings, LanTrustedDevice registry) Authorize(string coordinator, FleetWorkerRecord? record = null, bool newWork = false)
     {
         var settings = _settings.Load();
-        var registry = _lan.Load().TrustedDevices.SingleOrDefault(p => p.DeviceId == coordinator && !p.ProjectAccessPending && p.KeyAlgorithm == LanKeyAlgorithm.MlDsa3 && string.IsNullOrEmpty(p.InvitationProjectId));
+        var registry = _lan.Load().TrustedDevices.SingleOrDefault(p => p.DeviceId == coordinator && !p.ProjectAccessPending && p.KeyAlgorithm == LanKeyAlgorithm.RsaX509PssSha256 && string.IsNullOrEmpty(p.InvitationProjectId));
         // A stored record binds the coordinator's key fingerprint and the consent epoch in force
         // when it was created. If the key changes or consent is re-granted, existing attempts are
         // rejected even though the coordinator ID still matches.
