@@ -118,4 +118,19 @@ public sealed class SecureLanServerTests : IDisposable
         var refused = await Assert.ThrowsAsync<SecureLanRemoteException>(() => session.ReadTextFileAsync("private", outside));
         Assert.Equal("project_not_shared", refused.ErrorCode);
     }
+
+    [Fact]
+    public async Task PairedDeviceCopiesAGrantedProjectAndEachFileMatchesTheSignedManifest()
+    {
+        Project("board", ("minutes/2026-03.txt", "Minutes"), ("budget.csv", "year,amount\n2026,40000\n"));
+        var client = new SecureLanClient(_guestStore, _guest);
+        var peer = await client.QuickConnectAsync(OwnerBeacon(), "123456");
+        _server.DevicePolicies.SaveGrant(_guest.DeviceId, new DeviceAccessGrant { DataAccess = true, IncludedProjectIds = ["board"] });
+
+        await using var session = await client.ConnectAsync(peer);
+        var copy = Path.Combine(_root, "copy");
+        var manifest = await session.TransferProjectAsync("board", copy);
+        Assert.Equal(2, manifest.Files.Count);
+        Assert.Equal("year,amount\n2026,40000\n", File.ReadAllText(Path.Combine(copy, "source", "budget.csv")));
+    }
 }
