@@ -97,6 +97,17 @@ public sealed class SecureLanSettingsStore
         settings.PairingModeExpiresAtUtc = expiresAtUtc;
     }
 
+    /// <summary>
+    /// Installs code (a fresh one when null) into settings, saves them and returns the code.
+    /// </summary>
+    public string SetAccessCode(SecureLanSettings settings, string? code, DateTime? expiresAtUtc, bool quickConnect)
+    {
+        code ??= SecureLanCrypto.GenerateAccessCode();
+        ConfigureAccessCode(settings, code, expiresAtUtc, quickConnect);
+        Save(settings);
+        return code;
+    }
+
     private void Write(SecureLanSettings settings)
     {
         AtomicJsonFile.Write(SettingsPath, JsonConvert.SerializeObject(settings, Formatting.Indented));
