@@ -327,7 +327,7 @@ public sealed partial class FenviTiaWorkflowService
         };
     }
 
-    private static string BuildMediaMetadataMarkdown(string path, OcrResult? ocr)
+    private static string BuildMediaMetadataMarkdown(string path, OcrResult? ocr = null)
     {
         // The full metadata is built here, which also runs ffprobe, even though only the detail
         // block is used below.

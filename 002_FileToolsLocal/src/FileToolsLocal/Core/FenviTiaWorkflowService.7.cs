@@ -155,13 +155,13 @@ public sealed partial class FenviTiaWorkflowService
             // A stored decision marks findings reviewed only if the match revision over all known
             // occurrences, including these new ones, is unchanged. A new occurrence therefore
             // reopens the group.
-            foreach (var group in evidence.Findings.GroupBy(ProtectionAggregateKey))
+            foreach (var group in evidence.Findings.GroupBy(finding => report.Groups[finding.Id].GroupId))
             {
                 if (projectReviews.Choices.TryGetValue(group.Key, out var choice) && choice.Decision != ProtectionReviewDecision.DecideLater)
                 {
                     var stateForRevision = new ProjectFileState { SourcePath = record.SourcePath, SourceSha256 = record.SourceSha256 };
-                    var occurrences = ProtectionOccurrences(project).Where(item => ProtectionAggregateKey(item) == group.Key).ToList();
-                    occurrences.AddRange(group.Select(finding => new ProtectionOccurrence { Id = finding.Id, SourcePath = stateForRevision.SourcePath, SourceSha256 = stateForRevision.SourceSha256, ArtifactRelativePath = Path.Combine(project.ProjectFolder, finding.ArtifactRelativePath), Category = finding.Category, Length = finding.Length, Group = group.Key }));
+                    var occurrences = ProtectionOccurrences(project).Where(item => item.Match.GroupId == group.Key).ToList();
+                    occurrences.AddRange(group.Select(finding => new ProtectionOccurrence(stateForRevision, finding, report, report.Groups[finding.Id])));
                     if (choice.MatchRevision == MatchRevision(reviewKey, occurrences)) foreach (var finding in group) finding.IsReviewed = true;
                 }
             }
@@ -185,6 +185,10 @@ public sealed partial class FenviTiaWorkflowService
                 try { await File.WriteAllTextAsync(temp, item.Value, new UTF8Encoding(false), token).ConfigureAwait(false); File.Move(temp, destination, true); }
                 finally { if (File.Exists(temp)) File.Delete(temp); }
             }
+            // Paths written in staging are taken over at the same place under the project folder.
+            string Adopt(string path) => string.IsNullOrWhiteSpace(path) || !IsPathInside(staging, path)
+                ? path
+                : Path.Combine(project.ProjectFolder, Path.GetRelativePath(staging, path));
             record.PreparedTextPath = Adopt(record.PreparedTextPath);
             record.MarkdownPath = Adopt(record.MarkdownPath);
             record.MetadataJsonPath = Adopt(record.MetadataJsonPath);
@@ -262,6 +266,7 @@ public sealed partial class FenviTiaWorkflowService
         public string Description { get; set; } = "";
         public DateTime AtUtc { get; set; }
         public bool CanUndo { get; set; }
+        public bool IsLatest { get; set; }
     }
 
     /// <summary>

@@ -33,7 +33,11 @@ public sealed partial class FenviTiaWorkflowService
         ProjectFileState State,
         LocalRedactionArtifactFinding Finding,
         LocalRedactionPrivateEvidence Evidence,
-        LocalProtectionMatch Match);
+        LocalProtectionMatch Match)
+    {
+        /// <summary>A finding is kept visible when the receipt lists it as ignored.</summary>
+        public bool IsKept => Finding.IsIgnored || State.Redaction.IgnoredFindingIds.Contains(Finding.Id, StringComparer.Ordinal);
+    }
 
     public sealed class RedactionReviewArtifact
     {

@@ -1,4 +1,4 @@
-using FileToolsLocal.Core.PDFExtractor;
+using PDFExtractor;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Security;
@@ -17,7 +17,10 @@ public sealed partial class FenviTiaWorkflowService
     {
         Protect,
         KeepVisible,
-        DecideLater
+        DecideLater,
+        ProtectNow = Protect,
+        ConfirmProtected = Protect,
+        RemainReview = DecideLater
     }
 
     /// <summary>

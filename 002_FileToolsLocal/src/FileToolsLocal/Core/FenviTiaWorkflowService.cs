@@ -520,8 +520,8 @@ namespace FileToolsLocal.Core
             // recorded file is complete.
             await writer.FlushAsync(cancellationToken).ConfigureAwait(false);
             await writer.DisposeAsync().ConfigureAwait(false);
-            LocalRedactionProtection.RecordOutput(project, chunkPath);
-            LocalRedactionProtection.RecordOutput(project, manifest.LocalVectorJsonlPath);
+            LocalRedactionProtection.RecordOutput(project, chunkPath, 0);
+            LocalRedactionProtection.RecordOutput(project, manifest.LocalVectorJsonlPath, 0);
             foreach (var embedded in embeddedSources)
             {
                 // The last good state is read before MarkEmbedded overwrites it, so files

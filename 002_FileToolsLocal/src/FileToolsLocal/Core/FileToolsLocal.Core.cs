@@ -63,7 +63,7 @@ namespace FileToolsLocal.Core
             using IDisposable? portableSourceLock = AcquirePortableSourceLock(project, cancellationToken);
             RecoverAssetUndo(project);
             await RetainFolderSourcesAsync(project, cancellationToken).ConfigureAwait(false);
-            string[] sourcePaths = GetSupportedSourceFiles(project, includeProjectSources: false);
+            string[] sourcePaths = GetSupportedSourceFiles(project, includeRelocationCandidates: false);
             return _state.ScanAndUpdate(project, sourcePaths, GetAssetContentPaths(project));
         }
 
@@ -80,8 +80,8 @@ namespace FileToolsLocal.Core
                     Status = state.Status,
                     PreparedTextPath = state.PreparedTextPath
                 });
-            _ = await assetService.AdoptFolderSourcesAsync(
-                GetSupportedSourceFiles(project, includeProjectSources: true),
+            await assetService.AdoptFolderSourcesAsync(
+                GetSupportedSourceFiles(project, includeRelocationCandidates: true),
                 existing,
                 cancellationToken,
                 FenviTiaProjectSources.Get(project).Append(Path.Combine(project.ProjectFolder, "cloud-sources"))).ConfigureAwait(false);
@@ -152,7 +152,7 @@ namespace FileToolsLocal.Core
             // of the commit and reported back as failed outcomes. Add and Skip decisions always
             // pass through.
             List<ProjectAssetDecision> rejected = requestedDecisions
-                .Where(decision => decision.Action is ProjectAssetAction.Update or ProjectAssetAction.Remove)
+                .Where(decision => decision.Action is ProjectAssetAction.Replace or ProjectAssetAction.Remove)
                 .Where(decision => !ShouldProcess(project, decision.SourcePath))
                 .ToList();
             List<ProjectAssetDecision> acceptedDecisions = requestedDecisions.Except(rejected).ToList();
@@ -222,7 +222,7 @@ namespace FileToolsLocal.Core
             // workflow recovery then restores vectors, outputs and file state for it.
             RecoverAssetUndo(project);
             if (project.Redaction?.Enabled == true)
-                InvalidateStaleRedactionIndex(project, markDirty: true);
+                InvalidateStaleRedactionIndex(project, force: true);
             QueueAssetReconcile(project);
             return undoneOperationId;
         }
@@ -348,7 +348,8 @@ namespace FileToolsLocal.Core
                 UpdateLocalVectorJsonlAsync(
                     project,
                     undo.Vectors,
-                    undo.Files.Keys.ToList()).GetAwaiter().GetResult();
+                    undo.Files.Keys.ToList(),
+                    CancellationToken.None).GetAwaiter().GetResult();
                 // File state is restored together with the chunk records that belong to that
                 // source, matched the same way as in the capture step.
                 foreach (KeyValuePair<string, ProjectFileState?> item in undo.Files)
@@ -551,9 +552,7 @@ namespace FileToolsLocal.Core
                     project,
                     sourcePaths,
                     progress,
-                    cancellationToken,
-                    resetChunkDatabase: false,
-                    includeRemovedSources: false);
+                    cancellationToken);
 
             // Every file that has not been removed is embedded, even if its source is gone, as
             // long as its prepared text or markdown is still on disk.

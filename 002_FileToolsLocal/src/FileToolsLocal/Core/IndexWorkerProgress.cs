@@ -87,7 +87,7 @@ public sealed class IndexWorkerAttentionTracker
     {
         if (state is ActivityState.Failed or ActivityState.Warning)
         {
-            string signature = FileToolsLocal.Core.PDFExtractor.HashUtils.ComputeSha256(
+            string signature = global::PDFExtractor.HashUtils.ComputeSha256(
                 $"{state}|{message}|{detail}");
             // An identical failure or warning is suppressed unless work was announced, since
             // announced work always republishes.
