@@ -96,6 +96,8 @@ public sealed partial class FenviTiaWorkflowService
             // A previously ignored finding is skipped only when its stored stamp still matches the
             // text now at the same place in the same artifact. Out-of-range or missing entries are
             // passed over and detected again.
+            // Findings the stored review kept visible.
+            bool IsHalfFinding(LocalRedactionArtifactFinding finding) => review.IgnoredFindingIds.Contains(finding.Id, StringComparer.Ordinal);
             foreach (var half in review.Findings.Where(IsHalfFinding))
             {
                 if (!privateReview.Matches.TryGetValue(half.Id, out var expected) || !currentContents.TryGetValue(half.ArtifactRelativePath, out var currentContent) || half.Start < 0 || half.Length < 0 || half.Start + (long)half.Length > currentContent.Length) continue;
@@ -124,6 +126,9 @@ public sealed partial class FenviTiaWorkflowService
                     if (unit.Token.Type == JTokenType.String || restored != unit.Text) unit.Token.Value = restored;
                 }
                 else protectedContents[unit.Path] = pieces[index];
+                // A finding belongs to this unit when it starts inside the unit's own text.
+                bool IsFinding(LocalRedactionFinding finding) =>
+                    finding.Start - offset - unit.Context.Length >= 0 && finding.Start - offset - unit.Context.Length < unit.Text.Length;
                 foreach (var finding in redacted.Findings.Where(IsFinding))
                 {
                     var detector = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(unit.Rel + ":" + finding.Id))).ToLowerInvariant();

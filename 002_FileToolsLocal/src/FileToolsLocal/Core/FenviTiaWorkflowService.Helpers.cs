@@ -410,15 +410,6 @@ public sealed partial class FenviTiaWorkflowService
     /// <summary>Extracts one file into the project's output folders.</summary>
     private static Task PrepareOneFileCoreAsync(FenviTiaProject project, string sourcePath, ProcessedFileRecord record, CancellationToken token) =>
         ProcessOneAsync(sourcePath, record, project, token);
-
-    /// <summary>A detector finding that has a place and an extent in the scanned text.</summary>
-    private static bool IsFinding(LocalRedactionFinding finding) =>
-        finding is not null && !string.IsNullOrWhiteSpace(finding.Id) && finding.Start >= 0 && finding.Length > 0;
-
-    /// <summary>A stored finding that still names its artifact and detector finding.</summary>
-    private static bool IsHalfFinding(LocalRedactionArtifactFinding finding) =>
-        finding is not null && !string.IsNullOrWhiteSpace(finding.Id) && !string.IsNullOrWhiteSpace(finding.DetectorFindingId)
-        && !string.IsNullOrWhiteSpace(finding.ArtifactRelativePath);
 }
 
 /// <summary>
