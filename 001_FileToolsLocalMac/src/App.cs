@@ -99,7 +99,7 @@ public sealed class App : Application
         if (BackgroundHost is null)
         {
             BackgroundHost = new ApplicationBackgroundHost(desktop);
-            if (TryGetFeature<Avalonia.Controls.ApplicationLifetimes.IActivatableLifetime>() is { } activatable)
+            if (this.TryGetFeature<Avalonia.Controls.ApplicationLifetimes.IActivatableLifetime>() is { } activatable)
             {
                 activatable.Activated += (_, e) =>
                 {

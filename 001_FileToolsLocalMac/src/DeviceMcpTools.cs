@@ -184,11 +184,11 @@ internal static class DeviceMcpTools
             }
             if (tool == "list_jobs")
             {
-                var list = await jobs.ListAsync(projectId: project.ProjectId, ct: token);
+                var list = await jobs.ListAsync(projectId: project.ProjectId, token: token);
                 string owner = identity.DeviceId;
                 return JsonSerializer.Serialize(new { target_device_id = owner, jobs = list });
             }
-            var job = await jobs.GetAsync(jobId, ct: token);
+            var job = await jobs.GetAsync(jobId, token: token);
             // A job from another project on this computer is reported the same as a missing one.
             if (job == null || job.ProjectId != project.ProjectId)
                 throw new DeviceJobException("job_unavailable", "This job is not part of the connected project.");

@@ -431,7 +431,7 @@ public sealed class LicenseGateWindow : Window
             LicenseStatus.Suspended => "This license is suspended. Please contact LorraNor support.",
             LicenseStatus.Expired => "This license has expired. Renew it or paste a different key.",
             LicenseStatus.Revoked => "This license was revoked. Paste a different key to continue.",
-            LicenseStatus.NotActivated => "No active license was found for this device. Paste a license key to activate.",
+            LicenseStatus.NotFound => "No active license was found for this device. Paste a license key to activate.",
             _ => "We could not verify your license right now. Check the network connection and retry."
         };
     }

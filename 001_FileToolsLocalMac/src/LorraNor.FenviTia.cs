@@ -214,7 +214,7 @@ public static class ConnectorProcessSupport
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            process.KillEntireProcessTree();
+            process.Kill(entireProcessTree: true);
             try { await Task.WhenAll(stdoutTask, stderrTask); } catch (ObjectDisposedException) { }
             // On a timeout the output is discarded. If the killed process had not exited, 1 stands
             // in as the exit code.

@@ -382,7 +382,7 @@ internal static class NativeMcpServer
             {
                 "central_brain_ping" => $"Central Brain MCP server is running. Root: {root}{Environment.NewLine}License status: {LicenseGate.ToJson(license)}{Environment.NewLine}Search index status:{Environment.NewLine}{IndexMaintenanceCommand.GetStatusJson(root)}{Environment.NewLine}{(license.Licensed ? MemoryResumeForPing(root) : "Memory: unavailable while unlicensed")}",
                 _ when DeviceMcpTools.Handles(name) => await DeviceMcpTools.HandleAsync(root, name, arguments),
-                "semantic_search" => await SemanticSearchCommand.SearchAsJsonAsync(root, arguments["query"]?.GetValue<string>()?.Trim() ?? "", ClampInt(arguments["top_k"], 1, 20, 6)),
+                "semantic_search" => await SemanticSearchCommand.SearchAsJsonAsync(root, arguments["query"]?.GetValue<string>()?.Trim() ?? "", ClampInt(arguments["top_k"], 1, 20, 6), CancellationToken.None),
                 "list_files" => ListFiles(root, arguments),
                 "read_file" => ReadFile(root, arguments),
                 "search_text" => SearchText(root, arguments),

@@ -9,6 +9,9 @@ namespace FileToolsLocal.Mac;
 
 internal static class PortableMcpContext
 {
+    /// <summary>Largest project.json read for portable checks: 1 MiB.</summary>
+    internal const long MaxProjectBytes=1048576;
+
     /// <summary>
     /// Turns optional tool arguments into a write context; a missing or blank argument takes its
     /// default, while a wrong type, control characters or excess length throws.
