@@ -58,7 +58,7 @@ internal static class DeviceJobCommand
             await Console.Out.WriteLineAsync(System.Text.Json.JsonSerializer.Serialize(result));
             // A null result exits 0, as do all states not listed; only the four listed states exit
             // 1, so callers treat them as failed runs.
-            return result?.State is DeviceJobState.Failed or DeviceJobState.Blocked or DeviceJobState.Cancelled or DeviceJobState.Rejected ? 1 : 0;
+            return result?.State is DeviceJobState.Failed or DeviceJobState.PermissionRevoked or DeviceJobState.Cancelled or DeviceJobState.Stale ? 1 : 0;
         }
         catch (Exception exception)
         {

@@ -56,7 +56,7 @@ internal sealed class RemoteMcpRegistrationService
    configPath=_options.ChatGptConfigPath??CodexMcpConfig.DefaultConfigPath;
    // A custom probe, if one is set in the options, is passed on with the expected ping and tools;
    // otherwise the installer uses its default probe.
-   var result=await new CodexMcpInstaller(_options.Probe==null?null:(launch,ct)=>Probe(launch,ExpectedPing(peer,project),Tools(project),ct)).InstallAsync(configPath,new(serverName,command,args,workingDirectory),Path.Combine(_store.Folder,"mcp-backups"),token,expectedPing:ExpectedPing(peer,project),requiredTools:Tools(project));changed=result.Changed;
+   var result=await new CodexMcpInstaller(_options.Probe==null?null:(launch,ct)=>Probe(launch,ExpectedPing(peer,project),Tools(project),ct)).InstallAsync(configPath,new(serverName,command,args,workingDirectory),Path.Combine(_store.Folder,"mcp-backups"),token,expectedPingText:ExpectedPing(peer,project),requiredTools:Tools(project));changed=result.Changed;
   }
   else
   {
