@@ -79,7 +79,7 @@ public static class AssetBatchReviewDialog
                 action.ItemsSource = new[] { "Don't add", "Replace project version", "Remove from project" };
             rows.Add((candidate, action));
             root.Children.Add(Section(Path.GetFileName(candidate.SourcePath),
-                InfoText(candidate.SourcePath), InfoText(status), action));
+                [InfoText(candidate.SourcePath), InfoText(status), action]));
         }
         root.Children.Add(Row(QuickAddUi.Button("Skip All Conflicts", (_, _) =>
         {
