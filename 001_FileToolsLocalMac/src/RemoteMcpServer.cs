@@ -755,7 +755,7 @@ internal static class RemoteMcpServer
                 // Built the same way as RemotePath, so a returned path can be passed directly to
                 // read_file.
                 ["path"] = NormalizeRemotePath($"{x.Scope}/{x.RelativePath}"),
-                ["preview"] = x.Preview
+                ["preview"] = x.Snippet
             }).ToArray())
         }.ToJsonString(JsonOptions);
     }
