@@ -84,6 +84,7 @@ public sealed class FenviTiaIndexCoordinator : IDisposable
     /// <summary>One pass over every registered project with automatic indexing on.</summary>
     public async Task RunOnceAsync(bool forceImmediate = false, CancellationToken cancellationToken = default)
     {
+        Exception? failure = null;
         foreach (var item in _registry.ListProjects())
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -97,8 +98,18 @@ public sealed class FenviTiaIndexCoordinator : IDisposable
                 continue;
             }
             if (project.AutomaticIndexing?.Enabled == false) continue;
-            await RunProjectCoreAsync(project, reconcile: true, forceImmediate, cancellationToken).ConfigureAwait(false);
+            // One project's failure is published and does not keep the others from their pass;
+            // the first failure is raised once every project had its turn.
+            try
+            {
+                await RunProjectCoreAsync(project, reconcile: true, forceImmediate, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                failure ??= ex;
+            }
         }
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
     }
 
     /// <summary>One reconcile and processing pass for a project, with changes taken at once.</summary>
