@@ -14,5 +14,6 @@ public enum LocalRedactionFailureReason
     DetectorTimedOut,
     InvalidDetectorResult,
     DetectorReportTooLarge,
-    InvalidProtectionTerms
+    InvalidProtectionTerms,
+    PolicyChanged
 }

@@ -42,6 +42,11 @@ public sealed class LocalRedactionResult
 
 public sealed class LocalRedactionException(string message) : Exception(message)
 {
+    public LocalRedactionException(LocalRedactionFailureReason reason) : this(reason == LocalRedactionFailureReason.NoCategoriesSelected
+        ? "Choose at least one kind of sensitive information to protect, or add text you want protected."
+        : "Sensitive-information protection needs to finish processing this asset before it can be used.")
+        => Reason = reason;
+
     public LocalRedactionFailureReason Reason { get; }
 }
 

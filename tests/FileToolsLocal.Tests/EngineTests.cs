@@ -1,0 +1,104 @@
+using System.Diagnostics;
+using FileToolsLocal.Core;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Writer;
+using Xunit;
+
+namespace FileToolsLocal.Tests;
+
+/// <summary>The engines of file preparation: PDF text, OCR, embeddings and redaction.</summary>
+public sealed class EngineTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("engines-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Fact]
+    public async Task PdfTextComesThroughTheWorkerProcess()
+    {
+        PdfTextExtraction.WorkerHostPath = BuiltFile("tests", "PdfTextWorkerHost", "PdfTextWorkerHost.dll");
+        var pdf = WritePdf(12, "Quarterly revenue report", "Warehouse inventory audit");
+
+        var document = await PdfTextExtraction.ExtractAsync(pdf, CancellationToken.None);
+
+        Assert.Equal(2, document.Pages.Count);
+        Assert.Contains("Quarterly revenue report", document.Pages[0].Text);
+        Assert.Contains("Warehouse inventory audit", document.Pages[1].Text);
+        Assert.Contains("Warehouse inventory audit", document.Text);
+    }
+
+    [Fact]
+    public async Task OcrReadsTheWordsOfAPngWithPrintedText()
+    {
+        if (!OcrService.GetRuntimeInfo().IsAvailable)
+            return;
+        var pages = Path.Combine(_folder, "pages");
+        var render = Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
+            [BuiltFile("003_FileToolsLocal", "fenvitia-pdf-renderer.dll"), WritePdf(28, "INVOICE PAID IN FULL"), pages, "200"]);
+        render.WaitForExit();
+
+        var ocr = await OcrService.TryRunAsync(Path.Combine(pages, "page-0001.png"), new ProcessingSettings(), Path.Combine(_folder, "ocr"), "scan", CancellationToken.None);
+
+        Assert.Equal("Completed", ocr.Status);
+        Assert.True(ocr.UsedOcr);
+        Assert.Contains("INVOICE PAID IN FULL", ocr.Text);
+        Assert.Equal(ocr.Text, File.ReadAllText(ocr.TextPath));
+        Assert.True(ocr.AverageConfidence > 50);
+    }
+
+    [Fact]
+    public async Task LocalMiniLmRanksTheRelatedTextFirst()
+    {
+        using var provider = EmbeddingProviderFactory.Create(new EmbeddingSettings { Provider = "Local MiniLM (airgapped)" }, null);
+        var query = await provider.EmbedAsync("How much money did the company earn this year?");
+        var revenue = await provider.EmbedAsync("Annual sales income rose to four million dollars.");
+        var hiking = await provider.EmbedAsync("The mountain trail is closed after heavy snow.");
+
+        Assert.Equal(384, query.Length);
+        Assert.True(Dot(query, revenue) > Dot(query, hiking) + 0.2);
+    }
+
+    [Fact]
+    public async Task RedactionReplacesASecretAndAnEmailAndKeepsIgnoredFindings()
+    {
+        var text = "Send to dana.lee@example.org with key ghp_abcdefghijklmnopqrstuvwxyz0123456789 today.";
+        var engine = new LocalRedactionEngine();
+        var settings = new LocalRedactionSettings { Enabled = true };
+
+        var result = await engine.RedactAsync(text, settings, new HashSet<string>(), []);
+
+        Assert.Equal("Send to [EMAIL] with key [API_KEY] today.", result.Text);
+        Assert.Equal(["EMAIL", "API_KEY"], result.Findings.Select(f => f.Category));
+        Assert.Equal("dana.lee@example.org", text.Substring(result.Findings[0].Start, result.Findings[0].Length));
+
+        var kept = await engine.RedactAsync(text, settings, new HashSet<string> { result.Findings[0].Id }, []);
+        Assert.Equal("Send to dana.lee@example.org with key [API_KEY] today.", kept.Text);
+        Assert.True(kept.Findings[0].IsIgnored);
+    }
+
+    private string WritePdf(int fontSize, params string[] pageTexts)
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        foreach (var text in pageTexts)
+            builder.AddPage(PageSize.A5).AddText(text, fontSize, new PdfPoint(40, 400), font);
+        var path = Path.Combine(_folder, Guid.NewGuid().ToString("N") + ".pdf");
+        File.WriteAllBytes(path, builder.Build());
+        return path;
+    }
+
+    /// <summary>A file built beside this test assembly's configuration, under another project folder.</summary>
+    private static string BuiltFile(params string[] parts)
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory);
+        var root = bin;
+        while (!File.Exists(Path.Combine(root.FullName, "FileToolsLocal.sln")))
+            root = root.Parent!;
+        var project = Path.Combine([root.FullName, .. parts[..^1]]);
+        return Path.Combine(project, "bin", bin.Parent!.Name, bin.Name, parts[^1]);
+    }
+
+    private static double Dot(float[] a, float[] b) => a.Zip(b, (x, y) => (double)x * y).Sum();
+}
