@@ -395,7 +395,7 @@ public sealed class FileToolsLocalService : IDisposable
             var full = Path.GetFullPath(collectionFolder);
             if (string.Equals(Path.GetFileName(full), "vectors", StringComparison.OrdinalIgnoreCase))
                 full = Path.GetDirectoryName(full);
-            if (full is not null && Directory.Exists(Path.Combine(full, ".lorranor")))
+            if (full is not null && Directory.Exists(Path.Combine(full, FenviTiaDefaults.ProjectFolderName)))
                 projectRoot = full;
         }
 
@@ -594,8 +594,8 @@ public sealed class FileToolsLocalService : IDisposable
         // Documents overlap by 200 characters so text cut at a chunk boundary still appears whole
         // in one chunk.
         var chunks = ChunkUtils.ChunkText(fullText,
-            chunkSize: 1200,
-            overlap: isMediaAsset ? 0 : 200);
+            maxChars: 1200,
+            overlapChars: isMediaAsset ? 0 : 200);
 
         // An empty extraction writes no JSONL file and returns an empty path, which the caller
         // does not count as written.

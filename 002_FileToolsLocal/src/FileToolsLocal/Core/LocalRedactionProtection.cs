@@ -23,7 +23,7 @@ public static class LocalRedactionProtection
     public static string GetReceiptPath(FenviTiaProject project, string path)
     {
         var id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(GetArtifactIdentity(project, path)))).ToLowerInvariant();
-        return Path.Combine(project.ProjectFolder, ".lorranor", "redaction-receipts", id + ".json");
+        return Path.Combine(project.ProjectFolder, FenviTiaDefaults.ProjectFolderName, "redaction-receipts", id + ".json");
     }
     public static string GetArtifactIdentity(FenviTiaProject project, string path)
     {
@@ -47,7 +47,7 @@ public static class LocalRedactionProtection
     public static void WritePolicy(FenviTiaProject project)
     {
         var settings = project.Redaction ?? new();
-        var path = Path.Combine(project.ProjectFolder, ".lorranor", "redaction-policy.json");
+        var path = Path.Combine(project.ProjectFolder, FenviTiaDefaults.ProjectFolderName, "redaction-policy.json");
         WriteAtomic(path, new { Enabled = settings.Enabled, PolicyFingerprint = PolicyFingerprint(project), Settings = settings });
     }
     public static bool IsCurrentOutput(FenviTiaProject project, string path)
@@ -163,7 +163,7 @@ internal sealed class LocalProtectionMatch
 internal static class LocalRedactionReviewEvidence
 {
     internal static string GetFolder(FenviTiaProject project)
-        => Path.Combine(project.ProjectFolder, ".lorranor", "redaction-review-private");
+        => Path.Combine(project.ProjectFolder, FenviTiaDefaults.ProjectFolderName, "redaction-review-private");
     internal static string GetPath(FenviTiaProject project, string sourcePath)
         => Path.Combine(GetFolder(project), Convert.ToHexString(SHA256.HashData(
             Encoding.UTF8.GetBytes(sourcePath))).ToLowerInvariant() + ".json");

@@ -11,12 +11,12 @@ public static class LocalRedactionVisibility
   {
     const int materialMetadataLimit = 4 * 1024 * 1024;
     const int policyMetadataLimit = 1024 * 1024;
-    var configPath = Path.Combine(root, ".neuroaigent", "project.json");
+    var configPath = Path.Combine(root, FenviTiaDefaults.ProjectFolderName, "project.json");
     if (!File.Exists(configPath))
     {
       // A policy file without a configuration means the project was protected, so it is refused
       // instead of being treated as unprotected.
-      if (File.Exists(Path.Combine(root, ".neuroaigent", "redaction-policy.json")))
+      if (File.Exists(Path.Combine(root, FenviTiaDefaults.ProjectFolderName, "redaction-policy.json")))
         throw new InvalidDataException("Protected project configuration is unavailable. Open the project in Central Brain before sharing it.");
       // A folder with no configuration is treated as an unprotected project.
       return new FenviTiaProject { ProjectFolder = root };
@@ -25,7 +25,7 @@ public static class LocalRedactionVisibility
     var project = JsonConvert.DeserializeObject<FenviTiaProject>(File.ReadAllText(configPath))
       ?? throw new InvalidDataException("Project configuration is unavailable.");
     project.ProjectFolder = root;
-    var policyPath = Path.Combine(root, ".neuroaigent", "redaction-policy.json");
+    var policyPath = Path.Combine(root, FenviTiaDefaults.ProjectFolderName, "redaction-policy.json");
     if (File.Exists(policyPath))
     {
       if (new FileInfo(policyPath).Length > policyMetadataLimit) throw new InvalidDataException("Protected project policy exceeds its safety limit.");
@@ -67,7 +67,7 @@ public static class LocalRedactionVisibility
       var rel = Path.GetRelativePath(root, path).Replace('\\', '/');
       // Paths outside the root, or on another drive where no relative path exists, are hidden.
       if (rel == ".." || rel.StartsWith("../", StringComparison.Ordinal) || Path.IsPathFullyQualified(rel)) return false;
-      if (rel.Split('/').Any(p => p.Equals(".neuroaigent", StringComparison.OrdinalIgnoreCase))) return false;
+      if (rel.Split('/').Any(p => p.Equals(FenviTiaDefaults.ProjectFolderName, StringComparison.OrdinalIgnoreCase))) return false;
       // Directories stay listable; only files must be current redacted outputs.
       if (Directory.Exists(path)) return true;
       return File.Exists(path) && LocalRedactionProtection.IsCurrentOutput(project, path);
