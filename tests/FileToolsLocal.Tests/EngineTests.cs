@@ -78,6 +78,18 @@ public sealed class EngineTests : IDisposable
         Assert.True(kept.Findings[0].IsIgnored);
     }
 
+    [Fact]
+    public void AProtectedProjectsTextIsSanitisedFromItsLorranorSettings()
+    {
+        var project = new FenviTiaProject { ProjectFolder = _folder, Redaction = new LocalRedactionSettings { Enabled = true } };
+        Directory.CreateDirectory(Path.Combine(_folder, FenviTiaDefaults.ProjectFolderName));
+        File.WriteAllText(Path.Combine(_folder, FenviTiaDefaults.ProjectFolderName, "project.json"), Newtonsoft.Json.JsonConvert.SerializeObject(project));
+        LocalRedactionProtection.WritePolicy(project);
+
+        Assert.True(LocalRedactionVisibility.IsProtected(_folder));
+        Assert.Equal("Write to [EMAIL] today", LocalRedactionVisibility.SanitizeText(_folder, "Write to bob@example.com today"));
+    }
+
     private string WritePdf(int fontSize, params string[] pageTexts)
     {
         var builder = new PdfDocumentBuilder();
