@@ -49,15 +49,20 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
-    public async Task LocalMiniLmRanksTheRelatedTextFirst()
+    public async Task ChunkAndEmbedThenAskRanksTheRightFilesChunkFirst()
     {
-        using var provider = EmbeddingProviderFactory.Create(new EmbeddingSettings { Provider = "Local MiniLM (airgapped)" }, null);
-        var query = await provider.EmbedAsync("How much money did the company earn this year?");
-        var revenue = await provider.EmbedAsync("Annual sales income rose to four million dollars.");
-        var hiking = await provider.EmbedAsync("The mountain trail is closed after heavy snow.");
+        PdfTextExtraction.WorkerHostPath = BuiltFile("tests", "PdfTextWorkerHost", "PdfTextWorkerHost.dll");
+        var docs = Directory.CreateDirectory(Path.Combine(_folder, "docs")).FullName;
+        File.Move(WritePdf(10, "Annual sales income rose to four million dollars."), Path.Combine(docs, "results.pdf"));
+        File.WriteAllText(Path.Combine(docs, "trail.txt"), "The mountain trail is closed after heavy snow.");
+        using var service = new FileToolsLocalService(new FileToolsLocalOptions());
 
-        Assert.Equal(384, query.Length);
-        Assert.True(Dot(query, revenue) > Dot(query, hiking) + 0.2);
+        Assert.Equal(2, (await service.ChunkAndEmbedAsync(docs)).Written);
+        service.PublishKnowledgeCollection(docs);
+        var results = await service.AskCollectionAsync(docs, "How much money did the company earn this year?");
+
+        Assert.Equal("results.pdf", results[0].FileName);
+        Assert.Equal(1, results[0].Rank);
     }
 
     [Fact]
@@ -111,6 +116,4 @@ public sealed class EngineTests : IDisposable
         var project = Path.Combine([root.FullName, .. parts[..^1]]);
         return Path.Combine(project, "bin", bin.Parent!.Name, bin.Name, parts[^1]);
     }
-
-    private static double Dot(float[] a, float[] b) => a.Zip(b, (x, y) => (double)x * y).Sum();
 }
