@@ -84,6 +84,17 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public async Task RedactionNeverTakesTheMarkerBetweenJoinedParts()
+    {
+        const string marker = "\n\nCBPROTECTEDOUTWARDMETADATABOUNDARY\n\n";
+        var joined = "token = " + marker + "password = hunter2hunter2" + marker + "note = -----BEGIN RSA PRIVATE KEY-----" + marker + "-----END RSA PRIVATE KEY-----";
+
+        var result = await new LocalRedactionEngine().RedactAsync(joined, new LocalRedactionSettings { Enabled = true }, new HashSet<string>(), []);
+
+        Assert.Equal(["token = ", "password = [API_KEY]", "note = -----BEGIN RSA PRIVATE KEY-----", "-----END RSA PRIVATE KEY-----"], result.Text.Split(marker));
+    }
+
+    [Fact]
     public void AProtectedProjectsTextIsSanitisedFromItsLorranorSettings()
     {
         var project = new FenviTiaProject { ProjectFolder = _folder, Redaction = new LocalRedactionSettings { Enabled = true } };

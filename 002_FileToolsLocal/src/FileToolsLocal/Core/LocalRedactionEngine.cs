@@ -32,13 +32,15 @@ public sealed class LocalRedactionEngine
 
     private sealed record Rule(string Category, string RuleId, Regex Pattern, string Confidence, bool NeedsReview, string Reason, Func<string, bool>? Check = null, string Group = "");
 
+    private static readonly Regex MarkerLine = new(@"\n\n[A-Z]+BOUNDARY\n\n", RegexOptions.Compiled | RegexOptions.CultureInvariant, MatchTimeout);
+
     private static Regex R(string pattern, RegexOptions options = RegexOptions.None)
         => new(pattern, options | RegexOptions.Compiled | RegexOptions.CultureInvariant, MatchTimeout);
 
     private static readonly Rule[] SsnRules =
     [
         new("SSN", "ssn", R(@"(?<![\w-])(?!000|666|9\d\d)\d{3}([- ])(?!00)\d{2}\1(?!0000)\d{4}(?![\w-])"), "high", false, "Looks like a US Social Security number."),
-        new("SSN", "ssn-labelled", R(@"(?i)\b(?:ssn|social security(?: number| no\.?)?)\s*[:#]?\s*(?<value>(?!000|666|9\d\d)\d{9})\b"), "high", false, "A nine-digit number labelled as a Social Security number.", Group: "value"),
+        new("SSN", "ssn-labelled", R(@"(?i)\b(?:ssn|social security(?: number| no\.?)?)[ \t]*[:#]?[ \t]*(?<value>(?!000|666|9\d\d)\d{9})\b"), "high", false, "A nine-digit number labelled as a Social Security number.", Group: "value"),
     ];
 
     private static readonly Rule[] PhoneRules =
@@ -62,14 +64,14 @@ public sealed class LocalRedactionEngine
         new("API_KEY", "openai-key", R(@"\bsk-(?:proj-|ant-)?[A-Za-z0-9_-]{20,250}\b"), "high", false, "Looks like an AI service API key."),
         new("API_KEY", "google-api-key", R(@"\bAIza[0-9A-Za-z_-]{35}\b"), "high", false, "Looks like a Google API key."),
         new("API_KEY", "jwt", R(@"\beyJ[A-Za-z0-9_-]{10,}\.eyJ[A-Za-z0-9_-]{10,}\.[A-Za-z0-9_-]{10,}"), "high", false, "Looks like a signed access token (JWT)."),
-        new("API_KEY", "assigned-secret", R(@"(?i)\b(?:api[_-]?key|apikey|secret(?:[_-]?key)?|client[_-]?secret|access[_-]?token|auth[_-]?token|token|password|passwd|pwd)\b[""']?\s*[:=]\s*[""']?(?<value>[^\s""',;]{8,256})"), "medium", true, "A value assigned to a key, token or password name.", s => !s.StartsWith('['), Group: "value"),
+        new("API_KEY", "assigned-secret", R(@"(?i)\b(?:api[_-]?key|apikey|secret(?:[_-]?key)?|client[_-]?secret|access[_-]?token|auth[_-]?token|token|password|passwd|pwd)\b[""']?[ \t]*[:=][ \t]*[""']?(?<value>[^\s""',;]{8,256})"), "medium", true, "A value assigned to a key, token or password name.", s => !s.StartsWith('['), Group: "value"),
     ];
 
     private static readonly Rule[] AccountRules =
     [
         new("ACCOUNT", "payment-card", R(@"(?<![\d-])(?:\d[ -]?){12,18}\d(?![\d-])"), "high", false, "Looks like a payment card number.", s => Digits(s) is >= 13 and <= 19 && Luhn(s)),
         new("ACCOUNT", "iban", R(@"\b[A-Z]{2}\d{2}(?: ?[A-Z0-9]{4}){2,7}(?: ?[A-Z0-9]{1,4})?\b"), "high", false, "Looks like an IBAN.", IbanChecks),
-        new("ACCOUNT", "labelled-account", R(@"(?i)\b(?:account|acct|a/c|routing)\s*(?:number|no\.?|#|id)?\s*[:#]?\s*(?<value>\d[\d -]{4,20}\d)\b"), "medium", true, "A number labelled as an account or personal identifier.", s => Digits(s) >= 6, Group: "value"),
+        new("ACCOUNT", "labelled-account", R(@"(?i)\b(?:account|acct|a/c|routing)[ \t]*(?:number|no\.?|#|id)?[ \t]*[:#]?[ \t]*(?<value>\d[\d -]{4,20}\d)\b"), "medium", true, "A number labelled as an account or personal identifier.", s => Digits(s) >= 6, Group: "value"),
     ];
 
     public Task<LocalRedactionResult> RedactAsync(
@@ -114,8 +116,9 @@ public sealed class LocalRedactionEngine
                     var value = rule.Group.Length > 0 ? match.Groups[rule.Group] : match;
                     if (value.Length == 0 || (rule.Check is not null && !rule.Check(value.Value)))
                         continue;
-                    // A match may not run across the blank lines that callers use between parts.
-                    if (value.Value.Contains("\n\n", StringComparison.Ordinal) && rule.RuleId != "private-key")
+                    // A match may not run across the blank lines that callers put around the marker
+                    // between joined parts; a key block may hold blank lines, but not a marker.
+                    if (rule.RuleId == "private-key" ? MarkerLine.IsMatch(value.Value) : value.Value.Contains("\n\n", StringComparison.Ordinal))
                         continue;
                     if (taken.Any(t => value.Index < t.Start + t.Length && t.Start < value.Index + value.Length))
                         continue;
