@@ -30,6 +30,16 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public async Task APdfPastThePageLimitIsRefusedByTheWorkerAsInvalidData()
+    {
+        PdfTextExtraction.WorkerHostPath = BuiltFile("tests", "PdfTextWorkerHost", "PdfTextWorkerHost.dll");
+        var pdf = WritePdf(12, Enumerable.Repeat("page", DocumentProcessingLimits.MaximumPdfPages + 1).ToArray());
+
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => PdfTextExtraction.ExtractAsync(pdf, CancellationToken.None));
+        Assert.Contains("500-page", error.Message);
+    }
+
+    [Fact]
     public async Task OcrReadsTheWordsOfAPngWithPrintedText()
     {
         if (!OcrService.GetRuntimeInfo().IsAvailable)
