@@ -1,4 +1,4 @@
-using System.IO.Compression;
+using System.Diagnostics;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using FileToolsLocal.Core;
@@ -26,10 +26,7 @@ public sealed class WorkflowTests : IDisposable
         _registry = new FenviTiaRegistryService(Path.Combine(_root, "appdata"));
         _workflow = new FenviTiaWorkflowService(_registry, _leases);
         // PDF text comes from the worker program, as in the app; the tests run its stand-in host.
-        var bin = new DirectoryInfo(AppContext.BaseDirectory);
-        var root = bin;
-        while (!File.Exists(Path.Combine(root.FullName, "FileToolsLocal.sln"))) root = root.Parent!;
-        PdfTextExtraction.WorkerHostPath = Path.Combine(root.FullName, "tests", "PdfTextWorkerHost", "bin", bin.Parent!.Name, bin.Name, "PdfTextWorkerHost.dll");
+        PdfTextExtraction.WorkerHostPath = BuiltFile("tests", "PdfTextWorkerHost", "PdfTextWorkerHost.dll");
     }
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
@@ -157,12 +154,9 @@ public sealed class WorkflowTests : IDisposable
 
     private FenviTiaProject CreateProjectWithFiles()
     {
-        var builder = new PdfDocumentBuilder();
-        var page = builder.AddPage(595, 842);
-        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        page.AddText("The quarterly budget review shows marketing spending rose by twelve percent this year,", 11, new PdfPoint(40, 780), font);
-        page.AddText("while travel costs fell and the finance team kept the remaining departments within their agreed limits.", 11, new PdfPoint(40, 764), font);
-        File.WriteAllBytes(Path.Combine(_source, "budget.pdf"), builder.Build());
+        WritePdf(Path.Combine(_source, "budget.pdf"), 11,
+            "The quarterly budget review shows marketing spending rose by twelve percent this year,",
+            "while travel costs fell and the finance team kept the remaining departments within their agreed limits.");
         using (var docx = WordprocessingDocument.Create(Path.Combine(_source, "onboarding.docx"), DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
         {
             docx.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text(
@@ -170,7 +164,11 @@ public sealed class WorkflowTests : IDisposable
         }
         Write("species.csv", "species,habitat\nemperor penguin,antarctic sea ice\nsnow leopard,himalayan mountains\n");
         Write("sourdough.md", "# Sourdough\n\nFeed the starter with flour and water, let the dough rise overnight, then bake it in a hot oven.\n");
-        File.WriteAllBytes(Path.Combine(_source, "sign.png"), TextPng("HARBOR LIGHT"));
+        // The PNG with printed text is a page the project's renderer drew from a PDF.
+        var pages = Path.Combine(_root, "pages");
+        Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
+            [BuiltFile("003_FileToolsLocal", "fenvitia-pdf-renderer.dll"), WritePdf(Path.Combine(_root, "sign.pdf"), 28, "HARBOR LIGHT"), pages, "200"])!.WaitForExit();
+        File.Copy(Path.Combine(pages, "page-0001.png"), Path.Combine(_source, "sign.png"));
         return CreateProject();
     }
 
@@ -181,58 +179,26 @@ public sealed class WorkflowTests : IDisposable
         return path;
     }
 
-    private static string PreparedText(PreparedFileManifest manifest, string fileName) =>
-        File.ReadAllText(manifest.Files.Single(file => Path.GetFileName(file.SourcePath) == fileName).PreparedTextPath);
-
-    /// <summary>Black capitals from a 5x7 pixel font, scaled up on white, as an 8-bit grey PNG.</summary>
-    private static byte[] TextPng(string text)
+    private static string WritePdf(string path, int fontSize, params string[] lines)
     {
-        var glyphs = new Dictionary<char, string>
-        {
-            ['A'] = "01110100011000111111100011000110001", ['B'] = "11110100011000111110100011000111110",
-            ['G'] = "01110100011000010111100011000101111", ['H'] = "10001100011000111111100011000110001",
-            ['I'] = "01110001000010000100001000010001110", ['L'] = "10000100001000010000100001000011111",
-            ['O'] = "01110100011000110001100011000101110", ['R'] = "11110100011000111110101001001010001",
-            ['T'] = "11111001000010000100001000010000100", [' '] = "00000000000000000000000000000000000"
-        };
-        const int scale = 10, margin = 40;
-        int width = margin * 2 + text.Length * 6 * scale, height = margin * 2 + 7 * scale;
-        var pixels = new byte[height, width];
-        for (var y = 0; y < height; y++) for (var x = 0; x < width; x++) pixels[y, x] = 255;
-        for (var c = 0; c < text.Length; c++)
-            for (var row = 0; row < 7; row++)
-                for (var col = 0; col < 5; col++)
-                    if (glyphs[text[c]][row * 5 + col] == '1')
-                        for (var dy = 0; dy < scale; dy++)
-                            for (var dx = 0; dx < scale; dx++)
-                                pixels[margin + row * scale + dy, margin + (c * 6 + col) * scale + dx] = 0;
-        var raw = new MemoryStream();
-        using (var zlib = new ZLibStream(raw, CompressionLevel.Optimal, leaveOpen: true))
-            for (var y = 0; y < height; y++)
-            {
-                zlib.WriteByte(0);
-                for (var x = 0; x < width; x++) zlib.WriteByte(pixels[y, x]);
-            }
-        var png = new MemoryStream();
-        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
-        void Chunk(string type, byte[] data)
-        {
-            var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            png.Write(BigEndian((uint)data.Length));
-            png.Write(body);
-            var crc = 0xFFFFFFFFu;
-            foreach (var b in body)
-            {
-                crc ^= b;
-                for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-            }
-            png.Write(BigEndian(crc ^ 0xFFFFFFFFu));
-        }
-        Chunk("IHDR", [.. BigEndian((uint)width), .. BigEndian((uint)height), 8, 0, 0, 0, 0]);
-        Chunk("IDAT", raw.ToArray());
-        Chunk("IEND", []);
-        return png.ToArray();
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(595, 842);
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        for (var i = 0; i < lines.Length; i++)
+            page.AddText(lines[i], fontSize, new PdfPoint(40, 780 - i * 2 * fontSize), font);
+        File.WriteAllBytes(path, builder.Build());
+        return path;
     }
 
-    private static byte[] BigEndian(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
+    /// <summary>A file built beside this test assembly's configuration, under another project folder.</summary>
+    private static string BuiltFile(params string[] parts)
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory);
+        var root = bin;
+        while (!File.Exists(Path.Combine(root.FullName, "FileToolsLocal.sln"))) root = root.Parent!;
+        return Path.Combine([root.FullName, .. parts[..^1], "bin", bin.Parent!.Name, bin.Name, parts[^1]]);
+    }
+
+    private static string PreparedText(PreparedFileManifest manifest, string fileName) =>
+        File.ReadAllText(manifest.Files.Single(file => Path.GetFileName(file.SourcePath) == fileName).PreparedTextPath);
 }
