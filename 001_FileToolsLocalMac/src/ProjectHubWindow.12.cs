@@ -50,7 +50,7 @@ public sealed partial class ProjectHubWindow : Window
             {
                 projectLease = FenviTiaProjectWorkLock.TryAcquireAsync(
                         _currentProject,
-                        workLeaseRoot: _workLeaseRoot).GetAwaiter().GetResult();
+                        leaseRoot: _workLeaseRoot).GetAwaiter().GetResult();
                 // A null lease means another worker owns the project. The form fields are left
                 // untouched, so the user can retry without losing edits.
                 if (projectLease == null)

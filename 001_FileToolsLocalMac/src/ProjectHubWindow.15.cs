@@ -34,7 +34,7 @@ public sealed partial class ProjectHubWindow : Window
             // UI edits are saved before deploying, so the deployment uses what is currently shown
             // and not the last stored state.
             SaveCurrentProjectFromUi();
-            await DeployMcpForProjectAsync(project, writeNotice: true, token, includeAgentPayload: true);
+            await DeployMcpForProjectAsync(project, announce: true, token, createPayload: true);
         });
     }
 
@@ -143,7 +143,7 @@ public sealed partial class ProjectHubWindow : Window
         await RunWithProjectAsync(async (project, _, token) =>
         {
             SaveCurrentProjectFromUi();
-            await DeployMcpForProjectAsync(project, writeNotice: false, token, includeAgentPayload: true);
+            await DeployMcpForProjectAsync(project, announce: false, token, createPayload: true);
             var payloadPath = await WriteAgentPayloadAsync(project, token);
             AppendLog("Personal AI agent payload ready: " + payloadPath);
             OpenPath(Path.GetDirectoryName(payloadPath) ?? project.ProjectFolder);
@@ -170,7 +170,7 @@ public sealed partial class ProjectHubWindow : Window
         await RunWithProjectAsync(async (project, _, token) =>
         {
             SaveCurrentProjectFromUi();
-            await DeployMcpForProjectAsync(project, writeNotice: false, token, includeAgentPayload: true);
+            await DeployMcpForProjectAsync(project, announce: false, token, createPayload: true);
             var receiptPath = await WriteRunReceiptAsync(project, "IT/Admin package", "Administrative handoff package created.", token);
             var payloadPath = await WriteAgentPayloadAsync(project, token);
             var packagePath = await WriteItAdminPackageAsync(project, receiptPath, payloadPath, token);

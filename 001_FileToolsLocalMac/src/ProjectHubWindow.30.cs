@@ -89,7 +89,7 @@ public sealed partial class ProjectHubWindow : Window
                 // With All, the included list is empty and unticked projects become exclusions.
                 // Otherwise only ticked projects are included and the exclusions are empty. The
                 // last saved epoch is passed along, or an empty string before the first save.
-                var grant = window.host.DevicePolicies.SaveGrant(device.DeviceId, new DeviceAccessGrant
+                var grant = window._backgroundHost.DevicePolicies.SaveGrant(device.DeviceId, new DeviceAccessGrant
                 {
                     Enabled = enabled,
                     DataAccess = data.IsChecked == true,
@@ -123,10 +123,10 @@ public sealed partial class ProjectHubWindow : Window
             try
             {
                 var window = deviceRow.rowsContext.window;
-                window.host.DevicePolicies.Revoke(deviceRow.device.DeviceId);
+                window._backgroundHost.DevicePolicies.Revoke(deviceRow.device.DeviceId);
                 // Re-read the grant after revoking so the next Save sends the epoch that follows
                 // the revoke.
-                saved = window.host.DevicePolicies.GetGrant(deviceRow.device.DeviceId);
+                saved = window._backgroundHost.DevicePolicies.GetGrant(deviceRow.device.DeviceId);
                 // Only the permission boxes are cleared. Project choices stay as they were so
                 // access can be granted again without picking them anew.
                 data.IsChecked = process.IsChecked = memoryRead.IsChecked = memoryContribute.IsChecked = false;

@@ -38,8 +38,8 @@ public sealed partial class ProjectHubWindow
         };
         left.Children.Add(_homeProjectCount);
 
-        left.Children.Add(PrimaryButton("New Project", async (_, _) => await NavigateAsync(HubRoute.NewProject, "", addHistory: true)));
-        left.Children.Add(Button("Central Brain Settings", async (_, _) => await NavigateAsync(HubRoute.Settings, "", addHistory: true)));
+        left.Children.Add(PrimaryButton("New Project", async (_, _) => await NavigateAsync(HubRoute.NewProject, "", addToHistory: true)));
+        left.Children.Add(Button("Central Brain Settings", async (_, _) => await NavigateAsync(HubRoute.Settings, "", addToHistory: true)));
         left.Children.Add(Button("Open Existing Project", async (_, _) =>
         {
             await OpenProjectFileAsync();
@@ -47,7 +47,7 @@ public sealed partial class ProjectHubWindow
             // cancelled. In that case the user stays on Home.
             if (_currentProject is not null)
             {
-                await NavigateAsync(HubRoute.Project, "overview", addHistory: true);
+                await NavigateAsync(HubRoute.Project, "overview", addToHistory: true);
             }
         }));
         left.Children.Add(Button("Sharing", (_, _) =>
@@ -128,7 +128,7 @@ public sealed partial class ProjectHubWindow
         });
         titleBlock.Children.Add(new TextBlock { Text = "Your projects, without the clutter.", Foreground = Brush("#AEB8C2"), TextWrapping = TextWrapping.Wrap });
         header.Children.Add(titleBlock);
-        var newProjectButton = PrimaryButton("New Project", async (_, _) => await NavigateAsync(HubRoute.NewProject, "", addHistory: true));
+        var newProjectButton = PrimaryButton("New Project", async (_, _) => await NavigateAsync(HubRoute.NewProject, "", addToHistory: true));
         Grid.SetColumn(newProjectButton, 1);
         header.Children.Add(newProjectButton);
         left.Children.Add(header);
@@ -392,7 +392,7 @@ public sealed partial class ProjectHubWindow
         // stays on Home.
         if (_currentProject is not null)
         {
-            await NavigateAsync(HubRoute.Project, "overview", addHistory: true);
+            await NavigateAsync(HubRoute.Project, "overview", addToHistory: true);
         }
     }
 

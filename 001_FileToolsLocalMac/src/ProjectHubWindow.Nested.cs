@@ -286,7 +286,7 @@ public sealed partial class ProjectHubWindow : Window
             var store = OpenSync();
             await ProjectHubWindow.RunProjectOperationAsync(selected, token, async () =>
             {
-                await ProjectHubWindow.RunInBackgroundAsync(() => store.Sync(), token);
+                await ProjectHubWindow.RunCancellableAsync(() => store.Sync(), token);
                 SaveProject();
                 // With no shared folder the sync stays local; publishing and snapshot download
                 // need a folder.
@@ -316,7 +316,7 @@ public sealed partial class ProjectHubWindow : Window
 
         internal Task SetHumanLabelAsync(string name, CancellationToken token)
         {
-            return ProjectHubWindow.RunInBackgroundAsync(() => identity.SetHumanLabel(name), token);
+            return ProjectHubWindow.RunCancellableAsync(() => identity.SetHumanLabel(name), token);
         }
 
         internal async Task<PortableImportPreview> InspectPackageAsync(string archive, string pass, CancellationToken token)
@@ -379,7 +379,7 @@ public sealed partial class ProjectHubWindow : Window
                 try
                 {
                     var store = OpenSync();
-                    await ProjectHubWindow.RunInBackgroundAsync(() => store.ConnectFolder(folder), token);
+                    await ProjectHubWindow.RunCancellableAsync(() => store.ConnectFolder(folder), token);
                     SaveProject();
                     await SyncAsync(token);
                 }
@@ -393,7 +393,7 @@ public sealed partial class ProjectHubWindow : Window
         internal async Task ConnectFolderAsync(string folder, CancellationToken token)
         {
             var store = OpenSync();
-            await ProjectHubWindow.RunInBackgroundAsync(() => store.ConnectFolder(folder), token);
+            await ProjectHubWindow.RunCancellableAsync(() => store.ConnectFolder(folder), token);
             SaveProject();
             await SyncAsync(token);
             RefreshProjects();
@@ -401,7 +401,7 @@ public sealed partial class ProjectHubWindow : Window
 
         internal async Task DisconnectAsync(CancellationToken token)
         {
-            await ProjectHubWindow.RunInBackgroundAsync(OpenSync().Disconnect, token);
+            await ProjectHubWindow.RunCancellableAsync(OpenSync().Disconnect, token);
             SaveProject();
             RefreshProjects();
         }
@@ -431,7 +431,7 @@ public sealed partial class ProjectHubWindow : Window
         internal async Task RequestAccessAsync(string name, CancellationToken token)
         {
             var store = OpenSync();
-            await ProjectHubWindow.RunInBackgroundAsync(() =>
+            await ProjectHubWindow.RunCancellableAsync(() =>
             {
                 store.RequestAccess("Contributor", name);
                 // Each change is synced immediately only when a folder is connected; otherwise it
@@ -448,7 +448,7 @@ public sealed partial class ProjectHubWindow : Window
             // since the People page was drawn.
             var request = store.GetJoinRequests().FirstOrDefault(r => r.Id == id)
                 ?? throw new InvalidOperationException("This join request is no longer available. Refresh the People page.");
-            await ProjectHubWindow.RunInBackgroundAsync(() =>
+            await ProjectHubWindow.RunCancellableAsync(() =>
             {
                 store.ApproveDevice(request, role, bindName);
                 if (store.GetStatus().Connected) store.Sync();
@@ -459,7 +459,7 @@ public sealed partial class ProjectHubWindow : Window
         internal async Task SharePersonalNoteAsync(string id, CancellationToken token)
         {
             var store = OpenSync();
-            await ProjectHubWindow.RunInBackgroundAsync(() =>
+            await ProjectHubWindow.RunCancellableAsync(() =>
             {
                 store.SharePersonalNote(id);
                 if (store.GetStatus().Connected) store.Sync();
@@ -470,7 +470,7 @@ public sealed partial class ProjectHubWindow : Window
         internal async Task ApproveDecisionAsync(string id, CancellationToken token)
         {
             var store = OpenSync();
-            await ProjectHubWindow.RunInBackgroundAsync(() =>
+            await ProjectHubWindow.RunCancellableAsync(() =>
             {
                 store.ApproveDecision(id);
                 if (store.GetStatus().Connected) store.Sync();
@@ -481,7 +481,7 @@ public sealed partial class ProjectHubWindow : Window
         internal async Task RevokeDeviceAsync(string id, CancellationToken token)
         {
             var store = OpenSync();
-            await ProjectHubWindow.RunInBackgroundAsync(() =>
+            await ProjectHubWindow.RunCancellableAsync(() =>
             {
                 store.RevokeDevice(id);
                 if (store.GetStatus().Connected) store.Sync();

@@ -54,7 +54,7 @@ public sealed partial class ProjectHubWindow
         {
             var selected = choices.Where(item => item.Check.IsChecked == true).Select(item => item.Candidate.RelativePath).ToArray();
             if (selected.Length == 0) { feedback.Text = "No original files were selected."; return; }
-            var confirm = await AsyncConfirmAsync("Remove selected copies from this project?", $"The application will not open, touch, move, or delete {selected.Length} external original file(s). This removes only their project copies.");
+            var confirm = await ConfirmAsync("Remove selected copies from this project?", $"The application will not open, touch, move, or delete {selected.Length} external original file(s). This removes only their project copies.");
             if (!confirm) { feedback.Text = "Nothing was removed."; return; }
             feedback.Text = "Removing only the selected copies...";
             var result = await Task.Run(() => service.RemoveConfirmedCopies(project.RootPath, delete.IsChecked == true, selected), stopping.Token);
