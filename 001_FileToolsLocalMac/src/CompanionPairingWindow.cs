@@ -158,7 +158,7 @@ public sealed class CompanionPairingWindow : Window
     {
         // Error correction level H tolerates the logo overlay. At 12 pixels per module plus quiet
         // zones the PNG is larger than 344 px, and Uniform stretch scales it down.
-        var png = PngByteQRCodeHelper.GetQRCode(content, QRCodeGenerator.ECCLevel.H, pixelsPerModule: 12, drawQuietZones: true);
+        var png = PngByteQRCodeHelper.GetQRCode(content, QRCodeGenerator.ECCLevel.H, size: 12, drawQuietZones: true);
         // The previous bitmap is released before it is replaced so that repeated regenerations do
         // not pile up native images.
         _qrBitmap?.Dispose();

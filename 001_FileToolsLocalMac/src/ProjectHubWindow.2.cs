@@ -224,7 +224,7 @@ public sealed partial class ProjectHubWindow : Window
                     Row(
                         Button("Choose Backup…", async (_, _) => await PreviewChatExportAsync()),
                         Button("How do I get a backup?", (_, _) => OpenBundledDocument("CHAT-IMPORT-GUIDE.txt")))),
-                _chatProjectStep = Section("2. Choose projects",
+                (_chatProjectStep = Section("2. Choose projects",
                     InfoText("Projects only is selected. Your projects will stay separate and one-off chats will be left out. Uncheck anything you don't want."),
                     _chatSourceProjectList,
                     new Expander
@@ -242,8 +242,8 @@ public sealed partial class ProjectHubWindow : Window
                         }
                     },
                     _chatProjectPlanSummary,
-                    _chatImportProjectsButton),
-                _chatManualReview = new Expander
+                    _chatImportProjectsButton)),
+                (_chatManualReview = new Expander
                 {
                     Header = "Review other chats (optional)",
                     Content = new StackPanel
@@ -272,7 +272,7 @@ public sealed partial class ProjectHubWindow : Window
                     },
                     IsExpanded = false,
                     IsVisible = false
-                }
+                })
             }
         };
 

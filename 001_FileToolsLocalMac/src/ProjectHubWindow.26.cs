@@ -40,7 +40,7 @@ public sealed partial class ProjectHubWindow : Window
         panel.Children.Add(RailButton("Devices & Jobs", async (_, _) => await NavigateAsync(HubRoute.DevicesAndJobs), _route == HubRoute.DevicesAndJobs));
         panel.Children.Add(RailButton("Central Brain Settings", async (_, _) => await NavigateAsync(HubRoute.Settings), _route == HubRoute.Settings));
         panel.Children.Add(RailButton("Share Brain", async (_, _) => await NavigateAsync(HubRoute.ShareBrain), _route == HubRoute.ShareBrain));
-        panel.Children.Add(RailButton("Open Project Copy", async (_, _) => await OpenPortableProjectAsync(openOnly: true)));
+        panel.Children.Add(RailButton("Open Project Copy", async (_, _) => await OpenPortableProjectAsync(startWithImport: true)));
         // Companion pairing and inbox are only offered on macOS.
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {
@@ -72,7 +72,7 @@ public sealed partial class ProjectHubWindow : Window
             panel.Children.Add(RailButton("Agent Connections", async (_, _) => await NavigateAsync(HubRoute.Project, "connections"), IsProjectPanel("connections")));
             panel.Children.Add(RailButton("Memory", async (_, _) => await NavigateAsync(HubRoute.Project, "memory"), IsProjectPanel("memory")));
             panel.Children.Add(RailButton("Activity & Log", async (_, _) => await NavigateAsync(HubRoute.Project, "log"), IsProjectPanel("log")));
-            panel.Children.Add(RailButton("Share & Sync", async (_, _) => await OpenPortableProjectAsync(openOnly: false)));
+            panel.Children.Add(RailButton("Share & Sync", async (_, _) => await OpenPortableProjectAsync(startWithImport: false)));
         }
 
         var bottom = new StackPanel
@@ -396,7 +396,7 @@ public sealed partial class ProjectHubWindow : Window
             MinWidth = canonical.MinWidth,
             PlaceholderText = canonical.PlaceholderText
         };
-        editor.Bind(TextBox.TextProperty, new Avalonia.Data.Binding("Text") { Source = canonical, Mode = Avalonia.Data.BindingMode.TwoWay });
+        editor.Bind(Avalonia.Controls.TextBox.TextProperty, new Avalonia.Data.Binding("Text") { Source = canonical, Mode = Avalonia.Data.BindingMode.TwoWay });
         editor.Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsEnabled") { Source = canonical });
         return editor;
     }

@@ -97,7 +97,7 @@ public sealed partial class ProjectHubWindow : Window
                 await OpenProjectFileAsync();
                 if (_currentProject is not null)
                 {
-                    await NavigateAsync(HubRoute.Project, "overview", announce: true);
+                    await NavigateAsync(HubRoute.Project, "overview", addToHistory: true);
                 }
             })));
         side.Children.Add(Section("Easy file sources",
@@ -147,7 +147,7 @@ public sealed partial class ProjectHubWindow : Window
 
         try
         {
-            var createdProject = await CreateProjectAsync(testTwoSampleProject: false);
+            var createdProject = await CreateProjectAsync(deferAutomaticIndexing: false);
             // A null result means creation did not go ahead. The form is left filled in so the
             // user can correct it and retry.
             if (createdProject is null)
@@ -168,7 +168,7 @@ public sealed partial class ProjectHubWindow : Window
             }
             else
             {
-                await NavigateAsync(HubRoute.Project, "overview", announce: true);
+                await NavigateAsync(HubRoute.Project, "overview", addToHistory: true);
                 // An empty source list gets its own message, because there is nothing to index
                 // until files are added.
                 SetStatus(FenviTiaProjectSources.Get(createdProject).Count == 0
@@ -179,7 +179,7 @@ public sealed partial class ProjectHubWindow : Window
         catch (Exception ex)
         {
             AppSupportLog.Error("New project setup could not finish.", ex);
-            SetStatus("Project setup needs attention", progress: 0);
+            SetStatus("Project setup needs attention", percent: 0);
             ShowErrorBanner($"Check the project list and reopen the project to continue setup. {ex.Message}", "Project setup needs attention");
         }
         finally
@@ -297,7 +297,7 @@ public sealed partial class ProjectHubWindow : Window
         panel.Children.Add(BuildProjectRedactionControls());
         panel.Children.Add(Section("Quick actions",
             Row(PortableSourceAction(PrimaryButton("Run Project", async (_, _) => await RunCheckedStepsAsync())),
-                PortableSourceAction(Button("Configure Schedule", async (_, _) => await NavigateAsync(HubRoute.Project, "settings", announce: true))),
+                PortableSourceAction(Button("Configure Schedule", async (_, _) => await NavigateAsync(HubRoute.Project, "settings", addToHistory: true))),
                 Button("Open Output", (_, _) => OpenPath(project.ProjectFolder)))));
         panel.Children.Add(Section("Connect your AI",
             Row(PrimaryButton("Create MCP Files", async (_, _) => await DeployMcpAsync()),

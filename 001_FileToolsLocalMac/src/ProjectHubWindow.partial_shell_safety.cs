@@ -141,7 +141,7 @@ public sealed partial class ProjectHubWindow
             }
             panel.Children.Add(Section("Shared resources", resources, permission, requester, InfoText("Availability does not grant library access. The selected computer must also have processing permission for each project."), feedback));
         }
-        panel.Children.Add(Section("Working with several computers?", InfoText("Fleet Mode connects one coordinator and up to 11 workers. Find it in Central Brain Settings → Advanced → Fleet Mode."), Button("Open Advanced → Fleet Mode", async (_, _) => await NavigateAsync(HubRoute.Fleet, "", toolbarAction: true))));
+        panel.Children.Add(Section("Working with several computers?", InfoText("Fleet Mode connects one coordinator and up to 11 workers. Find it in Central Brain Settings → Advanced → Fleet Mode."), Button("Open Advanced → Fleet Mode", async (_, _) => await NavigateAsync(HubRoute.Fleet, "", addToHistory: true))));
         return Scroll(panel);
     }
 
