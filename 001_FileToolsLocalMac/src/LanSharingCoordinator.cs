@@ -22,6 +22,8 @@ public sealed class LanSharingCoordinator : IDisposable
     public DeviceJobService? DeviceJobs { get; set; }
     public FleetWorkerService? FleetWorker { get; set; }
     public event Action<LanDiscoveryBeacon>? PairingOfferReceived;
+    /// <summary>The last computer pairing invitation or Quick Connect code this coordinator created.</summary>
+    public LanInvitation? CurrentInvitation { get; private set; }
 
     public bool IsRunning => _server?.IsRunning ?? false;
 
@@ -118,7 +120,7 @@ public sealed class LanSharingCoordinator : IDisposable
             current.QuickConnectCode = quickConnect;
         });
         await RestartAsync();
-        return new LanInvitation
+        return CurrentInvitation = new LanInvitation
         {
             Host = SecureLanDiscovery.GetPreferredLocalAddress(),
             Port = settings.Port,

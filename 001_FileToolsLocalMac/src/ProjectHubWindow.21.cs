@@ -479,7 +479,7 @@ public sealed partial class ProjectHubWindow : Window
             SelectedIndex = _devicesJobsTabIndex,
             Items =
             {
-                new TabItem { Header = "Jobs", Content = BuildDeviceJobsPanel() },
+                new TabItem { Header = "Jobs", Content = BuildJobQueuePanel() },
                 new TabItem { Header = "Connect an AI", Content = BuildDeviceClientsPanel() }
             }
         };

@@ -419,7 +419,7 @@ public sealed partial class ProjectHubWindow : Window
     {
         // A failure while building the fleet screen shows its message and a retry that renders the
         // route again, instead of letting the error escape.
-        try { return BuildFleetScreenCore(); }
+        try { return BuildFleetPage(); }
         catch (Exception ex)
         {
             var panel = new StackPanel { Spacing = 14 };

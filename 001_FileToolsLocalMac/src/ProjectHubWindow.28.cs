@@ -31,7 +31,7 @@ public sealed partial class ProjectHubWindow : Window
         stack.Children.Add(BuildProjectInventoryControls());
         stack.Children.Add(BuildProjectRedactionControls());
         stack.Children.Add(Section("Knowledge delivery", [
-            Button("Original File Retention", async (_, _) => await ConfigureOriginalRetentionAsync()),
+            Button("Original File Retention", async (_, _) => await ShowOriginalRetentionReviewAsync()),
             Button("Export Project Inventory", async (_, _) => await ShowInventoryExportAsync(false, false)),
             Button("Save Locally & Connect an AI", (_, _) => ShowProjectSubPanel("connections", BuildPublishTab)),
             Button("Environment & Secrets", (_, _) => ShowProjectSubPanel("environment", BuildEnvironmentTab))]));

@@ -228,10 +228,10 @@ public sealed partial class ProjectHubWindow : Window
         }
         sb.AppendLine();
         sb.AppendLine("## Folder Inventory Before Deletion");
-        sb.AppendLine("- Files: " + inventory.Files.ToString(CultureInfo.InvariantCulture));
-        sb.AppendLine("- Folders: " + inventory.Folders.ToString(CultureInfo.InvariantCulture));
+        sb.AppendLine("- Files: " + inventory.Count.ToString(CultureInfo.InvariantCulture));
+        sb.AppendLine("- Folders: " + inventory.FolderCount.ToString(CultureInfo.InvariantCulture));
         sb.AppendLine("- Total size: " + FormatBytes(inventory.Bytes));
-        sb.AppendLine("- Inventory hash: " + inventory.Hash);
+        sb.AppendLine("- Inventory hash: " + inventory.Signature);
 
         var json = new JsonObject
         {
@@ -245,10 +245,10 @@ public sealed partial class ProjectHubWindow : Window
             ["source_folders_not_deleted"] = JsonSerializer.SerializeToNode(sourceFolders),
             ["registry_entry_removed"] = _registry.GetProjectFilePath(project),
             ["secrets_deleted"] = true,
-            ["file_count"] = inventory.Files,
-            ["folder_count"] = inventory.Folders,
+            ["file_count"] = inventory.Count,
+            ["folder_count"] = inventory.FolderCount,
             ["total_bytes"] = inventory.Bytes,
-            ["inventory_hash"] = inventory.Hash,
+            ["inventory_hash"] = inventory.Signature,
             ["certificate_markdown_path"] = markdownPath
         };
 

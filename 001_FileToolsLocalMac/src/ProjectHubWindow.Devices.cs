@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using FileToolsLocal.Core;
 
 namespace FileToolsLocal.Mac;

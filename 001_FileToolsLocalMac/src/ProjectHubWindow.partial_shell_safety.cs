@@ -98,7 +98,7 @@ public sealed partial class ProjectHubWindow
         else
         {
             panel.Children.Add(BuildShareBrainProjects());
-            panel.Children.Add(new Expander { Header = "Advanced · processing and shared-memory permissions", Content = BuildDeviceAccessPanel(systemWide: true) });
+            panel.Children.Add(new Expander { Header = "Advanced · processing and shared-memory permissions", Content = BuildDeviceAccessPanel(accessOnly: true) });
             var settings = _backgroundHost.FleetSettings.Load();
             var resources = new CheckBox { Content = "Make this computer available for shared processing", IsChecked = settings.ResourcesEnabled };
             var feedback = InfoText("");
@@ -153,22 +153,13 @@ public sealed partial class ProjectHubWindow
         var mine = new StackPanel { Spacing = 7 };
         var received = new StackPanel { Spacing = 7 };
         var feedback = InfoText("");
-        bool attached = false;
-        int version = 0;
-        CancellationTokenSource? pending = null;
-        picker.SelectionChanged += (_, _) => SchedulePeerRefresh(ref version, ref pending, true);
-        var panel = new StackPanel { Spacing = 10, Children = { picker, Section("My projects shared with this computer", InfoText("Check to share. Uncheck to stop access. Only projects you own are listed here."), mine), Section("Projects shared with me", InfoText("Only projects this computer is allowed to see appear here."), received), Button("Refresh shared projects", (_, _) => SchedulePeerRefresh(ref version, ref pending, false)), feedback } };
-        panel.AttachedToVisualTree += (_, _) =>
-        {
-            attached = true;
-            SchedulePeerRefresh(ref version, ref pending, peers.Length == 0, 0);
-        };
-        panel.DetachedFromVisualTree += (_, _) =>
-        {
-            attached = false;
-            pending?.Cancel();
-            version++;
-        };
+        // The peer state holds the selection, the lookup version and the pending lookup, so a
+        // slow reply for an earlier peer never overwrites a newer list.
+        var sharing = new PeerSharing { mine = mine, picker = picker, peers = peers, owner = this, host = host, feedback = feedback, received = received };
+        picker.SelectionChanged += sharing.PeerChanged;
+        var panel = new StackPanel { Spacing = 10, Children = { picker, Section("My projects shared with this computer", InfoText("Check to share. Uncheck to stop access. Only projects you own are listed here."), mine), Section("Projects shared with me", InfoText("Only projects this computer is allowed to see appear here."), received), Button("Refresh shared projects", sharing.RefreshPeer), feedback } };
+        panel.AttachedToVisualTree += sharing.Attached;
+        panel.DetachedFromVisualTree += sharing.Detached;
         return Section("Projects", panel);
     }
 

@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using FileToolsLocal.Core;
+
+namespace FileToolsLocal.Mac;
+
+// Builders for the screens whose state lives in the nested classes (FleetSetupPanel,
+// FleetPageState, JobQueuePanel, DeletionReview, ...). The routes show these versions; the
+// inline builders beside them are kept.
+public sealed partial class ProjectHubWindow
+{
+    /// <summary>
+    /// Fleet setup (role, workers or coordinator, availability) above the live worker list, this
+    /// computer's worker status and the coordinator's job queue, refreshed while shown.
+    /// </summary>
+    private Control BuildFleetPage()
+    {
+        var root = new StackPanel { Spacing = 14 };
+        root.Children.Add(PageHeading("Advanced · Fleet Mode",
+            "One coordinator assigns approved project work to up to 11 workers: 12 computers total."));
+        root.Children.Add(InfoText(
+            "The coordinator schedules work. The project owner checks and applies results. Computers connect directly on your local network; no cloud relay is required."));
+        if (_backgroundHost == null)
+        {
+            root.Children.Add(InfoText("Start Central Brain normally to configure fleet processing."));
+            return Scroll(root);
+        }
+        var host = _backgroundHost;
+        var settings = host.FleetSettings.Load();
+        var status = InfoText("");
+        var peers = _lanSharing.Store.Load().KnownPeers.OrderBy(p => p.DeviceName).ToArray();
+        // The role items follow the FleetRole order, so the saved role is the selected index.
+        var setup = new FleetSetupPanel
+        {
+            settings = settings,
+            host = host,
+            peers = peers,
+            window = this,
+            status = status,
+            role = new ComboBox { ItemsSource = new[] { "Off · independent computer", "Coordinator · assign work", "Worker · process approved work" }, SelectedIndex = (int)settings.Role, MinWidth = 300 },
+            coordinator = new ComboBox { ItemsSource = peers.Select(p => p.DeviceName).ToArray(), SelectedIndex = Array.FindIndex(peers, p => p.DeviceId == settings.CoordinatorDeviceId), MinWidth = 260 },
+            available = new CheckBox { Content = "Make this computer available for shared processing", IsChecked = settings.ResourcesEnabled },
+            paused = new CheckBox { Content = "Pause new fleet jobs", IsChecked = settings.PauseNewWork },
+            workers = new List<(string DeviceId, CheckBox Input)>(),
+            coordinatorOptions = new StackPanel { Spacing = 8 },
+            workerOptions = new StackPanel { Spacing = 8 }
+        };
+        var workerList = new StackPanel { Spacing = 7 };
+        foreach (var peer in peers)
+        {
+            var box = new CheckBox { Content = peer.DeviceName, IsChecked = settings.ApprovedWorkerIds.Contains(peer.DeviceId) };
+            setup.workers.Add((peer.DeviceId, box));
+            workerList.Children.Add(box);
+        }
+        setup.coordinatorOptions.Children.Add(InfoText("Choose up to 11 paired workers. Each worker must choose this coordinator and enable resources on its own computer."));
+        setup.coordinatorOptions.Children.Add(workerList);
+        setup.workerOptions.Children.Add(InfoText("Allow processing requests only from this paired coordinator. Project processing permission is still checked for every job."));
+        setup.workerOptions.Children.Add(setup.coordinator);
+        setup.workerOptions.Children.Add(setup.available);
+        setup.role.SelectionChanged += setup.OnRoleChanged;
+        setup.RefreshRoleOptions();
+        var page = new FleetPageState
+        {
+            hub = this,
+            host = host,
+            peers = peers,
+            status = status,
+            owned = _registry.ListProjects().Select(setup.TryLoadProject)
+                .Where(p => p != null && DeviceJobRuntime.IsLocallyOwned(p, null)).Cast<FenviTiaProject>().ToArray(),
+            localWorker = new StackPanel { Spacing = 8 },
+            liveWorkers = new StackPanel { Spacing = 8 },
+            queue = new StackPanel { Spacing = 8 },
+            timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) }
+        };
+        page.projects = new ComboBox { ItemsSource = page.owned.Select(p => p.Name).ToArray(), SelectedIndex = page.owned.Length == 0 ? -1 : 0, MinWidth = 260 };
+        page.timer.Tick += page.OnTimerTick;
+        var setupPanel = Section("This computer", setup.role, setup.coordinatorOptions, setup.workerOptions, setup.paused,
+            Button("Save fleet setup", setup.SaveFleetSettings),
+            InfoText("To add an unpaired worker, pair it in Share Brain, then return here to select it for this fleet."),
+            Button("Pair another computer in Share Brain", page.OnShareBrainClicked));
+        // Setup starts expanded only while the computer is not in a fleet.
+        setup.setup = new Expander { Header = "Fleet setup", Content = setupPanel, IsExpanded = settings.Role == FleetRole.Standalone };
+        root.Children.Add(InfoText(
+            settings.Role == FleetRole.Coordinator ? $"Coordinator · {settings.ApprovedWorkerIds.Count} of 11 workers selected" :
+            settings.Role == FleetRole.Worker ? "Worker · processing requires your resource permission" :
+            "Choose how this computer will participate."));
+        root.Children.Add(Row(Button("Create a fleet", setup.ChooseCoordinator), Button("Join a fleet", setup.ChooseWorker)));
+        root.Children.Add(setup.setup);
+        root.Children.Add(Row(Button(settings.PauseNewWork ? "Resume new jobs" : "Pause new jobs", setup.TogglePause), Button("Leave fleet", page.OnLeaveFleetClicked)));
+        root.Children.Add(status);
+        root.Children.Add(Section("Queue project work", InfoText("Select a project owned by this computer. Only approved workers receive the files required for their assigned jobs. Credentials stay on their own computers."),
+            page.projects, Row(Button("Queue processing", page.OnQueueProjectClicked), Button("Refresh", page.OnRefreshClicked))));
+        root.Children.Add(Section("Workers", page.liveWorkers));
+        root.Children.Add(Section("This computer as a worker", page.localWorker));
+        root.Children.Add(Section("Fleet jobs", page.queue));
+        root.AttachedToVisualTree += page.OnAttached;
+        root.DetachedFromVisualTree += page.OnDetached;
+        return Scroll(root);
+    }
+
+    /// <summary>
+    /// The jobs of this computer or of one paired computer, reloaded every few seconds while shown.
+    /// </summary>
+    private Control BuildJobQueuePanel()
+    {
+        var peers = _lanSharing.Store.Load().KnownPeers.OrderBy(p => p.DeviceName).ToArray();
+        var panel = new JobQueuePanel
+        {
+            host = _backgroundHost,
+            window = this,
+            peers = peers,
+            source = new ComboBox { ItemsSource = new[] { "This computer" }.Concat(peers.Select(p => p.DeviceName)).ToArray(), SelectedIndex = 0, MinWidth = 260 },
+            rows = new StackPanel { Spacing = 10 },
+            status = InfoText("Jobs on this computer"),
+            timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) }
+        };
+        panel.timer.Tick += panel.OnTimerTick;
+        panel.source.SelectionChanged += panel.OnSourceChanged;
+        var content = new StackPanel { Spacing = 12, Margin = new Thickness(0, 12, 0, 0) };
+        content.Children.Add(InfoText("Progress comes from the executing worker. Remote jobs shown here are limited to this paired computer's authorized requests."));
+        content.Children.Add(Row(panel.source, Button("Refresh jobs", panel.OnRefreshClick), Button("Reload devices", panel.OnReloadScreenClick)));
+        content.Children.Add(panel.status);
+        content.Children.Add(panel.rows);
+        content.AttachedToVisualTree += panel.OnAttached;
+        content.DetachedFromVisualTree += panel.OnDetached;
+        return content;
+    }
+
+    /// <summary>
+    /// Retention of project copies whose originals went missing: saving the policy, previewing
+    /// missing originals and removing only the ones the user confirms were deleted.
+    /// </summary>
+    private async Task ShowOriginalRetentionReviewAsync()
+    {
+        if (_currentProject is null || !await CanLeaveCurrentScreenAsync()) return;
+        var review = new DeletionReview
+        {
+            stopping = new CancellationTokenSource(),
+            service = new ExternalDeletionReviewService(_registry),
+            project = _currentProject,
+            owner = this,
+            candidates = new StackPanel { Spacing = 9 },
+            choices = new List<(ExternalDeletionCandidate, CheckBox)>(),
+            feedback = InfoText("Retention is on by default. Missing or moved originals do not remove saved project content."),
+            delete = new CheckBox { Content = "Delete from project on delete?", IsChecked = _currentProject.ExternalDeletionPolicy?.DeleteFromProjectOnDelete ?? false },
+            window = new Window { Title = "Original file retention", Width = 720, Height = 620, MinWidth = 450, MinHeight = 380, WindowStartupLocation = WindowStartupLocation.CenterOwner }
+        };
+        ToolTip.SetTip(review.delete, "Off by default: retain the last project copy if its original disappears. Only confirmed deletions can remove project assets. Moves always stay. Missing paths may be moves and require review.");
+        review.save = Button("Save policy", review.Retention);
+        review.remove = DangerButton("Remove selected from project", review.Apply);
+        review.window.Closed += review.WindowClosed;
+        review.window.Content = Scroll(new StackPanel
+        {
+            Margin = new Thickness(22), Spacing = 14, Children =
+            {
+                InfoText("Keep project content when originals move or disappear. A filesystem watcher cannot reliably tell every move from a deletion."),
+                review.delete, review.save, review.feedback, review.candidates,
+                Row(Button("Check missing originals", review.Review), review.remove, Button("Close", review.CloseClicked))
+            }
+        });
+        try { await review.window.ShowDialog(this); }
+        finally { review.stopping.Dispose(); }
+    }
+}
