@@ -28,11 +28,11 @@ public sealed partial class ProjectHubWindow : Window
         stack.Children.Add(Section("Project and processing", [
             PortableSourceAction(Button("Edit Project Details", (_, _) => ShowProjectSubPanel("edit", BuildSetupTab))),
             PortableSourceAction(Button("Bring In Files", (_, _) => ShowProjectSubPanel("connectors", BuildConnectorsTab)))]));
-        stack.Children.Add(BuildProjectInventoryControls());
+        stack.Children.Add(BuildLiveInventoryCard());
         stack.Children.Add(BuildProjectRedactionControls());
         stack.Children.Add(Section("Knowledge delivery", [
             Button("Original File Retention", async (_, _) => await ShowOriginalRetentionReviewAsync()),
-            Button("Export Project Inventory", async (_, _) => await ShowInventoryExportAsync(false, false)),
+            Button("Export Project Inventory", async (_, _) => await ShowInventoryExportWindowAsync(false)),
             Button("Save Locally & Connect an AI", (_, _) => ShowProjectSubPanel("connections", BuildPublishTab)),
             Button("Environment & Secrets", (_, _) => ShowProjectSubPanel("environment", BuildEnvironmentTab))]));
         // The sharing window receives a delegate rather than a project, so it reads whichever
@@ -123,8 +123,8 @@ public sealed partial class ProjectHubWindow : Window
             Button("Quick Add Shortcut", async (_, _) => await ConfigureQuickAddAsync()),
             Button("Background & Activity", async (_, _) => await ConfigureBackgroundAsync()),
             Button("Scheduled Tasks", (_, _) => _backgroundHost?.ShowScheduledTasks()),
-            Button("Export App Inventory", async (_, _) => await ShowInventoryExportAsync(true, false)),
-            Button("Manage Living Exports", async (_, _) => await ShowLivingExportsAsync()),
+            Button("Export App Inventory", async (_, _) => await ShowInventoryExportWindowAsync(true)),
+            Button("Manage Living Exports", async (_, _) => await ShowInventoryLinksAsync()),
             Button("Open User Guide", (_, _) => OpenBundledDocument("LorraNor-Central-Brain-User-Guide.docx"))]));
         stack.Children.Add(Section("Advanced",
         [

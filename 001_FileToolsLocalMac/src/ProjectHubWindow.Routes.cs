@@ -167,4 +167,162 @@ public sealed partial class ProjectHubWindow
         try { await review.window.ShowDialog(this); }
         finally { review.stopping.Dispose(); }
     }
+
+    /// <summary>
+    /// Paired computers with their library, processing and shared-memory access. The full panel
+    /// adds Quick Connect codes, private invitations and the preferred worker; it re-reads the
+    /// devices whenever pairing or grants change while shown.
+    /// </summary>
+    private Control BuildDevicePanel(bool accessOnly = false)
+    {
+        var content = new StackPanel { Spacing = 14, Margin = new Thickness(0, 12, 0, 0) };
+        var peers = _lanSharing.Store.Load().KnownPeers.OrderBy(p => p.DeviceName).ToArray();
+        var state = new DevicePanelState
+        {
+            epk = this,
+            host = _backgroundHost,
+            content = content,
+            devices = new StackPanel { Spacing = 10 },
+            feedback = InfoText(""),
+            invitationPanel = new StackPanel { Spacing = 8 },
+            pairingCode = new SelectableTextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+            quickCode = new SelectableTextBlock { FontSize = 34, FontWeight = Avalonia.Media.FontWeight.Bold, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+            quickExpiry = InfoText(""),
+            peers = peers,
+            timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) }
+        };
+        content.Children.Add(InfoText("Pair and approve library access in one place. Only projects you own can be granted. Nothing is shared until you explicitly approve it."));
+        content.Children.Add(state.devices);
+        state.timer.Tick += state.OnRefreshTick;
+        content.AttachedToVisualTree += state.OnAttached;
+        content.DetachedFromVisualTree += state.OnDetached;
+        if (accessOnly)
+        {
+            content.Children.Add(state.feedback);
+            state.RefreshDevices();
+            return content;
+        }
+        state.invitationPanel.Children.Add(InfoText("Quick Connect: create a six-digit code here. On the other computer, choose this computer nearby and enter the code. Compare the verification numbers on both screens before approving library access."));
+        state.invitationPanel.Children.Add(Button("Create Quick Connect code", state.CreateQuickConnectCode));
+        state.invitationPanel.Children.Add(state.quickCode);
+        state.invitationPanel.Children.Add(state.quickExpiry);
+        state.invitationPanel.Children.Add(InfoText("Private invitation: for networks where nearby discovery is unavailable. It is copied to the clipboard to paste on the other computer."));
+        state.invitationPanel.Children.Add(Button("Create & copy invitation", state.CreatePairingInvitation));
+        state.invitationPanel.Children.Add(state.pairingCode);
+        state.invitationPanel.Children.Add(Row(Button("Copy invitation", state.CopyInvitation), Button("Copy code", state.CopyAccessCode)));
+        content.Children.Add(Section("Pair a computer", state.invitationPanel));
+        content.Children.Add(state.feedback);
+        // Index 0 is "none"; peer i appears at index i + 1.
+        state.preferred = new ComboBox { ItemsSource = new[] { "No preferred worker" }.Concat(peers.Select(p => p.DeviceName)).ToArray(), SelectedIndex = Array.FindIndex(peers, state.IsPreferredWorker) + 1, MinWidth = 260 };
+        content.Children.Add(new Expander
+        {
+            Header = "Advanced · preferred worker",
+            Content = new StackPanel { Spacing = 8, Children =
+            {
+                InfoText("Used when a request omits a device. Permissions and availability are checked each time."),
+                state.preferred,
+                Button("Save preferred worker", state.SavePreferredWorker)
+            } }
+        });
+        state.RefreshDevices();
+        return content;
+    }
+
+    /// <summary>
+    /// The live inventory CSV of the open project: its state and place, stop or resume updates,
+    /// open it, export another copy. The card follows the runner's updates while shown.
+    /// </summary>
+    private Control BuildLiveInventoryCard()
+    {
+        var project = _currentProject;
+        if (project == null) return InfoText("Open a project to see its inventory.");
+        var card = new LivingInventoryCard
+        {
+            runner = _backgroundHost?.InventoryExports,
+            project = project,
+            owner = this,
+            status = InfoText(""),
+            location = new SelectableTextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 12 },
+            toggle = new Button { MinHeight = 32 },
+            open = new Button { Content = "Open CSV", MinHeight = 32 },
+            feedback = InfoText("")
+        };
+        var live = new LiveInventoryState { runner = card.runner, project = project, owner = this, status = card.status, location = card.location, toggle = card.toggle, open = card.open, feedback = card.feedback };
+        card.toggle.Click += card.ToggleClicked;
+        card.open.Click += live.OnOpenClicked;
+        var panel = new StackPanel { Spacing = 8, Children = { card.status, card.location,
+            InfoText("This CSV is generated from your assets and metadata. It is one way, and it does not start processing. Stop live updates anytime to keep the file as a snapshot."),
+            Row(card.open, card.toggle, Button("Export another copy", async (_, _) => await ShowInventoryExportWindowAsync(false)), Button("Refresh status", live.OnRefreshClicked)), card.feedback } };
+        panel.AttachedToVisualTree += card.OnAttached;
+        panel.DetachedFromVisualTree += card.OnDetached;
+        card.Render();
+        return Section("Live inventory", panel);
+    }
+
+    /// <summary>Exports the app or open project inventory as CSV, optionally as the live inventory.</summary>
+    private async Task ShowInventoryExportWindowAsync(bool application)
+    {
+        var project = application ? null : _currentProject;
+        if (!application && project == null) return;
+        var title = application ? "App inventory" : project!.Name + " inventory";
+        var runner = _backgroundHost?.InventoryExports;
+        var existing = runner?.GetTargetForScope(project?.ProjectId, true);
+        var state = new InventoryExportState
+        {
+            application = application,
+            owner = this,
+            service = new InventoryExportService(_registry),
+            project = project!,
+            title = title,
+            existingTarget = existing!,
+            feedback = InfoText("Choose where to save the CSV."),
+            window = new Window { Title = "Export " + title, Width = 620, Height = 480, MinWidth = 430, MinHeight = 340, WindowStartupLocation = WindowStartupLocation.CenterOwner },
+            living = new CheckBox
+            {
+                Content = existing == null ? "Keep this copy updated (live inventory)" : "Use the chosen location for this live inventory",
+                IsChecked = false,
+                IsEnabled = runner != null && string.IsNullOrWhiteSpace(runner.ConfigurationError)
+            }
+        };
+        state.export = PrimaryButton("Choose location & export CSV", state.OnExportClicked);
+        state.window.Content = Scroll(new StackPanel { Margin = new Thickness(22), Spacing = 14, Children =
+        {
+            InfoText(existing == null
+                ? "Live inventory is created automatically. Choose whether this exported copy should receive updates too."
+                : (existing.Enabled ? "Your live inventory is already generated at:\n" : "Your saved inventory is currently a snapshot at:\n") + existing.Path),
+            InfoText("Leave live updates unchecked to export another snapshot. This does not stop an existing live inventory. Checking it makes the chosen location the live inventory for this scope."),
+            state.living,
+            InfoText("Includes available asset, source, processing, OCR, indexing, tags and metadata fields. Exporting never starts processing or extracts new metadata."),
+            state.feedback,
+            Row(Button("Close", state.OnCloseClicked), state.export)
+        } });
+        await state.window.ShowDialog(this);
+    }
+
+    /// <summary>Every living inventory link: stop, resume or remove each, and refresh them all.</summary>
+    private async Task ShowInventoryLinksAsync()
+    {
+        var runner = _backgroundHost?.InventoryExports;
+        if (runner == null)
+        {
+            await ShowNoticeAsync("Living exports", "Start Central Brain normally to manage living inventory exports.");
+            return;
+        }
+        var view = new InventoryLinksView
+        {
+            list = new StackPanel { Spacing = 10 },
+            runner = runner,
+            owner = this,
+            feedback = InfoText(""),
+            window = new Window { Title = "Living inventory exports", Width = 700, Height = 560, MinWidth = 460, MinHeight = 340, WindowStartupLocation = WindowStartupLocation.CenterOwner }
+        };
+        view.Render();
+        view.window.Content = Scroll(new StackPanel { Margin = new Thickness(22), Spacing = 14, Children =
+        {
+            InfoText("App and project inventories update automatically by default. Stop updates to keep a CSV as a snapshot. Removing a living link leaves the exported file intact."),
+            view.list, view.feedback,
+            Row(Button("Refresh all", view.RefreshClicked), Button("Close", view.CloseClicked))
+        } });
+        await view.window.ShowDialog(this);
+    }
 }

@@ -98,7 +98,7 @@ public sealed partial class ProjectHubWindow
         else
         {
             panel.Children.Add(BuildShareBrainProjects());
-            panel.Children.Add(new Expander { Header = "Advanced · processing and shared-memory permissions", Content = BuildDeviceAccessPanel(accessOnly: true) });
+            panel.Children.Add(new Expander { Header = "Advanced · processing and shared-memory permissions", Content = BuildDevicePanel(accessOnly: true) });
             var settings = _backgroundHost.FleetSettings.Load();
             var resources = new CheckBox { Content = "Make this computer available for shared processing", IsChecked = settings.ResourcesEnabled };
             var feedback = InfoText("");
