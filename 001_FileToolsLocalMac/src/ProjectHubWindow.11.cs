@@ -194,7 +194,7 @@ public sealed partial class ProjectHubWindow : Avalonia.Controls.Window
             // tenant and client ID shown on screen, plus any secret just typed in.
             SaveConnectorDraftToProject();
             Dictionary<string, string> secrets = _secrets.LoadSecrets(_currentProject);
-            CloudConnectorDeviceCode code = await _cloudConnectors.StartDeviceCodeAsync(connector, secrets);
+            CloudConnectorDeviceCode code = await _cloudConnectors.StartDeviceCodeAsync(connector, secrets, CancellationToken.None);
             // A pending code is kept per connector ID. Starting again replaces the earlier code,
             // and FinishConnectorSignInAsync refuses to run without one.
             _pendingConnectorSignIns[connector.Id] = code;

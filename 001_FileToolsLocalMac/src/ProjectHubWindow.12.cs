@@ -237,7 +237,7 @@ public sealed partial class ProjectHubWindow : Window
                 token);
             AppendLog("Run receipt: " + receipt);
             RefreshFileStatus();
-        }, runHealthCheckFirst: true);
+        });
     }
 
     private async Task RunOcrSuggestedAsync()
@@ -270,7 +270,7 @@ public sealed partial class ProjectHubWindow : Window
                 suggested.Select(state => state.SourcePath).ToList(),
                 progress,
                 token,
-                forceReprocess: true,
+                reprocessUnchanged: true,
                 publishAfterwards: false);
 
             var summary = "Prepared " + manifest.Files.Count(file => file.Status == "Processed").ToString(CultureInfo.InvariantCulture) + " OCR-suggested file(s). Reports: " + project.LastRun.LastReportFolder;
@@ -280,7 +280,7 @@ public sealed partial class ProjectHubWindow : Window
             // The save is skipped because the form may be older than the project saved during the
             // run, and saving it would overwrite those changes.
             RefreshFileStatus(saveFirst: false);
-        }, runHealthCheckFirst: true);
+        });
     }
 
     private Task ScanFileStatusAsync()
@@ -291,7 +291,7 @@ public sealed partial class ProjectHubWindow : Window
             // This runs inside a project run, so the save is skipped for the same reason as after
             // the OCR run.
             RefreshFileStatus(saveFirst: false);
-        }, runHealthCheckFirst: true);
+        });
     }
 
     private void RefreshFileStatus(bool saveFirst = true)

@@ -346,7 +346,7 @@ public sealed partial class ProjectHubWindow : Window
             AppendLog("Re-embedded " + label + ": " + manifest.ChunkCount.ToString(CultureInfo.InvariantCulture) + " chunk(s)." + Environment.NewLine + "Local vectors: " + manifest.LocalVectorJsonlPath);
             var receipt = await WriteRunReceiptAsync(project, "Re-embed " + label, "Rebuilt " + manifest.ChunkCount.ToString(CultureInfo.InvariantCulture) + " chunk(s). Local vectors: " + manifest.LocalVectorJsonlPath, token);
             AppendLog("Run receipt: " + receipt);
-            RefreshFileStatus(forceVisible: true);
+            RefreshFileStatus(saveFirst: false);
         });
     }
 
@@ -379,7 +379,7 @@ public sealed partial class ProjectHubWindow : Window
             await _workflow.RemoveDocumentAsync(project, state.SourcePath, progress, token);
             var certificatePath = await WriteDocumentDeletionCertificateAsync(project, state, token);
             AppendLog("Removed document: " + state.RelativePath + Environment.NewLine + "Deletion certificate: " + certificatePath);
-            RefreshFileStatus(forceVisible: true);
+            RefreshFileStatus(saveFirst: false);
         });
     }
 

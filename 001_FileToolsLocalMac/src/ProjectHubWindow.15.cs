@@ -147,7 +147,7 @@ public sealed partial class ProjectHubWindow : Window
             var payloadPath = await WriteAgentPayloadAsync(project, token);
             AppendLog("Personal AI agent payload ready: " + payloadPath);
             OpenPath(Path.GetDirectoryName(payloadPath) ?? project.ProjectFolder);
-        }, reportUi: true);
+        });
     }
 
     private async Task CreateRunReceiptAsync(string title)
@@ -158,7 +158,7 @@ public sealed partial class ProjectHubWindow : Window
             var receiptPath = await WriteRunReceiptAsync(project, title, "Manual receipt created by the user.", token);
             AppendLog("Run receipt ready: " + receiptPath);
             OpenPath(Path.GetDirectoryName(receiptPath) ?? project.ProjectFolder);
-        }, reportUi: true);
+        });
     }
 
     /// <summary>
@@ -176,7 +176,7 @@ public sealed partial class ProjectHubWindow : Window
             var packagePath = await WriteItAdminPackageAsync(project, receiptPath, payloadPath, token);
             AppendLog("IT/Admin package ready: " + packagePath);
             OpenPath(Path.GetDirectoryName(packagePath) ?? project.ProjectFolder);
-        }, reportUi: true);
+        });
     }
 
     private async Task<string> WriteRunReceiptAsync(

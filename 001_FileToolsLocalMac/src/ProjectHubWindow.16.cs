@@ -504,10 +504,10 @@ public sealed partial class ProjectHubWindow : Window
                 progressSources: McpStdioProbe.LocalProjectTools);
             if (!probe.Success)
             {
-                var message = displayName + " was not changed because the packaged local MCP server failed its health check." +
+                var failure = displayName + " was not changed because the packaged local MCP server failed its health check." +
                               Environment.NewLine + probe.Message;
-                AppendLog(message);
-                await ShowNoticeAsync(displayName + " connection check failed", message);
+                AppendLog(failure);
+                await ShowNoticeAsync(displayName + " connection check failed", failure);
                 return;
             }
 

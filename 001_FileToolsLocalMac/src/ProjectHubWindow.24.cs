@@ -586,7 +586,7 @@ public sealed partial class ProjectHubWindow
         [
             _redactionSettingsSummaryText,
             Button("Protection settings", async (_, _) => await ConfigureLocalRedactionAsync()),
-            Button("Review sensitive information", async (_, _) => await OpenProtectionReviewAsync()),
+            Button("Review sensitive information", async (_, _) => await OpenPrivateProtectionReviewAsync()),
             InfoText("Check possible matches, decide once for identical values, and preview what your AI sees. Originals stay unchanged.")
         ]);
     }

@@ -207,7 +207,7 @@ public sealed partial class ProjectHubWindow : Window
         };
     }
 
-    private Task ReviewSelectedRedactionAsync() => OpenProtectionReviewAsync();
+    private Task ReviewSelectedRedactionAsync() => OpenPrivateProtectionReviewAsync();
 
     /// <summary>
     /// The review needs protection to be on. When it is off, the settings dialog opens instead, so

@@ -164,7 +164,7 @@ public sealed partial class ProjectHubWindow : Window
             // Navigating to the overview here would pull them away mid-task.
             if (_isBusy)
             {
-                SetStatus($"Created {createdProject.Name}. Indexing is queued in the background. You can create another project.", progress: 0);
+                SetStatus($"Created {createdProject.Name}. Indexing is queued in the background. You can create another project.", percent: 0);
             }
             else
             {
@@ -173,7 +173,7 @@ public sealed partial class ProjectHubWindow : Window
                 // until files are added.
                 SetStatus(FenviTiaProjectSources.Get(createdProject).Count == 0
                     ? "Project ready. Add files from Files & Assets."
-                    : "Project created. Indexing will run in the background; you can create another project now.", progress: 0);
+                    : "Project created. Indexing will run in the background; you can create another project now.", percent: 0);
             }
         }
         catch (Exception ex)

@@ -238,7 +238,7 @@ public sealed partial class ProjectHubWindow
             interaction.Children.Add(Section("Review decisions", historyPanel));
             interaction.Children.Add(Section("Add missed protection", addPanel));
             interaction.Children.Add(status);
-            window = new Window { Title = "Review sensitive findings · " + project.ProjectName, Width = 980, Height = 740, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            window = new Window { Title = "Review sensitive findings · " + project.Name, Width = 980, Height = 740, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             window.Closed += delegate { StopReview(); };
             window.Content = Scroll(new StackPanel { Margin = new Thickness(30), Spacing = 18, Children = { Label("Choose what your AI may see"), InfoText("Review possible private information before it reaches AI-ready output. Originals stay unchanged and all preview/review work stays on this computer."), interaction, Button("Close", (_, _) => window.Close()) } });
             // The first load happens before the dialog opens. If it fails, the window still opens

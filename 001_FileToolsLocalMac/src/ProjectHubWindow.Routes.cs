@@ -325,4 +325,28 @@ public sealed partial class ProjectHubWindow
         } });
         await view.window.ShowDialog(this);
     }
+
+    /// <summary>
+    /// The sensitive-information review of the open project. An imported copy is reviewed by its
+    /// owner, and a project without protection is sent to the protection setup first.
+    /// </summary>
+    private async Task OpenPrivateProtectionReviewAsync()
+    {
+        if (_currentProject is null || _isBusy)
+            return;
+        var project = _currentProject;
+        if (IsImportedPortableCopy(project))
+        {
+            await ShowNoticeAsync(
+                "Owner-managed protection",
+                "The project owner reviews sensitive information. This shared copy contains their protected working content; original-text previews and review decisions stay on their computer.");
+            return;
+        }
+        if (project.Redaction?.Enabled != true)
+        {
+            await ConfigureLocalRedactionAsync();
+            return;
+        }
+        ShowPrivateProtectionReview(project);
+    }
 }
