@@ -270,7 +270,7 @@ public sealed partial class ProjectHubWindow : Window
                 suggested.Select(state => state.SourcePath).ToList(),
                 progress,
                 token,
-                reprocessUnchanged: true,
+                forceReprocess: true,
                 publishAfterwards: false);
 
             var summary = "Prepared " + manifest.Files.Count(file => file.Status == "Processed").ToString(CultureInfo.InvariantCulture) + " OCR-suggested file(s). Reports: " + project.LastRun.LastReportFolder;
