@@ -350,11 +350,11 @@ public sealed partial class ProjectHubWindow : Window
             var launch = ResolveChatGptDesktopMcpLaunch();
             var serverName = EnsureProjectMcpServerName(project, project.Mcp.ServerName);
             var projectFolder = Path.GetFullPath(project.ProjectFolder);
-            var arguments = BuildMcpClientArguments(launch.Arguments, projectFolder);
+            var arguments = BuildMcpClientArguments(launch.ScriptPath, projectFolder);
             var configPath = CodexMcpConfig.DefaultConfigPath;
             var backupFolder = GetPrivateClientMcpBackupFolder(project);
 
-            var server = new McpServerDefinition(serverName, launch.Executable, arguments, launch.WorkingDirectory, projectFolder);
+            var server = new McpServerDefinition(serverName, launch.Command, arguments, launch.WorkingDirectory, projectFolder);
             var result = await new CodexMcpInstaller().InstallAsync(
                 configPath,
                 server,
@@ -491,8 +491,8 @@ public sealed partial class ProjectHubWindow : Window
             var serverName = EnsureProjectMcpServerName(project, project.Mcp.ServerName);
             var server = new McpServerDefinition(
                 serverName,
-                launch.Executable,
-                BuildMcpClientArguments(launch.Arguments, projectFolder),
+                launch.Command,
+                BuildMcpClientArguments(launch.ScriptPath, projectFolder),
                 launch.WorkingDirectory,
                 projectFolder);
 
@@ -586,8 +586,8 @@ public sealed partial class ProjectHubWindow : Window
             // match the entry that the connect step added.
             var server = new McpServerDefinition(
                 serverName,
-                launch.Executable,
-                BuildMcpClientArguments(launch.Arguments, projectFolder),
+                launch.Command,
+                BuildMcpClientArguments(launch.ScriptPath, projectFolder),
                 launch.WorkingDirectory,
                 projectFolder);
 

@@ -364,8 +364,8 @@ namespace FileToolsLocal.Mac
             // Building the snapshot reads the registry and can be slow, so it runs off the UI
             // thread.
             try{snapshot=await Task.Run(()=>application
-                ?service.BuildApplication(_backgroundHost?.Settings.Load())
-                :service.BuildProject(project!,_backgroundHost?.Settings.Load()));}
+                ?service.CaptureApplication()
+                :service.CaptureProject(project!));}
             catch(Exception ex){await ShowNoticeAsync("Inventory unavailable",ex.Message);return;}
             string title=application?"App inventory":project!.Name+" inventory";
             // The scope is the project id, or null for the app-wide inventory, since project stays
