@@ -349,4 +349,34 @@ public sealed partial class ProjectHubWindow
         }
         ShowPrivateProtectionReview(project);
     }
+
+    /// <summary>
+    /// Offers this computer's processing to one paired coordinator. Turning it on makes this
+    /// computer that coordinator's worker; a coordinator cannot offer resources.
+    /// </summary>
+    private Control BuildSharedResources()
+    {
+        var settings = _backgroundHost!.FleetSettings.Load();
+        var paired = _lanSharing.Store.Load().KnownPeers.OrderBy(peer => peer.DeviceName).ToArray();
+        var sharing = new ResourceSharing
+        {
+            settings = settings,
+            paired = paired,
+            owner = this,
+            feedback = InfoText(""),
+            permission = InfoText("Allow processing requests from this computer:"),
+            resources = new CheckBox { Content = "Make this computer available for shared processing", IsChecked = settings.ResourcesEnabled },
+            requester = new ComboBox { ItemsSource = paired.Select(peer => peer.DeviceName).ToArray(), MinWidth = 260 }
+        };
+        sharing.requester.SelectedIndex = Array.FindIndex(paired, sharing.IsCoordinator);
+        sharing.resources.IsEnabled = sharing.requester.SelectedIndex >= 0 && settings.Role != FleetRole.Coordinator;
+        if (settings.Role == FleetRole.Coordinator)
+            sharing.feedback.Text = "This computer coordinates the fleet. Change its role in Advanced → Fleet Mode to use it as a worker.";
+        else if (sharing.requester.SelectedIndex < 0)
+            sharing.feedback.Text = "Choose the paired computer first, then enable resources.";
+        sharing.resources.IsCheckedChanged += sharing.ResourceChanged;
+        sharing.requester.SelectionChanged += sharing.RequesterChanged;
+        return Section("Shared resources", sharing.resources, sharing.permission, sharing.requester,
+            InfoText("Availability does not grant library access. The selected computer must also have processing permission for each project."), sharing.feedback);
+    }
 }

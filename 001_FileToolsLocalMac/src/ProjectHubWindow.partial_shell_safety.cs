@@ -99,50 +99,59 @@ public sealed partial class ProjectHubWindow
         {
             panel.Children.Add(BuildShareBrainProjects());
             panel.Children.Add(new Expander { Header = "Advanced · processing and shared-memory permissions", Content = BuildDevicePanel(accessOnly: true) });
-            var settings = _backgroundHost.FleetSettings.Load();
-            var resources = new CheckBox { Content = "Make this computer available for shared processing", IsChecked = settings.ResourcesEnabled };
-            var feedback = InfoText("");
-            var paired = _lanSharing.Store.Load().KnownPeers.OrderBy(peer => peer.DeviceName).ToArray();
-            var requester = new ComboBox { ItemsSource = paired.Select(peer => peer.DeviceName).ToArray(), SelectedIndex = Array.FindIndex(paired, peer => settings.AllowedRequesters.Contains(peer.DeviceId, StringComparer.Ordinal)), MinWidth = 260, IsVisible = true };
-            var permission = InfoText("Allow processing requests from this computer:");
-            permission.IsVisible = true;
-            bool updatingResources = false;
-            resources.IsEnabled = requester.SelectedIndex >= 0 && settings.Role != FleetRole.Coordinator;
-            if (requester.SelectedIndex < 0) feedback.Text = "Choose the paired computer first, then enable resources.";
-            resources.IsCheckedChanged += (_, _) => { if (updatingResources || requester.SelectedIndex < 0 || settings.Role == FleetRole.Coordinator) return; var selected = _backgroundHost.FleetSettings.Load(); var peer = paired[requester.SelectedIndex]; var allowed = selected.AllowedRequesters.ToList(); if (resources.IsChecked == true) { if (!allowed.Contains(peer.DeviceId, StringComparer.Ordinal)) allowed.Add(peer.DeviceId); } else allowed.RemoveAll(value => StringComparer.Ordinal.Equals(value, peer.DeviceId)); _backgroundHost.FleetSettings.Save(selected with { ResourcesEnabled = resources.IsChecked == true, AllowedRequesters = allowed.Distinct(StringComparer.Ordinal).ToArray() }); feedback.Text = resources.IsChecked == true ? "Shared processing enabled for this device." : "Shared processing disabled for this device."; };
-            requester.SelectionChanged += (_, _) =>
-            {
-                if (requester.SelectedIndex < 0)
-                {
-                    updatingResources = true;
-                    resources.IsChecked = false;
-                    resources.IsEnabled = false;
-                    updatingResources = false;
-                    feedback.Text = "Choose the paired computer first, then enable resources.";
-                    return;
-                }
-                var peer = paired[requester.SelectedIndex];
-                var current = _backgroundHost.FleetSettings.Load();
-                updatingResources = true;
-                resources.IsEnabled = current.Role != FleetRole.Coordinator;
-                resources.IsChecked = current.AllowedRequesters.Contains(peer.DeviceId, StringComparer.Ordinal);
-                updatingResources = false;
-                if (current.Role == FleetRole.Coordinator)
-                    feedback.Text = "This computer coordinates the fleet. Change its role in Advanced → Fleet Mode to use it as a worker.";
-                else if (resources.IsChecked == true)
-                    feedback.Text = $"Ready for {peer.DeviceName}.";
-                else
-                    feedback.Text = $"Ready to allow {peer.DeviceName}.";
-            };
-            if (settings.Role == FleetRole.Coordinator)
-            {
-                resources.IsEnabled = false;
-                feedback.Text = "This computer coordinates the fleet. Change its role in Advanced → Fleet Mode to use it as a worker.";
-            }
-            panel.Children.Add(Section("Shared resources", resources, permission, requester, InfoText("Availability does not grant library access. The selected computer must also have processing permission for each project."), feedback));
+            panel.Children.Add(BuildSharedResources());
         }
         panel.Children.Add(Section("Working with several computers?", InfoText("Fleet Mode connects one coordinator and up to 11 workers. Find it in Central Brain Settings → Advanced → Fleet Mode."), Button("Open Advanced → Fleet Mode", async (_, _) => await NavigateAsync(HubRoute.Fleet, "", addToHistory: true))));
         return Scroll(panel);
+    }
+
+    /// <summary>
+    /// Shared processing offered to every requester listed in the fleet settings' allowed
+    /// requesters; the Share Brain route shows BuildSharedResources instead.
+    /// </summary>
+    private Control BuildSharedResourcesByRequester()
+    {
+        var settings = _backgroundHost.FleetSettings.Load();
+        var resources = new CheckBox { Content = "Make this computer available for shared processing", IsChecked = settings.ResourcesEnabled };
+        var feedback = InfoText("");
+        var paired = _lanSharing.Store.Load().KnownPeers.OrderBy(peer => peer.DeviceName).ToArray();
+        var requester = new ComboBox { ItemsSource = paired.Select(peer => peer.DeviceName).ToArray(), SelectedIndex = Array.FindIndex(paired, peer => settings.AllowedRequesters.Contains(peer.DeviceId, StringComparer.Ordinal)), MinWidth = 260, IsVisible = true };
+        var permission = InfoText("Allow processing requests from this computer:");
+        permission.IsVisible = true;
+        bool updatingResources = false;
+        resources.IsEnabled = requester.SelectedIndex >= 0 && settings.Role != FleetRole.Coordinator;
+        if (requester.SelectedIndex < 0) feedback.Text = "Choose the paired computer first, then enable resources.";
+        resources.IsCheckedChanged += (_, _) => { if (updatingResources || requester.SelectedIndex < 0 || settings.Role == FleetRole.Coordinator) return; var selected = _backgroundHost.FleetSettings.Load(); var peer = paired[requester.SelectedIndex]; var allowed = selected.AllowedRequesters.ToList(); if (resources.IsChecked == true) { if (!allowed.Contains(peer.DeviceId, StringComparer.Ordinal)) allowed.Add(peer.DeviceId); } else allowed.RemoveAll(value => StringComparer.Ordinal.Equals(value, peer.DeviceId)); _backgroundHost.FleetSettings.Save(selected with { ResourcesEnabled = resources.IsChecked == true, AllowedRequesters = allowed.Distinct(StringComparer.Ordinal).ToArray() }); feedback.Text = resources.IsChecked == true ? "Shared processing enabled for this device." : "Shared processing disabled for this device."; };
+        requester.SelectionChanged += (_, _) =>
+        {
+            if (requester.SelectedIndex < 0)
+            {
+                updatingResources = true;
+                resources.IsChecked = false;
+                resources.IsEnabled = false;
+                updatingResources = false;
+                feedback.Text = "Choose the paired computer first, then enable resources.";
+                return;
+            }
+            var peer = paired[requester.SelectedIndex];
+            var current = _backgroundHost.FleetSettings.Load();
+            updatingResources = true;
+            resources.IsEnabled = current.Role != FleetRole.Coordinator;
+            resources.IsChecked = current.AllowedRequesters.Contains(peer.DeviceId, StringComparer.Ordinal);
+            updatingResources = false;
+            if (current.Role == FleetRole.Coordinator)
+                feedback.Text = "This computer coordinates the fleet. Change its role in Advanced → Fleet Mode to use it as a worker.";
+            else if (resources.IsChecked == true)
+                feedback.Text = $"Ready for {peer.DeviceName}.";
+            else
+                feedback.Text = $"Ready to allow {peer.DeviceName}.";
+        };
+        if (settings.Role == FleetRole.Coordinator)
+        {
+            resources.IsEnabled = false;
+            feedback.Text = "This computer coordinates the fleet. Change its role in Advanced → Fleet Mode to use it as a worker.";
+        }
+        return Section("Shared resources", resources, permission, requester, InfoText("Availability does not grant library access. The selected computer must also have processing permission for each project."), feedback);
     }
 
     private Control BuildShareBrainProjects()
