@@ -433,6 +433,7 @@ namespace FileToolsLocal.Mac
         private void SetStatus(string message, int percent)
         {
             _statusText.Text = message;
+            _statusText.Foreground = Brush("#D7DEE6");
             _progressBar.IsIndeterminate = false;
             _progressBar.Value = percent;
         }

@@ -164,11 +164,12 @@ public sealed partial class ProjectHubWindow : Window
 
     private void SetStatus(string message) => SetStatus(message, HubStatusState.Normal);
 
-    /// <summary>A warning shows the message in amber; the progress bar is cleared either way.</summary>
+    /// <summary>A warning shows the message in amber until the next status; the progress bar is cleared.</summary>
     private void SetStatus(string message, HubStatusState state)
     {
         SetStatus(message, 0);
-        _statusText.Foreground = state == HubStatusState.Warning ? AppBrushes.Warning : Brush("#D7DEE6");
+        if (state == HubStatusState.Warning)
+            _statusText.Foreground = AppBrushes.Warning;
     }
 
     private static Border Section(string title, params Control[] controls) => Section(title, (IReadOnlyCollection<Control>)controls);
