@@ -34,7 +34,7 @@ public sealed partial class ProjectHubWindow : Window
             // UI edits are saved before deploying, so the deployment uses what is currently shown
             // and not the last stored state.
             SaveCurrentProjectFromUi();
-            await DeployMcpForProjectAsync(project, writeNotice: true, token, includeAgentPayload: true);
+            await DeployMcpForProjectAsync(project, announce: true, token, createPayload: true);
         });
     }
 
@@ -143,11 +143,11 @@ public sealed partial class ProjectHubWindow : Window
         await RunWithProjectAsync(async (project, _, token) =>
         {
             SaveCurrentProjectFromUi();
-            await DeployMcpForProjectAsync(project, writeNotice: false, token, includeAgentPayload: true);
+            await DeployMcpForProjectAsync(project, announce: false, token, createPayload: true);
             var payloadPath = await WriteAgentPayloadAsync(project, token);
             AppendLog("Personal AI agent payload ready: " + payloadPath);
             OpenPath(Path.GetDirectoryName(payloadPath) ?? project.ProjectFolder);
-        }, reportUi: true);
+        });
     }
 
     private async Task CreateRunReceiptAsync(string title)
@@ -158,7 +158,7 @@ public sealed partial class ProjectHubWindow : Window
             var receiptPath = await WriteRunReceiptAsync(project, title, "Manual receipt created by the user.", token);
             AppendLog("Run receipt ready: " + receiptPath);
             OpenPath(Path.GetDirectoryName(receiptPath) ?? project.ProjectFolder);
-        }, reportUi: true);
+        });
     }
 
     /// <summary>
@@ -170,13 +170,13 @@ public sealed partial class ProjectHubWindow : Window
         await RunWithProjectAsync(async (project, _, token) =>
         {
             SaveCurrentProjectFromUi();
-            await DeployMcpForProjectAsync(project, writeNotice: false, token, includeAgentPayload: true);
+            await DeployMcpForProjectAsync(project, announce: false, token, createPayload: true);
             var receiptPath = await WriteRunReceiptAsync(project, "IT/Admin package", "Administrative handoff package created.", token);
             var payloadPath = await WriteAgentPayloadAsync(project, token);
             var packagePath = await WriteItAdminPackageAsync(project, receiptPath, payloadPath, token);
             AppendLog("IT/Admin package ready: " + packagePath);
             OpenPath(Path.GetDirectoryName(packagePath) ?? project.ProjectFolder);
-        }, reportUi: true);
+        });
     }
 
     private async Task<string> WriteRunReceiptAsync(
