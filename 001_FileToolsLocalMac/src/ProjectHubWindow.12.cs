@@ -50,7 +50,7 @@ public sealed partial class ProjectHubWindow : Window
             {
                 projectLease = FenviTiaProjectWorkLock.TryAcquireAsync(
                         _currentProject,
-                        workLeaseRoot: _workLeaseRoot).GetAwaiter().GetResult();
+                        leaseRoot: _workLeaseRoot).GetAwaiter().GetResult();
                 // A null lease means another worker owns the project. The form fields are left
                 // untouched, so the user can retry without losing edits.
                 if (projectLease == null)
@@ -237,7 +237,7 @@ public sealed partial class ProjectHubWindow : Window
                 token);
             AppendLog("Run receipt: " + receipt);
             RefreshFileStatus();
-        }, runHealthCheckFirst: true);
+        });
     }
 
     private async Task RunOcrSuggestedAsync()
@@ -280,7 +280,7 @@ public sealed partial class ProjectHubWindow : Window
             // The save is skipped because the form may be older than the project saved during the
             // run, and saving it would overwrite those changes.
             RefreshFileStatus(saveFirst: false);
-        }, runHealthCheckFirst: true);
+        });
     }
 
     private Task ScanFileStatusAsync()
@@ -291,7 +291,7 @@ public sealed partial class ProjectHubWindow : Window
             // This runs inside a project run, so the save is skipped for the same reason as after
             // the OCR run.
             RefreshFileStatus(saveFirst: false);
-        }, runHealthCheckFirst: true);
+        });
     }
 
     private void RefreshFileStatus(bool saveFirst = true)
