@@ -361,8 +361,7 @@ ON CONFLICT (id) DO UPDATE SET
     {
         var obj = JObject.FromObject(record);
         // A record without metadata gets a new object, so every later write has a place to go.
-        var metadata = obj["metadata"] as JObject ?? new JObject();
-        obj["metadata"] = metadata;
+        if (obj["metadata"] is not JObject metadata) obj["metadata"] = metadata = new JObject();
         metadata["project_id"] = project.ProjectId;
         metadata["project_name"] = project.Name;
         metadata["project_slug"] = project.Slug;
@@ -411,8 +410,7 @@ ON CONFLICT (id) DO UPDATE SET
         };
         // Retrieval tags are appended as "key:value" strings after any existing tags, with no
         // duplicate check. Pairs with a blank key or value are skipped.
-        var tags = metadata["tags"] as JArray ?? new JArray();
-        metadata["tags"] = tags;
+        if (metadata["tags"] is not JArray tags) metadata["tags"] = tags = new JArray();
         foreach (var kv in retrievalTags ?? new Dictionary<string, string>())
         {
             if (!string.IsNullOrWhiteSpace(kv.Key) && !string.IsNullOrWhiteSpace(kv.Value))
