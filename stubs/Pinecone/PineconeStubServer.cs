@@ -1,8 +1,11 @@
 // Stands in for a Pinecone index's data-plane API, which can't be reached here: an HTTP server on
 // 127.0.0.1 that keeps upserted vectors in memory, per namespace, and answers the calls the publish
-// code makes (POST /vectors/upsert, /describe_index_stats). Requests must carry the configured Api-Key.
+// code makes (POST /vectors/upsert, /describe_index_stats). Requests must carry the configured Api-Key,
+// and upserted metadata must be what Pinecone takes: a flat object of strings, numbers, booleans and
+// lists of strings, without nulls.
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Stubs.Pinecone;
@@ -62,6 +65,9 @@ public sealed class PineconeStubServer : IDisposable
                         var id = vector?["id"]?.GetValue<string>();
                         if (string.IsNullOrEmpty(id) || vector!["values"] is not JsonArray)
                             return (400, new JsonObject { ["message"] = "Each vector needs an id and values" });
+                        var invalid = (vector["metadata"] as JsonObject ?? []).FirstOrDefault(field => !IsMetadataValue(field.Value));
+                        if (invalid.Key is not null)
+                            return (400, new JsonObject { ["message"] = "Metadata value must be a string, number, boolean or list of strings, got '" + (invalid.Value?.ToJsonString() ?? "null") + "' for field '" + invalid.Key + "'" });
                         vectors[id] = (JsonObject)vector.DeepClone();
                         count++;
                     }
@@ -81,6 +87,13 @@ public sealed class PineconeStubServer : IDisposable
             }
         }
     }
+
+    private static bool IsMetadataValue(JsonNode? value) => value switch
+    {
+        JsonValue scalar => scalar.GetValueKind() is JsonValueKind.String or JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False,
+        JsonArray list => list.All(item => item?.GetValueKind() == JsonValueKind.String),
+        _ => false
+    };
 
     public void Dispose() => _listener.Close();
 }

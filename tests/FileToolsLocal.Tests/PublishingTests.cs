@@ -143,11 +143,13 @@ public sealed class PublishingTests : IDisposable
         var (project, chunks) = await PreparedProjectAsync();
         project.Publish.RedisMode = "Redis connection string";
         var secrets = Secrets(project, new() { ["REDIS_CONNECTION_STRING"] = Redis });
-        var request = new PublishRequest { PostgresPgVector = true, PostgresJsonb = true, RedisStructured = true };
+        var request = new PublishRequest { Pinecone = true, PostgresPgVector = true, PostgresJsonb = true, RedisStructured = true };
 
         var targets = (await _workflow.PublishProjectAsync(project, secrets, request)).Targets.ToDictionary(target => target.Target);
 
-        Assert.Equal(("Failed", "Postgres connection string is missing."), (targets["Postgres pgvector"].Status, targets["Postgres JSONB"].Error));
+        Assert.Equal(("Failed", "Pinecone host or API key is missing."), (targets["Pinecone"].Status, targets["Pinecone"].Error));
+        Assert.Equal("Postgres connection string is missing.", targets["Postgres pgvector"].Error);
+        Assert.Equal("Postgres connection string is missing.", targets["Postgres JSONB"].Error);
         Assert.Equal(("Published", chunks), (targets["Redis structured"].Status, targets["Redis structured"].Records));
         Assert.Equal(("Published", chunks), (targets["Local JSONL"].Status, targets["Local JSONL"].Records));
         Assert.Equal("Publish failed", _registry.LoadProject(_registry.GetProjectFilePath(project)).LastRun.LastStatus);

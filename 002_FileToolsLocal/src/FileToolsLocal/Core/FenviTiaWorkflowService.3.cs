@@ -432,7 +432,10 @@ ON CONFLICT (id) DO UPDATE SET
         {
             ["id"] = record.Value<string>("id") ?? Guid.NewGuid().ToString("N"),
             ["values"] = record["embedding"] ?? new JArray(),
-            ["metadata"] = metadata
+            // Pinecone takes flat metadata only (strings, numbers, booleans, lists of strings, no
+            // nulls): nulls are left out and nested values go as their JSON text.
+            ["metadata"] = new JObject(metadata.Properties().Where(property => property.Value.Type != JTokenType.Null).Select(property =>
+                new JProperty(property.Name, property.Value is JObject || property.Value is JArray list && list.Any(item => item.Type != JTokenType.String) ? property.Value.ToString(Formatting.None) : property.Value)))
         };
     }
 
