@@ -78,4 +78,27 @@ public sealed class McpAndImportTests : IDisposable
         Assert.True(await CodexMcpConfig.RemoveServerFileAsync(config, "tiny-brain", CancellationToken.None));
         Assert.Equal(original, File.ReadAllText(config));
     }
+
+    [Fact]
+    public async Task ConnectorSyncWithNoNetworkEndsInTheServiceError()
+    {
+        var registry = new FenviTiaRegistryService(Path.Combine(_root, "appdata"));
+        var project = registry.CreateProject(new ProjectCreateRequest { Name = "Cloud", OutputRootFolder = Path.Combine(_root, "out"), AllowIndividualAssetsOnly = true }, false);
+        var connector = new CloudSourceConnector { Name = "Team drive", ClientId = "client" };
+        var service = new CloudConnectorService();
+
+        var unsigned = await Assert.ThrowsAsync<InvalidOperationException>(() => service.SyncConnectorAsync(project, connector, []));
+        Assert.Equal("Sign in or paste an access token before syncing Team drive.", unsigned.Message);
+
+        var secrets = new Dictionary<string, string>();
+        CloudConnectorService.SetSecret(secrets, connector, "ACCESS_TOKEN", "token");
+        CloudConnectorService.SetSecret(secrets, connector, "EXPIRES_AT_UTC", DateTime.UtcNow.AddHours(1).ToString("o"));
+        // Outside hosts go to a closed local port, so the drive listing fails as it does offline.
+        var previous = System.Net.Http.HttpClient.DefaultProxy;
+        System.Net.Http.HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:1", BypassOnLocal: true);
+        try { await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => service.SyncConnectorAsync(project, connector, secrets)); }
+        finally { System.Net.Http.HttpClient.DefaultProxy = previous; }
+        Assert.Null(connector.LastSyncUtc);
+        Assert.False(File.Exists(Path.Combine(project.ProjectFolder, ".lorranor", "cloud-connectors", connector.Id + ".json")));
+    }
 }
