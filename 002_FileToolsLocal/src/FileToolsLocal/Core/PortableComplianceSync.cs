@@ -17,5 +17,9 @@ public enum ChatArchiveMembership
 {
     Unknown,
     Standalone,
-    Project
+    Project,
+    // The review screen's names: a chat not placed in a project needs review; a chat marked as
+    // outside any project is a confirmed one-off.
+    NeedsReview = Unknown,
+    ConfirmedOneOff = Standalone
 }
