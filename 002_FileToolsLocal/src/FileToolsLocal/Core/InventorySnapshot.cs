@@ -1,4 +1,3 @@
-using FileToolsLocal.Core.PDFExtractor;
 using Npgsql;
 using System.Collections.Concurrent;
 using System.Data.Common;
