@@ -65,7 +65,7 @@ public sealed class InventoryExportService(FenviTiaRegistryService registry)
         {Diagnostic(rows,diagnostics,project.ProjectId,project.Name,project.ProjectFolder,"Project folder is unavailable.");return;}
         try
         {
-            var catalogPath=Path.Combine(project.ProjectFolder,".neuroaigent","assets","catalog.json");RejectLinks(catalogPath);
+            var catalogPath=Path.Combine(project.ProjectFolder,".lorranor","assets","catalog.json");RejectLinks(catalogPath);
             // Use one catalog snapshot for every output row.
             byte[]? catalogBytes=File.Exists(catalogPath)?File.ReadAllBytes(catalogPath):null;var catalog=catalogBytes is null?new ProjectAssetCatalog():System.Text.Json.JsonSerializer.Deserialize<ProjectAssetCatalog>(catalogBytes,Json)??throw new InvalidDataException("Asset catalog is empty.");
             if(catalog.SchemaVersion!=1)throw new InvalidDataException("Asset catalog version is unsupported.");
@@ -169,7 +169,7 @@ public sealed class InventoryExportService(FenviTiaRegistryService registry)
 
     private List<Dictionary<string,string>> ReadStates(FenviTiaProject project)
     {
-        var path=Path.Combine(project.ProjectFolder,".neuroaigent","project-state.db");if(!File.Exists(path))return[];RejectLinks(path);
+        var path=Path.Combine(project.ProjectFolder,".lorranor","project-state.db");if(!File.Exists(path))return[];RejectLinks(path);
         // Read-only, no pooling and a short busy timeout keep the export from holding or waiting
         // long on a database that background processing writes to.
         var connection=new SqliteConnectionStringBuilder{DataSource=path,Mode=SqliteOpenMode.ReadOnly,DefaultTimeout=3,Pooling=false}.ToString();using var db=new SqliteConnection(connection);db.Open();
@@ -215,9 +215,9 @@ public sealed class InventoryExportService(FenviTiaRegistryService registry)
             {
                 token.ThrowIfCancellationRequested();FileAttributes attributes;
                 try{RejectLinks(entry);attributes=File.GetAttributes(entry);}catch(Exception error){Diagnostic(rows,diagnostics,project.ProjectId,project.Name,project.ProjectFolder,"Source entry unavailable: "+entry+": "+error.Message);continue;}
-                // Files inside the project folder and any .neuroaigent folder are skipped so
+                // Files inside the project folder and any .lorranor folder are skipped so
                 // internal storage is never listed as source.
-                if(!allowProjectRoot&&IsInside(project.ProjectFolder,entry)||Path.GetFileName(entry)==".neuroaigent")continue;
+                if(!allowProjectRoot&&IsInside(project.ProjectFolder,entry)||Path.GetFileName(entry)==".lorranor")continue;
                 // Recursion is on unless the project settings turn it off; entries are sorted so
                 // the output order stays stable.
                 if((attributes&FileAttributes.Directory)!=0){if(project.Processing?.Recursive??true)stack.Push(entry);}else yield return FullPath(entry);
@@ -239,7 +239,7 @@ public sealed class InventoryExportService(FenviTiaRegistryService registry)
             if((IsInside(item.ProjectFolder,path)||IsInside(item.SourceFolder,path))&&!projectReport)throw new InvalidOperationException("Save inventory outside project storage and watched source folders to prevent indexing loops.");
             // Only InvalidOperationException escapes; an unreadable project or catalog does not
             // block the export, but a destination inside a watch root does.
-            try{var project=ReadProject(item.ProjectFilePath);if(!projectReport&&FenviTiaProjectSources.Get(project).Any(root=>IsInside(root,path)))throw new InvalidOperationException("Save inventory outside watched source folders to prevent indexing loops.");var catalog=Path.Combine(project.ProjectFolder,".neuroaigent","assets","catalog.json");if(File.Exists(catalog)){var c=System.Text.Json.JsonSerializer.Deserialize<ProjectAssetCatalog>(File.ReadAllBytes(catalog),Json);if(c!=null&&c.Watches.Any(w=>IsInside(w.SourcePath,path)))throw new InvalidOperationException("Save inventory outside asset watch folders to prevent indexing loops.");}}catch(InvalidOperationException){throw;}catch(Exception){}
+            try{var project=ReadProject(item.ProjectFilePath);if(!projectReport&&FenviTiaProjectSources.Get(project).Any(root=>IsInside(root,path)))throw new InvalidOperationException("Save inventory outside watched source folders to prevent indexing loops.");var catalog=Path.Combine(project.ProjectFolder,".lorranor","assets","catalog.json");if(File.Exists(catalog)){var c=System.Text.Json.JsonSerializer.Deserialize<ProjectAssetCatalog>(File.ReadAllBytes(catalog),Json);if(c!=null&&c.Watches.Any(w=>IsInside(w.SourcePath,path)))throw new InvalidOperationException("Save inventory outside asset watch folders to prevent indexing loops.");}}catch(InvalidOperationException){throw;}catch(Exception){}
         }
     }
 

@@ -465,7 +465,7 @@ public sealed class LivingInventoryExportRunner : IDisposable
         ThrowIfConfigurationBlocked();
         InventoryExportService.RejectLinks(_settingsPath);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_settingsPath))!);
-        InventoryExportService.WriteAtomic(_settingsPath, System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(_targets, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })), replace: true);
+        InventoryExportService.WriteAtomic(_settingsPath, System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(_targets, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })), overwrite: true);
     }
     /// <summary>
     /// Cloning through JSON gives callers and refresh passes separate copies that cannot change the
