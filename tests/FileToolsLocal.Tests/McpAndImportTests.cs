@@ -101,4 +101,55 @@ public sealed class McpAndImportTests : IDisposable
         Assert.Null(connector.LastSyncUtc);
         Assert.False(File.Exists(Path.Combine(project.ProjectFolder, ".lorranor", "cloud-connectors", connector.Id + ".json")));
     }
+
+    private static FenviTiaProject NewProject(FenviTiaRegistryService registry, string name, string? source = null) =>
+        registry.CreateProject(new ProjectCreateRequest { Name = name, SourceFolder = source ?? "", OutputRootFolder = registry.AppDataFolder + "-out", AllowIndividualAssetsOnly = source is null }, false);
+
+    private string WriteZip(string name, params (string Entry, string Text)[] entries)
+    {
+        var path = Path.Combine(_root, name);
+        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        foreach (var (entry, text) in entries)
+            using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(text);
+        return path;
+    }
+
+    [Fact]
+    public async Task ChatGptAndClaudeExportsImportAsOneTranscriptAChat()
+    {
+        const string chatGpt = """
+            [{"id":"c1","title":"Budget","update_time":1700000100,"current_node":"n2","mapping":{
+              "n0":{"id":"n0","children":["n1"]},
+              "n1":{"id":"n1","parent":"n0","children":["n2"],"message":{"id":"m1","author":{"role":"user"},"create_time":1700000000,"content":{"content_type":"text","parts":["What is the budget?"]}}},
+              "n2":{"id":"n2","parent":"n1","children":[],"message":{"id":"m2","author":{"role":"assistant"},"create_time":1700000050,"content":{"content_type":"text","parts":["Forty thousand."]}}}}}]
+            """;
+        const string claude = """
+            [{"uuid":"k1","name":"Venue","updated_at":"2024-05-01T10:00:00Z","chat_messages":[
+              {"uuid":"a","sender":"human","created_at":"2024-05-01T09:00:00Z","text":"Which hall?"},
+              {"uuid":"b","sender":"assistant","created_at":"2024-05-01T09:01:00Z","content":[{"type":"text","text":"The east hall."}]}]},
+             {"uuid":"k2","name":"Catering","chat_messages":[{"uuid":"c","sender":"human","text":"Menu?"}]}]
+            """;
+        var service = new ChatArchiveImportService();
+        var gpt = await service.ReadExportAsync(WriteZip("chatgpt.zip", ("export/conversations.json", chatGpt)));
+        var cl = await service.ReadExportAsync(WriteZip("claude.zip", ("conversations.json", claude)));
+        Assert.Equal("ChatGPT", gpt.Provider);
+        Assert.Equal(["What is the budget?", "Forty thousand."], gpt.Conversations.Single().Messages.Select(m => m.Text));
+        Assert.Equal("Claude", cl.Provider);
+        Assert.Equal(2, cl.Conversations.Count);
+
+        var registry = new FenviTiaRegistryService(Path.Combine(_root, "appdata"));
+        var project = NewProject(registry, "Chats");
+        var result = await service.ImportAsync(project, gpt.Conversations.Concat(cl.Conversations));
+        Assert.Equal(3, result.Added);
+        var transcripts = Directory.GetFiles(result.TranscriptFolder, "*.md");
+        Assert.Equal(3, transcripts.Length);
+        Assert.Contains(transcripts, t => File.ReadAllText(t).Contains("# Venue") && File.ReadAllText(t).Contains("The east hall."));
+        Assert.Contains(result.TranscriptFolder, FenviTiaProjectSources.Get(project));
+
+        var again = await service.ImportAsync(project, cl.Conversations);
+        Assert.Equal(2, again.Unchanged);
+
+        var empty = await Assert.ThrowsAsync<InvalidDataException>(() => service.ReadExportAsync(WriteZip("empty.zip", ("projects.json", "[]"))));
+        Assert.Equal("The ZIP must contain exactly one conversations.json file from ChatGPT or Claude.", empty.Message);
+    }
 }
