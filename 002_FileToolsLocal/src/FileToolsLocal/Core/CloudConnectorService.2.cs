@@ -18,7 +18,7 @@ public sealed class CloudConnectorService
     private const string DepthLimitMessage = "Preview reached the folder depth limit. Increase preview depth to scan deeper folders.";
     private static readonly HttpClient Http = new();
 
-    public async Task<CloudConnectorDeviceCode> StartDeviceCodeAsync(CloudSourceConnector connector, Dictionary<string, string> secrets, CancellationToken cancellationToken)
+    public async Task<CloudConnectorDeviceCode> StartDeviceCodeAsync(CloudSourceConnector connector, Dictionary<string, string> secrets, CancellationToken cancellationToken = default)
     {
         if (connector is null) throw new ArgumentNullException(nameof(connector));
         if (string.IsNullOrWhiteSpace(connector.ClientId))
