@@ -102,6 +102,21 @@ public sealed class McpAndImportTests : IDisposable
         Assert.False(File.Exists(Path.Combine(project.ProjectFolder, ".lorranor", "cloud-connectors", connector.Id + ".json")));
     }
 
+    private const string ChatGptExport = """
+        [{"id":"c1","title":"Budget","gizmo_id":"g-p-gala","project_name":"Gala","update_time":1700000100,"current_node":"n2","mapping":{
+          "n0":{"id":"n0","children":["n1"]},
+          "n1":{"id":"n1","parent":"n0","children":["n2"],"message":{"id":"m1","author":{"role":"user"},"create_time":1700000000,"content":{"content_type":"text","parts":["What is the budget?"]}}},
+          "n2":{"id":"n2","parent":"n1","children":[],"message":{"id":"m2","author":{"role":"assistant"},"create_time":1700000050,"content":{"content_type":"text","parts":["Forty thousand."]}}}}}]
+        """;
+    private const string ClaudeExport = """
+        [{"uuid":"k1","name":"Venue","project_uuid":"p1","updated_at":"2024-05-01T10:00:00Z","chat_messages":[
+          {"uuid":"a","sender":"human","created_at":"2024-05-01T09:00:00Z","text":"Which hall?"},
+          {"uuid":"b","sender":"assistant","created_at":"2024-05-01T09:01:00Z","content":[{"type":"text","text":"The east hall."}]}]},
+         {"uuid":"k2","name":"Catering","project_uuid":"p1","chat_messages":[{"uuid":"c","sender":"human","text":"Menu?"}]}]
+        """;
+
+    private const string ClaudeProjects = """[{"uuid":"p1","name":"Event"}]""";
+
     private static FenviTiaProject NewProject(FenviTiaRegistryService registry, string name, string? source = null) =>
         registry.CreateProject(new ProjectCreateRequest { Name = name, SourceFolder = source ?? "", OutputRootFolder = registry.AppDataFolder + "-out", AllowIndividualAssetsOnly = source is null }, false);
 
@@ -117,21 +132,9 @@ public sealed class McpAndImportTests : IDisposable
     [Fact]
     public async Task ChatGptAndClaudeExportsImportAsOneTranscriptAChat()
     {
-        const string chatGpt = """
-            [{"id":"c1","title":"Budget","update_time":1700000100,"current_node":"n2","mapping":{
-              "n0":{"id":"n0","children":["n1"]},
-              "n1":{"id":"n1","parent":"n0","children":["n2"],"message":{"id":"m1","author":{"role":"user"},"create_time":1700000000,"content":{"content_type":"text","parts":["What is the budget?"]}}},
-              "n2":{"id":"n2","parent":"n1","children":[],"message":{"id":"m2","author":{"role":"assistant"},"create_time":1700000050,"content":{"content_type":"text","parts":["Forty thousand."]}}}}}]
-            """;
-        const string claude = """
-            [{"uuid":"k1","name":"Venue","updated_at":"2024-05-01T10:00:00Z","chat_messages":[
-              {"uuid":"a","sender":"human","created_at":"2024-05-01T09:00:00Z","text":"Which hall?"},
-              {"uuid":"b","sender":"assistant","created_at":"2024-05-01T09:01:00Z","content":[{"type":"text","text":"The east hall."}]}]},
-             {"uuid":"k2","name":"Catering","chat_messages":[{"uuid":"c","sender":"human","text":"Menu?"}]}]
-            """;
         var service = new ChatArchiveImportService();
-        var gpt = await service.ReadExportAsync(WriteZip("chatgpt.zip", ("export/conversations.json", chatGpt)));
-        var cl = await service.ReadExportAsync(WriteZip("claude.zip", ("conversations.json", claude)));
+        var gpt = await service.ReadExportAsync(WriteZip("chatgpt.zip", ("export/conversations.json", ChatGptExport)));
+        var cl = await service.ReadExportAsync(WriteZip("claude.zip", ("conversations.json", ClaudeExport), ("projects.json", ClaudeProjects)));
         Assert.Equal("ChatGPT", gpt.Provider);
         Assert.Equal(["What is the budget?", "Forty thousand."], gpt.Conversations.Single().Messages.Select(m => m.Text));
         Assert.Equal("Claude", cl.Provider);
@@ -151,5 +154,54 @@ public sealed class McpAndImportTests : IDisposable
 
         var empty = await Assert.ThrowsAsync<InvalidDataException>(() => service.ReadExportAsync(WriteZip("empty.zip", ("projects.json", "[]"))));
         Assert.Equal("The ZIP must contain exactly one conversations.json file from ChatGPT or Claude.", empty.Message);
+    }
+
+    [Fact]
+    public async Task ExportProjectsImportAsNewProjectsOfTranscripts()
+    {
+        var reader = new ChatArchiveImportService();
+        var chats = (await reader.ReadExportAsync(WriteZip("gpt.zip", ("conversations.json", ChatGptExport)))).Conversations
+            .Concat((await reader.ReadExportAsync(WriteZip("claude.zip", ("conversations.json", ClaudeExport), ("projects.json", ClaudeProjects)))).Conversations);
+        var sources = ChatProjectImportService.GroupProjects(chats);
+        Assert.Equal(["ChatGPT:g-p-gala Gala 1", "Claude:p1 Event 2"], sources.Select(p => p.Key + " " + p.Name + " " + p.Conversations.Count));
+
+        var registry = new FenviTiaRegistryService(Path.Combine(_root, "appdata"));
+        var service = new ChatProjectImportService(registry, Path.Combine(_root, "leases"));
+        var output = Directory.CreateDirectory(Path.Combine(_root, "projects")).FullName;
+        var outcomes = await service.ImportAsync(sources.Select(p => new ChatProjectImportRequest { Source = p, NewProjectName = p.Name }).ToArray(), output);
+
+        Assert.All(outcomes, o => Assert.True(o.Succeeded, o.Error));
+        Assert.Equal([1, 2], outcomes.Select(o => Directory.GetFiles(o.Import!.TranscriptFolder, "*.md").Length));
+        Assert.Equal(["Event", "Gala"], registry.ListProjects().Select(p => p.Name).Order());
+        Assert.Equal(2, service.GetSavedDestinations().Count);
+    }
+
+    [Fact]
+    public async Task InventoryListsAProjectsFilesAndALivingExportFollowsChanges()
+    {
+        var source = Directory.CreateDirectory(Path.Combine(_root, "source")).FullName;
+        foreach (var name in new[] { "a.txt", "b.md", "c.csv" }) File.WriteAllText(Path.Combine(source, name), name);
+        var registry = new FenviTiaRegistryService(Path.Combine(_root, "appdata"));
+        var project = NewProject(registry, "Inventory", source);
+        var service = new InventoryExportService(registry);
+
+        var csv = Path.Combine(_root, "inventory.csv");
+        service.ExportCsv(service.CaptureProject(project), csv);
+        var lines = File.ReadAllLines(csv);
+        Assert.StartsWith("\"schema_version\",\"captured_utc\",\"row_kind\",\"project_id\"", lines[0].TrimStart('\uFEFF'));
+        Assert.Equal(4, lines.Length);
+        Assert.All(lines.Skip(1), line => Assert.Contains("\"Unindexed file\"", line));
+        Assert.Contains(lines, line => line.Contains("\"b.md\""));
+
+        using var runner = new LivingInventoryExportRunner(registry);
+        var living = Path.Combine(_root, "living.csv");
+        runner.ConfigureTarget(project.ProjectId, living, true);
+        await runner.RefreshAsync(force: true);
+        Assert.Equal(4, File.ReadAllLines(living).Length);
+        File.WriteAllText(Path.Combine(source, "d.txt"), "d");
+        runner.NotifyChanged();
+        await runner.RefreshAsync(force: true);
+        Assert.Contains(File.ReadAllLines(living), line => line.Contains("\"d.txt\""));
+        Assert.Equal("", runner.GetTargetForScope(project.ProjectId)!.LastError);
     }
 }
