@@ -29,7 +29,7 @@ namespace FileToolsLocal.Mac
             // with an empty list.
             sharing.AllowedDeviceIds = sharing.Enabled && sharing.AllowReadOnlyAccess
                 ? settings.TrustedDevices
-                    .Where(x => x.KeyAlgorithm == LanKeyAlgorithm.PinnedEd25519 && !x.PairingCommitPending && !x.ProjectAccessPending)
+                    .Where(x => x.KeyAlgorithm == LanKeyAlgorithm.RsaX509PssSha256 && !x.PairingCommitPending && !x.ProjectAccessPending)
                     .Select(x => x.DeviceId)
                     .Distinct(StringComparer.Ordinal)
                     .ToList()
@@ -75,7 +75,7 @@ namespace FileToolsLocal.Mac
         {
             // Companion relay devices may submit but never get read access to a project, so no
             // project is changed for them.
-            if (request.KeyAlgorithm == LanKeyAlgorithm.CompanionRelayEd25519)
+            if (request.KeyAlgorithm == LanKeyAlgorithm.P256EcdsaSha256)
             {
                 store.Audit("companion_paired_submission_only", true, request.DeviceId, "", "no project read grants created");
                 return;

@@ -198,7 +198,7 @@ public sealed class LanSharingCoordinator : IDisposable
     private Task<LanPairingDecision> ApprovePairingAsync(LanPairingRequest request)
         => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            var companion = request.KeyAlgorithm == LanKeyAlgorithm.P256;
+            var companion = request.KeyAlgorithm == LanKeyAlgorithm.P256EcdsaSha256;
             if (!companion && !request.IsProjectInvitation)
                 return await ShowComputerPairingApprovalAsync(request);
             var projectName = PendingProjectName(request.InvitationProjectId);
@@ -216,7 +216,7 @@ public sealed class LanSharingCoordinator : IDisposable
                 "Allow",
                 "Deny"))
             {
-                return new LanPairingDecision { Approved = false };
+                return new LanPairingDecision { Approve = false };
             }
 
             var trust = await ShowApprovalAsync(
@@ -226,10 +226,10 @@ public sealed class LanSharingCoordinator : IDisposable
                 "Approve Every Session");
             return new LanPairingDecision
             {
-                Approved = true,
+                Approve = true,
                 ApprovalMode = trust
-                    ? LanApprovalMode.TrustUntilRevoked
-                    : LanApprovalMode.EveryConnection
+                    ? LanApprovalMode.TrustedUntilRevoked
+                    : LanApprovalMode.EverySession
             };
         });
 
@@ -340,15 +340,15 @@ public sealed class LanSharingCoordinator : IDisposable
         {
             completion.TrySetResult(new LanPairingDecision
             {
-                Approved = true,
-                ApprovalMode = LanApprovalMode.TrustUntilRevoked,
+                Approve = true,
+                ApprovalMode = LanApprovalMode.TrustedUntilRevoked,
                 DeviceAccessGrant = new DeviceAccessGrant { Enabled = false }
             });
             dialog.Close();
         };
         cancel.Click += (_, _) => dialog.Close();
         dialog.Closed += (_, _) =>
-            completion.TrySetResult(new LanPairingDecision { Approved = false });
+            completion.TrySetResult(new LanPairingDecision { Approve = false });
         dialog.Content = new Avalonia.Controls.StackPanel
         {
             Margin = new Avalonia.Thickness(24),

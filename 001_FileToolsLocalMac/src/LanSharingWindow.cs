@@ -59,7 +59,7 @@ public sealed class LanSharingWindow : Window
         stack.Children.Add(Section("1  Choose what to share", _projectName, Label("What should the other person be able to do?"), _shareLevel, PermissionHelp(), Row(PrimaryButton("Save Access", async (_,_) => await SaveSimpleSharingAsync()), Button("Make Private", async (_,_) => await MakePrivateAsync()), Button("Reload Project", (_,_) => LoadProject())), _shareSummary));
         // Lists only paired RSA-PSS devices that have finished and are not tied to an invitation.
         // These are the devices whose access goes through device grants.
-        var pairedComputers = _coordinator.Store.Load().TrustedDevices.Where(d => !d.ProjectAccessPending && d.KeyAlgorithm == LanKeyAlgorithm.RsaPss && string.IsNullOrEmpty(d.InvitationProjectId)).OrderBy(d=>d.DeviceName).ToArray();
+        var pairedComputers = _coordinator.Store.Load().TrustedDevices.Where(d => !d.ProjectAccessPending && d.KeyAlgorithm == LanKeyAlgorithm.RsaX509PssSha256 && string.IsNullOrEmpty(d.InvitationProjectId)).OrderBy(d=>d.DeviceName).ToArray();
         if (pairedComputers.Length > 0)
         {
             // The first computer is selected in advance only when it is the only choice.
@@ -154,7 +154,7 @@ public sealed class LanSharingWindow : Window
         // the project is enabled. When the project is restricted, the device must also be in the
         // allow-list. For a finished non-invitation pairing that has a device grant, the grant's
         // authorization result replaces that check.
-        _trustedBacking=settings.TrustedDevices.OrderBy(x=>x.DeviceName).ToList(); _trustedDevices.ItemsSource=_trustedBacking.Select(x=>{ bool canOpen=x.KeyAlgorithm==LanKeyAlgorithm.RsaPss && !x.PairingCommitPending && !x.ProjectAccessPending && (project?.LanSharing?.Enabled??false) && (!restricted || allowed.Contains(x.DeviceId)); if(!x.PairingCommitPending && !x.ProjectAccessPending && project is not null && x.KeyAlgorithm==LanKeyAlgorithm.RsaPss && string.IsNullOrEmpty(x.InvitationProjectId) && _coordinator.DevicePolicies.GetGrant(x.DeviceId) is not null) canOpen=_coordinator.DevicePolicies.Authorize(x.DeviceId,new LanSharedProject{ProjectId=project.ProjectId,IsLocallyOwned=DeviceJobRuntime.IsLocallyOwned(project)},DeviceAccessCapability.DataAccess,null).Allowed; string lastSeen=x.LastConnectedUtc.HasValue?" • Last connected "+FriendlyTime(x.LastConnectedUtc.Value):" • Not connected yet"; return x.DeviceName+"\n"+(canOpen?"Can open this project":"No access to this project")+lastSeen; }).ToList();
+        _trustedBacking=settings.TrustedDevices.OrderBy(x=>x.DeviceName).ToList(); _trustedDevices.ItemsSource=_trustedBacking.Select(x=>{ bool canOpen=x.KeyAlgorithm==LanKeyAlgorithm.RsaX509PssSha256 && !x.PairingCommitPending && !x.ProjectAccessPending && (project?.LanSharing?.Enabled??false) && (!restricted || allowed.Contains(x.DeviceId)); if(!x.PairingCommitPending && !x.ProjectAccessPending && project is not null && x.KeyAlgorithm==LanKeyAlgorithm.RsaX509PssSha256 && string.IsNullOrEmpty(x.InvitationProjectId) && _coordinator.DevicePolicies.GetGrant(x.DeviceId) is not null) canOpen=_coordinator.DevicePolicies.Authorize(x.DeviceId,new LanSharedProject{ProjectId=project.ProjectId,IsLocallyOwned=DeviceJobRuntime.IsLocallyOwned(project)},DeviceAccessCapability.DataAccess,null).Allowed; string lastSeen=x.LastConnectedUtc.HasValue?" • Last connected "+FriendlyTime(x.LastConnectedUtc.Value):" • Not connected yet"; return x.DeviceName+"\n"+(canOpen?"Can open this project":"No access to this project")+lastSeen; }).ToList();
         // Keeps the receive-peer selection across reloads by matching the device id. An explicit
         // id passed in takes priority. If that peer is gone, the first peer is selected; with no
         // peers the selection is left as it is.
@@ -163,7 +163,7 @@ public sealed class LanSharingWindow : Window
     private async Task GrantProjectAccessAsync(){
         // Companion (Ed25519) devices never receive read access. Paired RSA-PSS devices go through
         // their device grant first; only other devices fall through to the project allow-list.
-        try{var device=SelectedTrustedDevice();if(device.PairingCommitPending)throw new InvalidOperationException("Wait for pairing to finish before changing project access.");if(device.KeyAlgorithm==LanKeyAlgorithm.Ed25519Companion)throw new InvalidOperationException("Companion devices can only submit documents to your inbox. They cannot receive project read access.");var project=RequireProject();if(await UpdatePairedProjectScopeAsync(device,project,true))return;if(project.LanSharing is null)project.LanSharing=new();if(!project.LanSharing.Enabled)ApplyShareLevel(project,Math.Max(1,_shareLevel.SelectedIndex));LanSharingAccessPolicy.RestrictToExistingAudience(project.LanSharing,_coordinator.Store.Load());if(!project.LanSharing.AllowedDeviceIds.Contains(device.DeviceId,StringComparer.Ordinal))project.LanSharing.AllowedDeviceIds.Add(device.DeviceId);_registry.SaveProject(project);_coordinator.Store.Audit("project_access_granted",true,device.DeviceId,project.ProjectId,"granted from access screen");_accessStatus.Text=device.DeviceName+" can now open “"+project.Name+"”.";RefreshDevices();}catch(Exception ex){_accessStatus.Text=ex.Message;}
+        try{var device=SelectedTrustedDevice();if(device.PairingCommitPending)throw new InvalidOperationException("Wait for pairing to finish before changing project access.");if(device.KeyAlgorithm==LanKeyAlgorithm.P256EcdsaSha256)throw new InvalidOperationException("Companion devices can only submit documents to your inbox. They cannot receive project read access.");var project=RequireProject();if(await UpdatePairedProjectScopeAsync(device,project,true))return;if(project.LanSharing is null)project.LanSharing=new();if(!project.LanSharing.Enabled)ApplyShareLevel(project,Math.Max(1,_shareLevel.SelectedIndex));LanSharingAccessPolicy.RestrictToExistingAudience(project.LanSharing,_coordinator.Store.Load());if(!project.LanSharing.AllowedDeviceIds.Contains(device.DeviceId,StringComparer.Ordinal))project.LanSharing.AllowedDeviceIds.Add(device.DeviceId);_registry.SaveProject(project);_coordinator.Store.Audit("project_access_granted",true,device.DeviceId,project.ProjectId,"granted from access screen");_accessStatus.Text=device.DeviceName+" can now open “"+project.Name+"”.";RefreshDevices();}catch(Exception ex){_accessStatus.Text=ex.Message;}
         // Does nothing; the method already ends here.
         await System.Threading.Tasks.Task.CompletedTask;
     }
@@ -177,7 +177,7 @@ public sealed class LanSharingWindow : Window
         // Returns false for devices outside the per-device grant model: non-RSA-PSS devices, or
         // devices paired through a project invitation. The caller then falls back to the project's
         // AllowedDeviceIds list.
-        if(device.KeyAlgorithm!=LanKeyAlgorithm.RsaPss||!string.IsNullOrEmpty(device.InvitationProjectId))return false;
+        if(device.KeyAlgorithm!=LanKeyAlgorithm.RsaX509PssSha256||!string.IsNullOrEmpty(device.InvitationProjectId))return false;
         if(device.ProjectAccessPending)throw new InvalidOperationException("Secure pairing is still finishing. Access stays blocked until it completes.");
         if(!DeviceJobRuntime.IsLocallyOwned(project))throw new InvalidOperationException("Only the original owner can grant access to this project.");
         var existing=_coordinator.DevicePolicies.GetGrant(device.DeviceId);
@@ -244,7 +244,7 @@ public sealed class LanSharingWindow : Window
             // The device is looked up again inside the store update. A device that was removed or
             // is still pairing in the meantime is rejected instead of being given a new approval
             // mode.
-            _coordinator.Store.Update(settings=>{device=settings.TrustedDevices.FirstOrDefault(x=>x.DeviceId==selected.DeviceId);if(device is null||device.PairingCommitPending)throw new InvalidOperationException("That device is not fully connected.");device.ApprovalMode=_approvalMode.SelectedIndex==1?LanApprovalMode.AskEveryConnection:LanApprovalMode.StayConnected;});
+            _coordinator.Store.Update(settings=>{device=settings.TrustedDevices.FirstOrDefault(x=>x.DeviceId==selected.DeviceId);if(device is null||device.PairingCommitPending)throw new InvalidOperationException("That device is not fully connected.");device.ApprovalMode=_approvalMode.SelectedIndex==1?LanApprovalMode.EverySession:LanApprovalMode.TrustedUntilRevoked;});
             _accessStatus.Text=device!.DeviceName+(_approvalMode.SelectedIndex==1?" will ask for approval on every connection.":" will stay connected until you disconnect it.");RefreshDevices();
         }catch(Exception ex){_accessStatus.Text=ex.Message;}
     }

@@ -263,15 +263,13 @@ public sealed partial class ProjectHubWindow : Window
                 return;
             }
 
-            // forceReprocess makes already-processed files go through OCR again. Publishing is
-            // left off, so this run only prepares files.
+            // PrepareSpecificFilesAsync always prepares the named files again and never
+            // publishes, so this run only prepares files.
             var manifest = await _workflow.PrepareSpecificFilesAsync(
                 project,
                 suggested.Select(state => state.SourcePath).ToList(),
                 progress,
-                token,
-                forceReprocess: true,
-                publishAfterwards: false);
+                token);
 
             var summary = "Prepared " + manifest.Files.Count(file => file.Status == "Processed").ToString(CultureInfo.InvariantCulture) + " OCR-suggested file(s). Reports: " + project.LastRun.LastReportFolder;
             AppendLog(summary);

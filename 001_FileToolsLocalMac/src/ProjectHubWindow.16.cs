@@ -360,7 +360,7 @@ public sealed partial class ProjectHubWindow : Window
                 server,
                 backupFolder,
                 token,
-                progressSources: McpStdioProbe.LocalProjectTools);
+                requiredTools: McpStdioProbe.LocalProjectTools);
             // Changed is false when the config already matched. The record is still stamped and
             // ChatGPT is still restarted.
             var changed = result.Changed;
@@ -501,7 +501,7 @@ public sealed partial class ProjectHubWindow : Window
             var probe = await McpStdioProbe.CheckAsync(
                 server,
                 token,
-                progressSources: McpStdioProbe.LocalProjectTools);
+                requiredTools: McpStdioProbe.LocalProjectTools);
             if (!probe.Success)
             {
                 var failure = displayName + " was not changed because the packaged local MCP server failed its health check." +

@@ -248,7 +248,7 @@ public sealed partial class ProjectHubWindow : Window
                         }
                     };
                     rows.Children.Add(Section(
-                        (job.Kind == DeviceJobKind.PrepareAssets ? "Prepare assets" : "Update search") +
+                        (job.Kind == DeviceJobKind.PrepareProject ? "Prepare assets" : "Update search") +
                         " · " + job.State,
                         InfoText(
                             $"Project {job.ProjectId} · Job {job.JobId}\nRequested {job.CreatedUtc.ToLocalTime():g}"),

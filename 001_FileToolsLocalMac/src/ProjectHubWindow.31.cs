@@ -81,7 +81,7 @@ public sealed partial class ProjectHubWindow : Window
                     var cancel=Button("Cancel",async delegate{try{await host.FleetCoordinator.CancelAsync(job.JobId);await RefreshAsync();}catch(Exception exception){status.Text="Could not cancel job: "+exception.Message;}});
                     // Cancel is offered only for jobs still in progress; finished or failed jobs
                     // keep a hidden button.
-                    cancel.IsVisible=job.State is FleetJobState.Queued or FleetJobState.Offered or FleetJobState.Accepted or FleetJobState.Receiving or FleetJobState.Processing;
+                    cancel.IsVisible=job.State is FleetJobState.Queued or FleetJobState.Sending or FleetJobState.Processing or FleetJobState.Returning or FleetJobState.Checking;
                     // Byte progress is shown only when the total is known, so a zero total yields
                     // no "0/0" text.
                     queue.Children.Add(Section(job.FileName+" · "+job.State,InfoText(job.Message+(job.TotalBytes>0?$" · {job.ProgressBytes}/{job.TotalBytes} bytes":"")),cancel));
@@ -156,7 +156,7 @@ public sealed partial class ProjectHubWindow : Window
                 {
                     // Leaving clears the role, resources, coordinator and approved workers in one
                     // update; pairing data is not touched here.
-                    host.FleetSettings.Update(s=>{s.Role=FleetRole.Off;s.ResourcesEnabled=false;s.CoordinatorDeviceId="";s.ApprovedWorkerIds.Clear();});
+                    host.FleetSettings.Update(s=>{s.Role=FleetRole.Standalone;s.ResourcesEnabled=false;s.CoordinatorDeviceId="";s.ApprovedWorkerIds.Clear();});
                     hub.RenderRoute();
                 } catch(Exception exception)
                 {

@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using FileToolsLocal.Core;
-using FileToolsLocal.Core.Connectors;
 
 namespace FileToolsLocal.Mac;
 

@@ -35,7 +35,7 @@ internal void RefreshDevices()
                     // notice; no access editor is built for them.
                     if(d.ProjectAccessPending)
                         devices.Children.Add(Section(d.DeviceName, InfoText("Finishing secure pairing… Library access stays blocked until the approval is saved. If this does not finish, create a new invitation and pair again.")));
-                    else if(d.KeyAlgorithm!=LanKeyAlgorithm.None || !String.IsNullOrEmpty(d.InvitationProjectId))
+                    else if(d.KeyAlgorithm!=LanKeyAlgorithm.RsaX509PssSha256 || !String.IsNullOrEmpty(d.InvitationProjectId))
                         devices.Children.Add(Section(d.DeviceName, InfoText("Restricted project or Companion connection. Its existing access stays restricted. Use Pair a computer below for library access.")));
                     else {
                 DeviceAccessGrant saved=host.DevicePolicies.GetGrant(d.DeviceId);
@@ -105,7 +105,7 @@ internal void RefreshDevices()
                                                     // The third argument is true when the device came
                                                     // from a project invitation or the current
                                                     // invitation asks for every project ("*").
-                                                    host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.CurrentInvitation?.RequestedProjectId=="*",all.IsChecked==true,proposed,process.IsChecked==true,data.IsChecked==true,memoryRead.IsChecked==true,memoryContribute.IsChecked==true);
+                                                    host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.Store.Load().PendingInvitationProjectId=="*",all.IsChecked==true,proposed,process.IsChecked==true,data.IsChecked==true,memoryRead.IsChecked==true,memoryContribute.IsChecked==true);
                                                     // A save rebuilds the whole list, which replaces
                                                     // these controls with fresh ones read from the
                                                     // stored state.
@@ -115,9 +115,9 @@ internal void RefreshDevices()
                                                 }
                                             });
                                         }
-                                        else{host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.CurrentInvitation?.RequestedProjectId=="*",all.IsChecked==true,proposed,process.IsChecked==true,data.IsChecked==true,memoryRead.IsChecked==true,memoryContribute.IsChecked==true);
+                                        else{host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.Store.Load().PendingInvitationProjectId=="*",all.IsChecked==true,proposed,process.IsChecked==true,data.IsChecked==true,memoryRead.IsChecked==true,memoryContribute.IsChecked==true);
                                     rowFeedback.Text="This device's access was saved. Existing connections are signed out. Active work, if any, stops at its next step.";RefreshDevices();}
-                    }catch(Exception ex){rowFeedback.Text="This device's access needs attention: "+ex.Message;}}),Button("Turn off all access",(s,e)=>{try{epk.ouy(BillboardMessage,BillboardTitle,"I Read This and Understand","Turn off all access for this computer:\n• No projects\n• Library off\n• Processing off\n• Shared memory read off\n• Shared memory add off",(_,_)=>{host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.CurrentInvitation?.RequestedProjectId=="*",false,Array.Empty<string>(),false,false,false,false);rowFeedback.Text="This device's access was saved. Existing connections are signed out. Active work, if any, stops at its next step.";RefreshDevices();});}catch(Exception ex){rowFeedback.Text="Could not turn access off: "+ex.Message;}})));
+                    }catch(Exception ex){rowFeedback.Text="This device's access needs attention: "+ex.Message;}}),Button("Turn off all access",(s,e)=>{try{epk.ouy(BillboardMessage,BillboardTitle,"I Read This and Understand","Turn off all access for this computer:\n• No projects\n• Library off\n• Processing off\n• Shared memory read off\n• Shared memory add off",(_,_)=>{host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.Store.Load().PendingInvitationProjectId=="*",false,Array.Empty<string>(),false,false,false,false);rowFeedback.Text="This device's access was saved. Existing connections are signed out. Active work, if any, stops at its next step.";RefreshDevices();});}catch(Exception ex){rowFeedback.Text="Could not turn access off: "+ex.Message;}})));
                 stack.Children.Add(rowFeedback);
                 var sectionChildren=new List<Control>{summary};
                 if(s.KnownPeers.Any(p=>p.DeviceId==d.DeviceId))sectionChildren.Add(Button("Browse shared projects",(ss,ev)=>BrowseSharedProjects(d.DeviceId)));
