@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using FileToolsLocal.Core;
+using static FileToolsLocal.Core.FenviTiaWorkflowService;
 
 namespace FileToolsLocal.Mac;
 
@@ -331,6 +332,111 @@ public sealed partial class ProjectHubWindow : Window
                     Button("Done", (_, _) => dialog.Close())
                 }
             });
+            const int pageSize = 25;
+            // Loads the inbox again and draws the current filter, search and page; a message, when
+            // given, replaces the status line.
+            async Task LoadAsync(string? message)
+            {
+                if (busy) return;
+                inbox = await Task.Run(() => _workflow.GetProtectionReviewInbox(project), stopping.Token);
+                selected.IntersectWith(inbox.Groups.Select(g => g.Id));
+                var unresolved = inbox.Groups.Count(g => g.NeedsReview && !g.IsReviewed);
+                summary.Text = $"{ProtectionReviewCount(unresolved, "group", "groups")} {(unresolved == 1 ? "needs" : "need")} your decision · {ProtectionReviewCount(inbox.Groups.Sum(g => g.OccurrenceCount), "occurrence", "occurrences")}";
+                var query = search.Text?.Trim() ?? "";
+                // The numbers follow the filter items: 0 Needs your decision, 1 All findings,
+                // 2 Protected findings, 3 Kept visible.
+                var groups = inbox.Groups.Where(g => filter.SelectedIndex switch
+                    {
+                        0 => g.NeedsReview && !g.IsReviewed,
+                        2 => !g.IsKeptVisible && (!g.NeedsReview || g.IsReviewed),
+                        3 => g.IsKeptVisible,
+                        _ => true
+                    }
+                    && (query.Length == 0 || (g.Preview + " " + ProtectionReviewCategory(g.Category) + " " + g.Context).Contains(query, StringComparison.OrdinalIgnoreCase)))
+                    .ToArray();
+                page = Math.Clamp(page, 0, Math.Max(0, (groups.Length - 1) / pageSize));
+                cards.Children.Clear();
+                if (groups.Length == 0) cards.Children.Add(InfoText("No findings match this view."));
+                foreach (var group in groups.Skip(page * pageSize).Take(pageSize))
+                {
+                    var check = new CheckBox { Content = "Select this group", IsChecked = selected.Contains(group.Id) };
+                    check.IsCheckedChanged += (_, _) => { if (check.IsChecked == true) selected.Add(group.Id); else selected.Remove(group.Id); selectionStatus.Text = ProtectionReviewCount(selected.Count, "group", "groups") + " selected"; };
+                    var preview = Button("Preview locally", async (_, _) =>
+                    {
+                        if (inbox is null || busy) return;
+                        try
+                        {
+                            var artifact = await Task.Run(() => _workflow.GetProtectionReviewPreview(project, group.Id, inbox.Revision), stopping.Token);
+                            original.Text = artifact.RawText;
+                            protectedText.Text = artifact.RedactedText;
+                            previewTitle.Text = ProtectionReviewCategory(group.Category) + " · " + System.IO.Path.GetFileName(group.SourcePath);
+                        }
+                        catch (OperationCanceledException) { }
+                        catch (Exception ex) { status.Text = "Preview unavailable: " + ex.Message; }
+                    });
+                    var state = group.HasMixedDecisions ? "Mixed decisions" : group.IsKeptVisible ? "Kept visible" : group.NeedsReview && !group.IsReviewed ? "Needs your decision" : "Protected";
+                    cards.Children.Add(Section(ProtectionReviewCategory(group.Category) + " · " + state, InfoText(group.Preview), InfoText($"{ProtectionReviewCount(group.OccurrenceCount, "occurrence", "occurrences")} in {ProtectionReviewCount(group.DocumentCount, "document", "documents")}"), InfoText("Context: " + group.Context), check, preview));
+                }
+                pagination.Children.Clear();
+                var previous = Button("Previous", async (_, _) => { page--; await LoadAsync(null); });
+                previous.IsEnabled = page > 0;
+                var next = Button("Next", async (_, _) => { page++; await LoadAsync(null); });
+                next.IsEnabled = (page + 1) * pageSize < groups.Length;
+                pagination.Children.Add(previous);
+                pagination.Children.Add(InfoText($"Page {page + 1} of {Math.Max(1, (groups.Length + pageSize - 1) / pageSize)}"));
+                pagination.Children.Add(next);
+                selectionStatus.Text = ProtectionReviewCount(selected.Count, "group", "groups") + " selected";
+                historyPanel.Children.Clear();
+                foreach (var entry in inbox.History)
+                {
+                    var undo = Button("Undo decision", async (_, _) => await RunAsync(() => _workflow.UndoProtectionReviewAsync(project, inbox.Revision, entry.Id, stopping.Token), "Decision undone."));
+                    undo.IsEnabled = entry.CanUndo;
+                    historyPanel.Children.Add(new StackPanel { Spacing = 4, Children = { InfoText($"{entry.AtUtc.ToLocalTime():g} · {entry.Description}"), undo } });
+                }
+                status.Text = message ?? "Review stays on this computer. Possible matches remain protected while you decide.";
+            }
+            // One save at a time; the review is loaded again afterwards so it shows the new revision.
+            async Task RunAsync(Func<Task> operation, string success)
+            {
+                if (busy || inbox is null) return;
+                busy = true;
+                interaction.IsEnabled = false;
+                status.Text = "Saving your protection decision…";
+                try
+                {
+                    await Task.Run(operation, stopping.Token);
+                    _indexCoordinator.RefreshProjects();
+                    busy = false;
+                    await LoadAsync(success);
+                }
+                catch (OperationCanceledException) { }
+                catch (Exception ex) { status.Text = "This decision could not be saved: " + ex.Message; }
+                finally { busy = false; interaction.IsEnabled = true; }
+            }
+            Task ApplyAsync(Func<string, ProtectionReviewDecisionRequest> request)
+            {
+                if (inbox is null || selected.Count == 0) { status.Text = "Select one or more finding groups first."; return Task.CompletedTask; }
+                var requests = selected.Select(request).ToArray();
+                var revision = inbox.Revision;
+                return RunAsync(async () =>
+                {
+                    foreach (var decision in requests.GroupBy(r => r.Decision))
+                        await _workflow.ApplyProtectionReviewAsync(project, revision, decision.Select(r => r.GroupId).ToArray(), decision.Key switch
+                        {
+                            "redact" => ProtectionReviewDecision.Protect,
+                            "keep" => ProtectionReviewDecision.KeepVisible,
+                            _ => ProtectionReviewDecision.DecideLater
+                        }, stopping.Token);
+                }, "Your decision was saved. Updated AI content is queued.");
+            }
+            async Task AddManualRuleAsync()
+            {
+                var value = manualText.Text?.Trim() ?? "";
+                if (value.Length == 0) { status.Text = "Enter the exact text you want protected first."; return; }
+                await RunAsync(() => _workflow.AddProtectedTextAsync(project, value, stopping.Token), "Your exact-text protection rule was saved for this project.");
+                manualText.Text = "";
+            }
+
             // The modal window is shown before the first load without waiting, so the user sees
             // the loading message while findings are fetched. Awaiting it later keeps the token
             // alive until the window closes.
@@ -342,4 +448,7 @@ public sealed partial class ProjectHubWindow : Window
         }
         finally { stopping.Dispose(); }
     }
+
+    /// <summary>One decision of the protection review: the finding group and "redact", "keep" or "unreviewed".</summary>
+    private sealed record ProtectionReviewDecisionRequest(string GroupId, string Decision);
 }
