@@ -30,36 +30,37 @@ public sealed partial class ProjectHubWindow
         save.Click += async (_, _) => await SafeClickAsync(feedback, "Could not check original files; retention remains unchanged", async () =>
         {
             feedback.Text = delete.IsChecked == true ? "Checking existing project assets..." : "Saving retention policy...";
-            var result = await Task.Run(() => service.SavePolicyAndInspect(project.RootPath, delete.IsChecked == true), stopping.Token);
-            if (result.Project is not null)
-            {
-                _currentProject = result.Project;
-                _statusText.Text = "Project retention settings saved";
-                RenderRoute();
-                remove.IsEnabled = false;
-            }
+            project = await service.SavePolicyAsync(project, delete.IsChecked == true, stopping.Token);
+            _currentProject = project;
+            _statusText.Text = "Project retention settings saved";
+            RenderRoute();
+            remove.IsEnabled = false;
+            // Existing assets are checked only when deletions may now remove project content.
+            var found = delete.IsChecked == true ? await Task.Run(() => service.Preview(project), stopping.Token) : new System.Collections.Generic.List<ExternalDeletionCandidate>();
             candidates.Children.Clear(); choices.Clear();
-            if (result.Candidates.Count == 0) { feedback.Text = result.Message; return; }
-            feedback.Text = "Choose only copies the operating system has confirmed as deleted. Unchecked or missing-path candidates are retained.";
-            foreach (var candidate in result.Candidates)
+            if (found.Count == 0) { feedback.Text = delete.IsChecked == true ? "Retention policy saved. No missing originals to review." : "Retention policy saved. Missing or moved originals keep their project content."; return; }
+            feedback.Text = "Choose only copies whose originals you have confirmed as deleted. Unchecked or missing-path candidates are retained.";
+            foreach (var candidate in found)
             {
-                var check = new CheckBox { Content = Path.GetFileName(candidate.RelativePath), IsChecked = candidate.State == ExternalDeletionState.ConfirmedDeleted };
+                // A missing original is not proof of deletion, so nothing starts selected.
+                var check = new CheckBox { Content = candidate.Name, IsChecked = false };
                 ToolTip.SetTip(check, "Remove only that project copy. Any copy the application produced in a project output folder is never selected.");
                 choices.Add((candidate, check));
-                candidates.Children.Add(new Border { Padding = new Avalonia.Thickness(10), CornerRadius = new Avalonia.CornerRadius(8), BorderThickness = new Avalonia.Thickness(1), BorderBrush = Brush("Border"), Child = new StackPanel { Spacing = 5, Children = { check, InfoText($"{candidate.Reason} Never inspected for \"{candidate.OriginalPath}\".") } } });
+                candidates.Children.Add(new Border { Padding = new Avalonia.Thickness(10), CornerRadius = new Avalonia.CornerRadius(8), BorderThickness = new Avalonia.Thickness(1), BorderBrush = Brush("Border"), Child = new StackPanel { Spacing = 5, Children = { check, InfoText((string.IsNullOrWhiteSpace(candidate.SuggestedSourcePath) ? "Original missing." : "Possibly moved to \"" + candidate.SuggestedSourcePath + "\".") + $" Never inspected for \"{candidate.SourcePath}\".") } } });
             }
             remove.IsEnabled = true;
         }, window);
         remove.Click += async (_, _) => await SafeClickAsync(feedback, "Could not remove the selected files", async () =>
         {
-            var selected = choices.Where(item => item.Check.IsChecked == true).Select(item => item.Candidate.RelativePath).ToArray();
+            var selected = choices.Where(item => item.Check.IsChecked == true).Select(item => item.Candidate).ToArray();
             if (selected.Length == 0) { feedback.Text = "No original files were selected."; return; }
             var confirm = await ConfirmAsync("Remove selected copies from this project?", $"The application will not open, touch, move, or delete {selected.Length} external original file(s). This removes only their project copies.");
             if (!confirm) { feedback.Text = "Nothing was removed."; return; }
             feedback.Text = "Removing only the selected copies...";
-            var result = await Task.Run(() => service.RemoveConfirmedCopies(project.RootPath, delete.IsChecked == true, selected), stopping.Token);
-            if (result.Project is not null) { _currentProject = result.Project; _statusText.Text = "Selected project copies removed"; RenderRoute(); }
-            feedback.Text = result.Message;
+            var result = await Task.Run(() => service.ApplyAsync(project, selected, stopping.Token), stopping.Token);
+            if (result.OperationId is not null) { project = _registry.LoadProject(_registry.GetProjectFilePath(project)); _currentProject = project; _statusText.Text = "Selected project copies removed"; RenderRoute(); }
+            var kept = result.Outcomes.Where(outcome => !string.IsNullOrEmpty(outcome.Error)).ToArray();
+            feedback.Text = $"Removed {result.Outcomes.Count - kept.Length} project copy(ies)." + (kept.Length == 0 ? "" : " Kept: " + string.Join("; ", kept.Select(outcome => Path.GetFileName(outcome.SourcePath) + " — " + outcome.Error)));
             candidates.Children.Clear(); remove.IsEnabled = false;
         }, window);
         var stack = new StackPanel { Margin = new Avalonia.Thickness(22), Spacing = 14, Children = {
@@ -68,9 +69,9 @@ public sealed partial class ProjectHubWindow
             Row(Button("Check missing originals", async (_, _) => await SafeClickAsync(feedback, "Could not check current originals", async () =>
             {
                 candidates.Children.Clear(); choices.Clear(); remove.IsEnabled = false;
-                var found = await Task.Run(() => service.Inspect(project.RootPath), stopping.Token);
+                var found = await Task.Run(() => service.Preview(project), stopping.Token);
                 if (found.Count == 0) feedback.Text = "No missing originals to review. No action is waiting.";
-                else { feedback.Text = "Copies are retained until you confirm a deletion."; foreach (var item in found) { var check = new CheckBox { Content = Path.GetFileName(item.RelativePath), IsEnabled = false }; choices.Add((item, check)); candidates.Children.Add(new StackPanel { Spacing = 5, Children = { check, InfoText($"{item.Reason} Not selected by default.") } }); } }
+                else { feedback.Text = "Copies are retained until you confirm a deletion."; foreach (var item in found) { var check = new CheckBox { Content = item.Name, IsEnabled = false }; choices.Add((item, check)); candidates.Children.Add(new StackPanel { Spacing = 5, Children = { check, InfoText((string.IsNullOrWhiteSpace(item.SuggestedSourcePath) ? "Original missing." : "Possibly moved to \"" + item.SuggestedSourcePath + "\".") + " Not selected by default.") } }); } }
             }, window))),
             remove,
             Button("Close", (_, _) => window.Close())
@@ -115,13 +116,13 @@ public sealed partial class ProjectHubWindow
         var resources = new CheckBox { Content = "Make this computer available for shared processing", IsChecked = settings.ResourcesEnabled };
         var feedback = InfoText("");
         var paired = _lanSharing.Store.Load().KnownPeers.OrderBy(peer => peer.DeviceName).ToArray();
-        var requester = new ComboBox { ItemsSource = paired.Select(peer => peer.DeviceName).ToArray(), SelectedIndex = Array.FindIndex(paired, peer => settings.AllowedRequesters.Contains(peer.DeviceId, StringComparer.Ordinal)), MinWidth = 260, IsVisible = true };
+        var requester = new ComboBox { ItemsSource = paired.Select(peer => peer.DeviceName).ToArray(), SelectedIndex = Array.FindIndex(paired, peer => StringComparer.Ordinal.Equals(settings.CoordinatorDeviceId, peer.DeviceId)), MinWidth = 260, IsVisible = true };
         var permission = InfoText("Allow processing requests from this computer:");
         permission.IsVisible = true;
         bool updatingResources = false;
         resources.IsEnabled = requester.SelectedIndex >= 0 && settings.Role != FleetRole.Coordinator;
         if (requester.SelectedIndex < 0) feedback.Text = "Choose the paired computer first, then enable resources.";
-        resources.IsCheckedChanged += (_, _) => { if (updatingResources || requester.SelectedIndex < 0 || settings.Role == FleetRole.Coordinator) return; var selected = _backgroundHost.FleetSettings.Load(); var peer = paired[requester.SelectedIndex]; var allowed = selected.AllowedRequesters.ToList(); if (resources.IsChecked == true) { if (!allowed.Contains(peer.DeviceId, StringComparer.Ordinal)) allowed.Add(peer.DeviceId); } else allowed.RemoveAll(value => StringComparer.Ordinal.Equals(value, peer.DeviceId)); _backgroundHost.FleetSettings.Save(selected with { ResourcesEnabled = resources.IsChecked == true, AllowedRequesters = allowed.Distinct(StringComparer.Ordinal).ToArray() }); feedback.Text = resources.IsChecked == true ? "Shared processing enabled for this device." : "Shared processing disabled for this device."; };
+        resources.IsCheckedChanged += (_, _) => { if (updatingResources || requester.SelectedIndex < 0 || settings.Role == FleetRole.Coordinator) return; var peer = paired[requester.SelectedIndex]; _backgroundHost.FleetSettings.Update(s => { s.ResourcesEnabled = resources.IsChecked == true; if (s.ResourcesEnabled) { s.Role = FleetRole.Worker; s.CoordinatorDeviceId = peer.DeviceId; s.ApprovedWorkerIds.Clear(); } }); feedback.Text = resources.IsChecked == true ? "Shared processing enabled for this device." : "Shared processing disabled for this device."; };
         requester.SelectionChanged += (_, _) =>
         {
             if (requester.SelectedIndex < 0)
@@ -137,7 +138,7 @@ public sealed partial class ProjectHubWindow
             var current = _backgroundHost.FleetSettings.Load();
             updatingResources = true;
             resources.IsEnabled = current.Role != FleetRole.Coordinator;
-            resources.IsChecked = current.AllowedRequesters.Contains(peer.DeviceId, StringComparer.Ordinal);
+            resources.IsChecked = current.ResourcesEnabled && StringComparer.Ordinal.Equals(current.CoordinatorDeviceId, peer.DeviceId);
             updatingResources = false;
             if (current.Role == FleetRole.Coordinator)
                 feedback.Text = "This computer coordinates the fleet. Change its role in Advanced → Fleet Mode to use it as a worker.";
