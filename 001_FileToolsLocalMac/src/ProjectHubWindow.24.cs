@@ -241,130 +241,27 @@ public sealed partial class ProjectHubWindow
         // below may only be used while the dialog is open.
         using var identity = PortableProjectIdentity.LoadOrCreate();
         using var packages = new PortableProjectPackageService(identity);
-        // Set by Connect or RequestAccess; Sync, Publish, Approve, ShareNote, ApproveDecision and
-        // Revoke do nothing or fail until one of them has run.
-        PortableProjectSync? sync = null;
+        // The sharing state opens the project's sync store on first use (making this device the
+        // owner of a project that was never shared) and carries every dialog action.
+        var state = new PortableSharingState { project = project, identity = identity, owner = this, packages = packages };
         var actions = new PortableProjectActions
         {
-            LocalProfileName = () => RedactionSettings.Load(_registry.SettingsPath).Profile.UserLabel,
-            UpdateProfile = async (name, ct) =>
-            {
-                var settings = RedactionSettings.Load(_registry.SettingsPath);
-                settings.Profile.UserLabel = name.Trim();
-                settings.Save();
-                await Task.CompletedTask;
-            },
-            Inspect = (path, password, ct) =>
-                Task.Run(() => packages.Inspect(path, password), ct),
-            Read = () => ReadPortableProjectView(project, sync, identity),
-            Preview = ct => Task.Run(() => packages.PreviewShare(project, CancellationToken.None), ct),
-            Export = (path, password, ct) =>
-            {
-                ct.ThrowIfCancellationRequested();
-                packages.Export(project, path, password);
-                return Task.CompletedTask;
-            },
-            Import = async (path, password, folder, name, profile, forceUrls, profilePassword, ct) =>
-            {
-                var imported = await Task.Run(() => packages.Import(path, folder, password), ct);
-                await _registry.RegisterExistingProjectAsync(imported.ProjectFilePath, name, profile, forceUrls, profilePassword);
-                SwitchProject(_registry.LoadProject(imported.ProjectFilePath));
-                _backgroundHost?.Settings.RequestRefresh("Imported project available");
-            },
-            Connect = (path, ct) => Task.Run(() =>
-            {
-                if (_currentProject is null)
-                {
-                    throw new InvalidOperationException("Select a project from this computer first.");
-                }
-                if (!Directory.Exists(path))
-                {
-                    throw new InvalidOperationException("The shared folder is not available.");
-                }
-                var current = RedactionSettings.Load(_registry.SettingsPath).Profile.UserLabel;
-                // Connect replaces the portable settings in Sync mode with this device's identity
-                // and profile name, saves the project, and then publishes to the chosen folder.
-                _currentProject.Portable = PortableProjectSync.CreateSettings(identity, current, path, "Sync");
-                var connectedSync = PortableProjectSync.Open(_currentProject.ProjectFolder,
-                    _currentProject.Portable, identity);
-                sync = connectedSync;
-                _registry.SaveProject(_currentProject);
-                packages.PublishToSharedFolder(_currentProject, path);
-                _backgroundHost?.Settings.RequestRefresh("Project sync changed");
-            }, ct),
-            Disconnect = ct => Task.Run(() =>
-            {
-                if (_currentProject is null || _currentProject.Portable.Enabled != true) return;
-                // An imported snapshot has no link to keep, so disconnecting deletes its record
-                // and switches to the first remaining project, or to none when the list is empty.
-                if (_currentProject.Portable.Imported &&
-                    _currentProject.Portable.Mode == "Snapshot")
-                {
-                    _registry.DeleteProjectRecord(_currentProject.ProjectFilePath);
-                    SwitchProject(_registry.ListProjects().FirstOrDefault() is { } remaining
-                        ? _registry.LoadProject(remaining.ProjectFilePath)
-                        : null);
-                    _backgroundHost?.Settings.RequestRefresh("Project copy removed");
-                    return;
-                }
-                var settings = _currentProject.Portable;
-                // Other copies are kept as offline copies: sync is turned off and the join status
-                // cleared, but the project and its files stay.
-                settings.Enabled = false;
-                settings.JoinStatus = "";
-                settings.LastSyncStatus = "Offline copy";
-                _currentProject.Portable = settings;
-                _registry.SaveProject(_currentProject);
-                _backgroundHost?.Settings.RequestRefresh("Project sync changed");
-            }, ct),
-            Sync = async ct => { sync?.Sync(); if (sync is not null) packages.AfterSync(sync); await Task.CompletedTask; },
-            Publish = async ct => { if (sync is not null) await packages.PublishAsync(sync, CancellationToken.None); },
-            RequestAccess = (inviteCode, ct) => Task.Run(() =>
-            {
-                var decoded = PortableProjectSync.DecodeInviteCode(inviteCode);
-                if (_currentProject is null || _currentProject.Portable.Enabled != true ||
-                    _currentProject.Portable.ProjectId != decoded.ProjectId)
-                {
-                    throw new InvalidOperationException("Select the invited project copy or finish the invited copy first.");
-                }
-                var requested = RedactionSettings.Load(_registry.SettingsPath).Profile.UserLabel.Trim();
-                // Names shorter than two characters after trimming are rejected before any join
-                // request is written.
-                if (requested.Length < 2)
-                {
-                    throw new InvalidOperationException("Enter your real name before asking for access. It must match the local name pinned by the owner.");
-                }
-                var connectedSync = PortableProjectSync.Open(_currentProject.ProjectFolder,
-                    _currentProject.Portable, identity);
-                sync = connectedSync;
-                connectedSync.RequestJoin(decoded, requested);
-                packages.PublishToSharedFolder(_currentProject);
-                AppendLog("Access request sent; waiting for owner approval.");
-            }, ct),
-            Approve = (requestId, role, _, ct) => Task.Run(() =>
-            {
-                if (sync is null) throw new InvalidOperationException("Open the project owner's shared copy first.");
-                sync.ApproveJoin(requestId, role);
-                packages.PublishToSharedFolder(_currentProject!);
-            }, ct),
-            ShareNote = (text, ct) => Task.Run(() =>
-            {
-                if (sync is null) throw new InvalidOperationException("Connect to the shared project first.");
-                sync.PublishMemory(MemoryScope.Project, text.Trim());
-                packages.PublishToSharedFolder(_currentProject!);
-            }, ct),
-            ApproveDecision = (memoryId, ct) => Task.Run(() =>
-            {
-                if (sync is null) throw new InvalidOperationException("Connect to the shared project first.");
-                sync.ApproveDecision(memoryId);
-                packages.PublishToSharedFolder(_currentProject!);
-            }, ct),
-            Revoke = (deviceId, ct) => Task.Run(() =>
-            {
-                if (sync is null) throw new InvalidOperationException("Connect to the shared project first.");
-                sync.Revoke(deviceId);
-                packages.PublishToSharedFolder(_currentProject!);
-            }, ct)
+            LocalProfileName = state.GetHumanLabel,
+            UpdateProfile = state.SetHumanLabelAsync,
+            Inspect = state.InspectPackageAsync,
+            Read = state.ReadView,
+            Preview = state.PreviewShareAsync,
+            Export = state.ExportPackageAsync,
+            Import = state.ImportPackageAsync,
+            Connect = state.ConnectFolderAsync,
+            Disconnect = state.DisconnectAsync,
+            Sync = state.SyncNowAsync,
+            Publish = state.PublishAsync,
+            RequestAccess = state.RequestAccessAsync,
+            Approve = state.ApproveDeviceAsync,
+            ShareNote = state.SharePersonalNoteAsync,
+            ApproveDecision = state.ApproveDecisionAsync,
+            Revoke = state.RevokeDeviceAsync
         };
         _portableDialogOpen = true;
         try { await new PortableProjectWindow(actions, startWithImport).ShowDialog(this); }
