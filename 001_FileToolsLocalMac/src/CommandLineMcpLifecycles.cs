@@ -28,17 +28,13 @@ internal sealed class OpenClawMcpLifecycle
 
     private async Task<CommandLineMcpLifecycleResult> AddCoreAsync(string cliPath, McpServerDefinition server, string backupFolder, string scopeText, CancellationToken token)
     {
-        var configPath = await CommandLineMcpSupport.ActiveConfigPathAsync(_runner, cliPath, ["config", "file"],
-            Environment.GetEnvironmentVariable("OPENCLAW_CONFIG_PATH") is { Length: > 0 } configured
-                ? configured
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".openclaw", "openclaw.json"), token);
+        var configPath = await ConfigPathAsync(cliPath, token);
         var backup = await CommandLineMcpSupport.BackupAsync(configPath, backupFolder, "openclaw-config", token);
         var entry = new JsonObject
         {
             ["command"] = server.Command,
             ["args"] = new JsonArray(server.Arguments.Select(argument => (JsonNode?)JsonValue.Create(argument)).ToArray())
         };
-        if (!string.IsNullOrWhiteSpace(server.WorkingDirectory)) entry["cwd"] = server.WorkingDirectory;
         if (server.Environment is { Count: > 0 })
             entry["env"] = new JsonObject(server.Environment.Select(pair => KeyValuePair.Create(pair.Key, (JsonNode?)JsonValue.Create(pair.Value))));
         var set = await CommandLineMcpSupport.RunAsync(_runner, cliPath, ["mcp", "set", server.Name, entry.ToJsonString()], token);
@@ -62,10 +58,7 @@ internal sealed class OpenClawMcpLifecycle
 
     public async Task<CommandLineMcpLifecycleResult> RemoveAsync(string cliPath, McpServerDefinition server, string backupFolder, CancellationToken token)
     {
-        var configPath = await CommandLineMcpSupport.ActiveConfigPathAsync(_runner, cliPath, ["config", "file"],
-            Environment.GetEnvironmentVariable("OPENCLAW_CONFIG_PATH") is { Length: > 0 } configured
-                ? configured
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".openclaw", "openclaw.json"), token);
+        var configPath = await ConfigPathAsync(cliPath, token);
         var backup = await CommandLineMcpSupport.BackupAsync(configPath, backupFolder, "openclaw-config", token);
         var unset = await CommandLineMcpSupport.RunAsync(_runner, cliPath, ["mcp", "unset", server.Name], token);
         // The removal is verified by the entry no longer reading back.
@@ -79,6 +72,16 @@ internal sealed class OpenClawMcpLifecycle
                       (backup.Length > 0 ? "Backup: " + backup + Environment.NewLine : "") +
                       "Restart or reload an already-running OpenClaw gateway/session.";
         return new CommandLineMcpLifecycleResult(configPath, false, message);
+    }
+
+    private Task<string> ConfigPathAsync(string cliPath, CancellationToken token)
+    {
+        var fallback = Environment.GetEnvironmentVariable("OPENCLAW_CONFIG_PATH") is { Length: > 0 } configured
+            ? configured
+            : Path.Combine(Environment.GetEnvironmentVariable("OPENCLAW_HOME") is { Length: > 0 } home
+                ? home
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".openclaw"), "openclaw.json");
+        return CommandLineMcpSupport.ActiveConfigPathAsync(_runner, cliPath, ["config", "file"], fallback, token);
     }
 }
 
@@ -110,7 +113,6 @@ internal sealed class HermesMcpLifecycle
             "command: " + JsonSerializer.Serialize(server.Command),
             "args: " + JsonSerializer.Serialize(server.Arguments)
         };
-        if (!string.IsNullOrWhiteSpace(server.WorkingDirectory)) entry.Add("cwd: " + JsonSerializer.Serialize(server.WorkingDirectory));
         if (server.Environment is { Count: > 0 }) entry.Add("env: " + JsonSerializer.Serialize(server.Environment));
         // A remote entry exposes only the tools its scope allows.
         if (tools is { Count: > 0 }) entry.Add("tools: {include: " + JsonSerializer.Serialize(tools) + "}");
