@@ -31,8 +31,8 @@ public sealed partial class ProjectHubWindow : Window
             {
                 // ToDictionary throws on two grants whose device ids differ only in case. The
                 // catch below then shows that error in place of the list.
-                var grants = _lanSharing.Store.DeviceAccessGrants().ToDictionary(grant => grant.DeviceId, StringComparer.OrdinalIgnoreCase);
-                var projectIds = _lanSharing.Store.OwnedProjects().Select(project => project.Id).ToArray();
+                var grants = _lanSharing.DevicePolicies.ListGrants().ToDictionary(grant => grant.DeviceId, StringComparer.OrdinalIgnoreCase);
+                var projectIds = _lanSharing.GetSharedProjects().Where(project => project.IsLocallyOwned).Select(project => project.ProjectId).ToArray();
                 // Peers without a grant get a null lookup, which the summary shows as not
                 // approved.
                 foreach (var peer in _lanSharing.Store.Load().KnownPeers.OrderBy(peer => peer.DeviceName, StringComparer.CurrentCultureIgnoreCase))
@@ -69,6 +69,7 @@ public sealed partial class ProjectHubWindow : Window
             }
             catch (Exception ex) { devices.Children.Add(InfoText("Paired devices need attention: " + ex.Message)); }
         }
+        void RenderDevices() => LoadDevices();
         content.Children.Add(InfoText("Pair and approve library access in one place. Only projects you own can be granted. Nothing is shared until you explicitly approve it."));
         content.Children.Add(devices);
         // The access-only view stops here. It has no pairing tabs, no polling timer and no
@@ -81,23 +82,24 @@ public sealed partial class ProjectHubWindow : Window
         }
         var pairingCode = new SelectableTextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
         var invitationPanel = new StackPanel { Spacing = 8 };
-        DeviceInvitation? invitation = null;
+        LanInvitation? invitation = null;
         bool creatingInvitation = false;
         var quickCode = new SelectableTextBlock { FontSize = 34, FontWeight = Avalonia.Media.FontWeight.Bold, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
         var quickExpiry = InfoText("");
         DateTime? quickExpiresUtc = null;
+        Button CreateButton() => invitationPanel.Children.OfType<Button>().First();
         invitationPanel.Children.Add(InfoText("Quick Connect: create a six-digit code here. On the other computer, choose this computer nearby and enter the code. Compare the verification numbers on both screens before approving library access."));
         invitationPanel.Children.Add(Button("Create Quick Connect code", async (_, _) =>
         {
             CreateButton().IsEnabled = false;
             try
             {
-                var session = _lanSharing.CreateQuickConnectSession();
-                quickCode.Text = session.Code;
-                quickExpiresUtc = session.ExpiresUtc;
+                var session = await _lanSharing.CreateQuickConnectInvitationAsync();
+                quickCode.Text = session.AccessCode;
+                quickExpiresUtc = session.ExpiresAtUtc;
                 quickExpiry.Text = "Expires in three minutes.";
-                pairingCode.Text = $"Quick Connect code {session.Code}. Compare verification number {session.VerificationNumber} on both computers.";
-                feedback.Text = $"Quick Connect code created. Compare verification number {session.VerificationNumber} before approving library access.";
+                pairingCode.Text = $"Quick Connect code {session.AccessCode}.";
+                feedback.Text = "Quick Connect code created. Enter it on the other computer, then approve library access.";
             }
             catch (Exception ex) { feedback.Text = "Quick Connect needs attention: " + ex.Message; }
             finally { CreateButton().IsEnabled = true; }
@@ -120,19 +122,17 @@ public sealed partial class ProjectHubWindow : Window
             try
             {
                 await RecoverInterruptedSystemProjectVisibilityDisableAsync(host);
-                // A first create makes a new invitation. Later creates rotate the existing one by
-                // its id, so only one invitation per panel stays current.
-                var created = invitation is null
-                    ? await _lanSharing.CreateDeviceInvitationAsync()
-                    : await _lanSharing.RotateDeviceInvitationAsync(invitation.Value.InvitationId);
-                invitation = created.Item1;
-                pairingCode.Text = created.Item3;
+                // Each create replaces the stored access code, so only the newest invitation stays
+                // current.
+                var created = await _lanSharing.CreateDevicePairingInvitationAsync();
+                invitation = created;
+                pairingCode.Text = "Private code: " + created.AccessCode;
                 string manual;
                 // A clipboard failure does not undo the invitation, which already exists. The user
                 // is told to copy it by hand from the Advanced section.
                 try
                 {
-                    await Clipboard!.SetTextAsync(created.Item2);
+                    await Clipboard!.SetTextAsync(created.Encode());
                     manual = "Invitation copied. Paste & connect on the other computer, compare the safety number, then approve it below.";
                 }
                 catch (Exception copyEx)
@@ -161,11 +161,11 @@ public sealed partial class ProjectHubWindow : Window
                 Row(Button("Copy invitation", async (_, _) =>
                 {
                     if (invitation is null) { feedback.Text = "Create an invitation first."; return; }
-                    await Clipboard!.SetTextAsync(invitation.Value.InvitationUrl);
+                    await Clipboard!.SetTextAsync(invitation.Encode());
                 }), Button("Copy code", async (_, _) =>
                 {
                     if (invitation is null) { feedback.Text = "Create an invitation first."; return; }
-                    await Clipboard!.SetTextAsync(invitation.Value.PairingCode);
+                    await Clipboard!.SetTextAsync(invitation.AccessCode);
                 }))
             } }
         });
@@ -174,7 +174,7 @@ public sealed partial class ProjectHubWindow : Window
 
         var pairingMode = new TabControl();
         pairingMode.Items.Add(new TabItem { Header = "Share this library", Content = sharePanel });
-        pairingMode.Items.Add(new TabItem { Header = "Connect to another computer", Content = new DevicePairingPanel(_lanSharing, message => feedback.Text = message, startPresence: null, onUserActivity: null) });
+        pairingMode.Items.Add(new TabItem { Header = "Connect to another computer", Content = new DevicePairingPanel(_lanSharing, message => feedback.Text = message) });
         content.Children.Add(Section("Pair a computer", pairingMode));
         content.Children.Add(feedback);
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
@@ -240,7 +240,7 @@ public sealed partial class ProjectHubWindow : Window
         try
         {
             var selection = Array.FindIndex(peers, peer => AreSameEndpoint(
-                _lanSharing.Store.Load().PreferredDeviceId,
+                host?.PreferredWorkerDeviceId,
                 peer.DeviceId));
             // When no peer matches the stored preferred device, the selection falls back to this
             // computer.
@@ -255,7 +255,7 @@ public sealed partial class ProjectHubWindow : Window
                 InfoText("Used when a request omits a device. Permissions and availability are checked each time."),
                 preferred,
                 Button("Save preferred worker", async (_, _) =>
-                { try { await _lanSharing.SetPreferredDeviceAsync(preferred.SelectedIndex <= 0 ? null : peers[preferred.SelectedIndex - 1].DeviceId); RenderDevices(); } catch (Exception ex) { feedback.Text = ex.Message; } })
+                { try { host.SetPreferredWorkerDeviceId(preferred.SelectedIndex <= 0 ? "" : peers[preferred.SelectedIndex - 1].DeviceId); RenderDevices(); } catch (Exception ex) { feedback.Text = ex.Message; } })
             } }
         });
         LoadDevices();
@@ -319,7 +319,7 @@ public sealed partial class ProjectHubWindow : Window
             {
                 if (source.SelectedIndex <= 0)
                 {
-                    var tasks = await _lanSharing.LocalJobTasksAsync(selfOnly: true, KeepWakeStatusInHomeOnly());
+                    var tasks = await _lanSharing.LocalJobTasksAsync(selfOnly: true);
                     if (!attached || version != sourceVersion) return;
                     rows.Children.Clear();
                     if (tasks.Count == 0) rows.Children.Add(InfoText("No jobs running or waiting on this computer."));
@@ -334,7 +334,7 @@ public sealed partial class ProjectHubWindow : Window
                 else
                 {
                     var peer = peers[source.SelectedIndex - 1];
-                    var jobs = await _lanSharing.LoadDeviceJobsAsync(peer, KeepWakeStatusInHomeOnly());
+                    var jobs = await _lanSharing.LoadDeviceJobsAsync(peer);
                     if (!attached || version != sourceVersion) return;
                     rows.Children.Clear();
                     var allJobs = jobs.ReceivedJobs.Concat(jobs.MySubmittedJobs).ToArray();
@@ -342,7 +342,7 @@ public sealed partial class ProjectHubWindow : Window
                     // every job for this peer. Only received jobs are shown as cards.
                     MarkAndSweepStaleJobs(_lanSharing, allJobs);
                     foreach (var received in jobs.ReceivedJobs)
-                        rows.Children.Add(new ReceivedJobCard(_lanSharing, received, async () => await _lanSharing.LoadDeviceJobsAsync(peer, KeepWakeStatusInHomeOnly())));
+                        rows.Children.Add(new ReceivedJobCard(_lanSharing, received, async () => await _lanSharing.LoadDeviceJobsAsync(peer)));
                     if (jobs.ReceivedJobs.Count == 0) rows.Children.Add(InfoText("No accepted remote jobs on this computer yet."));
                 }
                 status.Text = DateTime.Now.ToString("t") + " · progress is reported by the executing worker";

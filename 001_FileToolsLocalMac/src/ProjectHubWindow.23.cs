@@ -400,45 +400,32 @@ namespace FileToolsLocal.Mac
                 if(savePath==null)return;
                 export.IsEnabled=false;feedback.Foreground=AppBrushes.Secondary;
                 feedback.Text="Exporting "+snapshot.Rows.Count+" inventory rows…";
-                try{var result=await Task.Run(()=>service.Export(snapshot,savePath));
-                    // The exported result is passed through the output limits check before it is
-                    // used.
-                    result=InventoryResourceLimits.CheckOutputs(new[]{result});
+                try{await Task.Run(()=>service.ExportCsv(snapshot,savePath,true));
                     if(living.IsChecked==true&&_backgroundHost!=null){
                         string resultNotice="";
                         var target=existingTarget;
                         if(target==null)
                         {
-                            target=_backgroundHost.InventoryExports.BuildTarget(
-                                snapshot,result.OutputDirectory);
-                            _backgroundHost.InventoryExports.SaveTarget(target);
+                            target=_backgroundHost.InventoryExports.ConfigureTarget(
+                                project?.ProjectId,savePath,true,true);
                         }
                         else
                         {
-                            // Moving an existing live target builds a replacement in the newly
-                            // chosen folder and keeps the old target's scope.
-                            var replacement=_backgroundHost.InventoryExports.BuildTarget(snapshot,
-                                Path.GetDirectoryName(savePath)!,target.AppScope);
-                            // Archives of the old target are carried over as pending removals.
-                            // Both earlier pending paths and current zip paths are added, so
-                            // nothing is left behind across repeated moves.
-                            replacement.PendingOldZipPaths.UnionWith(target.PendingOldZipPaths);
-                            replacement.PendingOldZipPaths.UnionWith(target.ZipPaths);
-                            // The second argument tells the save whether the relative CSV path is
-                            // unchanged between old and new target.
-                            _backgroundHost.InventoryExports.SaveTarget(replacement,
-                                target.RelativeCsvPath==replacement.RelativeCsvPath);
-                            resultNotice="Live inventory now updates at "+
-                                _backgroundHost.InventoryExports.GetTargetPath(replacement)+
-                                ". Old archived exports will be removed in the background after reading completes.";
+                            // Moving an existing live target points its scope at the newly
+                            // chosen file; the old CSV stays where it is as a snapshot.
+                            var replacement=_backgroundHost.InventoryExports.ConfigureTarget(
+                                project?.ProjectId,savePath,true,true);
+                            resultNotice="Live inventory now updates at "+replacement.Path+
+                                (ProjectAssetService.PathComparer.Equals(Path.GetFullPath(target.Path),Path.GetFullPath(replacement.Path))
+                                    ?".":". The previous CSV stays in its old location as a snapshot.");
                         }
                         // One update pass runs right away so the live target is written before the
                         // result is reported.
-                        await _backgroundHost.InventoryExports.RunOnceAsync();
+                        await _backgroundHost.InventoryExports.RefreshAsync(true);
                         feedback.Foreground=AppBrushes.Secondary;
-                        feedback.Text="Updated "+result.PrimaryCsvPath+"\n"+resultNotice;
-                    }else{feedback.Foreground=AppBrushes.Secondary;feedback.Text="Updated "+result.PrimaryCsvPath;}
-                    await ShowNoticeAsync("Inventory exported",result.PrimaryCsvPath);
+                        feedback.Text="Updated "+savePath+"\n"+resultNotice;
+                    }else{feedback.Foreground=AppBrushes.Secondary;feedback.Text="Updated "+savePath;}
+                    await ShowNoticeAsync("Inventory exported",savePath);
                 }catch(Exception ex){feedback.Foreground=AppBrushes.Warning;
                     feedback.Text=ex.Message;}
                 finally{export.IsEnabled=true;}
@@ -458,7 +445,7 @@ namespace FileToolsLocal.Mac
                 InfoText("Includes available asset, source, processing, OCR, indexing, tags and metadata fields. Exporting never starts processing or extracts new metadata."),
                 InfoText("Live CSV files are generated one way from Central Brain. Editing a CSV does not change projects. External edits stop overwriting; you can stop live updates anytime and keep the file as a snapshot. Exporting does not start processing."),
                 InfoText("CSV uses UTF-8 and safe text cells. For exact identifiers and long metadata, import the CSV as text in your spreadsheet app. Full metadata is also preserved in JSON columns; CSV cannot control spreadsheet cell formatting."),
-                feedback,Row(Button("Cancel / Close",(_,_)=>_=window.CloseWithResultAsync(true)),export)
+                feedback,Row(Button("Cancel / Close",(_,_)=>window.Close(true)),export)
             }});
             await window.ShowDialog(this);
         }
@@ -480,11 +467,11 @@ namespace FileToolsLocal.Mac
             void Render()
             {
                 var target=runner?.GetTargetForScope(project.ProjectId,false);
-                var path=target==null?null:runner!.GetTargetPath(target!);
+                var path=target?.Path;
                 bool error(string? value)=>!string.IsNullOrWhiteSpace(value);
-                // With no flags set this is empty, and Trim removes the leading space it would
+                // With no flag set this is empty, and Trim removes the leading space it would
                 // otherwise leave in the status text.
-                var pause=(target?.Paused==true?"Paused · ":"")+(target?.FailureCount>0?$"Failed {target.FailureCount} times":"");
+                var pause=target?.StoppedForExternalChange==true?"Stopped after an outside edit":"";
                 status.Foreground=target?.Enabled==true
                     ?AppBrushes.Accent
                     :error(runner?.ConfigurationError)
@@ -497,9 +484,9 @@ namespace FileToolsLocal.Mac
                     error(runner?.ConfigurationError)
                     ?("Living updates are paused: "+runner!.ConfigurationError)
                     :(pause.Length>0
-                        ?(pause+". Exports retry automatically.")
-                        :error(target.LastExportError)
-                            ?("Living updates need attention: "+target.LastExportError)
+                        ?(pause+". Resume updates to replace the edited CSV.")
+                        :error(target.LastError)
+                            ?("Living updates need attention: "+target.LastError)
                             :"Living updates are on. This CSV updates automatically.");
                 location.Text=path??"No inventory file has been saved yet.";
                 open.IsEnabled=target!=null;
@@ -517,7 +504,7 @@ namespace FileToolsLocal.Mac
                 if(enabled &&!string.IsNullOrWhiteSpace(runner?.ConfigurationError))
                     error="Living updates are unavailable: "+runner!.ConfigurationError;
                 else
-                    error=runner?.SaveForProject(_backgroundHost?.Settings.Load(),project,enabled,allowEnable);
+                    error=runner?.SaveForProject(project,enabled,allowEnable);
                 feedback.Text=error??"";
                 // A null error means the save succeeded, including when no runner exists.
                 if(error==null){Render();return true;}
@@ -527,7 +514,7 @@ namespace FileToolsLocal.Mac
             var panel=new StackPanel{Spacing=8,Children={status,location,
                 InfoText("This CSV is generated from your assets and metadata. It is one way, and it does not start processing. Stop live updates anytime to keep the file as a snapshot."),
                 Row(open,toggle,export,refresh),feedback}};
-            open.Click+=(_,_)=>{var target=runner?.GetTargetForScope(project.ProjectId,false);var path=target==null?null:runner!.GetTargetPath(target);
+            open.Click+=(_,_)=>{var target=runner?.GetTargetForScope(project.ProjectId,false);var path=target?.Path;
                 // Opening falls back to revealing the folder when the file cannot be opened
                 // directly.
                 if(path==null||!File.Exists(path))feedback.Text="No CSV has been saved yet.";
@@ -540,7 +527,7 @@ namespace FileToolsLocal.Mac
             toggle.Click+=async(_,_)=>{var target=runner?.GetTargetForScope(project.ProjectId,false);await SaveAsync(target==null||!target.Enabled);};
             // Each time the panel appears, an export pass is started without awaiting it and the
             // status is redrawn.
-            panel.AttachedToVisualTree+=(_,_)=>{attached=true;Render();runner?.RunOnceAsync();};
+            panel.AttachedToVisualTree+=(_,_)=>{attached=true;Render();runner?.RefreshAsync(true);};
             panel.DetachedFromVisualTree+=(_,_)=>{attached=false;};
             Render();
             return Section("Live inventory",panel);
@@ -557,12 +544,12 @@ namespace FileToolsLocal.Mac
             void Render()
             {
                 // The app inventory is listed first, then projects by name.
-                list.Children.Clear();var targets=service.Load().Values.OrderBy(t=>t.AppScope?0:1).ThenBy(t=>t.ProjectName).ToArray();
+                list.Children.Clear();var targets=service.Targets.Where(t=>!t.IsRemoved).OrderBy(t=>t.ScopeProjectId==null?0:1).ThenBy(t=>t.ScopeProjectId).ToArray();
                 if(targets.Length==0){list.Children.Add(InfoText("No generated inventories yet. Export your app or a project once, then it appears here."));return;}
                 foreach(var target in targets)
                 {
-                    var path=service.GetTargetPath(target);
-                    list.Children.Add(Section(target.Title,InfoText((target.Enabled?"Updates automatically":"Saved snapshot only")+" · Format "+target.FormatVersion+"\n"+path)));
+                    var path=target.Path;
+                    list.Children.Add(Section(target.ScopeProjectId==null?"App inventory":"Project "+target.ScopeProjectId,InfoText((target.Enabled?"Updates automatically":"Saved snapshot only")+" · Format "+InventoryExportService.SchemaVersion+"\n"+path)));
                     var actions=new List<Control>
                     {
                         Button("Open CSV",(_,_)=>{if(!LocalFileActions.OpenFile(path))feedback.Text="No CSV has been saved yet.";}),
@@ -571,11 +558,11 @@ namespace FileToolsLocal.Mac
                             var error=service.Toggle(target);feedback.Text=error??(target.Enabled?"Updates resumed.":"Updates stopped. The CSV remains on disk.");
                             // A resumed target gets an immediate export pass before the list is
                             // redrawn; stopping leaves the CSV on disk.
-                            if(target.Enabled)await service.RunDueExportsAsync(CancellationToken.None);Render();})
+                            if(target.Enabled)await service.RefreshAsync(false,CancellationToken.None);Render();})
                     };
-                    if(!target.AppScope)actions.Add(Button("Remove project link",async(_,_)=>{
+                    if(target.ScopeProjectId!=null)actions.Add(Button("Remove project link",async(_,_)=>{
                         var choice=await ShowChoiceDialogAsync("Remove project link?","Only Central Brain’s updater link is removed. Exported spreadsheet files remain untouched.",
-                            new[]{ChoiceDialogOption.Close});if(choice==null)return;service.RemoveProject(target.ProjectScope!);Render();}));
+                            new[]{ChoiceDialogOption.Close});if(choice==null)return;service.RemoveTarget(target.Id);Render();}));
                     list.Children.Add(Row(actions.ToArray()));
                 }
             }
@@ -584,7 +571,7 @@ namespace FileToolsLocal.Mac
             {
                 InfoText("App and project inventories update automatically by default. Stop updates to keep a CSV as a snapshot. Removing a living link leaves the exported file intact."),
                 InfoText("Generated CSVs are one way: they do not change projects or trigger processing. Closing the main window keeps background work running by default; Quit explicitly stops this app."),
-                list,feedback,Row(Button("Refresh now",async(_,_)=>{await service.RunOnceAsync();Render();}),Button("Close",(_,_)=>_=window.CloseWithResultAsync(true)))
+                list,feedback,Row(Button("Refresh now",async(_,_)=>{await service.RefreshAsync(true);Render();}),Button("Close",(_,_)=>window.Close(true)))
             }});
             await window.ShowDialog(this);
         }
