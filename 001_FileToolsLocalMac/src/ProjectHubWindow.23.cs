@@ -67,7 +67,7 @@ namespace FileToolsLocal.Mac
                 // so the selected index casts directly to the role.
                 var selected=(FleetRole)roleBox.SelectedIndex;
                 coordinatorOptions.IsVisible=selected==FleetRole.Coordinator;
-                workerOptions.IsVisible=selected==FleetRole.RemoteWorker;
+                workerOptions.IsVisible=selected==FleetRole.Worker;
             }
             // Called once immediately so the visible option panel matches the saved role before
             // any change event fires.
@@ -80,13 +80,13 @@ namespace FileToolsLocal.Mac
                 Button("Pair another computer in Share Brain",(_,_)=>_=ShowLocalSharingAsync()));
             // Setup starts expanded only while the computer is not in a fleet; configured
             // computers see the summary first.
-            var setupExpander=new Expander{Header="Fleet setup",Content=setup,IsExpanded=settings.Role==FleetRole.Off};
+            var setupExpander=new Expander{Header="Fleet setup",Content=setup,IsExpanded=settings.Role==FleetRole.Standalone};
             root.Children.Add(InfoText(
                 settings.Role==FleetRole.Coordinator?$"Coordinator · {settings.ApprovedWorkerIds.Count} of 11 workers selected":
-                settings.Role==FleetRole.RemoteWorker?"Worker · processing requires your resource permission":
+                settings.Role==FleetRole.Worker?"Worker · processing requires your resource permission":
                 "Choose how this computer will participate."));
-            root.Children.Add(Row(Button("Create a fleet",(_,_)=>_=ConfigureCoordinatorAsync()),
-                Button("Join a fleet",(_,_)=>_=ConfigureWorkerAsync())));
+            root.Children.Add(Row(Button("Create a fleet",(_,_)=>{roleBox.SelectedIndex=(int)FleetRole.Coordinator;setupExpander.IsExpanded=true;}),
+                Button("Join a fleet",(_,_)=>{roleBox.SelectedIndex=(int)FleetRole.Worker;setupExpander.IsExpanded=true;})));
             root.Children.Add(setupExpander);
             var pauseButton=Button(settings.PauseNewWork?"Resume new jobs":"Pause new jobs",
                 (_,_)=>_=PauseFleetJobsAsync());
@@ -262,14 +262,14 @@ namespace FileToolsLocal.Mac
                         localWorker.Children.Add(InfoText("Pair this computer with the coordinator in Share Brain to see its worker activity."));
                     else
                     {
-                        localWorker.Children.Add(InfoText((host.FleetSettings.Load().Role==FleetRole.RemoteWorker?
+                        localWorker.Children.Add(InfoText((host.FleetSettings.Load().Role==FleetRole.Worker?
                             "Worker approved by coordinator "+local.CoordinatorDeviceName:
                             "Authorized in fleet setup; this computer is not receiving processing.")+
                             " · last observed "+local.StatusObservedAtUtc.ToLocalTime().ToString("yyyy-MM-dd hh:mm tt")));
                         if(DateTime.UtcNow-local.StatusObservedAtUtc>TimeSpan.FromMinutes(5))
                             localWorker.Children.Add(InfoText("This worker has not reported recently. Open Central Brain on that computer before assigning more work."));
                         if(local.ActiveJobCount>0)localWorker.Children.Add(InfoText("Active projects · "+local.ActiveJobCount));
-                        if(host.FleetSettings.Load().Role==FleetRole.RemoteWorker)
+                        if(host.FleetSettings.Load().Role==FleetRole.Worker)
                         {
                             var activeJob=host.Jobs.LoadJob(local.LastJobId);
                             var active=activeJob is {State:DurableJobState.Running or DurableJobState.Leased};
@@ -280,7 +280,7 @@ namespace FileToolsLocal.Mac
                             localWorker.Children.Add(InfoText("This computer is also coordinating this fleet."));
                         if(local.OldestActiveJobLane.HasValue)
                             localWorker.Children.Add(InfoText("Oldest queued work · "+local.OldestActiveJobLane.Value.ToLocalTime().ToString("yyyy-MM-dd hh:mm tt")));
-                        if((host.FleetSettings.Load().Role==FleetRole.RemoteWorker||
+                        if((host.FleetSettings.Load().Role==FleetRole.Worker||
                             host.FleetSettings.Load().Role==FleetRole.CoordinatorAndWorker)&&
                             local.ResourceSchedulingState!=SchedulingRole.Off.ToString()&&
                             (DateTime.UtcNow-local.StatusObservedAtUtc>TimeSpan.FromMinutes(10)))
