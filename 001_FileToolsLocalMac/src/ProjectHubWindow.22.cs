@@ -97,7 +97,7 @@ public sealed partial class ProjectHubWindow : Window
                 var session = await _lanSharing.CreateQuickConnectInvitationAsync();
                 quickCode.Text = session.AccessCode;
                 quickExpiresUtc = session.ExpiresAtUtc;
-                quickExpiry.Text = "Expires in three minutes.";
+                quickExpiry.Text = "Expires in five minutes.";
                 pairingCode.Text = $"Quick Connect code {session.AccessCode}.";
                 feedback.Text = "Quick Connect code created. Enter it on the other computer, then approve library access.";
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -70,6 +71,22 @@ public sealed partial class ProjectHubWindow
     /// <summary>Whether two saved device ids name the same paired computer; an empty id names none.</summary>
     private static bool AreSameEndpoint(string? first, string? second) =>
         !string.IsNullOrWhiteSpace(first) && string.Equals(first.Trim(), second?.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Marks the peer's jobs whose deadline has passed while still queued or running as expired,
+    /// the state the job service gives them when it next reaches them, so a card never shows
+    /// such a job as still waiting.
+    /// </summary>
+    private static void MarkAndSweepStaleJobs(LanSharingCoordinator coordinator, IReadOnlyList<DeviceJob> jobs)
+    {
+        var now = DateTime.UtcNow;
+        foreach (var job in jobs)
+        {
+            if (job.IsTerminal || job.DeadlineUtc > now) continue;
+            job.State = DeviceJobState.Expired;
+            job.Message = DeviceJobState.Expired.ToString();
+        }
+    }
 
     /// <summary>Brings the background activity details to the front when the user asks for them.</summary>
     private Task ShowManualBeneficialForegroundAsync()
