@@ -36,7 +36,6 @@ public sealed partial class ProjectHubWindow
                 settings.ResourcesEnabled = available;
                 settings.PauseNewWork = paused;
             });
-            _backgroundHost.WakeFleetWork();
             status.Text = "Fleet setup saved. Availability and permissions are checked again before work starts.";
         }
         catch (Exception ex)
@@ -55,7 +54,6 @@ public sealed partial class ProjectHubWindow
         {
             var current = _backgroundHost!.FleetSettings.Load();
             _backgroundHost.FleetSettings.Update(settings => settings.PauseNewWork = !current.PauseNewWork);
-            if (current.PauseNewWork) _backgroundHost.WakeFleetWork();
             RenderRoute();
         }
         catch (Exception ex)
