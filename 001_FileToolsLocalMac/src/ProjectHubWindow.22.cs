@@ -140,13 +140,13 @@ public sealed partial class ProjectHubWindow : Window
                     manual = "Invitation created, but this computer could not store it on the clipboard (" + copyEx.Message + "). Copy it manually in Advanced, then paste it on the other computer.";
                 }
                 feedback.Text = manual + " Waiting for the other computer to show a matching fingerprint.";
-                // The language save runs in the background with up to three attempts. The Action
-                // it returns, RenderDevices, refreshes the list afterwards.
+                // The pairing service check runs in the background with up to three attempts. The
+                // Action it returns, RenderDevices, refreshes the list afterwards.
                 RunInBackground(async () =>
                 {
-                    await _lanSharing.SaveLanguageAsync();
+                    await _lanSharing.EnsurePairingServiceAsync();
                     return (Action)RenderDevices;
-                }, "Project Hub invitation language save", attempts: 3);
+                }, "Project Hub invitation pairing service", attempts: 3);
             }
             catch (Exception ex) { feedback.Text = "Invitation needs attention: " + ex.Message; }
             finally { creatingInvitation = false; SetInvitationInputsEnabled(true); }

@@ -280,8 +280,7 @@ namespace FileToolsLocal.Mac
                             localWorker.Children.Add(InfoText("This computer is also coordinating this fleet."));
                         if(local.OldestActiveJobLane.HasValue)
                             localWorker.Children.Add(InfoText("Oldest queued work · "+local.OldestActiveJobLane.Value.ToLocalTime().ToString("yyyy-MM-dd hh:mm tt")));
-                        if((host.FleetSettings.Load().Role==FleetRole.Worker||
-                            host.FleetSettings.Load().Role==FleetRole.CoordinatorAndWorker)&&
+                        if(host.FleetSettings.Load().Role==FleetRole.Worker&&
                             local.ResourceSchedulingState!=SchedulingRole.Off.ToString()&&
                             (DateTime.UtcNow-local.StatusObservedAtUtc>TimeSpan.FromMinutes(10)))
                         {

@@ -65,7 +65,16 @@ public sealed class LanKnownPeer
     public string CertificateSha256 { get; set; } = "";
     public bool ReverseEndpointRegistered { get; set; }
     public DateTime PairedAtUtc { get; set; } = DateTime.UtcNow;
+    /// <summary>
+    /// SecureLanClient.PairAsync finishes pairing in one call, so a stored peer is Paired; Pending
+    /// with its expiry and challenge id describes a pairing the other computer has yet to approve.
+    /// </summary>
+    public PairingStatus Status { get; set; } = PairingStatus.Paired;
+    public DateTime PendingPairingExpiresUtc { get; set; }
+    public string PairingChallengeId { get; set; } = "";
 }
+
+public enum PairingStatus { Paired, Pending }
 
 public sealed class LanSharedProject
 {
