@@ -17,7 +17,7 @@ namespace FileToolsLocal.Mac;
 public enum DurableJobState { Queued, RetryWaiting, Leased, Running, ReviewRequired, Completed, Failed, Cancelled, SourceUnavailable }
 
 /// <summary>What a computer takes part in: its fleet role, or Off when it offers no resources.</summary>
-public enum SchedulingRole { Off, Coordinator, Worker, CoordinatorAndWorker }
+public enum SchedulingRole { Off, Worker, CoordinatorAndWorker }
 
 /// <summary>One fleet job, from the coordinator's ledger or from this Worker's attempt records.</summary>
 public sealed class DurableFleetJob
@@ -74,7 +74,7 @@ public sealed class DurableFleetJob
                     ["workInputHash"] = job.InputHash.Length >= 12 ? job.InputHash : null,
                     ["checkedUtc"] = state == DurableJobState.Completed ? job.UpdatedUtc.ToString("O", CultureInfo.InvariantCulture) : null
                 }.Where(p => p.Value != null).ToDictionary()) : null,
-            LastError = failed || job.State == FleetJobState.PermissionRevoked ? job.Message : ""
+            LastError = failed ? job.Message : ""
         };
     }
 
@@ -253,7 +253,7 @@ public static class LocalDeviceStorage
 /// <summary>Presence of the paired computers: a computer counts as present for five minutes after its last secure connection.</summary>
 public sealed class StrictLocalRegistrySnapshot
 {
-    public static readonly TimeSpan PresenceWindow = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan PresenceWindow = TimeSpan.FromMinutes(5);
     public FleetMemberPresenceRecord[] Members { get; init; } = [];
 
     public static StrictLocalRegistrySnapshot LoadFromPath(string path, MacPlatformPaths? paths)
