@@ -1236,6 +1236,18 @@ public sealed class FileToolsLocalService : IDisposable
         return string.Join(Environment.NewLine, cleaned);
     }
 
+    /// <summary>
+    /// Folds text for matching one character for one, so a match position is also a position in
+    /// the original: lower case, and a letter with a diacritic becomes its base letter.
+    /// </summary>
+    public static string NormalizeQuestion(string text)
+    {
+        var folded = new char[text.Length];
+        for (var i = 0; i < text.Length; i++)
+            folded[i] = char.ToLowerInvariant(text[i].ToString().Normalize(NormalizationForm.FormD)[0]);
+        return new string(folded);
+    }
+
     private static string NormalizeHeaderFooterLine(string line)
     {
         var value = line.Trim();
