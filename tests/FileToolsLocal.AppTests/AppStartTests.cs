@@ -1,0 +1,19 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using FileToolsLocal.Mac;
+using Xunit;
+
+namespace FileToolsLocal.AppTests;
+
+public sealed class AppStartTests
+{
+    [Fact]
+    public Task TheAppShowsTheLicenceGateWhenStarted() => AppSession.RunAsync(async () =>
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        Application.Current!.ApplicationLifetime = lifetime;
+        Application.Current.OnFrameworkInitializationCompleted();
+        Assert.IsType<LicenseGateWindow>(lifetime.MainWindow);
+        await Task.CompletedTask;
+    });
+}
