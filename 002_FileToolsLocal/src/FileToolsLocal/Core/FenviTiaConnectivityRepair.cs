@@ -252,7 +252,7 @@ public static class FenviTiaProjectWorkLock
         try
         {
             var root = leaseRoot ?? Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                 "LorraNor", "FenviTia", "work-leases");
             // Checked before and after creation so that a link placed while the directory is being
             // created is still caught.
