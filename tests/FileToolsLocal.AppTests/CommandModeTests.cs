@@ -147,6 +147,22 @@ public sealed class CommandModeTests
     });
 
     [Fact]
+    public Task IndexMaintenanceBehindTheGateIsReportedByIndexStatus() => AppSession.RunAsync(async () =>
+    {
+        var registry = new FenviTiaRegistryService("");
+        var project = await PreparedProjectAsync("Index Work");
+        File.WriteAllText(Path.Combine(project.SourceFolder, "kiln.txt"), "The kiln firing schedule reaches twelve hundred degrees on Thursdays.");
+        using (var coordinator = new FenviTiaIndexCoordinator(registry, new FenviTiaIndexCoordinatorOptions { EnableWatchers = false, ForceImmediateChanges = true, RespectBackgroundRuntimeState = true }))
+            await coordinator.RunProjectOnceAsync(project);
+
+        var status = JsonNode.Parse((await RunAppAsync("", "--index-status", "--root", project.ProjectFolder)).Out)!;
+
+        Assert.Equal(("Up to date", 0), ((string?)status["state"], (int)status["pending_changes"]!));
+        var search = JsonNode.Parse(await SemanticSearchCommand.SearchAsJsonAsync(project.ProjectFolder, "When is the kiln fired?", 1, CancellationToken.None))!;
+        Assert.Equal("kiln.txt", (string?)search["matches"]![0]!["file_name"]);
+    });
+
+    [Fact]
     public Task RedactionToolOnAProtectedProjectAnswersUnlicensed() => AppSession.RunAsync(async () =>
     {
         var registry = new FenviTiaRegistryService("");
