@@ -205,6 +205,57 @@ public sealed class CommandModeTests
         Assert.Equal(1, (await RunAppAsync("", "--build-claude-mcpb", "--output", bundle)).Code);
     });
 
+    [Fact]
+    public Task RemoteMcpServerReachesAPairedPeerAndReadsItsProjectBehindTheGate() => AppSession.RunAsync(async () =>
+    {
+        var registry = new FenviTiaRegistryService("");
+        var project = await PreparedProjectAsync("Remote Board");
+        project.LanSharing = new LanProjectSharingSettings { Enabled = true, AllowReadOnlyAccess = true, AllowIndividualDownloads = true };
+        registry.SaveProject(project);
+        var ownerLan = new SecureLanSettingsStore(Path.Combine(AppSession.Home, "owner-lan"));
+        using var sharing = new LanSharingCoordinator(() => null, registry, ownerLan);
+        var owner = sharing.Identity;
+        var guestFolder = Path.Combine(AppSession.Home, "guest-lan");
+        var guestLan = new SecureLanSettingsStore(guestFolder);
+        using var guest = SecureLanIdentityStore.LoadOrCreate(guestLan);
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        ownerLan.Update(settings =>
+        {
+            settings.Enabled = true; settings.Port = port; settings.DeviceName = "Owner";
+            SecureLanSettingsStore.ConfigureAccessCode(settings, "123456", DateTime.UtcNow.AddMinutes(5), quickConnect: true);
+        });
+        using var server = new SecureLanServer(ownerLan, owner, sharing.GetSharedProjects,
+            _ => Task.FromResult(new LanPairingDecision { Approve = true }), _ => Task.FromResult(true)) { ListenAddress = System.Net.IPAddress.Loopback };
+        await server.StartAsync();
+        var client = new SecureLanClient(guestLan, guest);
+        var peer = await client.QuickConnectAsync(new LanDiscoveryBeacon
+        {
+            DeviceId = owner.DeviceId, DeviceName = "Owner", Address = "127.0.0.1", Port = port,
+            CertificateBase64 = Convert.ToBase64String(owner.Certificate.RawData), PairingAvailable = true
+        }, "123456");
+        server.DevicePolicies.SaveGrant(guest.DeviceId, new DeviceAccessGrant { DataAccess = true, IncludedProjectIds = [project.ProjectId] });
+        string Call(int id, string name) => new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = "tools/call", ["params"] = new JsonObject { ["name"] = name } }.ToJsonString();
+
+        var run = await RunAppAsync(string.Join('\n', """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""", Call(2, "central_brain_ping"), Call(3, "list_projects")),
+            "--run-remote-mcp-stdio", "--peer-id", owner.DeviceId, "--project-id", project.ProjectId, "--settings-folder", guestFolder);
+
+        var replies = run.Out.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonNode.Parse(line)!["result"]!).ToList();
+        Assert.Contains(replies[0]["tools"]!.AsArray(), tool => (string?)tool!["name"] == "semantic_search");
+        Assert.Contains("Project: Remote Board", (string?)replies[1]["content"]![0]!["text"]);
+        Assert.Contains(Blocked, (string?)replies[2]["content"]![0]!["text"]);
+        await using var session = await client.ConnectAsync(peer);
+        var summary = (await session.ListProjectsAsync()).Single();
+        Task<string> Remote(string handler, params object[] arguments) => (Task<string>)typeof(RemoteMcpServer).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [session, .. arguments, CancellationToken.None])!;
+        var files = JsonNode.Parse(await Remote("ListFilesAsync", peer, summary, new JsonObject()))!["files"]!.AsArray().Select(f => (string)f!["path"]!).ToList();
+        Assert.Contains("starter", await Remote("ReadFileAsync", summary, new JsonObject { ["path"] = files.First(f => f.EndsWith("sourdough.md")) }));
+        Assert.Contains("tiles.txt", await Remote("SearchTextAsync", peer, summary, new JsonObject { ["query"] = "ceramic tiles" }));
+        Assert.Contains("sourdough", await Remote("SemanticSearchAsync", summary, new JsonObject { ["query"] = "How do I bake bread with a natural yeast culture?" }));
+    });
+
     private static string Tool(string handler, string root, JsonObject arguments)
         => (string)typeof(NativeMcpServer).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [root, arguments])!;
 
