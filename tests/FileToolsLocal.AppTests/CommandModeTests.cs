@@ -211,6 +211,7 @@ public sealed class CommandModeTests
         var registry = new FenviTiaRegistryService("");
         var project = await PreparedProjectAsync("Remote Board");
         project.LanSharing = new LanProjectSharingSettings { Enabled = true, AllowReadOnlyAccess = true, AllowIndividualDownloads = true };
+        project.Memory.Enabled = true;
         registry.SaveProject(project);
         var ownerLan = new SecureLanSettingsStore(Path.Combine(AppSession.Home, "owner-lan"));
         using var sharing = new LanSharingCoordinator(() => null, registry, ownerLan);
@@ -236,7 +237,7 @@ public sealed class CommandModeTests
             DeviceId = owner.DeviceId, DeviceName = "Owner", Address = "127.0.0.1", Port = port,
             CertificateBase64 = Convert.ToBase64String(owner.Certificate.RawData), PairingAvailable = true
         }, "123456");
-        server.DevicePolicies.SaveGrant(guest.DeviceId, new DeviceAccessGrant { DataAccess = true, IncludedProjectIds = [project.ProjectId] });
+        server.DevicePolicies.SaveGrant(guest.DeviceId, new DeviceAccessGrant { DataAccess = true, AllowProcessing = true, MemoryRead = true, MemoryContribute = true, IncludedProjectIds = [project.ProjectId] });
         string Call(int id, string name) => new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = "tools/call", ["params"] = new JsonObject { ["name"] = name } }.ToJsonString();
 
         var run = await RunAppAsync(string.Join('\n', """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""", Call(2, "central_brain_ping"), Call(3, "list_projects")),
@@ -254,6 +255,9 @@ public sealed class CommandModeTests
         Assert.Contains("starter", await Remote("ReadFileAsync", summary, new JsonObject { ["path"] = files.First(f => f.EndsWith("sourdough.md")) }));
         Assert.Contains("tiles.txt", await Remote("SearchTextAsync", peer, summary, new JsonObject { ["query"] = "ceramic tiles" }));
         Assert.Contains("sourdough", await Remote("SemanticSearchAsync", summary, new JsonObject { ["query"] = "How do I bake bread with a natural yeast culture?" }));
+        Assert.Contains(project.ProjectId, await Remote("CallJobToolAsync", peer, project.ProjectId, "list_devices", new JsonObject()));
+        await Remote("CallMemoryToolAsync", peer, project.ProjectId, "memory_checkpoint", new JsonObject { ["type"] = "decision", ["text"] = "Bake on Saturdays.", ["request_id"] = "bake-note-1" });
+        Assert.Contains("Bake on Saturdays.", await Remote("CallMemoryToolAsync", peer, project.ProjectId, "memory_recall", new JsonObject { ["query"] = "bake" }));
     });
 
     private static string Tool(string handler, string root, JsonObject arguments)
