@@ -20,6 +20,10 @@ public sealed class CommandModeTests
 {
     private const string Blocked = "Central Brain is not licensed on this device";
     private static readonly string AppDll = Path.Combine(AppContext.BaseDirectory, "LorraNor.FenviTia.dll");
+    /// <summary>The modes' own home, so their projects stay out of the shared session's registry.</summary>
+    private static readonly string Home = Directory.CreateTempSubdirectory("ftl-cmd-home-").FullName;
+
+    private static FenviTiaRegistryService Registry() => new(Path.Combine(Home, ".config", "LorraNor", "FenviTia"));
 
     [Theory]
     [InlineData(2, "\"licensed\":false", "--semantic-search", "--root", "{root}", "--query", "bread")]
@@ -80,7 +84,7 @@ public sealed class CommandModeTests
         Assert.StartsWith("Saved decision note", Tool("MemoryCheckpoint", root, new JsonObject { ["type"] = "decision", ["text"] = "Ship the tile order on Friday." }));
         Assert.Contains("tile order", Tool("MemoryRecall", root, new JsonObject { ["query"] = "tile order" }));
         Assert.Contains("1 notes compacted", Tool("MemoryCompact", root, new JsonObject { ["summary"] = "Tiles ship Friday." }));
-        var devices = JsonNode.Parse(await DeviceMcpTools.HandleAsync(root, "list_devices", new JsonObject()))!;
+        var devices = JsonNode.Parse(await DeviceMcpTools.HandleAsync(root, "list_devices", new JsonObject(), registryOverride: Registry()))!;
         Assert.Equal(project.ProjectId, (string?)devices["devices"]![0]!["project_id"]);
     });
 
@@ -89,7 +93,7 @@ public sealed class CommandModeTests
     {
         var project = await PreparedProjectAsync("Device Jobs");
         var root = project.ProjectFolder;
-        async Task<JsonNode> Device(string tool, JsonObject arguments) => JsonNode.Parse(await DeviceMcpTools.HandleAsync(root, tool, arguments))!;
+        async Task<JsonNode> Device(string tool, JsonObject arguments) => JsonNode.Parse(await DeviceMcpTools.HandleAsync(root, tool, arguments, registryOverride: Registry()))!;
 
         var cancelled = (string)(await Device("submit_job", new JsonObject { ["request_id"] = "r1", ["kind"] = "IndexProject" }))["job"]!["JobId"]!;
         var queued = (string)(await Device("submit_job", new JsonObject { ["request_id"] = "r2", ["kind"] = "PrepareProject" }))["job"]!["JobId"]!;
@@ -97,7 +101,7 @@ public sealed class CommandModeTests
         Assert.Equal("Cancelled", (string?)(await Device("cancel_job", new JsonObject { ["job_id"] = cancelled }))["job"]!["State"]);
         Assert.Equal(2, (await Device("list_jobs", new JsonObject()))["jobs"]!.AsArray().Count);
 
-        var result = await DeviceJobRuntime.Create(new FenviTiaRegistryService(""), new DeviceAccessPolicyStore(new SecureLanSettingsStore())).RunJobAsync(queued);
+        var result = await DeviceJobRuntime.Create(Registry(), new DeviceAccessPolicyStore(new SecureLanSettingsStore())).RunJobAsync(queued);
 
         Assert.Equal(DeviceJobState.Completed, result!.State);
         Assert.Equal(1, (await RunAppAsync("", "--run-device-job", "--job-id", "not-a-guid")).Code);
@@ -119,7 +123,7 @@ public sealed class CommandModeTests
     [Fact]
     public Task ScheduledWorkflowNeedsAttentionUnlicensedAndRunsBehindTheGate() => AppSession.RunAsync(async () =>
     {
-        var registry = new FenviTiaRegistryService("");
+        var registry = Registry();
         var project = await PreparedProjectAsync("Scheduled Work");
         var projectFile = registry.GetProjectFilePath(project);
         project.Schedule.Mode = "Daily";
@@ -149,7 +153,7 @@ public sealed class CommandModeTests
     [Fact]
     public Task IndexMaintenanceBehindTheGateIsReportedByIndexStatus() => AppSession.RunAsync(async () =>
     {
-        var registry = new FenviTiaRegistryService("");
+        var registry = Registry();
         var project = await PreparedProjectAsync("Index Work");
         File.WriteAllText(Path.Combine(project.SourceFolder, "kiln.txt"), "The kiln firing schedule reaches twelve hundred degrees on Thursdays.");
         using (var coordinator = new FenviTiaIndexCoordinator(registry, new FenviTiaIndexCoordinatorOptions { EnableWatchers = false, ForceImmediateChanges = true, RespectBackgroundRuntimeState = true }))
@@ -165,7 +169,7 @@ public sealed class CommandModeTests
     [Fact]
     public Task RedactionToolOnAProtectedProjectAnswersUnlicensed() => AppSession.RunAsync(async () =>
     {
-        var registry = new FenviTiaRegistryService("");
+        var registry = Registry();
         var project = await PreparedProjectAsync("Protected Tools");
         project.Redaction.Enabled = true;
         registry.SaveProject(project);
@@ -181,13 +185,13 @@ public sealed class CommandModeTests
     [Fact]
     public Task ClaudeConfigAndBundleAreWrittenFromTheProgramStart() => AppSession.RunAsync(async () =>
     {
-        var registry = new FenviTiaRegistryService("");
+        var registry = Registry();
         var project = await PreparedProjectAsync("Claude Files");
         await ScheduledMcpDeployment.DeployAsync(project, registry, CancellationToken.None);
-        var target = Path.Combine(AppSession.Home, ".config", "Claude", "claude_desktop_config.json");
+        var target = Path.Combine(Home, ".config", "Claude", "claude_desktop_config.json");
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         File.WriteAllText(target, """{"mcpServers":{"other":{"command":"x"}}}""");
-        var bundle = Path.Combine(AppSession.Home, "claude.mcpb");
+        var bundle = Path.Combine(Home, "claude.mcpb");
 
         var config = await RunAppAsync("", "--write-claude-config", "--root", project.ProjectFolder);
         var built = await RunAppAsync("", "--build-claude-mcpb", "--root", project.ProjectFolder, "--output", bundle);
@@ -208,15 +212,15 @@ public sealed class CommandModeTests
     [Fact]
     public Task RemoteMcpServerReachesAPairedPeerAndReadsItsProjectBehindTheGate() => AppSession.RunAsync(async () =>
     {
-        var registry = new FenviTiaRegistryService("");
+        var registry = Registry();
         var project = await PreparedProjectAsync("Remote Board");
         project.LanSharing = new LanProjectSharingSettings { Enabled = true, AllowReadOnlyAccess = true, AllowIndividualDownloads = true };
         project.Memory.Enabled = true;
         registry.SaveProject(project);
-        var ownerLan = new SecureLanSettingsStore(Path.Combine(AppSession.Home, "owner-lan"));
+        var ownerLan = new SecureLanSettingsStore(Path.Combine(Home, "owner-lan"));
         using var sharing = new LanSharingCoordinator(() => null, registry, ownerLan);
         var owner = sharing.Identity;
-        var guestFolder = Path.Combine(AppSession.Home, "guest-lan");
+        var guestFolder = Path.Combine(Home, "guest-lan");
         var guestLan = new SecureLanSettingsStore(guestFolder);
         using var guest = SecureLanIdentityStore.LoadOrCreate(guestLan);
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -269,7 +273,7 @@ public sealed class CommandModeTests
     /// </summary>
     private static async Task<FenviTiaProject> PreparedProjectAsync(string name)
     {
-        var registry = new FenviTiaRegistryService("");
+        var registry = Registry();
         var existing = registry.ListProjects().FirstOrDefault(item => item.Name == name);
         if (existing is not null) return registry.LoadProject(existing.ProjectFilePath);
         var source = Directory.CreateTempSubdirectory("ftl-cmd-source-").FullName;
@@ -281,7 +285,7 @@ public sealed class CommandModeTests
         page.AddText("The quarterly budget review shows marketing spending rose by twelve percent this year,", 11, new PdfPoint(40, 780), font);
         page.AddText("while travel costs fell and the finance team kept the remaining departments within their agreed limits.", 11, new PdfPoint(40, 758), font);
         File.WriteAllBytes(Path.Combine(source, "budget.pdf"), pdf.Build());
-        var project = registry.CreateProject(new ProjectCreateRequest { Name = name, SourceFolder = source, OutputRootFolder = Path.Combine(AppSession.Home, "projects") }, overwrite: false);
+        var project = registry.CreateProject(new ProjectCreateRequest { Name = name, SourceFolder = source, OutputRootFolder = Path.Combine(Home, "projects") }, overwrite: false);
         PdfTextExtraction.WorkerHostPath = AppDll;
         var workflow = new FenviTiaWorkflowService(registry);
         var manifest = await workflow.PrepareProjectAsync(project);
@@ -297,9 +301,9 @@ public sealed class CommandModeTests
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(AppDll);
         foreach (var arg in args) start.ArgumentList.Add(arg);
-        start.Environment["HOME"] = AppSession.Home;
-        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(AppSession.Home, ".config");
-        start.Environment["XDG_DATA_HOME"] = Path.Combine(AppSession.Home, ".local", "share");
+        start.Environment["HOME"] = Home;
+        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         using var process = Process.Start(start)!;
         await process.StandardInput.WriteAsync(input);
         process.StandardInput.Close();
