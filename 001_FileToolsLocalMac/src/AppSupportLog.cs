@@ -10,7 +10,7 @@ namespace FileToolsLocal.Mac;
 internal static class AppSupportLog
 {
     public static string LogFolder { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "LorraNor",
         "FenviTia",
         "logs");

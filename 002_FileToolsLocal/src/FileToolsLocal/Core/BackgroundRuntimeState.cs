@@ -10,7 +10,7 @@ public sealed class BackgroundRuntimeState
     /// With no root given, markers live under the per-user local application data folder; a
     /// caller-supplied root replaces that path entirely.
     /// </summary>
-    private static string Folder(string? root) => root ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorraNor", "FenviTia", "runtime");
+    private static string Folder(string? root) => root ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LorraNor", "FenviTia", "runtime");
     public static BackgroundRuntimeState Read(string? root = null)
     {
         var folder = Folder(root);
