@@ -26,6 +26,11 @@ public sealed class LanSharingCoordinator : IDisposable
     public LanInvitation? CurrentInvitation { get; private set; }
 
     public bool IsRunning => _server?.IsRunning ?? false;
+    /// <summary>
+    /// The address the sharing service listens on; every interface unless set. On a loopback
+    /// address (tests on one machine) invitations name it and no discovery beacon is sent.
+    /// </summary>
+    public System.Net.IPAddress ListenAddress { get; set; } = System.Net.IPAddress.Any;
 
     public LanSharingCoordinator(
         Window? owner,
@@ -86,6 +91,7 @@ public sealed class LanSharingCoordinator : IDisposable
             ApproveSessionAsync,
             DevicePolicies)
         {
+            ListenAddress = ListenAddress,
             DeviceJobs = DeviceJobs,
             FleetWorker = FleetWorker,
             PairingOfferReceived = beacon => Avalonia.Threading.Dispatcher.UIThread
@@ -93,6 +99,7 @@ public sealed class LanSharingCoordinator : IDisposable
             PairingCommitted = PairingCommittedAsync
         };
         await _server.StartAsync();
+        if (System.Net.IPAddress.IsLoopback(ListenAddress)) return;
         _discoveryCancellation = new CancellationTokenSource();
         _ = Task.Run(() => SecureLanDiscovery.BroadcastAsync(Identity, Store.Load, _discoveryCancellation.Token));
     }
@@ -122,7 +129,7 @@ public sealed class LanSharingCoordinator : IDisposable
         await RestartAsync();
         return CurrentInvitation = new LanInvitation
         {
-            Host = SecureLanDiscovery.GetPreferredLocalAddress(),
+            Host = System.Net.IPAddress.IsLoopback(ListenAddress) ? ListenAddress.ToString() : SecureLanDiscovery.GetPreferredLocalAddress(),
             Port = settings.Port,
             CertificateSha256 = Identity.CertificateSha256,
             AccessCode = code,
