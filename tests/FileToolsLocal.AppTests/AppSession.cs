@@ -27,6 +27,8 @@ public static class AppSession
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    /// <summary>Runs the work on the UI thread of the shared session.</summary>
-    public static Task RunAsync(Func<Task> work) => Session.Value.Dispatch(work, CancellationToken.None);
+    /// <summary>Runs the work on the UI thread of the shared session and waits until it ends.</summary>
+    /// <remarks>Dispatch has no Func&lt;Task&gt; overload: passed as is, the work binds to Dispatch&lt;Task&gt; and the
+    /// returned task ends at the work's first await, losing its failures. The Func&lt;Task&lt;T&gt;&gt; form awaits it.</remarks>
+    public static Task RunAsync(Func<Task> work) => Session.Value.Dispatch(async () => { await work(); return true; }, CancellationToken.None);
 }
