@@ -19,7 +19,9 @@ public static class AppSession
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
     {
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        // .NET answers an empty ApplicationData folder while $XDG_CONFIG_HOME does not exist, which
+        // would put the app-data folder under the working directory.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
         return HeadlessUnitTestSession.StartNew(typeof(AppSession));
     });
