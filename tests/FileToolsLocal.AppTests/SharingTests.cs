@@ -1,0 +1,160 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using FileToolsLocal.Core;
+using FileToolsLocal.Mac;
+using Xunit;
+
+namespace FileToolsLocal.AppTests;
+
+/// <summary>
+/// Two devices on this machine. The device under test is the app itself: an
+/// ApplicationBackgroundHost started behind the licence gate, its sharing windows opened as the
+/// hub opens them. The headless session has one Application, so the other computer is a second
+/// LanSharingCoordinator (the class the app's sharing runs on) with its own settings folder and
+/// registry; both servers listen on 127.0.0.1 only and send no discovery beacon. Owner approval
+/// dialogs are answered by clicking their buttons.
+/// </summary>
+public sealed class SharingTests
+{
+    private sealed class Devices : IAsyncDisposable
+    {
+        public readonly string Root = Directory.CreateTempSubdirectory("ftl-share-").FullName;
+        public ApplicationBackgroundHost Host = null!;
+        public LanSharingCoordinator Peer = null!;
+        public FenviTiaRegistryService PeerRegistry = null!;
+        public readonly List<Window> Windows = [];
+
+        public T Show<T>(T window) where T : Window { Windows.Add(window); window.Show(); return window; }
+
+        public static async Task<Devices> StartAsync()
+        {
+            var devices = new Devices();
+            // The session's Application is initialised, so its lifetime can't be replaced; the host
+            // only needs one to hand its windows to.
+            devices.Host = new ApplicationBackgroundHost(new ClassicDesktopStyleApplicationLifetime());
+            devices.Host.LanSharing.ListenAddress = IPAddress.Loopback;
+            devices.Host.LanSharing.Store.Update(s => { s.Port = FreePort(); s.DeviceName = "This Mac"; });
+            await devices.Host.StartAsync(false);
+            devices.PeerRegistry = new FenviTiaRegistryService(Path.Combine(devices.Root, "peer-app"));
+            // The device identity takes its name from the settings when it is made.
+            var peerLan = new SecureLanSettingsStore(Path.Combine(devices.Root, "peer-lan"));
+            peerLan.Update(s => { s.Port = FreePort(); s.DeviceName = "Peer " + Path.GetFileName(devices.Root); });
+            devices.Peer = new LanSharingCoordinator(() => null, devices.PeerRegistry, peerLan) { ListenAddress = IPAddress.Loopback };
+            return devices;
+        }
+
+        public LanKnownPeer HostAsSeenByPeer() =>
+            Peer.Store.Load().KnownPeers.Single(p => p.DeviceId == Host.Identity.DeviceId);
+
+        public async ValueTask DisposeAsync()
+        {
+            foreach (var window in Windows) window.Close();
+            Peer.Dispose();
+            Host.Dispose();
+            await Task.CompletedTask;
+        }
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static T Find<T>(Control root, Func<T, bool>? match = null) where T : class =>
+        root.GetLogicalDescendants().OfType<T>().First(x => match?.Invoke(x) ?? true);
+
+    private static void Click(Control root, string content) =>
+        Find<Button>(root, b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Clicks the button of every dialog with this title as soon as it opens.</summary>
+    private static IDisposable Answer(string title, string button) =>
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) =>
+        {
+            if (sender is Window window && window.Title == title)
+                Dispatcher.UIThread.Post(() => Click(window, button));
+        });
+
+    private static async Task Until(Func<bool> done, Control? shows = null)
+    {
+        for (var i = 0; i < 400 && !done(); i++) await Task.Delay(50);
+        // On failure the message carries the screen's status lines.
+        Assert.True(done(), shows is null ? null : string.Join("\n", shows.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length < 160).Distinct()));
+    }
+
+    private static TextBlock PanelStatus(DevicePairingPanel panel) => (TextBlock)panel.Children[2];
+
+    [Fact]
+    public Task PairingPanelRefusesAWrongCodeThenPairsWithTheInvitation() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        var window = devices.Show(new LanSharingWindow(devices.Host.LanSharing, devices.Host.Registry, () => null, true));
+        var panel = Find<DevicePairingPanel>(window);
+        var box = Find<TextBox>(panel, t => t.PlaceholderText == "Paste a private invitation");
+        var invitation = await devices.Peer.CreateDevicePairingInvitationAsync();
+        Assert.Equal("127.0.0.1", invitation.Host);
+
+        box.Text = new LanInvitation { Host = invitation.Host, Port = invitation.Port, CertificateSha256 = invitation.CertificateSha256,
+            AccessCode = new string('0', invitation.AccessCode.Length), ExpiresAtUtc = invitation.ExpiresAtUtc }.Encode();
+        Click(panel, "Connect with invitation");
+        await Until(() => PanelStatus(panel).Text!.Contains("incorrect"));
+        Assert.Empty(devices.Peer.Store.Load().TrustedDevices);
+        Assert.DoesNotContain(devices.Host.LanSharing.Store.Load().KnownPeers, p => p.DeviceId == devices.Peer.Identity.DeviceId);
+
+        using (Answer("Pair computer", "Pair computer"))
+        {
+            box.Text = invitation.Encode();
+            Click(panel, "Connect with invitation");
+            await Until(() => PanelStatus(panel).Text!.StartsWith("Paired with"));
+        }
+        Assert.Equal(devices.Host.Identity.DeviceId, Assert.Single(devices.Peer.Store.Load().TrustedDevices).DeviceId);
+        Assert.Contains(devices.Host.LanSharing.Store.Load().KnownPeers, p => p.DeviceId == devices.Peer.Identity.DeviceId);
+    });
+
+    [Fact]
+    public Task ASharedProjectOpensOnThePairedDeviceUntilItsAccessIsRemoved() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        var source = Directory.CreateDirectory(Path.Combine(devices.Root, "source")).FullName;
+        File.WriteAllText(Path.Combine(source, "minutes.txt"), "The board approved the budget.");
+        var project = devices.Host.Registry.CreateProject(new ProjectCreateRequest
+        { Name = "Board " + Guid.NewGuid().ToString("N")[..6], SourceFolder = source, OutputRootFolder = Path.Combine(devices.Root, "out") }, overwrite: false);
+        var peerName = devices.Peer.Store.Load().DeviceName;
+        using (Answer("Pair computer", "Pair computer"))
+            await devices.Peer.Client.PairAsync((await devices.Host.LanSharing.CreateDevicePairingInvitationAsync()).Encode());
+
+        var window = devices.Show(new LanSharingWindow(devices.Host.LanSharing, devices.Host.Registry, () => project));
+        var picker = Find<ComboBox>(window, c => c.PlaceholderText == "Choose a paired computer");
+        picker.SelectedIndex = picker.ItemsSource!.Cast<string>().ToList().IndexOf(peerName);
+        using (Answer("Share with paired computer?", "Share project"))
+            Click(window, "Share this project");
+        await Until(() => devices.Host.DevicePolicies.GetGrant(devices.Peer.Identity.DeviceId)?.IncludedProjectIds.Contains(project.ProjectId) == true, window);
+
+        await using (var session = await devices.Peer.Client.ConnectAsync(devices.HostAsSeenByPeer()))
+        {
+            Assert.Contains(await session.ListProjectsAsync(), p => p.ProjectId == project.ProjectId);
+            Assert.Equal("minutes.txt", Assert.Single(await session.ListFilesAsync(project.ProjectId)).RelativePath);
+        }
+
+        var devicesList = Find<ListBox>(window, l => l.ItemsSource?.Cast<object>().Any(x => x.ToString()!.StartsWith(peerName)) == true);
+        devicesList.SelectedIndex = devicesList.ItemsSource!.Cast<object>().ToList().FindIndex(x => x.ToString()!.StartsWith(peerName));
+        using (Answer("Remove project access?", "Remove access"))
+            Click(window, "Remove From This Project");
+        await Until(() => devices.Host.DevicePolicies.GetGrant(devices.Peer.Identity.DeviceId)?.IncludedProjectIds.Contains(project.ProjectId) == false);
+        await using (var session = await devices.Peer.Client.ConnectAsync(devices.HostAsSeenByPeer()))
+        {
+            Assert.DoesNotContain(await session.ListProjectsAsync(), p => p.ProjectId == project.ProjectId);
+            var refused = await Assert.ThrowsAsync<SecureLanRemoteException>(() => session.ListFilesAsync(project.ProjectId));
+            Assert.Equal("project_not_shared", refused.ErrorCode);
+        }
+    });
+}
