@@ -157,4 +157,29 @@ public sealed class SharingTests
             Assert.Equal("project_not_shared", refused.ErrorCode);
         }
     });
+
+    [Fact]
+    public Task RemoteMcpForAProjectOnThePairedDeviceIsRegisteredFromTheSharingWindow() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        var source = Directory.CreateDirectory(Path.Combine(devices.Root, "peer-source")).FullName;
+        File.WriteAllText(Path.Combine(source, "minutes.txt"), "The board approved the budget.");
+        var project = devices.PeerRegistry.CreateProject(new ProjectCreateRequest
+        { Name = "Remote board", SourceFolder = source, OutputRootFolder = Path.Combine(devices.Root, "peer-out") }, overwrite: false);
+        using (Answer("Pair computer", "Pair computer"))
+            await devices.Host.LanSharing.Client.PairAsync((await devices.Peer.CreateDevicePairingInvitationAsync()).Encode());
+        devices.Peer.DevicePolicies.SaveGrant(devices.Host.Identity.DeviceId,
+            new DeviceAccessGrant { Enabled = true, DataAccess = true, IncludedProjectIds = [project.ProjectId] });
+
+        // As the hub's "Open shared projects" opens it for a paired device.
+        var window = devices.Show(new LanSharingWindow(devices.Host.LanSharing, devices.Host.Registry, () => null, true, devices.Peer.Identity.DeviceId));
+        var projects = Find<ListBox>(window, l => l.MinHeight == 120);
+        await Until(() => projects.SelectedIndex == 0, window);
+        Click(window, "Add to Claude Desktop");
+        var config = Path.Combine(AppSession.Home, ".config", "Claude", "claude_desktop_config.json");
+        await Until(() => File.Exists(config) && File.ReadAllText(config).Contains(project.ProjectId), window);
+        var text = File.ReadAllText(config);
+        Assert.Contains("--run-remote-mcp-stdio", text);
+        Assert.Contains(devices.Peer.Identity.DeviceId, text);
+    });
 }
