@@ -29,6 +29,7 @@ public sealed class SharingTests
         public LanSharingCoordinator Peer = null!;
         public FenviTiaRegistryService PeerRegistry = null!;
         public readonly List<Window> Windows = [];
+        public readonly ClassicDesktopStyleApplicationLifetime Lifetime = new();
 
         public T Show<T>(T window) where T : Window { Windows.Add(window); window.Show(); return window; }
 
@@ -37,7 +38,7 @@ public sealed class SharingTests
             var devices = new Devices();
             // The session's Application is initialised, so its lifetime can't be replaced; the host
             // only needs one to hand its windows to.
-            devices.Host = new ApplicationBackgroundHost(new ClassicDesktopStyleApplicationLifetime());
+            devices.Host = new ApplicationBackgroundHost(devices.Lifetime);
             devices.Host.LanSharing.ListenAddress = IPAddress.Loopback;
             devices.Host.LanSharing.Store.Update(s => { s.Port = FreePort(); s.DeviceName = "This Mac"; });
             await devices.Host.StartAsync(false);
@@ -55,6 +56,7 @@ public sealed class SharingTests
         public async ValueTask DisposeAsync()
         {
             foreach (var window in Windows) window.Close();
+            Lifetime.MainWindow?.Close();
             Peer.Dispose();
             Host.Dispose();
             await Task.CompletedTask;
@@ -75,6 +77,9 @@ public sealed class SharingTests
 
     private static void Click(Control root, string content) =>
         Find<Button>(root, b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static bool Shows(Control root, string text) =>
+        root.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
 
     /// <summary>Clicks the button of every dialog with this title as soon as it opens.</summary>
     private static IDisposable Answer(string title, string button) =>
@@ -181,5 +186,40 @@ public sealed class SharingTests
         var text = File.ReadAllText(config);
         Assert.Contains("--run-remote-mcp-stdio", text);
         Assert.Contains(devices.Peer.Identity.DeviceId, text);
+    });
+
+    [Fact]
+    public Task AJobFromThePairedDeviceShowsInDevicesAndJobsUpdatesAndIsCancelledFromItsCard() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        var project = devices.Host.Registry.CreateProject(new ProjectCreateRequest
+        {
+            Name = "Jobs " + Path.GetFileName(devices.Root), SourceFolder = Directory.CreateDirectory(Path.Combine(devices.Root, "source")).FullName,
+            OutputRootFolder = Path.Combine(devices.Root, "out")
+        }, overwrite: false);
+        var file = Path.Combine(project.SourceFolder, "minutes.txt");
+        File.WriteAllText(file, "The board approved the budget.");
+        var assets = new ProjectAssetService(project.ProjectFolder);
+        var preview = await assets.PreviewAsync([new ProjectAssetSelection { SourcePath = file, Kind = ProjectAssetSelectionKind.File }]);
+        await assets.CommitAsync(preview.Select(c => new ProjectAssetDecision
+        { SourcePath = c.SourcePath, Action = ProjectAssetAction.Add, StorageMode = c.StorageMode, ExpectedContentHash = c.ContentHash }));
+        using (Answer("Pair computer", "Pair computer"))
+            await devices.Peer.Client.PairAsync((await devices.Host.LanSharing.CreateDevicePairingInvitationAsync()).Encode());
+        devices.Host.SaveDeviceAccess(devices.Peer.Identity.DeviceId, null, false, false, [project.ProjectId], allowProcessing: true, false, false, false);
+        await using var session = await devices.Peer.Client.ConnectAsync(devices.HostAsSeenByPeer());
+        var prepare = await session.SubmitJobAsync(new DeviceJobRequest { RequestId = "prepare", ProjectId = project.ProjectId, Kind = DeviceJobKind.PrepareProject });
+        var index = await session.SubmitJobAsync(new DeviceJobRequest { RequestId = "index", ProjectId = project.ProjectId, Kind = DeviceJobKind.IndexProject });
+
+        var hub = (ProjectHubWindow)devices.Lifetime.MainWindow!;
+        Click(hub, "Devices & Jobs");
+        await Until(() => Shows(hub, "Prepare assets · Queued") && Shows(hub, "Update search · Queued"), hub);
+        var ran = await devices.Host.DeviceJobs.RunNextAsync();
+        Assert.Equal(prepare.JobId, ran!.JobId);
+        await Until(() => Shows(hub, "Prepare assets · " + ran.State), hub);
+
+        var card = (Control)hub.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == "Update search · Queued").GetLogicalParent()!;
+        Click(card, "Cancel job");
+        await Until(() => Shows(hub, "Update search · Cancelled"), hub);
+        Assert.Equal(DeviceJobState.Cancelled, (await session.GetJobAsync(index.JobId, project.ProjectId)).State);
     });
 }
