@@ -222,4 +222,32 @@ public sealed class SharingTests
         await Until(() => Shows(hub, "Update search · Cancelled"), hub);
         Assert.Equal(DeviceJobState.Cancelled, (await session.GetJobAsync(index.JobId, project.ProjectId)).State);
     });
+
+    [Fact]
+    public Task TheCompanionInboxListsAStagedFileAndAcceptsItIntoTheCurrentProject() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        var project = devices.Host.Registry.CreateProject(new ProjectCreateRequest
+        {
+            Name = "Inbox " + Path.GetFileName(devices.Root), SourceFolder = Directory.CreateDirectory(Path.Combine(devices.Root, "source")).FullName,
+            OutputRootFolder = Path.Combine(devices.Root, "out")
+        }, overwrite: false);
+        using (Answer("Pair computer", "Pair computer"))
+            await devices.Peer.Client.PairAsync((await devices.Host.LanSharing.CreateDevicePairingInvitationAsync()).Encode());
+        var bytes = System.Text.Encoding.UTF8.GetBytes("Receipt: 40,000 for the budget.");
+        await using (var session = await devices.Peer.Client.ConnectAsync(devices.HostAsSeenByPeer()))
+        {
+            var begun = await session.SendAsync(new LanWireRequest { Operation = "submission_begin", FileName = "receipt.txt", ContentType = "text/plain",
+                TotalLength = bytes.Length, Sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)) });
+            var id = Newtonsoft.Json.Linq.JObject.Parse(begun.DataJson)["SubmissionId"]!.ToString();
+            await session.SendAsync(new LanWireRequest { Operation = "submission_chunk", SubmissionId = id, Offset = 0, DataBase64 = Convert.ToBase64String(bytes) });
+            await session.SendAsync(new LanWireRequest { Operation = "submission_complete", SubmissionId = id });
+        }
+
+        var inbox = devices.Show(new CompanionInboxWindow(devices.Host.LanSharing, () => project));
+        Assert.True(Shows(inbox, "receipt.txt"));
+        Click(inbox, "Accept into project");
+        Assert.Equal("Receipt: 40,000 for the budget.", File.ReadAllText(Directory.GetFiles(project.SourceFolder, "receipt*.txt", SearchOption.AllDirectories).Single()));
+        Assert.DoesNotContain(inbox.GetLogicalDescendants().OfType<Button>(), b => b.Content as string == "Accept into project");
+    });
 }
