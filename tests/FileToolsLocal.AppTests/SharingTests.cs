@@ -78,6 +78,9 @@ public sealed class SharingTests
     private static void Click(Control root, string content) =>
         Find<Button>(root, b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    private static bool HasButton(Control root, string content) =>
+        root.GetLogicalDescendants().OfType<Button>().Any(b => b.Content as string == content);
+
     private static bool Shows(Control root, string text) =>
         root.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
 
@@ -94,6 +97,23 @@ public sealed class SharingTests
         for (var i = 0; i < 400 && !done(); i++) await Task.Delay(50);
         // On failure the message carries the screen's status lines.
         Assert.True(done(), shows is null ? null : string.Join("\n", shows.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).Where(t => t?.Length < 160).Distinct()));
+    }
+
+    /// <summary>A project owned by the app's device, with one retained text asset.</summary>
+    private static async Task<FenviTiaProject> ProjectWithAFileAsync(Devices devices, string name)
+    {
+        var project = devices.Host.Registry.CreateProject(new ProjectCreateRequest
+        {
+            Name = name + " " + Path.GetFileName(devices.Root), SourceFolder = Directory.CreateDirectory(Path.Combine(devices.Root, "source")).FullName,
+            OutputRootFolder = Path.Combine(devices.Root, "out")
+        }, overwrite: false);
+        var file = Path.Combine(project.SourceFolder, "minutes.txt");
+        File.WriteAllText(file, "The board approved the budget.");
+        var assets = new ProjectAssetService(project.ProjectFolder);
+        var preview = await assets.PreviewAsync([new ProjectAssetSelection { SourcePath = file, Kind = ProjectAssetSelectionKind.File }]);
+        await assets.CommitAsync(preview.Select(c => new ProjectAssetDecision
+        { SourcePath = c.SourcePath, Action = ProjectAssetAction.Add, StorageMode = c.StorageMode, ExpectedContentHash = c.ContentHash }));
+        return project;
     }
 
     private static TextBlock PanelStatus(DevicePairingPanel panel) => (TextBlock)panel.Children[2];
@@ -192,17 +212,7 @@ public sealed class SharingTests
     public Task AJobFromThePairedDeviceShowsInDevicesAndJobsUpdatesAndIsCancelledFromItsCard() => AppSession.RunAsync(async () =>
     {
         await using var devices = await Devices.StartAsync();
-        var project = devices.Host.Registry.CreateProject(new ProjectCreateRequest
-        {
-            Name = "Jobs " + Path.GetFileName(devices.Root), SourceFolder = Directory.CreateDirectory(Path.Combine(devices.Root, "source")).FullName,
-            OutputRootFolder = Path.Combine(devices.Root, "out")
-        }, overwrite: false);
-        var file = Path.Combine(project.SourceFolder, "minutes.txt");
-        File.WriteAllText(file, "The board approved the budget.");
-        var assets = new ProjectAssetService(project.ProjectFolder);
-        var preview = await assets.PreviewAsync([new ProjectAssetSelection { SourcePath = file, Kind = ProjectAssetSelectionKind.File }]);
-        await assets.CommitAsync(preview.Select(c => new ProjectAssetDecision
-        { SourcePath = c.SourcePath, Action = ProjectAssetAction.Add, StorageMode = c.StorageMode, ExpectedContentHash = c.ContentHash }));
+        var project = await ProjectWithAFileAsync(devices, "Jobs");
         using (Answer("Pair computer", "Pair computer"))
             await devices.Peer.Client.PairAsync((await devices.Host.LanSharing.CreateDevicePairingInvitationAsync()).Encode());
         devices.Host.SaveDeviceAccess(devices.Peer.Identity.DeviceId, null, false, false, [project.ProjectId], allowProcessing: true, false, false, false);
@@ -249,5 +259,43 @@ public sealed class SharingTests
         Click(inbox, "Accept into project");
         Assert.Equal("Receipt: 40,000 for the budget.", File.ReadAllText(Directory.GetFiles(project.SourceFolder, "receipt*.txt", SearchOption.AllDirectories).Single()));
         Assert.DoesNotContain(inbox.GetLogicalDescendants().OfType<Button>(), b => b.Content as string == "Accept into project");
+    });
+
+    [Fact]
+    public Task TheFleetScreenMakesACoordinatorWhoseQueuedProjectIsPreparedByThePairedWorker() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        var workerFleet = new FleetSettingsStore(Path.Combine(devices.Root, "peer-fleet"));
+        workerFleet.Update(s => { s.Role = FleetRole.Worker; s.ResourcesEnabled = true; s.CoordinatorDeviceId = devices.Host.Identity.DeviceId; });
+        devices.Peer.FleetWorker = new FleetWorkerService(devices.PeerRegistry, devices.Peer.Store, workerFleet);
+        var project = await ProjectWithAFileAsync(devices, "Fleet");
+        var peerName = devices.Peer.Store.Load().DeviceName;
+        using (Answer("Pair computer", "Pair computer"))
+        {
+            await devices.Host.LanSharing.Client.PairAsync((await devices.Peer.CreateDevicePairingInvitationAsync()).Encode());
+            await devices.Peer.Client.PairAsync((await devices.Host.LanSharing.CreateDevicePairingInvitationAsync()).Encode());
+        }
+        devices.Host.SaveDeviceAccess(devices.Peer.Identity.DeviceId, null, false, false, [project.ProjectId], allowProcessing: true, false, false, false);
+
+        var hub = (ProjectHubWindow)devices.Lifetime.MainWindow!;
+        Click(hub, "Central Brain Settings");
+        await Until(() => HasButton(hub, "Fleet Mode"), hub);
+        Click(hub, "Fleet Mode");
+        await Until(() => HasButton(hub, "Save fleet setup"), hub);
+        Find<ComboBox>(hub, c => c.ItemsSource?.Cast<object>().FirstOrDefault() as string == "Off · independent computer").SelectedIndex = (int)FleetRole.Coordinator;
+        Find<CheckBox>(hub, c => c.Content as string == peerName).IsChecked = true;
+        Click(hub, "Save fleet setup");
+        Assert.Equal(FleetRole.Coordinator, devices.Host.FleetSettings.Load().Role);
+        Assert.Equal([devices.Peer.Identity.DeviceId], devices.Host.FleetSettings.Load().ApprovedWorkerIds);
+
+        var projects = Find<ComboBox>(hub, c => c.ItemsSource?.Cast<object>().Any(x => x as string == project.Name) == true);
+        projects.SelectedIndex = projects.ItemsSource!.Cast<object>().ToList().IndexOf(project.Name);
+        Click(hub, "Queue processing");
+        await Until(() => devices.Host.FleetCoordinator.ListJobsAsync().GetAwaiter().GetResult() is [{ State: FleetJobState.Ready or FleetJobState.Failed }], hub);
+        var job = Assert.Single(await devices.Host.FleetCoordinator.ListJobsAsync());
+        Assert.True(job.State == FleetJobState.Ready, job.Message);
+        Assert.Contains("approved the budget", File.ReadAllText(Path.Combine(project.ProjectFolder, ".lorranor", "fleet-results", job.JobId, "prepared.txt")));
+        Click(hub, "Refresh");
+        await Until(() => Shows(hub, "minutes.txt · Ready"), hub);
     });
 }
