@@ -133,7 +133,7 @@ public sealed class CompanionPairingWindow : Window
             await _coordinator.RestartAsync();
             var invitation = new LanInvitation
             {
-                Host = SecureLanDiscovery.GetPreferredLocalAddress(),
+                Host = _coordinator.InvitationHost,
                 Port = settings.Port,
                 CertificateSha256 = _coordinator.Identity.CertificateSha256,
                 AccessCode = accessCode,

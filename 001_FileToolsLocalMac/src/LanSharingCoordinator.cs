@@ -31,6 +31,10 @@ public sealed class LanSharingCoordinator : IDisposable
     /// address (tests on one machine) invitations name it and no discovery beacon is sent.
     /// </summary>
     public System.Net.IPAddress ListenAddress { get; set; } = System.Net.IPAddress.Any;
+    /// <summary>The address invitations give other devices for reaching this one.</summary>
+    public string InvitationHost => System.Net.IPAddress.IsLoopback(ListenAddress)
+        ? ListenAddress.ToString()
+        : SecureLanDiscovery.GetPreferredLocalAddress();
 
     public LanSharingCoordinator(
         Window? owner,
@@ -129,7 +133,7 @@ public sealed class LanSharingCoordinator : IDisposable
         await RestartAsync();
         return CurrentInvitation = new LanInvitation
         {
-            Host = System.Net.IPAddress.IsLoopback(ListenAddress) ? ListenAddress.ToString() : SecureLanDiscovery.GetPreferredLocalAddress(),
+            Host = InvitationHost,
             Port = settings.Port,
             CertificateSha256 = Identity.CertificateSha256,
             AccessCode = code,
