@@ -298,4 +298,30 @@ public sealed class SharingTests
         Click(hub, "Refresh");
         await Until(() => Shows(hub, "minutes.txt · Ready"), hub);
     });
+
+    [Fact]
+    public Task APrivateProjectCodeOpensTheProjectOnTheOtherDeviceUntilItIsRemovedFromTheProject() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        var project = await ProjectWithAFileAsync(devices, "Invited");
+        var window = devices.Show(new LanSharingWindow(devices.Host.LanSharing, devices.Host.Registry, () => project));
+        Click(window, "Create Private Code");
+        var invitation = Find<TextBox>(window, t => t.IsReadOnly);
+        await Until(() => invitation.Text?.StartsWith(LanInvitation.Prefix) == true, window);
+        using (Answer("Allow this computer?", "Allow"))
+        using (Answer("Session approval preference", "Trust Until Revoked"))
+            await devices.Peer.Client.PairAsync(invitation.Text!);
+        await using (var session = await devices.Peer.Client.ConnectAsync(devices.HostAsSeenByPeer()))
+            Assert.Contains(await session.ListFilesAsync(project.ProjectId), f => f.RelativePath == "minutes.txt");
+
+        var peerName = devices.Peer.Store.Load().DeviceName;
+        Click(window, "Refresh");
+        var devicesList = Find<ListBox>(window, l => l.MinHeight == 180);
+        devicesList.SelectedIndex = devicesList.ItemsSource!.Cast<object>().ToList().FindIndex(x => x.ToString()!.StartsWith(peerName));
+        using (Answer("Remove project access?", "Remove Access"))
+            Click(window, "Remove From This Project");
+        await Until(() => devices.Host.Registry.LoadProject(devices.Host.Registry.GetProjectFilePath(project)).LanSharing?.AllowedDeviceIds.Contains(devices.Peer.Identity.DeviceId) == false, window);
+        await using (var session = await devices.Peer.Client.ConnectAsync(devices.HostAsSeenByPeer()))
+            Assert.Equal("project_not_shared", (await Assert.ThrowsAsync<SecureLanRemoteException>(() => session.ListFilesAsync(project.ProjectId))).ErrorCode);
+    });
 }
