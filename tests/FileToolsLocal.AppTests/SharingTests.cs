@@ -100,9 +100,9 @@ public sealed class SharingTests
     }
 
     /// <summary>A project owned by the app's device, with one retained text asset.</summary>
-    private static async Task<FenviTiaProject> ProjectWithAFileAsync(Devices devices, string name)
+    private static async Task<FenviTiaProject> ProjectWithAFileAsync(Devices devices, string name, FenviTiaRegistryService? registry = null)
     {
-        var project = devices.Host.Registry.CreateProject(new ProjectCreateRequest
+        var project = (registry ?? devices.Host.Registry).CreateProject(new ProjectCreateRequest
         {
             Name = name + " " + Path.GetFileName(devices.Root), SourceFolder = Directory.CreateDirectory(Path.Combine(devices.Root, "source")).FullName,
             OutputRootFolder = Path.Combine(devices.Root, "out")
@@ -323,5 +323,30 @@ public sealed class SharingTests
         await Until(() => devices.Host.Registry.LoadProject(devices.Host.Registry.GetProjectFilePath(project)).LanSharing?.AllowedDeviceIds.Contains(devices.Peer.Identity.DeviceId) == false, window);
         await using (var session = await devices.Peer.Client.ConnectAsync(devices.HostAsSeenByPeer()))
             Assert.Equal("project_not_shared", (await Assert.ThrowsAsync<SecureLanRemoteException>(() => session.ListFilesAsync(project.ProjectId))).ErrorCode);
+    });
+
+    [Fact]
+    public Task DevicesAndJobsListsTheJobsOfThePairedDeviceAndCancelsOneThere() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        devices.Peer.DeviceJobs = DeviceJobRuntime.Create(devices.PeerRegistry, devices.Peer.DevicePolicies);
+        var project = await ProjectWithAFileAsync(devices, "Peer jobs", devices.PeerRegistry);
+        using (Answer("Pair computer", "Pair computer"))
+            await devices.Host.LanSharing.Client.PairAsync((await devices.Peer.CreateDevicePairingInvitationAsync()).Encode());
+        devices.Peer.DevicePolicies.SaveGrant(devices.Host.Identity.DeviceId,
+            new DeviceAccessGrant { Enabled = true, AllowProcessing = true, IncludedProjectIds = [project.ProjectId] });
+        var peer = devices.Host.LanSharing.Store.Load().KnownPeers.Single(p => p.DeviceId == devices.Peer.Identity.DeviceId);
+        DeviceJob job;
+        await using (var session = await devices.Host.LanSharing.Client.ConnectAsync(peer))
+            job = await session.SubmitJobAsync(new DeviceJobRequest { RequestId = "index", ProjectId = project.ProjectId, Kind = DeviceJobKind.IndexProject });
+
+        var hub = (ProjectHubWindow)devices.Lifetime.MainWindow!;
+        Click(hub, "Devices & Jobs");
+        var source = Find<ComboBox>(hub, c => c.ItemsSource?.Cast<object>().FirstOrDefault() as string == "This computer");
+        source.SelectedIndex = source.ItemsSource!.Cast<object>().ToList().IndexOf(peer.DeviceName);
+        await Until(() => Shows(hub, "Update search · Queued"), hub);
+        Click(hub, "Cancel job");
+        await Until(() => Shows(hub, "Update search · Cancelled"), hub);
+        Assert.Equal(DeviceJobState.Cancelled, (await devices.Peer.DeviceJobs.GetAsync(job.JobId))!.State);
     });
 }
