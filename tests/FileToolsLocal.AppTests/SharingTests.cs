@@ -59,6 +59,7 @@ public sealed class SharingTests
             Lifetime.MainWindow?.Close();
             Peer.Dispose();
             Host.Dispose();
+            try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
             await Task.CompletedTask;
         }
     }
