@@ -59,7 +59,6 @@ public sealed class SharingTests
             Lifetime.MainWindow?.Close();
             Peer.Dispose();
             Host.Dispose();
-            try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
             await Task.CompletedTask;
         }
     }
