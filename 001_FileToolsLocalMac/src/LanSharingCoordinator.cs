@@ -26,6 +26,15 @@ public sealed class LanSharingCoordinator : IDisposable
     public LanInvitation? CurrentInvitation { get; private set; }
 
     public bool IsRunning => _server?.IsRunning ?? false;
+    /// <summary>
+    /// The address the sharing service listens on; every interface unless set. On a loopback
+    /// address (tests on one machine) invitations name it and no discovery beacon is sent.
+    /// </summary>
+    public System.Net.IPAddress ListenAddress { get; set; } = System.Net.IPAddress.Any;
+    /// <summary>The address invitations give other devices for reaching this one.</summary>
+    public string InvitationHost => System.Net.IPAddress.IsLoopback(ListenAddress)
+        ? ListenAddress.ToString()
+        : SecureLanDiscovery.GetPreferredLocalAddress();
 
     public LanSharingCoordinator(
         Window? owner,
@@ -86,6 +95,7 @@ public sealed class LanSharingCoordinator : IDisposable
             ApproveSessionAsync,
             DevicePolicies)
         {
+            ListenAddress = ListenAddress,
             DeviceJobs = DeviceJobs,
             FleetWorker = FleetWorker,
             PairingOfferReceived = beacon => Avalonia.Threading.Dispatcher.UIThread
@@ -93,6 +103,7 @@ public sealed class LanSharingCoordinator : IDisposable
             PairingCommitted = PairingCommittedAsync
         };
         await _server.StartAsync();
+        if (System.Net.IPAddress.IsLoopback(ListenAddress)) return;
         _discoveryCancellation = new CancellationTokenSource();
         _ = Task.Run(() => SecureLanDiscovery.BroadcastAsync(Identity, Store.Load, _discoveryCancellation.Token));
     }
@@ -122,7 +133,7 @@ public sealed class LanSharingCoordinator : IDisposable
         await RestartAsync();
         return CurrentInvitation = new LanInvitation
         {
-            Host = SecureLanDiscovery.GetPreferredLocalAddress(),
+            Host = InvitationHost,
             Port = settings.Port,
             CertificateSha256 = Identity.CertificateSha256,
             AccessCode = code,

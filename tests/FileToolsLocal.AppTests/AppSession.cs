@@ -19,7 +19,9 @@ public static class AppSession
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
     {
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        // .NET answers an empty ApplicationData folder while $XDG_CONFIG_HOME does not exist, which
+        // would put the app-data folder under the working directory.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
         return HeadlessUnitTestSession.StartNew(typeof(AppSession));
     });
@@ -27,6 +29,8 @@ public static class AppSession
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    /// <summary>Runs the work on the UI thread of the shared session and waits for all of it.</summary>
+    /// <summary>Runs the work on the UI thread of the shared session and waits until it ends.</summary>
+    /// <remarks>Dispatch has no Func&lt;Task&gt; overload: passed as is, the work binds to Dispatch&lt;Task&gt; and the
+    /// returned task ends at the work's first await, losing its failures. The Func&lt;Task&lt;T&gt;&gt; form awaits it.</remarks>
     public static Task RunAsync(Func<Task> work) => Session.Value.Dispatch(async () => { await work(); return true; }, CancellationToken.None);
 }
