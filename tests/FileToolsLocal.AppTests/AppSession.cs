@@ -32,5 +32,12 @@ public static class AppSession
     /// <summary>Runs the work on the UI thread of the shared session and waits until it ends.</summary>
     /// <remarks>Dispatch has no Func&lt;Task&gt; overload: passed as is, the work binds to Dispatch&lt;Task&gt; and the
     /// returned task ends at the work's first await, losing its failures. The Func&lt;Task&lt;T&gt;&gt; form awaits it.</remarks>
-    public static Task RunAsync(Func<Task> work) => Session.Value.Dispatch(async () => { await work(); return true; }, CancellationToken.None);
+    /// Each test starts with background work not suspended: an earlier test's Pause or Quit leaves its marker in the shared home.
+    public static Task RunAsync(Func<Task> work) => Session.Value.Dispatch(async () =>
+    {
+        FileToolsLocal.Core.BackgroundRuntimeState.SetPaused(false);
+        FileToolsLocal.Core.BackgroundRuntimeState.ClearExplicitQuit();
+        await work();
+        return true;
+    }, CancellationToken.None);
 }

@@ -76,7 +76,7 @@ public sealed class AppStartTests
                 ("Import Chats", "Choose your ChatGPT or Claude backup. You'll see what will be imported before anything is saved."),
                 ("Devices & Jobs", "Review processing jobs and connect AI clients."),
                 ("Central Brain Settings", "Global utilities that do not change a specific project."),
-                ("Fleet Mode", "Choose how this computer will participate."),
+                ("Fleet Mode", "Advanced · Fleet Mode"),
                 ("Share Brain", "Pair once. Choose exactly which projects to share."),
                 ("Home", "Your projects, without the clutter."), ("Open", "Current project"),
                 ("Run Project", "Run this project"), ("Files & Assets", "Review source-file status, metadata, and document details."),
