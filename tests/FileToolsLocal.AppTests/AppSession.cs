@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using FileToolsLocal.Mac;
 using Xunit;
@@ -24,9 +25,17 @@ public static class AppSession
         return HeadlessUnitTestSession.StartNew(typeof(AppSession));
     });
 
+    /// <summary>
+    /// The current app's desktop lifetime: Avalonia takes it only while the app is being set up.
+    /// </summary>
+    public static ClassicDesktopStyleApplicationLifetime Lifetime => (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            // The headless session sets each app up itself; the lifetime goes where SetupWithLifetime puts it.
+            .AfterPlatformServicesSetup(builder => typeof(AppBuilder).GetField("_lifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .SetValue(builder, new ClassicDesktopStyleApplicationLifetime()));
 
     /// <summary>Runs the work on the UI thread of the shared session.</summary>
-    public static Task RunAsync(Func<Task> work) => Session.Value.Dispatch(work, CancellationToken.None);
+    public static Task RunAsync(Func<Task> work) => Session.Value.Dispatch(async () => { await work(); return true; }, CancellationToken.None);
 }

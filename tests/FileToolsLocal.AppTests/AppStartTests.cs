@@ -10,9 +10,8 @@ public sealed class AppStartTests
     [Fact]
     public Task TheAppShowsTheLicenceGateWhenStarted() => AppSession.RunAsync(async () =>
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime();
-        Application.Current!.ApplicationLifetime = lifetime;
-        Application.Current.OnFrameworkInitializationCompleted();
+        var lifetime = AppSession.Lifetime;
+        Application.Current!.OnFrameworkInitializationCompleted();
         Assert.IsType<LicenseGateWindow>(lifetime.MainWindow);
         await Task.CompletedTask;
     });
