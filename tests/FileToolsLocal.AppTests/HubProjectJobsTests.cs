@@ -21,6 +21,7 @@ public sealed class HubProjectJobsTests
     public Task NewProjectCreatesTheProjectAndAnEmptyNameChangesNothing() => AppSession.RunAsync(async () =>
     {
         var (host, hub) = await OpenHubAsync();
+        var before = host.Registry.ListProjects().Count;
         var source = Folder("src");
         File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
         var output = Folder("out");
@@ -29,29 +30,91 @@ public sealed class HubProjectJobsTests
         SetNewProjectFields(hub, "", source, output);
         await ClickAsync(hub, "Create Project");
         Assert.Contains("Enter a project name.", await AnswerAsync(hub, "OK"));
-        Assert.Empty(host.Registry.ListProjects());
+        Assert.Equal(before, host.Registry.ListProjects().Count);
 
-        SetNewProjectFields(hub, "Hub One", source, output);
+        var name = "Hub " + Guid.NewGuid().ToString("N")[..6];
+        SetNewProjectFields(hub, name, source, output);
         var combo = hub.GetLogicalDescendants().OfType<ComboBox>().First(c => c.Items.Contains("Always use OCR"));
         combo.SelectedItem = "Always use OCR";
         await ClickAsync(hub, "Create Project");
-        await WaitAsync(() => host.Registry.ListProjects().Count == 1);
-        var project = host.Registry.LoadProject(host.Registry.ListProjects()[0].ProjectFilePath);
-        Assert.Equal("Hub One", project.Name);
+        await WaitAsync(() => host.Registry.ListProjects().Count == before + 1);
+        var item = host.Registry.ListProjects()[^1];
+        var project = host.Registry.LoadProject(item.ProjectFilePath);
+        Assert.Equal(name, project.Name);
         Assert.Equal("Force OCR", project.Processing.OcrMode);
         Assert.StartsWith(output, project.ProjectFolder);
         Assert.True(File.Exists(Path.Combine(project.ProjectFolder, ".lorranor", "project.json")));
+
+        // Home: favourite the project, then open it.
+        await ClickAsync(hub, "Home");
+        await ClickAsync(hub, name, "Add Favorite", "☆ Favorite");
+        Assert.True(host.Registry.ListProjects().Single(p => p.ProjectId == item.ProjectId).IsFavorite);
+        await ClickAsync(hub, name, "Open");
+        FindButton(hub, "Files & Assets");
         Close(host, hub);
     });
 
-    // ---- helpers -------------------------------------------------------------------------
+    [Fact]
+    public Task ImportChatsPreviewsAClaudeExportAndImportsItsChats() => AppSession.RunAsync(async () =>
+    {
+        var (host, hub) = await OpenHubAsync();
+        var export = Path.Combine(Folder("export"), "conversations.json");
+        File.WriteAllText(export, """
+            [{"uuid":"c1","name":"Garden plans","updated_at":"2026-01-02T10:00:00Z","chat_messages":[
+              {"uuid":"m1","sender":"human","text":"Where do the tomatoes go?","created_at":"2026-01-02T10:00:00Z"},
+              {"uuid":"m2","sender":"assistant","text":"By the south fence.","created_at":"2026-01-02T10:01:00Z"}]}]
+            """);
+        var before = host.Registry.ListProjects().Select(p => p.ProjectId).ToList();
+        await ClickAsync(hub, "Import Chats");
+        // "Choose Backup…" opens a file picker; this is what PreviewChatExportAsync does with the chosen file.
+        var preview = await new ChatArchiveImportService().ReadExportAsync(export);
+        Call(hub, "ApplyChatArchivePreview", preview);
+        await Settle();
+        // The chat is not in a project: pick it from the review list for a new project.
+        Field<ComboBox>(hub, "_chatReviewFilter").SelectedItem = "All chats";
+        await Settle();
+        Field<ListBox>(hub, "_chatConversationList").SelectAll();
+        // No project name yet: the import says so and nothing is made.
+        Field<TextBox>(hub, "_chatOutputFolder").Text = Folder("chats");
+        await ClickAsync(hub, "Import Selected Chats");
+        Assert.StartsWith("Enter a project name", Field<TextBlock>(hub, "_chatImportStatus").Text);
+        Assert.Equal(before.Count, host.Registry.ListProjects().Count);
+
+        Field<TextBox>(hub, "_chatProjectName").Text = "Garden chats";
+        await ClickAsync(hub, "Import Selected Chats");
+        await WaitAsync(() => Field<TextBlock>(hub, "_chatImportStatus").Text!.StartsWith("Garden chats: 1 added"));
+        var project = Assert.Single(host.Registry.ListProjects(), p => !before.Contains(p.ProjectId));
+        Assert.Contains(Directory.EnumerateFiles(project.ProjectFolder, "*", SearchOption.AllDirectories),
+            f => !f.EndsWith(".db") && File.ReadAllText(f).Contains("By the south fence."));
+        Close(host, hub);
+    });
+
+    // ---- helpers
+
+    private static T Field<T>(object target, string name)
+        => (T)target.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(target)!;
+
+    private static object? Call(object target, string name, params object[] args)
+        => target.GetType().GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(target, args);
+
+    /// <summary>Clicks the first of these buttons that sits with the text (a project's card or row).</summary>
+    private static async Task ClickAsync(Window window, string near, params string[] texts)
+    {
+        ILogical? card = window.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == near && t.IsEffectivelyVisible);
+        Button? button = null;
+        while (button is null && (card = card!.LogicalParent) is not null)
+        {
+            button = card.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => texts.Contains(Text(b.Content).Trim()));
+        }
+        button!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Settle();
+    }
 
     private static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("ftl-hub1-").FullName, name)).FullName;
 
     private static async Task<(ApplicationBackgroundHost, ProjectHubWindow)> OpenHubAsync()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime();
-        Application.Current!.ApplicationLifetime = lifetime;
+        var lifetime = AppSession.Lifetime;
         // Behind the gate: what App does once the licence was accepted.
         var host = new ApplicationBackgroundHost(lifetime);
         _ = host.StartAsync(false);
