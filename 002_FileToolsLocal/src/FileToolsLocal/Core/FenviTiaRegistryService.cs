@@ -21,7 +21,7 @@ public sealed class FenviTiaRegistryService
     public string SettingsPath => Path.Combine(AppDataFolder, "settings.json");
 
     public static string GetAppDataFolder()
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorraNor", "FenviTia");
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "LorraNor", "FenviTia");
 
     /// <summary>Lower-case letters, digits and single dashes; "project" when nothing is left.</summary>
     public static string SafeSlug(string? name)
