@@ -20,8 +20,10 @@ public static class AppSession
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
     {
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        // The folder must exist: .NET answers "" for a missing ApplicationData folder, and the app
+        // would then write its data under the working directory.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName);
         return HeadlessUnitTestSession.StartNew(typeof(AppSession));
     });
 
