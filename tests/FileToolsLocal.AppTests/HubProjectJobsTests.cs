@@ -89,7 +89,56 @@ public sealed class HubProjectJobsTests
         Close(host, hub);
     });
 
+    [Fact]
+    public Task RunProjectPreparesChunksAndPublishesTheCheckedSteps() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Run");
+        var (host, hub) = await OpenHubAsync();
+        await ClickAsync(hub, "Home");
+        await ClickAsync(hub, project.Name, "Open");
+        await ClickAsync(hub, "Run Project");
+        await ClickAsync(hub, "Run project");
+        await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Contains("Run receipt: "));
+        var log = Field<TextBox>(hub, "_logText").Text!;
+        Assert.DoesNotContain("Error:", log);
+        var receipt = log[(log.LastIndexOf("Run receipt: ", StringComparison.Ordinal) + 13)..].Split('\n')[0].Trim();
+        Assert.True(File.Exists(receipt), receipt);
+        var internalFolder = Path.Combine(project.ProjectFolder, ".lorranor");
+        Assert.Contains("tomatoes", File.ReadAllText(Path.Combine(internalFolder, "prepared-files.json")) + string.Concat(
+            Directory.EnumerateFiles(project.ProjectFolder, "*.jsonl", SearchOption.AllDirectories).Select(File.ReadAllText)));
+        Assert.True(File.Exists(Path.Combine(internalFolder, "chunk-manifest.json")));
+        Assert.NotEqual("", host.Registry.LoadProject(host.Registry.GetProjectFilePath(project)).LastRun.LastStatus);
+
+        // Continue last run goes on from the recorded step and finishes without an error.
+        await ClickAsync(hub, "Continue last run");
+        await WaitAsync(() => !Field<bool>(hub, "_isBusy"));
+        Assert.DoesNotContain("Error:", Field<TextBox>(hub, "_logText").Text);
+        Close(host, hub);
+    });
+
     // ---- helpers
+
+    /// <summary>A project made for the test: one text file, all steps checked, automatic indexing off.</summary>
+    private static FenviTiaProject MakeProject(string prefix)
+    {
+        var registry = new FenviTiaRegistryService("");
+        var source = Folder("src");
+        File.WriteAllText(Path.Combine(source, "garden.txt"), "The tomatoes go by the south fence. Beans climb the north trellis.");
+        var project = registry.CreateProject(new ProjectCreateRequest
+        {
+            Name = prefix + " " + Guid.NewGuid().ToString("N")[..6],
+            SourceFolder = source,
+            SourceFolders = [source],
+            OutputRootFolder = Folder("out")
+        }, overwrite: false);
+        project.Workflow.PrepareFiles = true;
+        project.Workflow.ChunkAndEmbed = true;
+        project.Workflow.Publish = true;
+        project.Publish.LocalJsonlEnabled = true;
+        project.AutomaticIndexing.Enabled = false;
+        registry.SaveProject(project);
+        return project;
+    }
 
     private static T Field<T>(object target, string name)
         => (T)target.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(target)!;
@@ -100,7 +149,8 @@ public sealed class HubProjectJobsTests
     /// <summary>Clicks the first of these buttons that sits with the text (a project's card or row).</summary>
     private static async Task ClickAsync(Window window, string near, params string[] texts)
     {
-        ILogical? card = window.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == near && t.IsEffectivelyVisible);
+        ILogical? card = window.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == near && t.IsEffectivelyVisible)
+            ?? throw new Xunit.Sdk.XunitException($"No '{near}' shown: " + string.Join(" | ", window.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text)));
         Button? button = null;
         while (button is null && (card = card!.LogicalParent) is not null)
         {
