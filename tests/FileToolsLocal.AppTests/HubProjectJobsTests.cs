@@ -97,7 +97,10 @@ public sealed class HubProjectJobsTests
         await ClickAsync(hub, "Home");
         await ClickAsync(hub, project.Name, "Open");
         await ClickAsync(hub, "Run Project");
-        await ClickAsync(hub, "Run project");
+        // A second click while the run is active only says so.
+        FindButton(hub, "Run project").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        FindButton(hub, "Run project").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains("A project run is already active.", Field<TextBox>(hub, "_logText").Text);
         await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Contains("Run receipt: "));
         var log = Field<TextBox>(hub, "_logText").Text!;
         Assert.DoesNotContain("Error:", log);
@@ -113,6 +116,35 @@ public sealed class HubProjectJobsTests
         await ClickAsync(hub, "Continue last run");
         await WaitAsync(() => !Field<bool>(hub, "_isBusy"));
         Assert.DoesNotContain("Error:", Field<TextBox>(hub, "_logText").Text);
+        Close(host, hub);
+    });
+
+    [Fact]
+    public Task FilesAndAssetsScansFileStatusAndReEmbedsTheSelectedFile() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Files");
+        var (host, hub) = await OpenHubAsync();
+        await ClickAsync(hub, "Home");
+        await ClickAsync(hub, project.Name, "Open");
+        await ClickAsync(hub, "Files & Assets");
+        await ClickAsync(hub, "Open File Status");
+        var log = Field<TextBox>(hub, "_logText");
+        // Nothing selected: the hub says so and builds nothing.
+        await ClickAsync(hub, "Re-embed Selected");
+        Assert.Contains("Select a file first.", log.Text);
+        var vectors = Path.Combine(project.ProjectFolder, "vectors");
+        Assert.Empty(Directory.EnumerateFiles(vectors, "*", SearchOption.AllDirectories));
+
+        await ClickAsync(hub, "Scan File Status");
+        await WaitAsync(() => !Field<bool>(hub, "_isBusy"));
+        var files = Field<ListBox>(hub, "_fileList");
+        var garden = files.Items.OfType<ProjectFileState>().Single(f => f.RelativePath.EndsWith("garden.txt"));
+        Assert.Equal("New", garden.Status);
+        files.SelectedItem = garden;
+        await ClickAsync(hub, "Re-embed Selected");
+        await WaitAsync(() => log.Text!.Contains("Run receipt: ") || log.Text.Contains("Error:"));
+        Assert.Contains("Re-embedded selected document: ", log.Text);
+        Assert.NotEmpty(Directory.EnumerateFiles(vectors, "*", SearchOption.AllDirectories));
         Close(host, hub);
     });
 
