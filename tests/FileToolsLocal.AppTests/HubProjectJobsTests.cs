@@ -148,7 +148,40 @@ public sealed class HubProjectJobsTests
         Close(host, hub);
     });
 
+    [Fact]
+    public Task ProtectionSettingsSaveTheChosenCategoriesAndAnEmptyChoiceIsRefused() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Protect");
+        var (host, hub) = await OpenHubAsync();
+        await ClickAsync(hub, "Home");
+        await ClickAsync(hub, project.Name, "Open");
+        await ClickAsync(hub, "Protection settings");
+        Window? dialog = null;
+        await WaitAsync(() => (dialog = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Sensitive information protection")) is not null);
+        var boxes = dialog!.GetLogicalDescendants().OfType<CheckBox>().ToList();
+        CheckBox Box(string text) => boxes.Single(b => Text(b.Content) == text);
+        var status = dialog.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text!.StartsWith("Choose the categories"));
+        // On, with no category: refused with its message, nothing saved.
+        Box("Protect sensitive information before AI access and sharing").IsChecked = true;
+        dialog.GetLogicalDescendants().OfType<RadioButton>().Single(r => r.Name == "CustomizeProtection").IsChecked = true;
+        boxes.Skip(1).ToList().ForEach(b => b.IsChecked = false);
+        await ClickAsync(dialog, "Save protection settings");
+        Assert.Equal("Select at least one category, or turn protection off.", status.Text);
+        Assert.NotEqual(true, Reload(host, project).Redaction?.Enabled);
+
+        Box("Email addresses").IsChecked = true;
+        await ClickAsync(dialog, "Save protection settings");
+        await WaitAsync(() => status.Text!.StartsWith("Protection saved."));
+        var saved = Reload(host, project).Redaction!;
+        Assert.True(saved.Enabled && saved.Emails && !saved.Phones);
+        await ClickAsync(dialog, "Close");
+        Close(host, hub);
+    });
+
     // ---- helpers
+
+    private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project)
+        => host.Registry.LoadProject(host.Registry.GetProjectFilePath(project));
 
     /// <summary>A project made for the test: one text file, all steps checked, automatic indexing off.</summary>
     private static FenviTiaProject MakeProject(string prefix)
