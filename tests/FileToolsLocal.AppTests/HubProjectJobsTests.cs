@@ -178,17 +178,53 @@ public sealed class HubProjectJobsTests
         Close(host, hub);
     });
 
+    [Fact]
+    public Task ProtectionReviewDecidesFindingsAndAddsAManualRule() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Review", "Write to alice@example.com about the south fence.");
+        await new FenviTiaWorkflowService(new FenviTiaRegistryService("")).SaveRedactionSettingsAsync(project, new LocalRedactionSettings { Enabled = true, Emails = true });
+        var (host, hub) = await OpenHubAsync();
+        await ClickAsync(hub, "Home");
+        await ClickAsync(hub, project.Name, "Open");
+        await ClickAsync(hub, "Run Project");
+        await ClickAsync(hub, "Run project");
+        await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Contains("Run receipt: ") && !Field<bool>(hub, "_isBusy"), 60);
+        await ClickAsync(hub, "Project Overview");
+        await ClickAsync(hub, "Review sensitive information");
+        Window? review = null;
+        await WaitAsync(() => (review = hub.OwnedWindows.FirstOrDefault(w => w.Title!.StartsWith("Review sensitive findings"))) is not null);
+        string Shown() => string.Join("\n", review!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        await WaitAsync(() => Shown().Contains("1 occurrence across 1 identical-value group"));
+        // Nothing selected: the bulk action only says so.
+        await ClickAsync(review!, "Protect selected");
+        Assert.Contains("Select one or more finding groups first.", Shown());
+
+        // The e-mail address is protected already; show all findings and keep it visible.
+        review!.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.Items.Contains("All findings")).SelectedItem = "All findings";
+        await WaitAsync(() => review!.GetLogicalDescendants().OfType<Button>().Any(b => Text(b.Content) == "Keep identical matches visible"));
+        await ClickAsync(review!, "Keep identical matches visible");
+        await WaitAsync(() => Shown().Contains("will remain visible to your AI"));
+
+        review!.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark?.StartsWith("Paste an exact phrase") == true).Text = "south fence";
+        await ClickAsync(review, "Add protection rule");
+        await WaitAsync(() => Shown().Contains("Your exact-text protection rule was saved"));
+        Assert.Contains(Directory.EnumerateFiles(project.ProjectFolder, "*", SearchOption.AllDirectories),
+            f => f.EndsWith(".json") && File.ReadAllText(f).Contains("south fence") && !f.Contains("prepared"));
+        await ClickAsync(review, "Close");
+        Close(host, hub);
+    });
+
     // ---- helpers
 
     private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project)
         => host.Registry.LoadProject(host.Registry.GetProjectFilePath(project));
 
     /// <summary>A project made for the test: one text file, all steps checked, automatic indexing off.</summary>
-    private static FenviTiaProject MakeProject(string prefix)
+    private static FenviTiaProject MakeProject(string prefix, string text = "The tomatoes go by the south fence. Beans climb the north trellis.")
     {
         var registry = new FenviTiaRegistryService("");
         var source = Folder("src");
-        File.WriteAllText(Path.Combine(source, "garden.txt"), "The tomatoes go by the south fence. Beans climb the north trellis.");
+        File.WriteAllText(Path.Combine(source, "garden.txt"), text);
         var project = registry.CreateProject(new ProjectCreateRequest
         {
             Name = prefix + " " + Guid.NewGuid().ToString("N")[..6],
