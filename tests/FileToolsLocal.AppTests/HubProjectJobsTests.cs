@@ -302,6 +302,9 @@ public sealed class HubProjectJobsTests
 
     private static async Task ClickAsync(Window window, string text)
     {
+        // A screen the last click opens may still be loading.
+        try { await WaitAsync(() => window.GetLogicalDescendants().OfType<Button>().Any(b => Text(b.Content).Trim() == text && b.IsEffectivelyVisible), 10); }
+        catch (TimeoutException) { }
         FindButton(window, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Settle();
     }
