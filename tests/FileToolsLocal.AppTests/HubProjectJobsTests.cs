@@ -145,6 +145,27 @@ public sealed class HubProjectJobsTests
         await WaitAsync(() => log.Text!.Contains("Run receipt: ") || log.Text.Contains("Error:"));
         Assert.Contains("Re-embedded selected document: ", log.Text);
         Assert.NotEmpty(Directory.EnumerateFiles(vectors, "*", SearchOption.AllDirectories));
+
+        // Remove the document through its wizard (tick the confirmation, then remove), then undo.
+        files.SelectedItem = files.Items.OfType<ProjectFileState>().Single(f => f.RelativePath.EndsWith("garden.txt"));
+        await ClickAsync(hub, "Remove Selected Document");
+        Window? wizard = null;
+        await WaitAsync(() => (wizard = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Remove Document")) is not null);
+        var confirm = wizard!.GetLogicalDescendants().OfType<CheckBox>().Single();
+        confirm.IsChecked = true;
+        confirm.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await ClickAsync(wizard, "Remove From Project");
+        await WaitAsync(() => log.Text!.Contains("Deletion certificate: ") && !Field<bool>(hub, "_isBusy"));
+        Assert.NotEmpty(Directory.EnumerateFiles(Path.Combine(project.ProjectFolder, "reports", "deletion-certificates"), "*.md"));
+        Assert.True(File.Exists(Path.Combine(project.SourceFolder, "garden.txt")));
+        Assert.Equal("Removed", Field<ListBox>(hub, "_fileList").Items.OfType<ProjectFileState>().Single(f => f.RelativePath.EndsWith("garden.txt")).Status);
+        await ClickAsync(hub, "Project Overview");
+        await ClickAsync(hub, "Files & Assets");
+        await ClickAsync(hub, "Open Assets");
+        await ClickAsync(hub, "Undo Last Asset Change");
+        await WaitAsync(() => (log.Text!.Contains("Last asset change undone.") || log.Text.Contains("Error:")) && !Field<bool>(hub, "_isBusy"));
+        Assert.DoesNotContain("Error:", log.Text);
+        Assert.NotEqual("Removed", Field<ListBox>(hub, "_fileList").Items.OfType<ProjectFileState>().Single(f => f.RelativePath.EndsWith("garden.txt")).Status);
         Close(host, hub);
     });
 
