@@ -107,6 +107,7 @@ namespace FileToolsLocal.Mac
                 if (_route == HubRoute.Project && _currentProject?.ProjectId == requestedProject.ProjectId)
                 {
                     LoadProjectIntoUi(runProject);
+                    ResetNavigationDirtyState();
                 }
                 completed = true;
             }
