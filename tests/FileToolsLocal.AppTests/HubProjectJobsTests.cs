@@ -211,6 +211,9 @@ public sealed class HubProjectJobsTests
         await ClickAsync(hub, "Run project");
         await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Contains("Run receipt: ") && !Field<bool>(hub, "_isBusy"), 60);
         await ClickAsync(hub, "Project Overview");
+        // The run saved what was on screen, so leaving asks nothing.
+        await Task.Delay(300);
+        Assert.DoesNotContain(hub.OwnedWindows, w => w.Title == "Leave this screen?");
         await ClickAsync(hub, "Review sensitive information");
         Window? review = null;
         await WaitAsync(() => (review = hub.OwnedWindows.FirstOrDefault(w => w.Title!.StartsWith("Review sensitive findings"))) is not null);
@@ -232,6 +235,28 @@ public sealed class HubProjectJobsTests
         Assert.Contains(Directory.EnumerateFiles(project.ProjectFolder, "*", SearchOption.AllDirectories),
             f => f.EndsWith(".json") && File.ReadAllText(f).Contains("south fence") && !f.Contains("prepared"));
         await ClickAsync(review, "Close");
+        Close(host, hub);
+    });
+
+    [Fact]
+    public Task ExportInventoryShowsTheProjectsLivingInventory() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Inventory");
+        var (host, hub) = await OpenHubAsync();
+        await ClickAsync(hub, "Home");
+        await ClickAsync(hub, project.Name, "Open");
+        await ClickAsync(hub, "Files & Assets");
+        await ClickAsync(hub, "Open Assets");
+        await ClickAsync(hub, "Export Inventory");
+        Window? dialog = null;
+        await WaitAsync(() => (dialog = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Export " + project.Name + " inventory")) is not null);
+        var said = string.Join("\n", dialog!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        Assert.Contains("Your live inventory is already generated at:", said);
+        var path = said.Split("generated at:\n")[1].Split('\n')[0];
+        // "Choose location & export CSV" opens a save picker; the living inventory is written by the
+        // host's runner on its next sweep (every 30 s).
+        await WaitAsync(() => File.Exists(path) && File.ReadAllText(path).Contains("garden.txt"), 50);
+        await ClickAsync(dialog, "Close");
         Close(host, hub);
     });
 
