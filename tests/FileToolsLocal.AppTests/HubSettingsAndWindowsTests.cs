@@ -1,0 +1,160 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using FileToolsLocal.Core;
+using FileToolsLocal.Mac;
+using Xunit;
+
+namespace FileToolsLocal.AppTests;
+
+/// <summary>
+/// The hub's project jobs (health, edit, settings, agent connections, memory, activity) and the
+/// windows it opens, in a hub opened as ApplicationBackgroundHost opens it once the licence passed.
+/// </summary>
+public sealed class HubSettingsAndWindowsTests
+{
+    private static ClassicDesktopStyleApplicationLifetime? _lifetime;
+    private static ApplicationBackgroundHost? _host;
+
+    // Behind the gate: what App.ShowMainWindow does after the licence was accepted.
+    private static async Task<(ProjectHubWindow Hub, FenviTiaProject Project)> OpenHubAsync(string name)
+    {
+        if (_host == null)
+        {
+            _lifetime = new ClassicDesktopStyleApplicationLifetime();
+            Application.Current!.ApplicationLifetime = _lifetime;
+            _host = new ApplicationBackgroundHost(_lifetime);
+            await _host.StartAsync(false);
+        }
+        var root = Directory.CreateTempSubdirectory("hub2-").FullName;
+        var source = Directory.CreateDirectory(Path.Combine(root, "source")).FullName;
+        File.WriteAllText(Path.Combine(source, "notes.txt"), "The blue heron nests by the river each spring.");
+        File.WriteAllText(Path.Combine(source, "plan.md"), "# Plan\n\nBuild the shed before winter.");
+        var project = _host.Registry.CreateProject(new ProjectCreateRequest
+        {
+            Name = name,
+            SourceFolder = source,
+            OutputRootFolder = Path.Combine(root, "out")
+        }, false);
+        var hub = _host.OpenMainWindow();
+        Call(hub, "RefreshProjectList");
+        Call(hub, "SelectProject", project.ProjectId);
+        Pump();
+        Assert.Equal(project.ProjectId, Field<FenviTiaProject>(hub, "_currentProject").ProjectId);
+        return (hub, project);
+    }
+
+    private static void Pump() => Dispatcher.UIThread.RunJobs();
+
+    private static T Field<T>(object target, string name)
+    {
+        for (var type = target.GetType(); type != null; type = type.BaseType)
+        {
+            var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            if (field != null) return (T)field.GetValue(target)!;
+        }
+        throw new MissingFieldException(target.GetType().Name, name);
+    }
+
+    private static object? Call(object target, string name, params object?[] args)
+    {
+        var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+            .First(m => m.Name == name && m.GetParameters().Length >= args.Length
+                && m.GetParameters().Skip(args.Length).All(p => p.HasDefaultValue));
+        var full = args.Concat(method.GetParameters().Skip(args.Length).Select(p => p.DefaultValue)).ToArray();
+        return method.Invoke(target, full);
+    }
+
+    private static async Task CallAsync(object target, string name, params object?[] args)
+    {
+        if (Call(target, name, args) is Task task) await task;
+    }
+
+    /// <summary>Presses the button with this caption in the window, as a user would.</summary>
+    private static async Task ClickAsync(Control root, string caption)
+    {
+        Pump();
+        var button = root.GetLogicalDescendants().OfType<Button>().First(b =>
+            Equals(b.Content, caption) || (b.Content as TextBlock)?.Text == caption
+            || (b.Content as Control)?.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == caption) == true);
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 4; i++) { Pump(); await Task.Delay(20); }
+    }
+
+    private static string Log(ProjectHubWindow hub) => Field<TextBox>(hub, "_logText").Text ?? "";
+
+    /// <summary>Waits for a dialog with the title to open, then presses its button.</summary>
+    private static async Task AnswerDialogAsync(string title, string button)
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            Pump();
+            var dialog = _lifetime!.Windows.LastOrDefault(w => w.Title == title && w.IsVisible);
+            var target = dialog?.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => Equals(b.Content, button));
+            if (target != null)
+            {
+                target.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                return;
+            }
+            await Task.Delay(25);
+        }
+        throw new TimeoutException("No dialog " + title);
+    }
+
+    [Fact]
+    public Task HealthEditAndSettingsJobsWork() => AppSession.RunAsync(async () =>
+    {
+        var (hub, project) = await OpenHubAsync("Heron Field Notes");
+
+        Call(hub, "RefreshHealthDashboard", new object?[] { null });
+        Assert.Contains("Files:", Field<TextBlock>(hub, "_healthSummaryText").Text);
+
+        // Mistake: clearing every source folder of a folder project is refused and nothing is written.
+        var before = File.ReadAllText(_host!.Registry.GetProjectFilePath(project));
+        var sources = Field<TextBox>(hub, "_sourceFolderText");
+        var sourceText = sources.Text;
+        sources.Text = "";
+        Assert.False((bool)Call(hub, "SaveCurrentProjectFromUi")!);
+        Assert.Contains("At least one source folder is required", Log(hub));
+        Assert.Equal(before, File.ReadAllText(_host.Registry.GetProjectFilePath(project)));
+        sources.Text = sourceText;
+
+        Field<TextBox>(hub, "_projectNameText").Text = "Heron Notes Renamed";
+        Field<TextBox>(hub, "_secretText").Text = "OPENAI_API_KEY=sk-test-123";
+        Assert.True((bool)Call(hub, "SaveCurrentProjectFromUi")!);
+        var saved = _host.Registry.LoadProject(_host.Registry.GetProjectFilePath(project));
+        Assert.Equal("Heron Notes Renamed", saved.Name);
+        Assert.Equal("sk-test-123", new ProjectSecretsStore().LoadSecrets(saved)["OPENAI_API_KEY"]);
+        Assert.Contains("Saved project settings.", Log(hub));
+
+        // Schedule and automatic indexing, on the settings screen.
+        await ClickAsync(hub, "Project Settings");
+        await CallAsync(hub, "RunIndexCoordinatorNowAsync");
+        Assert.DoesNotContain("Automatic index check failed", Log(hub));
+        Assert.Contains(new FenviTiaStateStore(_host.Registry).ListFiles(saved), f => f.RelativePath == "notes.txt");
+        Assert.StartsWith("Automatic indexing is", Field<TextBlock>(hub, "_indexStatusText").Text);
+        await CallAsync(hub, "RetryFailedIndexWorkAsync");
+        Assert.Contains("Failed index work was returned to the automatic retry queue.", Log(hub));
+        await CallAsync(hub, "RequestFullIndexRebuildAsync");
+        Assert.Contains("A full search-index rebuild was queued.", Log(hub));
+        await CallAsync(hub, "RunDueSchedulesAsync");
+        Assert.DoesNotContain("Scheduled run failed", Log(hub));
+
+        // Cloud connectors: no sign-in service here, so sign-in ends in its error text.
+        Call(hub, "TestSelectedConnector");
+        Assert.Contains("Select a connector first.", Log(hub));
+        Call(hub, "AddConnector", "OneDrive");
+        var withConnector = _host.Registry.LoadProject(_host.Registry.GetProjectFilePath(project));
+        Assert.Single(withConnector.CloudSources.Connectors);
+        Call(hub, "TestSelectedConnector");
+        Assert.Contains("Connector test completed for OneDrive source.", Log(hub));
+        await CallAsync(hub, "StartConnectorSignInAsync");
+        Assert.Contains("Connector sign-in failed:", Log(hub));
+        await CallAsync(hub, "FinishConnectorSignInAsync");
+        Assert.Contains("Start sign-in first.", Log(hub));
+    });
+}
