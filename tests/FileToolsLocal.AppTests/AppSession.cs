@@ -27,6 +27,7 @@ public static class AppSession
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    /// <summary>Runs the work on the UI thread of the shared session.</summary>
-    public static Task RunAsync(Func<Task> work) => Session.Value.Dispatch(work, CancellationToken.None);
+    /// <summary>Runs the work on the UI thread of the shared session, to the end of its task.</summary>
+    public static Task RunAsync(Func<Task> work)
+        => Session.Value.Dispatch(async () => { await work(); return true; }, CancellationToken.None);
 }

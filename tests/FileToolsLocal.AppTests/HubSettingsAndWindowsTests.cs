@@ -26,7 +26,8 @@ public sealed class HubSettingsAndWindowsTests
         if (_host == null)
         {
             _lifetime = new ClassicDesktopStyleApplicationLifetime();
-            Application.Current!.ApplicationLifetime = _lifetime;
+            // The session's Application is initialised already, so its lifetime can't be set;
+            // the host gets its own, as App.ShowMainWindow hands it the desktop lifetime.
             _host = new ApplicationBackgroundHost(_lifetime);
             await _host.StartAsync(false);
         }
@@ -85,6 +86,39 @@ public sealed class HubSettingsAndWindowsTests
         for (var i = 0; i < 4; i++) { Pump(); await Task.Delay(20); }
     }
 
+    /// <summary>
+    /// Runs a handler to its end, answering each dialog it opens with its last button other than
+    /// the named ones (the proceed / OK button). Returns the titles of the dialogs seen.
+    /// </summary>
+    private static async Task<List<string>> AnswerAsync(object? handler, params string[] avoid)
+    {
+        var seen = new List<string>();
+        var task = handler as Task ?? Task.CompletedTask;
+        var deadline = DateTime.UtcNow.AddSeconds(90);
+        while (!task.IsCompleted)
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Handler still running; dialogs: " + string.Join(", ", seen));
+            Pump();
+            foreach (var dialog in _host!.OpenMainWindow().OwnedWindows.Where(w => w.IsVisible).ToArray())
+            {
+                var button = dialog.GetLogicalDescendants().OfType<Button>().LastOrDefault(b => b.Content is string text && !avoid.Contains(text) && text != "Cancel");
+                if (button == null) continue;
+                seen.Add(dialog.Title ?? "");
+                button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            }
+            await Task.Delay(25);
+        }
+        await task;
+        return seen;
+    }
+
+    /// <summary>Opens one panel of the project screen, as its rail button does.</summary>
+    private static Task OpenPanelAsync(ProjectHubWindow hub, string panel)
+    {
+        var route = Enum.Parse(typeof(ProjectHubWindow).GetNestedType("HubRoute", BindingFlags.NonPublic)!, "Project");
+        return CallAsync(hub, "NavigateAsync", route, panel);
+    }
+
     private static string Log(ProjectHubWindow hub) => Field<TextBox>(hub, "_logText").Text ?? "";
 
     /// <summary>Waits for a dialog with the title to open, then presses its button.</summary>
@@ -93,7 +127,7 @@ public sealed class HubSettingsAndWindowsTests
         for (var i = 0; i < 200; i++)
         {
             Pump();
-            var dialog = _lifetime!.Windows.LastOrDefault(w => w.Title == title && w.IsVisible);
+            var dialog = _host!.OpenMainWindow().OwnedWindows.LastOrDefault(w => w.Title == title && w.IsVisible);
             var target = dialog?.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => Equals(b.Content, button));
             if (target != null)
             {
@@ -128,14 +162,14 @@ public sealed class HubSettingsAndWindowsTests
         Assert.True((bool)Call(hub, "SaveCurrentProjectFromUi")!);
         var saved = _host.Registry.LoadProject(_host.Registry.GetProjectFilePath(project));
         Assert.Equal("Heron Notes Renamed", saved.Name);
-        Assert.Equal("sk-test-123", new ProjectSecretsStore().LoadSecrets(saved)["OPENAI_API_KEY"]);
+        Assert.Equal("sk-test-123", new ProjectSecretsStore(_host.Registry.AppDataFolder).LoadSecrets(saved)["OPENAI_API_KEY"]);
         Assert.Contains("Saved project settings.", Log(hub));
 
         // Schedule and automatic indexing, on the settings screen.
-        await ClickAsync(hub, "Project Settings");
+        await OpenPanelAsync(hub, "settings");
         await CallAsync(hub, "RunIndexCoordinatorNowAsync");
         Assert.DoesNotContain("Automatic index check failed", Log(hub));
-        Assert.Contains(new FenviTiaStateStore(_host.Registry).ListFiles(saved), f => f.RelativePath == "notes.txt");
+        Assert.Contains(new FenviTiaStateStore(_host.Registry).ListFiles(saved), f => f.SourcePath.EndsWith("notes.txt") && f.ChunkCount > 0);
         Assert.StartsWith("Automatic indexing is", Field<TextBlock>(hub, "_indexStatusText").Text);
         await CallAsync(hub, "RetryFailedIndexWorkAsync");
         Assert.Contains("Failed index work was returned to the automatic retry queue.", Log(hub));
@@ -156,5 +190,59 @@ public sealed class HubSettingsAndWindowsTests
         Assert.Contains("Connector sign-in failed:", Log(hub));
         await CallAsync(hub, "FinishConnectorSignInAsync");
         Assert.Contains("Start sign-in first.", Log(hub));
+    });
+
+    [Fact]
+    public Task AgentConnectionJobsWork() => AppSession.RunAsync(async () =>
+    {
+        var (hub, project) = await OpenHubAsync("Agent Links");
+        await OpenPanelAsync(hub, "connections");
+        var server = "lorranor-central-brain-agent-links";
+        var copilot = Path.Combine(project.ProjectFolder, ".vscode", "mcp.json");
+        var claude = Path.Combine(AppSession.Home, ".config", "Claude", "claude_desktop_config.json");
+        var codex = Path.Combine(AppSession.Home, ".codex", "config.toml");
+
+        // Mistake: removing from Copilot before the MCP files exist says so and writes nothing.
+        await AnswerAsync(Call(hub, "RemoveCopilotMcpAsync"));
+        Assert.Contains("Create MCP files before removing this project from Copilot.", Log(hub));
+        Assert.False(File.Exists(copilot));
+
+        Assert.Equal(["MCP files ready"], await AnswerAsync(Call(hub, "DeployMcpAsync")));
+        Assert.True(File.Exists(Path.Combine(project.ProjectFolder, "mcp", "claude-desktop-mcp-config.json")));
+        foreach (var (add, remove, config) in new[] { ("ConnectCopilotMcpAsync", "RemoveCopilotMcpAsync", copilot),
+                     ("ConnectClaudeMcpAsync", "RemoveClaudeMcpAsync", claude), ("ConnectChatGptMcpAsync", "RemoveChatGptMcpAsync", codex) })
+        {
+            await AnswerAsync(Call(hub, add));
+            Assert.Contains(server, File.ReadAllText(config));
+            await AnswerAsync(Call(hub, remove));
+            Assert.DoesNotContain(server, File.ReadAllText(config));
+        }
+        // Claude Desktop isn't installed: the config is still written and the bundle is left to install by hand.
+        Assert.Contains("Claude Desktop MCP config inserted and verified.", Log(hub));
+        Assert.True(File.Exists(Path.Combine(project.ProjectFolder, "mcp", server + ".mcpb")));
+        // OpenClaw and Hermes are command-line apps that aren't installed: each says so and changes nothing.
+        Assert.Equal(["OpenClaw is required"], await AnswerAsync(Call(hub, "ConnectOpenClawMcpAsync")));
+        Assert.Equal(["Remove Hermes MCP", "Hermes is required"], await AnswerAsync(Call(hub, "RemoveHermesMcpAsync")));
+        Assert.Contains("could not find the Hermes command-line app", Log(hub));
+
+        Assert.Equal(["MCP verified"], await AnswerAsync(Call(hub, "VerifyMcpConnectionAsync")));
+        // The MCP server's memory tools are behind the licence, which this device lacks.
+        await AnswerAsync(Call(hub, "VerifyLocalContinuityAsync"));
+        Assert.Contains("Local check failed.", Field<TextBlock>(hub, "_continuityStatusText").Text);
+
+        // Publish targets and the Postgres schema, on the .ci/services Postgres (JSONB target).
+        var schema = "hub2_" + Guid.NewGuid().ToString("N")[..8];
+        Field<CheckBox>(hub, "_targetPgJsonb").IsChecked = true;
+        Field<TextBox>(hub, "_postgresSchemaText").Text = schema;
+        Field<TextBox>(hub, "_secretText").Text = "POSTGRES_CONNECTION_STRING=Host=127.0.0.1;Port=55433;Username=postgres;Database=postgres";
+        Assert.Equal(["Publish Target Test"], await AnswerAsync(Call(hub, "TestPublishTargetsAsync")));
+        Assert.Contains("All enabled publish targets are ready.", Log(hub));
+        await AnswerAsync(Call(hub, "InitializePostgresAsync"));
+        Assert.Contains("Postgres schema initialized.", Log(hub));
+        await using var db = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Port=55433;Username=postgres;Database=postgres");
+        await db.OpenAsync();
+        await using var query = new Npgsql.NpgsqlCommand("select count(*) from information_schema.tables where table_schema = @schema", db);
+        query.Parameters.AddWithValue("schema", schema);
+        Assert.Equal(1L, (long)(await query.ExecuteScalarAsync())!);
     });
 }
