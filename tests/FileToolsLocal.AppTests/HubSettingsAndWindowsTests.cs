@@ -236,9 +236,11 @@ public sealed class HubSettingsAndWindowsTests
         Field<TextBox>(hub, "_postgresSchemaText").Text = schema;
         Field<TextBox>(hub, "_secretText").Text = "POSTGRES_CONNECTION_STRING=Host=127.0.0.1;Port=55433;Username=postgres;Database=postgres";
         Assert.Equal(["Publish Target Test"], await AnswerAsync(Call(hub, "TestPublishTargetsAsync")));
-        Assert.Contains("All enabled publish targets are ready.", Log(hub));
+        Assert.Contains("Connected, but the table does not exist yet.", Log(hub));
         await AnswerAsync(Call(hub, "InitializePostgresAsync"));
         Assert.Contains("Postgres schema initialized.", Log(hub));
+        await AnswerAsync(Call(hub, "TestPublishTargetsAsync"));
+        Assert.Contains("All enabled publish targets are ready.", Log(hub));
         await using var db = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Port=55433;Username=postgres;Database=postgres");
         await db.OpenAsync();
         await using var query = new Npgsql.NpgsqlCommand("select count(*) from information_schema.tables where table_schema = @schema", db);
