@@ -208,11 +208,11 @@ public sealed partial class ProjectHubWindow : Window
         var json = BuildRunReceiptJson(project, title, detail, mdPath);
         await File.WriteAllTextAsync(mdPath, markdown, new UTF8Encoding(false), cancellationToken);
         await File.WriteAllTextAsync(jsonPath, json, new UTF8Encoding(false), cancellationToken);
-        // Records the receipt folder only when no report folder is set yet; an existing value is
-        // kept. GetRunReceiptFolder reads this same field, so the value that gets kept decides
-        // where later receipts go.
+        // Records the report folder holding the receipts only when none is set yet; an existing
+        // value is kept. GetRunReceiptFolder reads this same field, so the value that gets kept
+        // decides where later receipts go.
         project.LastRun.LastReportFolder = string.IsNullOrWhiteSpace(project.LastRun.LastReportFolder)
-            ? receiptFolder
+            ? Path.GetDirectoryName(receiptFolder)!
             : project.LastRun.LastReportFolder;
         _registry.SaveProject(project);
         // Refreshes the timeline only when the receipt belongs to the project on screen, since the
