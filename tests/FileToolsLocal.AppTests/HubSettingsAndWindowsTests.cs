@@ -247,4 +247,47 @@ public sealed class HubSettingsAndWindowsTests
         query.Parameters.AddWithValue("schema", schema);
         Assert.Equal(1L, (long)(await query.ExecuteScalarAsync())!);
     });
+
+    [Fact]
+    public Task MemoryActivityAndLogJobsWork() => AppSession.RunAsync(async () =>
+    {
+        var (hub, project) = await OpenHubAsync("Memory Garden");
+        // Notes as a connected assistant leaves them, through the store the hub opens.
+        var store = (ProjectMemoryStore)typeof(ProjectHubWindow).GetMethod("OpenMemoryStore", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [project])!;
+        store.Append("decision", "Plant the tomatoes along the south fence.", ["garden"], "Claude");
+        store.Compact("The garden is planned around the south fence.", null, "Claude");
+        store.Append("todo", "Buy heron-proof netting for the pond.", ["pond"], "GPT");
+        store.Append("fact", "The shed key hangs by the back door.", [], "you");
+
+        await OpenPanelAsync(hub, "memory");
+        Assert.StartsWith("3 notes · brief updated", Field<TextBlock>(hub, "_memoryStatusText").Text);
+        Assert.Contains("The garden is planned around the south fence.", Field<TextBlock>(hub, "_memoryResumeText").Text);
+        var notes = Field<StackPanel>(hub, "_memoryNotesPanel");
+        Assert.Equal(3, notes.Children.Count);
+
+        Field<TextBox>(hub, "_memorySearchText").Text = "heron";
+        await CallAsync(hub, "SearchMemoryNotesAsync");
+        Assert.StartsWith("1 result for \"heron\"", Field<TextBlock>(hub, "_memoryListCaption").Text);
+        Assert.Single(notes.Children);
+
+        // Mistake: Cancel in the delete confirmation keeps the note.
+        var delete = notes.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Delete"));
+        delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await AnswerDialogAsync("Delete this note?", "Cancel");
+        Pump();
+        Assert.Equal(3, store.Count);
+        delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await AnswerDialogAsync("Delete this note?", "Remove");
+        Pump();
+        Assert.Equal(2, store.Count);
+        Assert.Empty(store.Search("heron"));
+        Assert.Contains("Deleted memory note", Log(hub));
+
+        // Activity & Log: a run leaves a receipt that the run history lists.
+        await AnswerAsync(Call(hub, "TestPublishTargetsAsync"));
+        Call(hub, "RefreshRunHistoryTimeline");
+        var history = Field<TextBox>(hub, "_runHistoryText").Text ?? "";
+        Assert.Contains("Project: Memory Garden", history);
+        Assert.Contains("publish-target-test.md", history);
+    });
 }
