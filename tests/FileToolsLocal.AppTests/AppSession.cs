@@ -18,6 +18,10 @@ public static class AppSession
 
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
     {
+        // GetFolderPath answers "" for a folder that doesn't exist, which would put app data in
+        // the working folder; a real home has these.
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));

@@ -79,9 +79,11 @@ public sealed class HubSettingsAndWindowsTests
     private static async Task ClickAsync(Control root, string caption)
     {
         Pump();
-        var button = root.GetLogicalDescendants().OfType<Button>().First(b =>
+        var buttons = root.GetLogicalDescendants().OfType<Button>().ToList();
+        var button = buttons.FirstOrDefault(b =>
             Equals(b.Content, caption) || (b.Content as TextBlock)?.Text == caption
-            || (b.Content as Control)?.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == caption) == true);
+            || (b.Content as Control)?.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == caption) == true)
+            ?? throw new InvalidOperationException("No button " + caption + " among: " + string.Join(", ", buttons.Select(b => b.Content)));
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         for (var i = 0; i < 4; i++) { Pump(); await Task.Delay(20); }
     }
@@ -289,5 +291,49 @@ public sealed class HubSettingsAndWindowsTests
         var history = Field<TextBox>(hub, "_runHistoryText").Text ?? "";
         Assert.Contains("Project: Memory Garden", history);
         Assert.Contains("publish-target-test.md", history);
+    });
+
+    [Fact]
+    public Task ScheduledTasksAndActivityOverlayWork() => AppSession.RunAsync(async () =>
+    {
+        var (hub, project) = await OpenHubAsync("Hourly Orchard");
+        var (_, manual) = await OpenHubAsync("Manual Meadow");
+        Call(hub, "SelectProject", project.ProjectId);
+        Pump();
+        await OpenPanelAsync(hub, "settings");
+        Field<ComboBox>(hub, "_scheduleMode").SelectedItem = "Hourly";
+        Assert.True((bool)Call(hub, "SaveCurrentProjectFromUi")!);
+
+        _host!.ShowScheduledTasks();
+        var tasks = Field<ScheduledTasksWindow>(_host, "_scheduledTasks");
+        await ClickAsync(tasks, "Refresh");
+        await Task.Delay(300);
+        Pump();
+        var texts = tasks.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Contains("Hourly Orchard", texts);
+        Assert.DoesNotContain(manual.Name, texts);
+        Assert.Contains(texts, t => t?.StartsWith("Hourly · Next: ") == true && !t.Contains("Not set"));
+        await ClickAsync(tasks, "Pause background work");
+        Assert.True(_host.IsPaused);
+        await ClickAsync(tasks, "Resume background work");
+        Assert.False(_host.IsPaused);
+        tasks.Close();
+
+        // The overlay shows a running job; its buttons pause, cancel it and open the app.
+        var cancelled = false;
+        _host.ReportForegroundActivity(new ActivitySnapshot { Id = "job1", ProjectName = project.Name, Message = "Indexing", State = ActivityState.Working, CanCancel = true, CanPause = true }, () => cancelled = true);
+        var overlay = Field<ActivityOverlayWindow>(_host, "_overlay");
+        Pump();
+        Assert.True(overlay.IsVisible);
+        await ClickAsync(overlay, "Pause");
+        Assert.True(_host.IsPaused);
+        await ClickAsync(overlay, "Resume");
+        Assert.False(_host.IsPaused);
+        await ClickAsync(overlay, "Cancel job");
+        Assert.True(cancelled);
+        hub.Hide();
+        await ClickAsync(overlay, "Open app");
+        Assert.True(_host.OpenMainWindow().IsVisible);
+        _host.ClearForegroundActivity();
     });
 }
