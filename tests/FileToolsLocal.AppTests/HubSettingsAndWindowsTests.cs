@@ -336,4 +336,66 @@ public sealed class HubSettingsAndWindowsTests
         Assert.True(_host.OpenMainWindow().IsVisible);
         _host.ClearForegroundActivity();
     });
+
+    private static async Task<Window> DialogAsync(string title)
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            Pump();
+            var dialog = _host!.OpenMainWindow().OwnedWindows.LastOrDefault(w => w.Title == title && w.IsVisible);
+            if (dialog != null) return dialog;
+            await Task.Delay(25);
+        }
+        throw new TimeoutException("No dialog " + title);
+    }
+
+    private static string Texts(Control root) => string.Join("\n", root.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+
+    [Fact]
+    public Task CentralBrainSettingsJobsWork() => AppSession.RunAsync(async () =>
+    {
+        var (hub, _) = await OpenHubAsync("Settings Pond");
+
+        // Background and overlay preferences: Cancel keeps them, Save stores them.
+        var before = _host!.Preferences;
+        var job = (Task)Call(hub, "ConfigureBackgroundAsync")!;
+        var dialog = await DialogAsync("Background & Activity");
+        dialog.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedIndex = 2;
+        await ClickAsync(dialog, "Cancel");
+        await job;
+        Assert.Equal(before.OverlayMode, _host.Preferences.OverlayMode);
+        job = (Task)Call(hub, "ConfigureBackgroundAsync")!;
+        dialog = await DialogAsync("Background & Activity");
+        dialog.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedIndex = 2;
+        dialog.GetLogicalDescendants().OfType<CheckBox>().First().IsChecked = false;
+        await ClickAsync(dialog, "Save");
+        await job;
+        Assert.Equal(ActivityOverlayMode.ErrorsOnly, _host.Preferences.OverlayMode);
+        Assert.False(_host.Preferences.KeepRunningWhenClosed);
+        Assert.Contains("\"KeepRunningWhenClosed\": false", File.ReadAllText(Path.Combine(_host.Registry.AppDataFolder, "background-preferences.json")));
+
+        Call(hub, "ExportSupportLog");
+        var exported = Log(hub).Split('\n').Single(l => l.Contains("Support log exported: "));
+        Assert.True(File.Exists(exported[(exported.IndexOf("exported: ") + 10)..].Trim()));
+
+        var about = (Task)Call(hub, "ShowAboutThisBuildAsync")!;
+        var aboutWindow = await DialogAsync("About Central Brain");
+        Assert.Contains("License check: required at start", Texts(aboutWindow));
+        aboutWindow.Close();
+        await about;
+
+        // The update check belongs to the Windows build; here it ends in its own message.
+        await AnswerAsync(Call(hub, "CheckForWindowsUpdatesAsync"));
+        Assert.Contains("Windows updates are only available in the Windows build.", Log(hub));
+
+        // Unbind: no licence was ever activated here, so nothing is released and the app stays.
+        var unbind = (Task)Call(hub, "UnbindMachineAsync")!;
+        var unbindWindow = await DialogAsync("Unbind from this machine");
+        await ClickAsync(unbindWindow, "Unbind and close Central Brain");
+        for (var i = 0; i < 400 && unbindWindow.GetLogicalDescendants().OfType<Button>().Any(b => !b.IsEnabled); i++) { Pump(); await Task.Delay(50); }
+        Assert.Contains("No saved license key is available on this machine.", Texts(unbindWindow));
+        await ClickAsync(unbindWindow, "Cancel");
+        await unbind;
+        Assert.True(hub.IsVisible);
+    });
 }
