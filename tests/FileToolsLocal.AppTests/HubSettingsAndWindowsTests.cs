@@ -398,4 +398,52 @@ public sealed class HubSettingsAndWindowsTests
         await unbind;
         Assert.True(hub.IsVisible);
     });
+
+    private static Window? OpenWindowOrNull(string title)
+        => _lifetime!.Windows.Concat(_host!.OpenMainWindow().OwnedWindows).LastOrDefault(w => w.Title == title && w.IsVisible);
+
+    private static Window OpenWindow(string title)
+        => _lifetime!.Windows.Concat(_host!.OpenMainWindow().OwnedWindows).LastOrDefault(w => w.Title == title && w.IsVisible)
+            ?? throw new InvalidOperationException("No window " + title);
+
+    [Fact]
+    public Task QuickAddJobsWork() => AppSession.RunAsync(async () =>
+    {
+        var (hub, project) = await OpenHubAsync("Quick Creek");
+        var job = (Task)Call(hub, "ConfigureQuickAddAsync")!;
+        for (var i = 0; i < 20; i++) { Pump(); await Task.Delay(20); }
+        var editor = OpenWindow("Quick add settings");
+        editor.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        editor.GetLogicalDescendants().OfType<TextBox>().Single().Text = "Ctrl+Shift+Space";
+        await ClickAsync(editor, "Save");
+        // A global hotkey can't be registered on Linux: the editor says so and nothing is saved.
+        Assert.Contains("Global shortcuts cannot be registered on this Linux desktop", Texts(editor));
+        var settings = Path.Combine(_host!.Registry.AppDataFolder, "asset-quick-add.json");
+        Assert.False(File.Exists(settings) && File.ReadAllText(settings).Contains("\"Enabled\": true"));
+        editor.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = false;
+        await ClickAsync(editor, "Save");
+        Assert.False(editor.IsVisible);
+        await job;
+        Assert.Contains("\"Enabled\": false", File.ReadAllText(settings));
+
+        // Open Quick Add from the window: the wheel lists the projects.
+        await CallAsync(hub, "OpenQuickAddAsync");
+        var wheel = Field<AssetQuickAddWheel>(_host.QuickAdd, "_quickAddWheel");
+        Assert.True(wheel.IsVisible);
+        Assert.Contains("The selection in other apps can't be read here.", Texts(wheel));
+        // Mistake: choosing a project with nothing selected only says to drop files.
+        await ClickAsync(wheel, project.Name);
+        Assert.Contains("Drop files onto a project to add them.", Texts(wheel));
+        // Drag-and-drop can't be made headless: this is what the drop handler runs with the dropped file.
+        var dropped = Path.Combine(Directory.CreateTempSubdirectory("hub2-drop-").FullName, "recipe.txt");
+        File.WriteAllText(dropped, "Bake the bread at 220 degrees for forty minutes.");
+        Call(wheel, "Choose", project.ProjectId, new List<string> { dropped });
+        for (var i = 0; i < 20; i++) { Pump(); await Task.Delay(25); }
+        for (var i = 0; i < 400 && Field<bool>(_host.QuickAdd, "_quickAddAccepting"); i++) { Pump(); await Task.Delay(25); }
+        Pump();
+        var receipt = Field<System.Collections.IEnumerable>(_host.QuickAdd, "_quickAddReceipts").Cast<object>().Single();
+        var receiptText = ((TextBlock)receipt.GetType().GetProperty("Text")!.GetValue(receipt)!).Text;
+        Assert.StartsWith("1 accepted · 0 skipped · 0 failed · Quick Creek", receiptText);
+        Assert.Single(Directory.EnumerateFiles(Path.Combine(project.ProjectFolder, ".lorranor", "assets"), "recipe.txt", SearchOption.AllDirectories));
+    });
 }
