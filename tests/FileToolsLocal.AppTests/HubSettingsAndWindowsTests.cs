@@ -446,4 +446,53 @@ public sealed class HubSettingsAndWindowsTests
         Assert.StartsWith("1 accepted · 0 skipped · 0 failed · Quick Creek", receiptText);
         Assert.Single(Directory.EnumerateFiles(Path.Combine(project.ProjectFolder, ".lorranor", "assets"), "recipe.txt", SearchOption.AllDirectories));
     });
+
+    [Fact]
+    public Task PortableProjectWindowJobsWork() => AppSession.RunAsync(async () =>
+    {
+        var (hub, project) = await OpenHubAsync("Portable Lake");
+        var job = (Task)Call(hub, "OpenPortableProjectAsync", false)!;
+        for (var i = 0; i < 20; i++) { Pump(); await Task.Delay(20); }
+        var window = hub.OwnedWindows.OfType<PortableProjectWindow>().Single();
+        var feedback = Field<TextBlock>(window, "_feedback");
+        async Task Press(string caption)
+        {
+            await ClickAsync(window, caption);
+            for (var i = 0; i < 400 && Field<Button>(window, "_cancel").IsVisible; i++) { Pump(); await Task.Delay(25); }
+            Pump();
+        }
+
+        // Mistake: saving before previewing says so and writes nothing.
+        await Press("Save project copy…");
+        Assert.Equal("Preview the copy before saving it.", feedback.Text);
+        await Press("Preview contents");
+        Assert.Contains(" files · ", Field<TextBlock>(window, "_preview").Text);
+        await Press("Generate a passphrase");
+        var pass = Field<TextBox>(window, "_exportPass").Text!;
+        // No file picker headless: this is what Save project copy runs with the chosen file.
+        var archive = Path.Combine(Directory.CreateTempSubdirectory("hub2-copy-").FullName, "Lake.cbportable");
+        var actions = Field<PortableProjectActions>(window, "_actions");
+        await CallAsync(window, "Run", "Creating your encrypted copy…", (Func<CancellationToken, Task>)(t => actions.Export(archive, pass, t)), "Project copy saved.");
+        Assert.True(File.Exists(archive), feedback.Text);
+
+        // Open a copy: the package and parent folder are what the pickers would fill in.
+        Field<TextBox>(window, "_package").Text = archive;
+        Field<TextBox>(window, "_importPass").Text = pass;
+        await Press("Preview project copy");
+        var parent = Directory.CreateTempSubdirectory("hub2-open-").FullName;
+        Field<TextBox>(window, "_destination").Text = parent;
+        Field<TextBox>(window, "_copyName").Text = "Lake Copy";
+        await Press("Open project copy");
+        Assert.StartsWith("Project copy ready.", feedback.Text);
+        Assert.True(Directory.Exists(Path.Combine(parent, "Lake Copy")));
+
+        await Press("Sync now");
+        Assert.Equal("Done.", feedback.Text);
+        await Press("Refresh people");
+        await Press("Refresh activity");
+        Assert.Contains("· Owner", Texts(Field<Control>(window, "_people")));
+        Assert.Contains("No collaboration activity recorded yet.", Texts(Field<Control>(window, "_activity")));
+        window.Close();
+        await job;
+    });
 }
