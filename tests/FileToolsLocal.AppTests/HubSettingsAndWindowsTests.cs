@@ -495,4 +495,43 @@ public sealed class HubSettingsAndWindowsTests
         window.Close();
         await job;
     });
+
+    [Fact]
+    public Task AdvancedToolsJobsWork() => AppSession.RunAsync(async () =>
+    {
+        await OpenHubAsync("Tools Harbor");
+        var tools = new MainWindow(); // what the hub's "Advanced Tools" button opens
+        tools.Show();
+        var output = Field<TextBox>(tools, "_outputText");
+        var folder = Directory.CreateTempSubdirectory("hub2-tools-").FullName;
+        File.WriteAllText(Path.Combine(folder, "harbor.txt"), "The harbor master logs every ship that docks after midnight.");
+        var table = Path.Combine(folder, "ships.csv");
+        File.WriteAllText(table, "Ship,Berth\nAurora,4\nNimbus,7\n");
+
+        // Mistake: converting with no file chosen reports it and writes nothing.
+        await CallAsync(tools, "ConvertFileAsync");
+        Assert.Contains("Error: File not found.", output.Text);
+        Assert.Equal(2, Directory.GetFileSystemEntries(folder).Length);
+
+        Field<TextBox>(tools, "_selectedFolderText").Text = folder;
+        await CallAsync(tools, "ConvertFolderAsync");
+        // No file picker headless: this is what Choose Tables runs with the chosen files.
+        await CallAsync(tools, "RunServiceAsync", (Func<FileToolsLocalService, IProgress<FileToolsProgress>, CancellationToken, Task>)(async (service, progress, token) =>
+            Call(tools, "AppendSummary", await service.ConvertTablesToMarkdownAsync([table], progress, token))));
+        await CallAsync(tools, "ShowFolderStatusAsync");
+        await CallAsync(tools, "ChunkAndEmbedAsync");
+        await CallAsync(tools, "PublishAsync");
+        Field<TextBox>(tools, "_questionText").Text = "Who logs the ships?";
+        await CallAsync(tools, "AskCollectionAsync");
+        await CallAsync(tools, "WriteClaudeMcpConfigAsync");
+        await CallAsync(tools, "WriteChatGptMcpConfigAsync");
+        Assert.Contains("| Aurora | 4 |", File.ReadAllText(Path.Combine(folder, "ships.md")));
+        Assert.Contains("CSV files:        1", output.Text);
+        Assert.True(File.Exists(Path.Combine(folder, "harbor.jsonl")));
+        Assert.True(File.Exists(Path.Combine(folder, "neuro_local_collection", "chunks.local.jsonl")));
+        Assert.Contains("harbor.txt | page 0 | chunk 0", output.Text.Split("#2")[0]);
+        Assert.Contains("neuro_local_collection", File.ReadAllText(Path.Combine(AppSession.Home, "LorraNor-Claude-Desktop-MCP-config.json")));
+        Assert.True(File.Exists(Path.Combine(AppSession.Home, "LorraNor-ChatGPT-Codex-MCP-config.toml")));
+        tools.Close();
+    });
 }
