@@ -121,6 +121,28 @@ public sealed class HubSettingsAndWindowsTests
         return CallAsync(hub, "NavigateAsync", route, panel);
     }
 
+    /// <summary>
+    /// Checks for changes (the settings screen's button) until the file is indexed; the host's
+    /// own automatic indexing may hold the project meanwhile.
+    /// </summary>
+    private static async Task IndexedAsync(ProjectHubWindow hub, FenviTiaProject project, string file)
+    {
+        var store = new FenviTiaStateStore(_host!.Registry);
+        for (var i = 0; i < 60 && !store.ListFiles(project).Any(f => f.SourcePath.EndsWith(file) && f.ChunkCount > 0); i++)
+        {
+            await CallAsync(hub, "RunIndexCoordinatorNowAsync");
+            for (var j = 0; j < 20; j++) { Pump(); await Task.Delay(50); }
+        }
+        Assert.Contains(store.ListFiles(project), f => f.SourcePath.EndsWith(file) && f.ChunkCount > 0);
+    }
+
+    /// <summary>Saves the form; while background indexing holds the project, waits and saves again as the message asks.</summary>
+    private static async Task SaveAsync(ProjectHubWindow hub)
+    {
+        for (var i = 0; i < 120 && !(bool)Call(hub, "SaveCurrentProjectFromUi")!; i++) { Pump(); await Task.Delay(250); }
+        Assert.EndsWith("Saved project settings.", Log(hub).TrimEnd());
+    }
+
     private static string Log(ProjectHubWindow hub) => Field<TextBox>(hub, "_logText").Text ?? "";
 
     /// <summary>Waits for a dialog with the title to open, then presses its button.</summary>
@@ -161,7 +183,7 @@ public sealed class HubSettingsAndWindowsTests
 
         Field<TextBox>(hub, "_projectNameText").Text = "Heron Notes Renamed";
         Field<TextBox>(hub, "_secretText").Text = "OPENAI_API_KEY=sk-test-123";
-        Assert.True((bool)Call(hub, "SaveCurrentProjectFromUi")!);
+        await SaveAsync(hub);
         var saved = _host.Registry.LoadProject(_host.Registry.GetProjectFilePath(project));
         Assert.Equal("Heron Notes Renamed", saved.Name);
         Assert.Equal("sk-test-123", new ProjectSecretsStore(_host.Registry.AppDataFolder).LoadSecrets(saved)["OPENAI_API_KEY"]);
@@ -169,9 +191,8 @@ public sealed class HubSettingsAndWindowsTests
 
         // Schedule and automatic indexing, on the settings screen.
         await OpenPanelAsync(hub, "settings");
-        await CallAsync(hub, "RunIndexCoordinatorNowAsync");
+        await IndexedAsync(hub, saved, "notes.txt");
         Assert.DoesNotContain("Automatic index check failed", Log(hub));
-        Assert.Contains(new FenviTiaStateStore(_host.Registry).ListFiles(saved), f => f.SourcePath.EndsWith("notes.txt") && f.ChunkCount > 0);
         Assert.StartsWith("Automatic indexing is", Field<TextBlock>(hub, "_indexStatusText").Text);
         await CallAsync(hub, "RetryFailedIndexWorkAsync");
         Assert.Contains("Failed index work was returned to the automatic retry queue.", Log(hub));
@@ -192,6 +213,22 @@ public sealed class HubSettingsAndWindowsTests
         Assert.Contains("Connector sign-in failed:", Log(hub));
         await CallAsync(hub, "FinishConnectorSignInAsync");
         Assert.Contains("Start sign-in first.", Log(hub));
+
+        // Embedding provider: a custom endpoint is stored with the project.
+        Field<ComboBox>(hub, "_embeddingProviderCombo").SelectedItem = "Custom";
+        Field<TextBox>(hub, "_embeddingUrlText").Text = "http://127.0.0.1:9/embed";
+        await SaveAsync(hub);
+        var custom = _host.Registry.LoadProject(_host.Registry.GetProjectFilePath(project));
+        Assert.Equal("Custom", custom.Embedding.Provider);
+        Field<ComboBox>(hub, "_embeddingProviderCombo").SelectedItem = "Local MiniLM (airgapped)";
+
+        // A synced local folder: no picker headless, so this is what Choose synced folder runs with the folder chosen.
+        var synced = Directory.CreateTempSubdirectory("hub2-drive-").FullName;
+        File.WriteAllText(Path.Combine(synced, "drive-note.txt"), "Synced from the drive folder.");
+        sources.Text = synced;
+        await SaveAsync(hub);
+        Assert.Equal(synced, _host.Registry.LoadProject(_host.Registry.GetProjectFilePath(project)).SourceFolder);
+        await IndexedAsync(hub, custom, "drive-note.txt");
     });
 
     [Fact]
@@ -302,7 +339,7 @@ public sealed class HubSettingsAndWindowsTests
         Pump();
         await OpenPanelAsync(hub, "settings");
         Field<ComboBox>(hub, "_scheduleMode").SelectedItem = "Hourly";
-        Assert.True((bool)Call(hub, "SaveCurrentProjectFromUi")!);
+        await SaveAsync(hub);
 
         _host!.ShowScheduledTasks();
         var tasks = Field<ScheduledTasksWindow>(_host, "_scheduledTasks");
