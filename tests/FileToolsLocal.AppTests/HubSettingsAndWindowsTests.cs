@@ -213,6 +213,8 @@ public sealed class HubSettingsAndWindowsTests
         Assert.Contains("Connector sign-in failed:", Log(hub));
         await CallAsync(hub, "FinishConnectorSignInAsync");
         Assert.Contains("Start sign-in first.", Log(hub));
+        // Syncing with no drive service: its safety preview fails and nothing is downloaded.
+        Assert.Equal(["Cloud sync safety check failed"], await AnswerAsync(Call(hub, "SyncSelectedConnectorAsync")));
 
         // Embedding provider: a custom endpoint is stored with the project.
         Field<ComboBox>(hub, "_embeddingProviderCombo").SelectedItem = "Custom";
