@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using System.Reflection;
 using FileToolsLocal.Core;
 using FileToolsLocal.Mac;
 using Xunit;
@@ -23,36 +24,31 @@ public sealed class HubAssetJobsTests
         File.WriteAllText(a, "apples");
         File.WriteAllText(Path.Combine(folder, "b.txt"), "pears");
         var assets = new ProjectAssetService(project.ProjectFolder);
-        // Headless has no picker (its provider answers nothing), so "Add Files" stops quietly; the
-        // app has no seam past the picker, so the test then runs what AddIndividualAssetsAsync does
-        // after it: preview, the AssetBatchReviewDialog (driven by its buttons), commit.
+        // Headless has no picker (its provider answers nothing) and the app no seam past it, so "Add Files"
+        // stops quietly and the test runs what AddIndividualAssetsAsync does next: preview, review dialog, commit.
         await Click(hub, "Add Files");
         Assert.Empty(assets.GetCatalog().Assets);
         var workflow = Field<FenviTiaWorkflowService>(hub, "_workflow");
-        async Task<AssetBatchReviewDecision?> Review(string path, ProjectAssetSelectionKind kind, params string[] buttons)
+        async Task Add(string path, ProjectAssetSelectionKind kind, params string[] buttons)
         {
-            var candidates = await workflow.PreviewAssetsAsync(project, [new ProjectAssetSelection { SourcePath = path, Kind = kind }]);
-            var shown = AssetBatchReviewDialog.ShowAsync(project, candidates, kind, [path], hub);
-            Window? dialog = null;
-            await Wait(() => (dialog = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Add assets to " + project.Name)) is not null);
-            foreach (var button in buttons) await Click(dialog!, button);
-            return await shown;
+            var shown = AssetBatchReviewDialog.ShowAsync(project, await workflow.PreviewAssetsAsync(project, [new() { SourcePath = path, Kind = kind }]), kind, [path], hub);
+            foreach (var button in buttons) await Click(await Owned(hub, "Add assets to " + project.Name), button);
+            if (await shown is { } review)
+                Assert.All((await workflow.CommitAssetsAsync(project, review.Decisions, default, review.Watches)).Outcomes, o => Assert.True(o.Succeeded, o.Error));
         }
-        async Task Commit(AssetBatchReviewDecision review)
-            => Assert.All((await workflow.CommitAssetsAsync(project, review.Decisions, default, review.Watches)).Outcomes, o => Assert.True(o.Succeeded, o.Error));
+        int Count() => assets.GetCatalog().Assets.Count(x => !x.IsRemoved);
         // Cancelling the review adds nothing.
-        Assert.Null(await Review(a, ProjectAssetSelectionKind.File, "Cancel"));
-        Assert.Empty(assets.GetCatalog().Assets);
-
-        await Commit((await Review(a, ProjectAssetSelectionKind.File, "Apply Changes"))!);
-        Assert.Single(assets.GetCatalog().Assets, x => !x.IsRemoved);
-        // Once: a.txt is already there and is skipped, b.txt is added; no watch.
-        await Commit((await Review(folder, ProjectAssetSelectionKind.FolderSnapshot, "Skip All Conflicts", "Apply Changes"))!);
-        Assert.Equal(2, assets.GetCatalog().Assets.Count(x => !x.IsRemoved));
+        await Add(a, ProjectAssetSelectionKind.File, "Cancel");
+        Assert.Equal(0, Count());
+        await Add(a, ProjectAssetSelectionKind.File, "Apply Changes");
+        Assert.Equal(1, Count());
+        // Once: a.txt is there already and skipped, b.txt added, nothing watched.
+        await Add(folder, ProjectAssetSelectionKind.FolderSnapshot, "Skip All Conflicts", "Apply Changes");
+        Assert.Equal(2, Count());
         Assert.Empty(assets.GetCatalog().Watches);
-        // Watch: a.txt changed, its conflict is replaced, and the folder is watched.
+        // Watch: changed a.txt replaces its project version and the folder is watched.
         File.WriteAllText(a, "apples and plums");
-        await Commit((await Review(folder, ProjectAssetSelectionKind.FolderWatch, "Replace All Conflicts", "Apply Changes"))!);
+        await Add(folder, ProjectAssetSelectionKind.FolderWatch, "Replace All Conflicts", "Apply Changes");
         Assert.Single(assets.GetCatalog().Watches);
         Assert.Equal("apples and plums", File.ReadAllText(assets.GetProcessingPath(assets.FindBySourcePath(a)!)));
         Close(host, hub);
@@ -72,20 +68,21 @@ public sealed class HubAssetJobsTests
         await Click(hub, "Re-embed New + Changed");
         Assert.Contains("No files are ready to re-embed.", log.Text);
         await Click(hub, "Scan File Status");
-        await Wait(() => !Field<bool>(hub, "_isBusy"));
+        await Wait(() => !Busy(hub));
         await Click(hub, "Re-embed New + Changed");
-        await Wait(() => log.Text!.Contains("Re-embedded new/changed documents: ") && !Field<bool>(hub, "_isBusy"));
+        await Wait(() => log.Text!.Contains("Re-embedded new/changed documents: ") && !Busy(hub));
         await Click(hub, "Re-embed All");
-        await Wait(() => log.Text!.Contains("Re-embedded all documents: ") && !Field<bool>(hub, "_isBusy"));
+        await Wait(() => log.Text!.Contains("Re-embedded all documents: ") && !Busy(hub));
         Assert.DoesNotContain("Error:", log.Text);
 
         var files = Field<ListBox>(hub, "_fileList");
-        files.SelectedItem = files.Items.OfType<ProjectFileState>().Single(f => f.RelativePath.EndsWith("garden.txt"));
+        files.SelectedItem = files.Items.OfType<ProjectFileState>().Single();
         await Settle();
         Field<TextBox>(hub, "_documentDepartmentText").Text = "Allotment";
         await Click(hub, "Save Document Details");
         Assert.Contains("Saved document details for ", log.Text);
-        Assert.Contains("Allotment", Field<FenviTiaWorkflowService>(hub, "_workflow").ListProjectFiles(project).Single(f => f.RelativePath.EndsWith("garden.txt")).UserMetadataJson);
+        // ListProjectFiles reads project-state.db.
+        Assert.Contains("Allotment", new FenviTiaWorkflowService(host.Registry).ListProjectFiles(project).Single().UserMetadataJson);
         Close(host, hub);
     });
 
@@ -95,30 +92,27 @@ public sealed class HubAssetJobsTests
         var (host, hub, project) = await OpenProjectAsync("Keep");
         var gone = Path.Combine(Folder("old"), "gone.txt");
         File.WriteAllText(gone, "old notes");
-        await new FenviTiaWorkflowService(host.Registry).CommitAssetsAsync(project, [new ProjectAssetDecision { SourcePath = gone, Action = ProjectAssetAction.Add }]);
+        await new FenviTiaWorkflowService(host.Registry).CommitAssetsAsync(project, [new() { SourcePath = gone, Action = ProjectAssetAction.Add }]);
         File.Delete(gone);
         await Click(hub, "Files & Assets");
         await Click(hub, "Open Assets");
         await Click(hub, "Original File Retention");
-        Window? review = null;
-        await Wait(() => (review = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Original file retention")) is not null);
-        string Said() => string.Join("\n", review!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
-        await Click(review!, "Check missing originals");
+        var review = await Owned(hub, "Original file retention");
+        string Said() => string.Join("\n", review.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        await Click(review, "Check missing originals");
         await Wait(() => Said().Contains("1 originals are missing"));
         // Nothing ticked: removing only says so.
-        await Click(review!, "Remove selected from project");
+        await Click(review, "Remove selected from project");
         Assert.Contains("Select the deleted originals you want removed.", Said());
         var assets = new ProjectAssetService(project.ProjectFolder);
         Assert.NotNull(assets.FindBySourcePath(gone));
 
-        review!.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content is string s && s.Contains(gone)).IsChecked = true;
-        await Click(review!, "Remove selected from project");
-        Window? confirm = null;
-        await Wait(() => (confirm = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Remove selected project assets")) is not null);
-        await Click(confirm!, "Remove selected assets");
+        review.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content is string s && s.Contains(gone)).IsChecked = true;
+        await Click(review, "Remove selected from project");
+        await Click(await Owned(hub, "Remove selected project assets"), "Remove selected assets");
         await Wait(() => Said().Contains("1 removed from this project; 0 need attention."));
         Assert.Null(assets.FindBySourcePath(gone));
-        await Click(review!, "Close");
+        await Click(review, "Close");
         Close(host, hub);
     });
 
@@ -130,12 +124,12 @@ public sealed class HubAssetJobsTests
         var log = Field<TextBox>(hub, "_logText");
         var cancel = Field<Button>(hub, "_cancelButton");
         // Cancel with nothing running does nothing.
-        cancel.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Press(cancel);
         Assert.DoesNotContain("Canceled.", log.Text);
-        FindButton(hub, "Run project").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Press(FindButton(hub, "Run project"));
         Assert.True(cancel.IsEnabled);
-        cancel.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Wait(() => !Field<bool>(hub, "_isBusy"));
+        Press(cancel);
+        await Wait(() => !Busy(hub));
         Assert.Contains("Canceled.", log.Text);
         Assert.DoesNotContain("Run receipt: ", log.Text);
         Assert.False(File.Exists(Path.Combine(project.ProjectFolder, ".lorranor", "chunk-manifest.json")));
@@ -149,7 +143,8 @@ public sealed class HubAssetJobsTests
         var registry = new FenviTiaRegistryService("");
         var source = Folder("src");
         File.WriteAllText(Path.Combine(source, "garden.txt"), "The tomatoes go by the south fence.");
-        var project = registry.CreateProject(new ProjectCreateRequest { Name = prefix + " " + Guid.NewGuid().ToString("N")[..6], SourceFolder = source, SourceFolders = [source], OutputRootFolder = Folder("out") }, overwrite: false);
+        var name = prefix + " " + Guid.NewGuid().ToString("N")[..6];
+        var project = registry.CreateProject(new() { Name = name, SourceFolder = source, SourceFolders = [source], OutputRootFolder = Folder("out") }, false);
         project.Workflow.PrepareFiles = project.Workflow.ChunkAndEmbed = true;
         project.AutomaticIndexing.Enabled = false;
         registry.SaveProject(project);
@@ -159,17 +154,28 @@ public sealed class HubAssetJobsTests
         await Settle();
         var hub = Assert.IsType<ProjectHubWindow>(lifetime.MainWindow);
         await Click(hub, "Home");
-        var card = (ILogical)hub.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == project.Name && t.IsEffectivelyVisible);
+        // The project's card: the nearest "Open" button around its name.
+        ILogical card = hub.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == name && t.IsEffectivelyVisible);
         Button? open = null;
-        while (open is null && (card = card.LogicalParent!) is not null)
-            open = card.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => Text(b.Content) == "Open");
-        open!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        while (open is null) open = (card = card.LogicalParent!).GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => Text(b.Content) == "Open");
+        Press(open);
         await Settle();
         return (host, hub, project);
     }
 
+    private static bool Busy(Window hub) => Field<bool>(hub, "_isBusy");
+
+    private static void Press(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
     private static T Field<T>(object target, string name)
-        => (T)target.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(target)!;
+        => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
+
+    private static async Task<Window> Owned(Window owner, string title)
+    {
+        Window? window = null;
+        await Wait(() => (window = owner.OwnedWindows.FirstOrDefault(w => w.Title == title)) is not null);
+        return window!;
+    }
 
     private static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("ftl-hub3-").FullName, name)).FullName;
 
@@ -180,7 +186,6 @@ public sealed class HubAssetJobsTests
         string s => s.Trim(),
         TextBlock t => t.Text?.Trim() ?? "",
         ContentControl c => Text(c.Content),
-        Panel p => string.Join(" ", p.Children.Select(Text)),
         _ => ""
     };
 
@@ -192,7 +197,7 @@ public sealed class HubAssetJobsTests
     {
         try { await Wait(() => window.GetLogicalDescendants().OfType<Button>().Any(b => Text(b.Content) == text && b.IsEffectivelyVisible), 10); }
         catch (TimeoutException) { }
-        FindButton(window, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Press(FindButton(window, text));
         await Settle();
     }
 
@@ -201,7 +206,7 @@ public sealed class HubAssetJobsTests
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
         {
-            if (DateTime.UtcNow > until) throw new TimeoutException("The hub did not finish the job in time.");
+            if (DateTime.UtcNow > until) throw new TimeoutException("The hub did not finish in time.");
             await Task.Delay(25);
         }
     }
