@@ -10,7 +10,7 @@ using Xunit;
 
 namespace FileToolsLocal.AppTests;
 
-/// <summary>The hub's "Files & Assets" jobs, in a hub opened as ApplicationBackgroundHost opens it behind the licence gate.</summary>
+/// <summary>The hub's "Files & Assets" jobs, the hub opened as ApplicationBackgroundHost opens it behind the licence gate.</summary>
 public sealed class HubAssetJobsTests
 {
     [Fact]
@@ -28,6 +28,7 @@ public sealed class HubAssetJobsTests
         // stops quietly and the test runs what AddIndividualAssetsAsync does next: preview, review dialog, commit.
         await Click(hub, "Add Files");
         Assert.Empty(assets.GetCatalog().Assets);
+        Assert.DoesNotContain("Assets were not added", Field<TextBox>(hub, "_logText").Text);
         var workflow = Field<FenviTiaWorkflowService>(hub, "_workflow");
         async Task Add(string path, ProjectAssetSelectionKind kind, params string[] buttons)
         {
@@ -126,7 +127,7 @@ public sealed class HubAssetJobsTests
         // Cancel with nothing running does nothing.
         Press(cancel);
         Assert.DoesNotContain("Canceled.", log.Text);
-        Press(FindButton(hub, "Run project"));
+        Press(Find(hub, "Run project")!);
         Assert.True(cancel.IsEnabled);
         Press(cancel);
         await Wait(() => !Busy(hub));
@@ -189,15 +190,14 @@ public sealed class HubAssetJobsTests
         _ => ""
     };
 
-    private static Button FindButton(Window window, string text)
-        => window.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => Text(b.Content) == text && b.IsEffectivelyVisible)
-           ?? throw new Xunit.Sdk.XunitException($"No button '{text}' in {window.Title}");
+    private static Button? Find(Window window, string text)
+        => window.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => Text(b.Content) == text && b.IsEffectivelyVisible);
 
     private static async Task Click(Window window, string text)
     {
-        try { await Wait(() => window.GetLogicalDescendants().OfType<Button>().Any(b => Text(b.Content) == text && b.IsEffectivelyVisible), 10); }
-        catch (TimeoutException) { }
-        Press(FindButton(window, text));
+        Button? button = null;
+        await Wait(() => (button = Find(window, text)) is not null, 10);
+        Press(button!);
         await Settle();
     }
 
