@@ -247,13 +247,14 @@ public sealed partial class ProjectHubWindow : Window
         {
             SaveConnectorDraftToProject();
             var localFolder = CloudConnectorService.GetConnectorLocalFolder(_currentProject, connector);
-            _connectorPreviewText.Text = BuildConnectorInventoryPreview(localFolder);
             // The resolved cache path is written back to the connector and saved, so later status
             // text uses it.
             connector.LocalFolder = localFolder;
             _connectorStatusText.Text = BuildConnectorStatus(connector);
             _registry.SaveProject(_currentProject);
+            // Rebinding the list clears the connector editor, so the preview is shown after it.
             RefreshConnectorList();
+            _connectorPreviewText.Text = BuildConnectorInventoryPreview(localFolder);
             AppendLog($"Previewed local cloud cache for {connector.Name}.");
         }
         catch (Exception ex)
@@ -283,10 +284,10 @@ public sealed partial class ProjectHubWindow : Window
             // The preview may resolve a different cache folder than the one stored. The service's
             // value is kept.
             connector.LocalFolder = result.LocalFolder;
-            _connectorPreviewText.Text = BuildCloudPreviewText(result);
             _connectorStatusText.Text = BuildConnectorStatus(connector);
             _registry.SaveProject(project);
             RefreshConnectorList();
+            _connectorPreviewText.Text = BuildCloudPreviewText(result);
             AppendLog($"Previewed cloud changes for {connector.Name}: {result.NewFiles.ToString(CultureInfo.InvariantCulture)} new, {result.ChangedFiles.ToString(CultureInfo.InvariantCulture)} changed.");
         }, true);
     }
