@@ -1,0 +1,148 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using FileToolsLocal.Core;
+using FileToolsLocal.Mac;
+using Xunit;
+
+namespace FileToolsLocal.AppTests;
+
+/// <summary>More hub jobs of issue 12, in a hub opened as ApplicationBackgroundHost opens it behind the licence gate.</summary>
+public sealed class HubMoreJobsTests
+{
+    [Fact]
+    public Task ImportChatsBringsAChatGptExportIntoAnExistingProject() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Chats");
+        var (host, hub) = await OpenHubAsync(project);
+        var export = Path.Combine(Folder("export"), "conversations.json");
+        File.WriteAllText(export, """
+            [{"id":"g1","title":"Bread notes","update_time":1767348060,"current_node":"n2","mapping":{
+              "n0":{"id":"n0","children":["n1"]},
+              "n1":{"id":"n1","parent":"n0","children":["n2"],"message":{"id":"m1","author":{"role":"user"},"create_time":1767348000,"content":{"content_type":"text","parts":["How long should the dough rest?"]}}},
+              "n2":{"id":"n2","parent":"n1","children":[],"message":{"id":"m2","author":{"role":"assistant"},"create_time":1767348060,"content":{"content_type":"text","parts":["Let it rise overnight in the cellar."]}}}}}]
+            """);
+        await ClickAsync(hub, "Import Chats");
+        // "Choose Backup…" opens a file picker; this is what PreviewChatExportAsync does with the chosen file.
+        Call(hub, "ApplyChatArchivePreview", await new ChatArchiveImportService().ReadExportAsync(export));
+        Field<ComboBox>(hub, "_chatReviewFilter").SelectedItem = "All chats";
+        await Settle();
+        Field<ListBox>(hub, "_chatConversationList").SelectAll();
+        var destination = Field<ComboBox>(hub, "_chatDestination");
+        destination.SelectedItem = destination.Items.Single(d => d!.ToString()!.Contains(project.Name));
+        var status = Field<TextBlock>(hub, "_chatImportStatus");
+        await ClickAsync(hub, "Import Selected Chats");
+        await WaitAsync(() => status.Text!.StartsWith(project.Name + ": 1 added"));
+        bool Holds(string f) => !f.EndsWith(".db") && File.ReadAllText(f).Contains("overnight in the cellar");
+        var written = Directory.EnumerateFiles(project.ProjectFolder, "*", SearchOption.AllDirectories).Where(Holds).ToList();
+        Assert.NotEmpty(written);
+        // Importing the same chat again adds nothing and changes no file.
+        var stamps = written.Select(File.GetLastWriteTimeUtc).ToList();
+        await ClickAsync(hub, "Import Selected Chats");
+        await WaitAsync(() => status.Text!.StartsWith(project.Name + ": 0 added, 0 updated, 1 unchanged"));
+        Assert.Equal(stamps, written.Select(File.GetLastWriteTimeUtc));
+        Assert.Single(host.Registry.ListProjects());
+        Close(host, hub);
+    });
+
+    [Fact]
+    public Task CloudConnectorPreviewsItsLocalCache() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Cloud");
+        var (host, hub) = await OpenHubAsync(project);
+        // No connector yet: the preview only says so.
+        Call(hub, "PreviewSelectedConnectorInventory");
+        Assert.Contains("Select a connector first.", Field<TextBox>(hub, "_logText").Text);
+        Call(hub, "AddConnector", "OneDrive");
+        var connector = Reload(host, project).CloudSources.Connectors.Single();
+        var cache = CloudConnectorService.GetConnectorLocalFolder(project, connector);
+        Directory.CreateDirectory(Path.Combine(cache, "sub"));
+        File.WriteAllText(Path.Combine(cache, "minutes.txt"), "Board minutes.");
+        File.WriteAllText(Path.Combine(cache, "sub", "photo.xyz"), "raw");
+        Call(hub, "PreviewSelectedConnectorInventory");
+        var preview = Field<TextBox>(hub, "_connectorPreviewText").Text!;
+        Assert.Contains("Files in cache: 2", preview);
+        Assert.Contains("Ready for Central Brain: 1", preview);
+        Assert.Contains("Other file types: 1", preview);
+        Assert.Equal(cache, Reload(host, project).CloudSources.Connectors.Single().LocalFolder);
+        Close(host, hub);
+    });
+
+    // ---- helpers
+
+    private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project)
+        => host.Registry.LoadProject(host.Registry.GetProjectFilePath(project));
+
+    private static FenviTiaProject MakeProject(string prefix, string text = "The tomatoes go by the south fence.")
+    {
+        var registry = new FenviTiaRegistryService("");
+        var source = Folder("src");
+        File.WriteAllText(Path.Combine(source, "garden.txt"), text);
+        var project = registry.CreateProject(new ProjectCreateRequest
+        {
+            Name = prefix + " " + Guid.NewGuid().ToString("N")[..6], SourceFolder = source, SourceFolders = [source], OutputRootFolder = Folder("out")
+        }, overwrite: false);
+        project.Workflow.PrepareFiles = true;
+        project.AutomaticIndexing.Enabled = false;
+        registry.SaveProject(project);
+        return project;
+    }
+
+    private static async Task<(ApplicationBackgroundHost, ProjectHubWindow)> OpenHubAsync(FenviTiaProject project)
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        // Behind the gate: what App does once the licence was accepted.
+        var host = new ApplicationBackgroundHost(lifetime);
+        _ = host.StartAsync(false);
+        await Settle();
+        var hub = Assert.IsType<ProjectHubWindow>(lifetime.MainWindow);
+        Call(hub, "RefreshProjectList");
+        Call(hub, "SelectProject", project.ProjectId);
+        await Settle();
+        return (host, hub);
+    }
+
+    private static void Close(ApplicationBackgroundHost host, Window hub) { hub.Close(); host.Dispose(); }
+
+    private static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("ftl-hub4-").FullName, name)).FullName;
+
+    private static T Field<T>(object target, string name)
+        => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
+
+    private static object? Call(object target, string name, params object?[] args)
+    {
+        var method = target.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
+            .First(m => m.Name == name && m.GetParameters().Length >= args.Length && m.GetParameters().Skip(args.Length).All(p => p.HasDefaultValue));
+        return method.Invoke(target, args.Concat(method.GetParameters().Skip(args.Length).Select(p => p.DefaultValue)).ToArray());
+    }
+
+    private static string Text(object? content) => content switch
+    {
+        string s => s, TextBlock t => t.Text ?? "", ContentControl c => Text(c.Content), Panel p => string.Join(" ", p.Children.Select(Text)), _ => ""
+    };
+
+    private static string Shown(Window w) => string.Join("\n", w.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+
+    private static async Task ClickAsync(Window window, string text)
+    {
+        bool Match(Button b) => Text(b.Content).Trim() == text && b.IsEffectivelyVisible;
+        try { await WaitAsync(() => window.GetLogicalDescendants().OfType<Button>().Any(Match), 10); } catch (TimeoutException) { }
+        window.GetLogicalDescendants().OfType<Button>().First(Match).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Settle();
+    }
+
+    private static async Task WaitAsync(Func<bool> done, int seconds = 30)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(25))
+            if (DateTime.UtcNow > until) throw new TimeoutException("The hub did not finish the job in time.");
+    }
+
+    private static async Task Settle()
+    {
+        for (var i = 0; i < 4; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+    }
+}
