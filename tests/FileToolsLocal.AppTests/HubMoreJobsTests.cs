@@ -72,6 +72,55 @@ public sealed class HubMoreJobsTests
         Close(host, hub);
     });
 
+    [Fact]
+    public Task ProtectionReviewProtectAndDecideLaterAreStoredAndThePreparedTextFollows() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Review", "Write to alice@example.com about the south fence.");
+        await new FenviTiaWorkflowService(new FenviTiaRegistryService("")).SaveRedactionSettingsAsync(project, new LocalRedactionSettings { Enabled = true, Emails = true });
+        var (host, hub) = await OpenHubAsync(project);
+        var decisions = Path.Combine(project.ProjectFolder, ".lorranor", "redaction-review-private", "project-decisions.json");
+        string Decision() => JsonNode.Parse(File.ReadAllText(decisions))!["Choices"]!.AsObject().Single().Value!["Decision"]!.ToString();
+        // What the AI is given: the prepared text and the local vectors.
+        string Prepared() => string.Concat(new[] { "prepared", "vectors" }.SelectMany(d => Directory.EnumerateFiles(Path.Combine(project.ProjectFolder, d), "*", SearchOption.AllDirectories)).Select(File.ReadAllText));
+        Window review = null!;
+        async Task Run(string then)
+        {
+            await ClickAsync(hub, "Run Project");
+            await ClickAsync(hub, "Run project");
+            await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Split("Run receipt: ").Length > 1 + then.Length && !Field<bool>(hub, "_isBusy"), 60);
+        }
+        async Task Decide(string button, string said)
+        {
+            await ClickAsync(hub, "Project Overview");
+            await ClickAsync(hub, "Review sensitive information");
+            await WaitAsync(() => (review = hub.OwnedWindows.LastOrDefault(w => w.Title!.StartsWith("Review sensitive findings") && w.IsVisible)!) is not null);
+            review.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.Items.Contains("All findings")).SelectedItem = "All findings";
+            await ClickAsync(review, button);
+            await WaitAsync(() => Shown(review).Contains(said));
+        }
+        await Run("");
+        await Decide("Keep identical matches visible", "will remain visible to your AI");
+        review.Close();
+        await Run("x");
+        Assert.Contains("alice@example.com", Prepared());
+
+        await Decide("Protect this match", "will be protected throughout this project");
+        Assert.Contains(Decision(), new[] { "0", "Protect" });
+        review.Close();
+        await Run("xx");
+        Assert.DoesNotContain("alice@example.com", Prepared());
+        Assert.Contains("south fence", Prepared());
+
+        await Decide("Decide later", "remain protected and need your decision");
+        Assert.Contains(Decision(), new[] { "2", "DecideLater" });
+        // An empty protection rule is refused with its message and no rule is written.
+        await ClickAsync(review, "Add protection rule");
+        Assert.Contains("Enter the exact text you want protected first.", Shown(review));
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(decisions)!, "protected-terms.json")));
+        review.Close();
+        Close(host, hub);
+    });
+
     // ---- helpers
 
     private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project)
@@ -102,6 +151,8 @@ public sealed class HubMoreJobsTests
         var hub = Assert.IsType<ProjectHubWindow>(lifetime.MainWindow);
         Call(hub, "RefreshProjectList");
         Call(hub, "SelectProject", project.ProjectId);
+        // What the project's "Open" on Home does.
+        await (Task)Call(hub, "NavigateAsync", Enum.Parse(typeof(ProjectHubWindow).GetNestedType("HubRoute", BindingFlags.NonPublic)!, "Project"), "overview")!;
         await Settle();
         return (host, hub);
     }
