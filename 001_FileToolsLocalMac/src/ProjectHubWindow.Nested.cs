@@ -435,8 +435,9 @@ public sealed partial class ProjectHubWindow : Window
             {
                 store.RequestAccess("Contributor", name);
                 // Each change is synced immediately only when a folder is connected; otherwise it
-                // stays local until the next sync.
-                if (store.GetStatus().Connected) store.Sync();
+                // stays local until the next sync. A device not yet approved is never "up to date",
+                // so the folder itself is checked.
+                if (!string.IsNullOrWhiteSpace(RequireProject().Portable.SharedFolder)) store.Sync();
             }, token);
             SaveProject();
         }
