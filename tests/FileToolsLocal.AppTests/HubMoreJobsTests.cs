@@ -121,6 +121,79 @@ public sealed class HubMoreJobsTests
         Close(host, hub);
     });
 
+    [Fact]
+    public Task PortableWindowPublishesRequestsToJoinAndDisconnectsThroughASharedFolder() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Copies");
+        var (host, hub) = await OpenHubAsync(project);
+        PortableProjectWindow window = null!;
+        TextBlock feedback = null!;
+        PortableProjectActions actions = null!;
+        async Task<Task> Open(bool import)
+        {
+            await WaitAsync(() => !Field<bool>(hub, "_portableSyncBusy"));
+            var job = (Task)Call(hub, "OpenPortableProjectAsync", import)!;
+            await Settle();
+            window = hub.OwnedWindows.OfType<PortableProjectWindow>().Single(w => w.IsVisible);
+            (feedback, actions) = (Field<TextBlock>(window, "_feedback"), Field<PortableProjectActions>(window, "_actions"));
+            return job;
+        }
+        var owner = await Open(false);
+        async Task Press(string caption, int tab)
+        {
+            Field<TabControl>(window, "_tabs").SelectedIndex = tab;
+            await ClickAsync(window, caption);
+            await WaitAsync(() => !Field<Button>(window, "_cancel").IsVisible);
+            await Settle();
+        }
+        Task Run(Func<CancellationToken, Task> work) => (Task)Call(window, "Run", "Working…", work, "Done.")!;
+        var shared = Folder("shared");
+        // "Connect a shared folder…" and "Save project copy…" open pickers; this is what runs with the chosen paths.
+        await Run(t => actions.Connect(shared, t));
+        await Press("Publish document updates", 2);
+        Assert.Equal("Done.", feedback.Text);
+        Assert.NotEmpty(Directory.EnumerateFiles(shared, "*", SearchOption.AllDirectories));
+        await Press("Preview contents", 0);
+        await Press("Generate a passphrase", 0);
+        var archive = Path.Combine(Folder("copy"), "Copies.cbportable");
+        await Run(t => actions.Export(archive, Field<TextBox>(window, "_exportPass").Text!, t));
+
+        var pass = Field<TextBox>(window, "_exportPass").Text;
+        window.Close();
+        await owner;
+
+        // A second device (its own app data, so its own identity) opens it kept in sync through the shared folder.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder("device2"));
+        var second = await Open(true);
+        Field<TextBox>(window, "_package").Text = archive;
+        Field<TextBox>(window, "_importPass").Text = pass;
+        await Press("Preview project copy", 1);
+        Field<TextBox>(window, "_destination").Text = Folder("opened");
+        Field<ComboBox>(window, "_mode").SelectedIndex = 1;
+        Field<TextBox>(window, "_syncFolder").Text = shared;
+        await Press("Open project copy", 1);
+        Assert.StartsWith("Project copy ready.", feedback.Text);
+        var copy = host.Registry.ListProjects().Select(p => host.Registry.LoadProject(p.ProjectFilePath)).Single(p => p.ProjectId != project.ProjectId);
+        Assert.Equal(shared, copy.Portable.SharedFolder);
+
+        Field<TextBox>(window, "_joinName").Text = " ";
+        await Press("Request to join", 3);
+        Assert.Equal("Enter your name before requesting access.", feedback.Text);
+        string Shared() => string.Join("\n", Directory.EnumerateFiles(shared, "*", SearchOption.AllDirectories).Select(f => f + " " + new FileInfo(f).Length));
+        var before = Shared();
+        Field<TextBox>(window, "_joinName").Text = "Rowan";
+        await Press("Request to join", 3);
+        Assert.Equal("Done.", feedback.Text);
+        Assert.NotEqual(before, Shared());
+        await Press("Disconnect folder", 2);
+        Assert.Equal("Done.", feedback.Text);
+        Assert.Equal("", Reload(host, copy).Portable.SharedFolder ?? "");
+        Assert.Equal(shared, Reload(host, project).Portable.SharedFolder);
+        window.Close();
+        await second;
+        Close(host, hub);
+    });
+
     // ---- helpers
 
     private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project)
@@ -182,7 +255,9 @@ public sealed class HubMoreJobsTests
     {
         bool Match(Button b) => Text(b.Content).Trim() == text && b.IsEffectivelyVisible;
         try { await WaitAsync(() => window.GetLogicalDescendants().OfType<Button>().Any(Match), 10); } catch (TimeoutException) { }
-        window.GetLogicalDescendants().OfType<Button>().First(Match).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var button = window.GetLogicalDescendants().OfType<Button>().First(Match);
+        Assert.True(button.IsEnabled, text);
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Settle();
     }
 
