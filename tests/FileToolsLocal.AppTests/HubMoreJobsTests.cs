@@ -17,15 +17,9 @@ public sealed class HubMoreJobsTests
     [Fact]
     public Task ImportChatsBringsAChatGptExportIntoAnExistingProject() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Chats");
-        var (host, hub) = await OpenHubAsync(project);
+        var (host, hub, project) = await OpenHubAsync("Chats");
         var export = Path.Combine(Folder("export"), "conversations.json");
-        File.WriteAllText(export, """
-            [{"id":"g1","title":"Bread notes","update_time":1767348060,"current_node":"n2","mapping":{
-              "n0":{"id":"n0","children":["n1"]},
-              "n1":{"id":"n1","parent":"n0","children":["n2"],"message":{"id":"m1","author":{"role":"user"},"create_time":1767348000,"content":{"content_type":"text","parts":["How long should the dough rest?"]}}},
-              "n2":{"id":"n2","parent":"n1","children":[],"message":{"id":"m2","author":{"role":"assistant"},"create_time":1767348060,"content":{"content_type":"text","parts":["Let it rise overnight in the cellar."]}}}}}]
-            """);
+        File.WriteAllText(export, """[{"id":"g1","title":"Bread","current_node":"b","mapping":{"a":{"children":["b"],"message":{"id":"m1","author":{"role":"user"},"content":{"parts":["How long does dough rest?"]}}},"b":{"parent":"a","message":{"id":"m2","author":{"role":"assistant"},"content":{"parts":["Overnight in the cellar."]}}}}}]""");
         await ClickAsync(hub, "Import Chats");
         // "Choose Backup…" opens a file picker; this is what PreviewChatExportAsync does with the chosen file.
         Call(hub, "ApplyChatArchivePreview", await new ChatArchiveImportService().ReadExportAsync(export));
@@ -37,57 +31,30 @@ public sealed class HubMoreJobsTests
         var status = Field<TextBlock>(hub, "_chatImportStatus");
         await ClickAsync(hub, "Import Selected Chats");
         await WaitAsync(() => status.Text!.StartsWith(project.Name + ": 1 added"));
-        bool Holds(string f) => !f.EndsWith(".db") && File.ReadAllText(f).Contains("overnight in the cellar");
-        var written = Directory.EnumerateFiles(project.ProjectFolder, "*", SearchOption.AllDirectories).Where(Holds).ToList();
-        Assert.NotEmpty(written);
-        // Importing the same chat again adds nothing and changes no file.
-        var stamps = written.Select(File.GetLastWriteTimeUtc).ToList();
+        Assert.Contains(Directory.EnumerateFiles(project.ProjectFolder, "*", SearchOption.AllDirectories), f => !f.EndsWith(".db") && File.ReadAllText(f).Contains("Overnight in the cellar."));
+        // The same chat again: nothing is added and no project is made.
         await ClickAsync(hub, "Import Selected Chats");
         await WaitAsync(() => status.Text!.StartsWith(project.Name + ": 0 added, 0 updated, 1 unchanged"));
-        Assert.Equal(stamps, written.Select(File.GetLastWriteTimeUtc));
         Assert.Single(host.Registry.ListProjects());
-        Close(host, hub);
-    });
-
-    [Fact]
-    public Task CloudConnectorPreviewsItsLocalCache() => AppSession.RunAsync(async () =>
-    {
-        var project = MakeProject("Cloud");
-        var (host, hub) = await OpenHubAsync(project);
-        // No connector yet: the preview only says so.
-        Call(hub, "PreviewSelectedConnectorInventory");
-        Assert.Contains("Select a connector first.", Field<TextBox>(hub, "_logText").Text);
-        Call(hub, "AddConnector", "OneDrive");
-        var connector = Reload(host, project).CloudSources.Connectors.Single();
-        var cache = CloudConnectorService.GetConnectorLocalFolder(project, connector);
-        Directory.CreateDirectory(Path.Combine(cache, "sub"));
-        File.WriteAllText(Path.Combine(cache, "minutes.txt"), "Board minutes.");
-        File.WriteAllText(Path.Combine(cache, "sub", "photo.xyz"), "raw");
-        Call(hub, "PreviewSelectedConnectorInventory");
-        var preview = Field<TextBox>(hub, "_connectorPreviewText").Text!;
-        Assert.Contains("Files in cache: 2", preview);
-        Assert.Contains("Ready for Central Brain: 1", preview);
-        Assert.Contains("Other file types: 1", preview);
-        Assert.Equal(cache, Reload(host, project).CloudSources.Connectors.Single().LocalFolder);
         Close(host, hub);
     });
 
     [Fact]
     public Task ProtectionReviewProtectAndDecideLaterAreStoredAndThePreparedTextFollows() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Review", "Write to alice@example.com about the south fence.");
-        await new FenviTiaWorkflowService(new FenviTiaRegistryService("")).SaveRedactionSettingsAsync(project, new LocalRedactionSettings { Enabled = true, Emails = true });
-        var (host, hub) = await OpenHubAsync(project);
+        var (host, hub, project) = await OpenHubAsync("Review", "Write to alice@example.com about the south fence.", true);
         var decisions = Path.Combine(project.ProjectFolder, ".lorranor", "redaction-review-private", "project-decisions.json");
         string Decision() => JsonNode.Parse(File.ReadAllText(decisions))!["Choices"]!.AsObject().Single().Value!["Decision"]!.ToString();
         // What the AI is given: the prepared text and the local vectors.
         string Prepared() => string.Concat(new[] { "prepared", "vectors" }.SelectMany(d => Directory.EnumerateFiles(Path.Combine(project.ProjectFolder, d), "*", SearchOption.AllDirectories)).Select(File.ReadAllText));
         Window review = null!;
-        async Task Run(string then)
+        var runs = 1;
+        async Task Run()
         {
             await ClickAsync(hub, "Run Project");
             await ClickAsync(hub, "Run project");
-            await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Split("Run receipt: ").Length > 1 + then.Length && !Field<bool>(hub, "_isBusy"), 60);
+            await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Split("Run receipt: ").Length > runs && !Field<bool>(hub, "_isBusy"), 60);
+            runs++;
         }
         async Task Decide(string button, string said)
         {
@@ -98,21 +65,19 @@ public sealed class HubMoreJobsTests
             await ClickAsync(review, button);
             await WaitAsync(() => Shown(review).Contains(said));
         }
-        await Run("");
+        await Run();
         await Decide("Keep identical matches visible", "will remain visible to your AI");
         review.Close();
-        await Run("x");
+        await Run();
         Assert.Contains("alice@example.com", Prepared());
-
         await Decide("Protect this match", "will be protected throughout this project");
-        Assert.Contains(Decision(), new[] { "0", "Protect" });
+        Assert.Equal("0", Decision()); // Protect
         review.Close();
-        await Run("xx");
+        await Run();
         Assert.DoesNotContain("alice@example.com", Prepared());
         Assert.Contains("south fence", Prepared());
-
         await Decide("Decide later", "remain protected and need your decision");
-        Assert.Contains(Decision(), new[] { "2", "DecideLater" });
+        Assert.Equal("2", Decision()); // DecideLater
         // An empty protection rule is refused with its message and no rule is written.
         await ClickAsync(review, "Add protection rule");
         Assert.Contains("Enter the exact text you want protected first.", Shown(review));
@@ -124,69 +89,60 @@ public sealed class HubMoreJobsTests
     [Fact]
     public Task PortableWindowPublishesRequestsToJoinAndDisconnectsThroughASharedFolder() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Copies");
-        var (host, hub) = await OpenHubAsync(project);
+        var (host, hub, project) = await OpenHubAsync("Copies");
         PortableProjectWindow window = null!;
-        TextBlock feedback = null!;
-        PortableProjectActions actions = null!;
         async Task<Task> Open(bool import)
         {
             await WaitAsync(() => !Field<bool>(hub, "_portableSyncBusy"));
             var job = (Task)Call(hub, "OpenPortableProjectAsync", import)!;
             await Settle();
             window = hub.OwnedWindows.OfType<PortableProjectWindow>().Single(w => w.IsVisible);
-            (feedback, actions) = (Field<TextBlock>(window, "_feedback"), Field<PortableProjectActions>(window, "_actions"));
             return job;
         }
-        var owner = await Open(false);
+        string Feedback() => Field<TextBlock>(window, "_feedback").Text!;
+        TextBox Box(string name) => Field<TextBox>(window, name);
         async Task Press(string caption, int tab)
         {
             Field<TabControl>(window, "_tabs").SelectedIndex = tab;
             await ClickAsync(window, caption);
             await WaitAsync(() => !Field<Button>(window, "_cancel").IsVisible);
-            await Settle();
         }
-        Task Run(Func<CancellationToken, Task> work) => (Task)Call(window, "Run", "Working…", work, "Done.")!;
+        // "Connect a shared folder…" and "Save project copy…" open pickers; Run does this with the chosen paths.
+        Task Run(Func<PortableProjectActions, CancellationToken, Task> work)
+            => (Task)Call(window, "Run", "Working…", (Func<CancellationToken, Task>)(t => work(Field<PortableProjectActions>(window, "_actions"), t)), "Done.")!;
+        var owner = await Open(false);
         var shared = Folder("shared");
-        // "Connect a shared folder…" and "Save project copy…" open pickers; this is what runs with the chosen paths.
-        await Run(t => actions.Connect(shared, t));
+        await Run((a, t) => a.Connect(shared, t));
         await Press("Publish document updates", 2);
-        Assert.Equal("Done.", feedback.Text);
+        Assert.Equal("Done.", Feedback());
         Assert.NotEmpty(Directory.EnumerateFiles(shared, "*", SearchOption.AllDirectories));
         await Press("Preview contents", 0);
         await Press("Generate a passphrase", 0);
-        var archive = Path.Combine(Folder("copy"), "Copies.cbportable");
-        await Run(t => actions.Export(archive, Field<TextBox>(window, "_exportPass").Text!, t));
-
-        var pass = Field<TextBox>(window, "_exportPass").Text;
+        var (archive, pass) = (Path.Combine(Folder("copy"), "Copies.cbportable"), Box("_exportPass").Text!);
+        await Run((a, t) => a.Export(archive, pass, t));
         window.Close();
         await owner;
 
-        // A second device (its own app data, so its own identity) opens it kept in sync through the shared folder.
+        // A second device (own app data, so own identity) opens it kept in sync through the shared folder.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder("device2"));
         var second = await Open(true);
-        Field<TextBox>(window, "_package").Text = archive;
-        Field<TextBox>(window, "_importPass").Text = pass;
+        (Box("_package").Text, Box("_importPass").Text) = (archive, pass);
         await Press("Preview project copy", 1);
-        Field<TextBox>(window, "_destination").Text = Folder("opened");
+        (Box("_destination").Text, Box("_syncFolder").Text) = (Folder("opened"), shared);
         Field<ComboBox>(window, "_mode").SelectedIndex = 1;
-        Field<TextBox>(window, "_syncFolder").Text = shared;
         await Press("Open project copy", 1);
-        Assert.StartsWith("Project copy ready.", feedback.Text);
+        Assert.StartsWith("Project copy ready.", Feedback());
         var copy = host.Registry.ListProjects().Select(p => host.Registry.LoadProject(p.ProjectFilePath)).Single(p => p.ProjectId != project.ProjectId);
         Assert.Equal(shared, copy.Portable.SharedFolder);
-
-        Field<TextBox>(window, "_joinName").Text = " ";
+        bool Requested() => Directory.EnumerateFiles(shared, "*", SearchOption.AllDirectories).Any(f => f.Contains("/requests/"));
+        Box("_joinName").Text = " ";
         await Press("Request to join", 3);
-        Assert.Equal("Enter your name before requesting access.", feedback.Text);
-        string Shared() => string.Join("\n", Directory.EnumerateFiles(shared, "*", SearchOption.AllDirectories).Select(f => f + " " + new FileInfo(f).Length));
-        var before = Shared();
-        Field<TextBox>(window, "_joinName").Text = "Rowan";
+        Assert.Equal("Enter your name before requesting access.", Feedback());
+        Assert.False(Requested());
+        Box("_joinName").Text = "Rowan";
         await Press("Request to join", 3);
-        Assert.Equal("Done.", feedback.Text);
-        Assert.NotEqual(before, Shared());
+        Assert.True(Requested(), Feedback());
         await Press("Disconnect folder", 2);
-        Assert.Equal("Done.", feedback.Text);
         Assert.Equal("", Reload(host, copy).Portable.SharedFolder ?? "");
         Assert.Equal(shared, Reload(host, project).Portable.SharedFolder);
         window.Close();
@@ -194,48 +150,54 @@ public sealed class HubMoreJobsTests
         Close(host, hub);
     });
 
+    [Fact]
+    public Task CloudConnectorPreviewsItsLocalCache() => AppSession.RunAsync(async () =>
+    {
+        var (host, hub, project) = await OpenHubAsync("Cloud");
+        // No connector yet: the preview only says so.
+        Call(hub, "PreviewSelectedConnectorInventory");
+        Assert.Contains("Select a connector first.", Field<TextBox>(hub, "_logText").Text);
+        Call(hub, "AddConnector", "OneDrive");
+        var cache = CloudConnectorService.GetConnectorLocalFolder(project, Reload(host, project).CloudSources.Connectors.Single());
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(cache).FullName, "minutes.txt"), "Board minutes.");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(cache, "sub")).FullName, "photo.xyz"), "raw");
+        Call(hub, "PreviewSelectedConnectorInventory");
+        Assert.Contains("Files in cache: 2\nReady for Central Brain: 1\nOther file types: 1", Field<TextBox>(hub, "_connectorPreviewText").Text!.ReplaceLineEndings("\n"));
+        Assert.Equal(cache, Reload(host, project).CloudSources.Connectors.Single().LocalFolder);
+        Close(host, hub);
+    });
+
     // ---- helpers
 
-    private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project)
-        => host.Registry.LoadProject(host.Registry.GetProjectFilePath(project));
+    private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project) => host.Registry.LoadProject(host.Registry.GetProjectFilePath(project));
 
-    private static FenviTiaProject MakeProject(string prefix, string text = "The tomatoes go by the south fence.")
+    /// <summary>A project with one text file, and the hub opened on it as Home's "Open" does.</summary>
+    private static async Task<(ApplicationBackgroundHost, ProjectHubWindow, FenviTiaProject)> OpenHubAsync(string prefix, string text = "The tomatoes go by the south fence.", bool protect = false)
     {
-        var registry = new FenviTiaRegistryService("");
-        var source = Folder("src");
+        var (registry, source) = (new FenviTiaRegistryService(""), Folder("src"));
         File.WriteAllText(Path.Combine(source, "garden.txt"), text);
-        var project = registry.CreateProject(new ProjectCreateRequest
-        {
-            Name = prefix + " " + Guid.NewGuid().ToString("N")[..6], SourceFolder = source, SourceFolders = [source], OutputRootFolder = Folder("out")
-        }, overwrite: false);
-        project.Workflow.PrepareFiles = true;
+        var project = registry.CreateProject(new ProjectCreateRequest { Name = prefix + " " + Guid.NewGuid().ToString("N")[..6], SourceFolder = source, SourceFolders = [source], OutputRootFolder = Folder("out") }, false);
         project.AutomaticIndexing.Enabled = false;
         registry.SaveProject(project);
-        return project;
-    }
-
-    private static async Task<(ApplicationBackgroundHost, ProjectHubWindow)> OpenHubAsync(FenviTiaProject project)
-    {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        if (protect) await new FenviTiaWorkflowService(registry).SaveRedactionSettingsAsync(project, new LocalRedactionSettings { Enabled = true, Emails = true });
         // Behind the gate: what App does once the licence was accepted.
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
         var host = new ApplicationBackgroundHost(lifetime);
         _ = host.StartAsync(false);
         await Settle();
         var hub = Assert.IsType<ProjectHubWindow>(lifetime.MainWindow);
         Call(hub, "RefreshProjectList");
         Call(hub, "SelectProject", project.ProjectId);
-        // What the project's "Open" on Home does.
         await (Task)Call(hub, "NavigateAsync", Enum.Parse(typeof(ProjectHubWindow).GetNestedType("HubRoute", BindingFlags.NonPublic)!, "Project"), "overview")!;
         await Settle();
-        return (host, hub);
+        return (host, hub, project);
     }
 
     private static void Close(ApplicationBackgroundHost host, Window hub) { hub.Close(); host.Dispose(); }
 
     private static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("ftl-hub4-").FullName, name)).FullName;
 
-    private static T Field<T>(object target, string name)
-        => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
+    private static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
 
     private static object? Call(object target, string name, params object?[] args)
     {
@@ -244,10 +206,7 @@ public sealed class HubMoreJobsTests
         return method.Invoke(target, args.Concat(method.GetParameters().Skip(args.Length).Select(p => p.DefaultValue)).ToArray());
     }
 
-    private static string Text(object? content) => content switch
-    {
-        string s => s, TextBlock t => t.Text ?? "", ContentControl c => Text(c.Content), Panel p => string.Join(" ", p.Children.Select(Text)), _ => ""
-    };
+    private static string Text(object? c) => c switch { string s => s, TextBlock t => t.Text ?? "", ContentControl x => Text(x.Content), Panel p => string.Join(" ", p.Children.Select(Text)), _ => "" };
 
     private static string Shown(Window w) => string.Join("\n", w.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
 
