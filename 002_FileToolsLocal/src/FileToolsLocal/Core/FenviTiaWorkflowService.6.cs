@@ -162,7 +162,7 @@ public sealed partial class FenviTiaWorkflowService
     {
         // The "asset:" prefix is stripped, leaving the lowercase hex digest as the file name.
         var key = ProtectedSourceKey(sourcePath)[(ProtectedSourceKey(sourcePath).IndexOf(':') + 1)..];
-        return Path.Combine(project.ProjectFolder, ".neuroaigent", "redaction-reviews", key + ".json");
+        return Path.Combine(project.ProjectFolder, FenviTiaDefaults.ProjectFolderName, "redaction-reviews", key + ".json");
     }
     private static void InvalidateStaleRedactionIndex(FenviTiaProject project, bool force = false)
     {
