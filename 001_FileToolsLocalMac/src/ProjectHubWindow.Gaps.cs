@@ -451,6 +451,7 @@ public sealed partial class ProjectHubWindow : Window
 
     private void UpdateMcpStatus(FenviTiaProject project)
     {
+        UpdateMcpButtonStates(project);
         var mcp = project.Mcp;
         if (mcp.LastDeployedUtc is not { } deployed)
         {
