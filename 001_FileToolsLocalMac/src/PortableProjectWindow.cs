@@ -353,7 +353,7 @@ public sealed class PortableProjectWindow : Window
                 {
                     // Preselects Contributor only when the request already asked for it. Every
                     // other role defaults to Viewer.
-                    var role = new ComboBox { ItemsSource = new[] { "Viewer", "Contributor" }, SelectedIndex = person.Role == "Contributor" ? 1 : 0, MinWidth = 160 };
+                    var role = new ComboBox { ItemsSource = new[] { "Viewer", "Contributor" }, SelectedIndex = person.Role == "Requested Contributor" ? 1 : 0, MinWidth = 160 };
                     row.Children.Add(role);
                     var bindName = new CheckBox { Content = "Approve this local profile name", IsChecked = false };
                     ToolTip.SetTip(bindName, "Your approval binds this label to the device. It does not verify a signed-in account.");

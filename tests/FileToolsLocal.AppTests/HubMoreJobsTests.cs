@@ -15,17 +15,20 @@ namespace FileToolsLocal.AppTests;
 public sealed class HubMoreJobsTests
 {
     [Fact]
-    public Task ImportChatsBringsAChatGptExportIntoAnExistingProject() => AppSession.RunAsync(async () =>
+    public Task ImportChatsReviewsAChatGptChatOfNoProjectIntoAnExistingProject() => AppSession.RunAsync(async () =>
     {
         var (host, hub, project) = await OpenHubAsync("Chats");
         var export = Path.Combine(Folder("export"), "conversations.json");
-        File.WriteAllText(export, """[{"id":"g1","title":"Bread","current_node":"b","mapping":{"a":{"children":["b"],"message":{"id":"m1","author":{"role":"user"},"content":{"parts":["How long does dough rest?"]}}},"b":{"parent":"a","message":{"id":"m2","author":{"role":"assistant"},"content":{"parts":["Overnight in the cellar."]}}}}}]""");
+        File.WriteAllText(export, """[{"id":"g1","title":"Bread","gizmo_id":null,"current_node":"b","mapping":{"a":{"children":["b"],"message":{"id":"m1","author":{"role":"user"},"content":{"parts":["How long does dough rest?"]}}},"b":{"parent":"a","message":{"id":"m2","author":{"role":"assistant"},"content":{"parts":["Overnight in the cellar."]}}}}}]""");
         await ClickAsync(hub, "Import Chats");
         // "Choose Backup…" opens a file picker; this is what PreviewChatExportAsync does with the chosen file.
         Call(hub, "ApplyChatArchivePreview", await new ChatArchiveImportService().ReadExportAsync(export));
-        Field<ComboBox>(hub, "_chatReviewFilter").SelectedItem = "All chats";
         await Settle();
-        Field<ListBox>(hub, "_chatConversationList").SelectAll();
+        Assert.Contains("1 chat needs review", Field<TextBlock>(hub, "_chatProjectPlanSummary").Text);
+        // "Chats to review" is the filter a new backup opens with.
+        var review = Field<ListBox>(hub, "_chatConversationList");
+        Assert.Single(review.Items);
+        review.SelectAll();
         var destination = Field<ComboBox>(hub, "_chatDestination");
         destination.SelectedItem = destination.Items.Single(d => d!.ToString()!.Contains(project.Name));
         var status = Field<TextBlock>(hub, "_chatImportStatus");
@@ -124,6 +127,7 @@ public sealed class HubMoreJobsTests
         await owner;
 
         // A second device (own app data, so own identity) opens it kept in sync through the shared folder.
+        var ownerHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder("device2"));
         var second = await Open(true);
         (Box("_package").Text, Box("_importPass").Text) = (archive, pass);
@@ -147,6 +151,14 @@ public sealed class HubMoreJobsTests
         Assert.Equal(shared, Reload(host, project).Portable.SharedFolder);
         window.Close();
         await second;
+        // Back on the owner's device, the request (the app asks to contribute) is offered as Contributor.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ownerHome);
+        Call(hub, "SelectProject", project.ProjectId);
+        var third = await Open(false);
+        await Press("Sync now", 2);
+        Assert.Equal("Contributor", window.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.ItemsSource is string[] { Length: 2 } roles && roles[0] == "Viewer").SelectedItem);
+        window.Close();
+        await third;
         Close(host, hub);
     });
 

@@ -26,7 +26,7 @@ public sealed class ChatArchiveConversation
     public string SourceProjectId { get; set; } = "";
     public string SourceProjectName { get; set; } = "";
     public List<ChatArchiveMessage> Messages { get; set; } = new();
-    public ChatArchiveMembership? ProjectMembership { get; set; }
+    public ChatArchiveMembership ProjectMembership { get; set; }
     public int MessageCount => Messages.Count;
 }
 
