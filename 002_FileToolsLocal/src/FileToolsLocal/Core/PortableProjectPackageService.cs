@@ -413,12 +413,14 @@ public static class PortableProjectFiles
         if (!File.Exists(path)) return new List<ProjectFileState>();
         var manifest = JsonSerializer.Deserialize<PortablePackageManifest>(File.ReadAllBytes(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new PortablePackageManifest();
         var prepared = FenviTiaDefaults.PreparedFolderName + "/";
-        return manifest.Files.Where(f => f.Path.StartsWith(prepared, StringComparison.Ordinal)).Select(f =>
+        // Text a fleet worker prepared is kept under .lorranor/fleet-results/<job>/prepared.txt.
+        var fleet = FenviTiaDefaults.ProjectFolderName + "/fleet-results/";
+        return manifest.Files.Where(f => f.Path.StartsWith(prepared, StringComparison.Ordinal) || (f.Path.StartsWith(fleet, StringComparison.Ordinal) && f.Path.EndsWith("/prepared.txt", StringComparison.Ordinal))).Select(f =>
         {
             var full = Path.Combine(project.ProjectFolder, f.Path);
             return new ProjectFileState
             {
-                SourcePath = full, RelativePath = f.Path[prepared.Length..], Status = "Prepared", FileType = Path.GetExtension(f.Path).TrimStart('.').ToLowerInvariant(),
+                SourcePath = full, RelativePath = f.Path[(f.Path.StartsWith(prepared, StringComparison.Ordinal) ? prepared : fleet).Length..], Status = "Prepared", FileType = Path.GetExtension(f.Path).TrimStart('.').ToLowerInvariant(),
                 SourceBytes = f.Length, SourceSha256 = f.Sha256, PreparedTextPath = full, EmbeddingProvider = manifest.EmbeddingProvider, EmbeddingModel = manifest.EmbeddingModel,
                 EmbeddingDimensions = manifest.EmbeddingDimensions, OriginalSourceUnavailable = true
             };
