@@ -351,8 +351,6 @@ namespace FileToolsLocal.Mac
             root.Children.Add(Section("Fleet jobs",Button("Refresh jobs",(_,_)=>_=RefreshFleetViewAsync()),queue));
             return Scroll(root);
         }
-        internal Task OpenProjectFromBackgroundAsync(ProjectRegistryItem item)=>
-            OpenHomeProjectAsync(item);
         private async Task ShowInventoryExportAsync(bool application,bool snapshotCopy=false)
         {
             var service=new InventoryExportService(_registry);

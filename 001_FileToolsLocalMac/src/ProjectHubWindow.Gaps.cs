@@ -35,26 +35,6 @@ internal static class AppBrushes
     public static readonly IBrush Border = new SolidColorBrush(Color.Parse("#283039"));
 }
 
-/// <summary>A small rounded label whose text and border take the given colour.</summary>
-internal sealed class StatusChip : Border
-{
-    public StatusChip(string text, IBrush color)
-    {
-        BorderBrush = color;
-        BorderThickness = new Thickness(1);
-        CornerRadius = new CornerRadius(10);
-        Padding = new Thickness(8, 2);
-        HorizontalAlignment = HorizontalAlignment.Left;
-        Child = new TextBlock { Text = text, Foreground = color, FontSize = 12 };
-    }
-}
-
-/// <summary>One answer button of ShowChoiceDialogAsync.</summary>
-internal sealed record ChoiceDialogOption(string Label)
-{
-    public static readonly ChoiceDialogOption Close = new("Close");
-}
-
 /// <summary>Reads and writes the KEY=value text used by the environment and secret boxes.</summary>
 internal static class EnvironmentTextParser
 {
@@ -173,19 +153,6 @@ public sealed partial class ProjectHubWindow : Window
     }
 
     private static Border Section(string title, params Control[] controls) => Section(title, (IReadOnlyCollection<Control>)controls);
-
-    /// <summary>A compact button sizes to its text, for rows of per-item actions.</summary>
-    private static Button Button(string text, EventHandler<Avalonia.Interactivity.RoutedEventArgs> handler, bool compact)
-    {
-        var button = Button(text, handler);
-        if (compact)
-        {
-            button.MinWidth = 0;
-            button.MinHeight = 28;
-            button.Padding = new Thickness(10, 4);
-        }
-        return button;
-    }
 
     /// <summary>
     /// Opens a file or folder with the desktop's default application: Windows by shell execute,
@@ -351,60 +318,6 @@ public sealed partial class ProjectHubWindow : Window
         window.Closed += delegate { closed.TrySetResult(true); };
         window.Show(this);
         await closed.Task;
-    }
-
-    /// <summary>
-    /// Offers one button per option and Cancel. Returns the chosen option, or null when Cancel is
-    /// pressed or the window is closed.
-    /// </summary>
-    private async Task<ChoiceDialogOption?> ShowChoiceDialogAsync(string title, string message, IReadOnlyList<ChoiceDialogOption> options)
-    {
-        var result = new TaskCompletionSource<ChoiceDialogOption?>();
-        var window = new Window
-        {
-            Title = title,
-            Width = 560,
-            Height = 260,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = Brush("#0E1013")
-        };
-        var buttons = new List<Control> { Button("Cancel", (_, _) => { result.TrySetResult(null); window.Close(); }) };
-        foreach (var option in options)
-            buttons.Add(Button(option.Label, (_, _) => { result.TrySetResult(option); window.Close(); }));
-        var panel = new StackPanel { Margin = new Thickness(18), Spacing = 14 };
-        panel.Children.Add(new TextBlock { Text = title, FontSize = 20, FontWeight = FontWeight.Bold, Foreground = Brushes.White });
-        panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, Foreground = Brush("#D7DEE6") });
-        panel.Children.Add(Row(buttons.ToArray()));
-        window.Content = Scroll(panel);
-        window.Closed += delegate { result.TrySetResult(null); };
-        window.Show(this);
-        return await result.Task;
-    }
-
-    /// <summary>
-    /// Asks where to save a file. Returns the chosen local path, or null when the picker is
-    /// cancelled or the place has no local path. The purpose is written to the log.
-    /// </summary>
-    private async Task<string?> WriteFileDialogAsync(string purpose, string title, string suggestedFileName, string defaultExtension, string fileTypeName, params string[] extensions)
-    {
-        try
-        {
-            var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-            {
-                Title = title,
-                SuggestedFileName = suggestedFileName,
-                DefaultExtension = defaultExtension,
-                ShowOverwritePrompt = true,
-                FileTypeChoices = [new FilePickerFileType(fileTypeName) { Patterns = extensions.Select(extension => "*." + extension).ToArray() }]
-            });
-            return file?.TryGetLocalPath();
-        }
-        catch (Exception ex)
-        {
-            AppSupportLog.Error(purpose + " failed.", ex);
-            AppendLog(purpose + " failed: " + ex.Message);
-            return null;
-        }
     }
 
     /// <summary>

@@ -396,6 +396,9 @@ public sealed partial class ProjectHubWindow
         }
     }
 
+    internal Task OpenProjectFromBackgroundAsync(ProjectRegistryItem item)=>
+        OpenHomeProjectAsync(item);
+
     private void ToggleFavorite(ProjectRegistryItem item)
     {
         // The new value is the inverse of the flag this item had when its row or card was built.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
@@ -11,8 +10,7 @@ using FileToolsLocal.Core;
 
 namespace FileToolsLocal.Mac;
 
-// Helpers the inline device access, jobs and inventory builders (ProjectHubWindow.22.cs and
-// ProjectHubWindow.23.cs) call.
+// Helpers the inline device access and jobs builders (ProjectHubWindow.22.cs) call.
 public sealed partial class ProjectHubWindow
 {
     /// <summary>Enables or disables every input inside a panel.</summary>
@@ -88,43 +86,31 @@ public sealed partial class ProjectHubWindow
         }
     }
 
+    /// <summary>
+    /// A project invitation whose withdrawal was interrupted leaves its project offered in the
+    /// secure LAN settings; before a computer invitation is made, an expired one is withdrawn.
+    /// </summary>
+    private Task RecoverInterruptedSystemProjectVisibilityDisableAsync(ApplicationBackgroundHost? host)
+    {
+        var store = host?.LanSharing.Store ?? _lanSharing.Store;
+        var settings = store.Load();
+        if (!string.IsNullOrEmpty(settings.PendingInvitationProjectId) &&
+            (settings.PendingInvitationExpiresAtUtc ?? DateTime.MinValue) <= DateTime.UtcNow)
+        {
+            store.Update(current =>
+            {
+                current.PendingInvitationProjectId = "";
+                current.PendingInvitationExpiresAtUtc = null;
+            });
+            AppSupportLog.Info("Withdrew an expired project invitation before creating a computer invitation.");
+        }
+        return Task.CompletedTask;
+    }
+
     /// <summary>Brings the background activity details to the front when the user asks for them.</summary>
     private Task ShowManualBeneficialForegroundAsync()
     {
         _backgroundHost?.ShowActivityDetails();
         return Task.CompletedTask;
-    }
-
-    /// <summary>Opens or reveals exported files with the desktop's default application.</summary>
-    private static class LocalFileActions
-    {
-        public static bool OpenFile(string? path)
-        {
-            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return false;
-            try { OpenWithDesktop(path); return true; }
-            catch (Exception ex) { AppSupportLog.Error("Open file failed.", ex); return false; }
-        }
-
-        /// <summary>Shows the file in its folder (selected on macOS); false when neither exists.</summary>
-        public static bool TryReveal(string? path)
-        {
-            if (string.IsNullOrWhiteSpace(path)) return false;
-            try
-            {
-                if (OperatingSystem.IsMacOS() && File.Exists(path))
-                {
-                    var start = new System.Diagnostics.ProcessStartInfo("open") { UseShellExecute = false, CreateNoWindow = true };
-                    start.ArgumentList.Add("-R");
-                    start.ArgumentList.Add(path);
-                    System.Diagnostics.Process.Start(start);
-                    return true;
-                }
-                var folder = Directory.Exists(path) ? path : Path.GetDirectoryName(path);
-                if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return false;
-                OpenWithDesktop(folder);
-                return true;
-            }
-            catch (Exception ex) { AppSupportLog.Error("Reveal file failed.", ex); return false; }
-        }
     }
 }
