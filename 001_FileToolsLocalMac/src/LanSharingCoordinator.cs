@@ -22,8 +22,6 @@ public sealed class LanSharingCoordinator : IDisposable
     public DeviceJobService? DeviceJobs { get; set; }
     public FleetWorkerService? FleetWorker { get; set; }
     public event Action<LanDiscoveryBeacon>? PairingOfferReceived;
-    /// <summary>The last computer pairing invitation or Quick Connect code this coordinator created.</summary>
-    public LanInvitation? CurrentInvitation { get; private set; }
 
     public bool IsRunning => _server?.IsRunning ?? false;
     /// <summary>
@@ -131,7 +129,7 @@ public sealed class LanSharingCoordinator : IDisposable
             current.QuickConnectCode = quickConnect;
         });
         await RestartAsync();
-        return CurrentInvitation = new LanInvitation
+        return new LanInvitation
         {
             Host = InvitationHost,
             Port = settings.Port,

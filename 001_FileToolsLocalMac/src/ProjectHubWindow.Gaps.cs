@@ -65,59 +65,6 @@ internal static class EnvironmentTextParser
         => values == null ? "" : string.Join(Environment.NewLine, values.OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase).Select(pair => pair.Key + "=" + pair.Value));
 }
 
-/// <summary>
-/// The local profile kept in the app settings file: the name this person is known by when sharing
-/// project copies. Other settings in the same file are kept as they are when saving.
-/// </summary>
-internal sealed class RedactionSettings
-{
-    private readonly string _path;
-    private readonly System.Text.Json.Nodes.JsonObject _root;
-
-    private RedactionSettings(string path, System.Text.Json.Nodes.JsonObject root)
-    {
-        _path = path;
-        _root = root;
-        var profile = root["profile"] as System.Text.Json.Nodes.JsonObject;
-        Profile = new LocalProfile { UserLabel = profile?["userLabel"]?.GetValue<string>() ?? "" };
-    }
-
-    public LocalProfile Profile { get; }
-
-    /// <summary>A missing or unreadable file gives an empty profile.</summary>
-    public static RedactionSettings Load(string path)
-    {
-        System.Text.Json.Nodes.JsonObject? root = null;
-        try
-        {
-            if (File.Exists(path))
-                root = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path)) as System.Text.Json.Nodes.JsonObject;
-        }
-        catch (System.Text.Json.JsonException ex)
-        {
-            AppSupportLog.Error("App settings could not be read.", ex);
-        }
-        return new RedactionSettings(path, root ?? new System.Text.Json.Nodes.JsonObject());
-    }
-
-    /// <summary>Writes the profile into the settings file through a temporary file.</summary>
-    public void Save()
-    {
-        var profile = _root["profile"] as System.Text.Json.Nodes.JsonObject ?? new System.Text.Json.Nodes.JsonObject();
-        profile["userLabel"] = Profile.UserLabel ?? "";
-        _root["profile"] = profile;
-        Directory.CreateDirectory(Path.GetDirectoryName(_path) ?? ".");
-        var temporary = _path + ".tmp";
-        File.WriteAllText(temporary, _root.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temporary, _path, true);
-    }
-
-    internal sealed class LocalProfile
-    {
-        public string UserLabel { get; set; } = "";
-    }
-}
-
 public sealed partial class ProjectHubWindow : Window
 {
     /// <summary>Shared by the paired and known device rows of one device list.</summary>
@@ -339,27 +286,6 @@ public sealed partial class ProjectHubWindow : Window
             if (window.IsVisible)
                 feedback.Text = failure + ": " + ex.Message;
         }
-    }
-
-    /// <summary>
-    /// Makes the given project current and shows it, or clears the project screen when no project
-    /// is left. The project list follows the change.
-    /// </summary>
-    private void SwitchProject(FenviTiaProject? project)
-    {
-        _currentProject = project;
-        RefreshProjectList();
-        if (project == null)
-        {
-            ClearCurrentProjectUi();
-            ReturnHomeAfterProjectDeletion();
-            return;
-        }
-        LoadProjectIntoUi(project);
-        ResetNavigationDirtyState();
-        RefreshFileStatus(false);
-        RenderRoute();
-        AppendLog("Loaded project: " + project.Name);
     }
 
     private void UpdateMcpStatus(FenviTiaProject project)

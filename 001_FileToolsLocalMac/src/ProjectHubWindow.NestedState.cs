@@ -68,7 +68,7 @@ public sealed partial class ProjectHubWindow
             MinHeight = 400,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = Brush("#0E1013"),
-            Content = Scroll(BuildDevicePanel(accessOnly: true))
+            Content = Scroll(BuildDevicePanel())
         };
         window.Show(this);
     }

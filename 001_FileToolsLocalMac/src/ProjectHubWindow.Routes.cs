@@ -169,11 +169,10 @@ public sealed partial class ProjectHubWindow
     }
 
     /// <summary>
-    /// Paired computers with their library, processing and shared-memory access. The full panel
-    /// adds Quick Connect codes, private invitations and the preferred worker; it re-reads the
+    /// Paired computers with their library, processing and shared-memory access; it re-reads the
     /// devices whenever pairing or grants change while shown.
     /// </summary>
-    private Control BuildDevicePanel(bool accessOnly = false)
+    private Control BuildDevicePanel()
     {
         var content = new StackPanel { Spacing = 14, Margin = new Thickness(0, 12, 0, 0) };
         var peers = _lanSharing.Store.Load().KnownPeers.OrderBy(p => p.DeviceName).ToArray();
@@ -184,10 +183,6 @@ public sealed partial class ProjectHubWindow
             content = content,
             devices = new StackPanel { Spacing = 10 },
             feedback = InfoText(""),
-            invitationPanel = new StackPanel { Spacing = 8 },
-            pairingCode = new SelectableTextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap },
-            quickCode = new SelectableTextBlock { FontSize = 34, FontWeight = Avalonia.Media.FontWeight.Bold, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
-            quickExpiry = InfoText(""),
             peers = peers,
             timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) }
         };
@@ -196,34 +191,7 @@ public sealed partial class ProjectHubWindow
         state.timer.Tick += state.OnRefreshTick;
         content.AttachedToVisualTree += state.OnAttached;
         content.DetachedFromVisualTree += state.OnDetached;
-        if (accessOnly)
-        {
-            content.Children.Add(state.feedback);
-            state.RefreshDevices();
-            return content;
-        }
-        state.invitationPanel.Children.Add(InfoText("Quick Connect: create a six-digit code here. On the other computer, choose this computer nearby and enter the code. Compare the verification numbers on both screens before approving library access."));
-        state.invitationPanel.Children.Add(Button("Create Quick Connect code", state.CreateQuickConnectCode));
-        state.invitationPanel.Children.Add(state.quickCode);
-        state.invitationPanel.Children.Add(state.quickExpiry);
-        state.invitationPanel.Children.Add(InfoText("Private invitation: for networks where nearby discovery is unavailable. It is copied to the clipboard to paste on the other computer."));
-        state.invitationPanel.Children.Add(Button("Create & copy invitation", state.CreatePairingInvitation));
-        state.invitationPanel.Children.Add(state.pairingCode);
-        state.invitationPanel.Children.Add(Row(Button("Copy invitation", state.CopyInvitation), Button("Copy code", state.CopyAccessCode)));
-        content.Children.Add(Section("Pair a computer", state.invitationPanel));
         content.Children.Add(state.feedback);
-        // Index 0 is "none"; peer i appears at index i + 1.
-        state.preferred = new ComboBox { ItemsSource = new[] { "No preferred worker" }.Concat(peers.Select(p => p.DeviceName)).ToArray(), SelectedIndex = Array.FindIndex(peers, state.IsPreferredWorker) + 1, MinWidth = 260 };
-        content.Children.Add(new Expander
-        {
-            Header = "Advanced · preferred worker",
-            Content = new StackPanel { Spacing = 8, Children =
-            {
-                InfoText("Used when a request omits a device. Permissions and availability are checked each time."),
-                state.preferred,
-                Button("Save preferred worker", state.SavePreferredWorker)
-            } }
-        });
         state.RefreshDevices();
         return content;
     }

@@ -99,7 +99,7 @@ public sealed partial class ProjectHubWindow
         else
         {
             panel.Children.Add(BuildShareBrainProjects());
-            panel.Children.Add(new Expander { Header = "Advanced · processing and shared-memory permissions", Content = BuildDevicePanel(accessOnly: true) });
+            panel.Children.Add(new Expander { Header = "Advanced · processing and shared-memory permissions", Content = BuildDevicePanel() });
             panel.Children.Add(BuildSharedResources());
         }
         panel.Children.Add(Section("Working with several computers?", InfoText("Fleet Mode connects one coordinator and up to 11 workers. Find it in Central Brain Settings → Advanced → Fleet Mode."), Button("Open Advanced → Fleet Mode", async (_, _) => await NavigateAsync(HubRoute.Fleet, "", addToHistory: true))));
