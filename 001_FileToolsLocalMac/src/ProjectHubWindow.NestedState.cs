@@ -81,6 +81,13 @@ public sealed partial class ProjectHubWindow
         await operation();
     }
 
+    /// <summary>Shared by the paired and known device rows of one device list.</summary>
+    private sealed class DeviceRowsContext
+    {
+        public ProjectHubWindow window;
+        public FenviTiaProject[] owned;
+    }
+
     private sealed partial class DevicePanelState
     {
         public ProjectHubWindow epk;
