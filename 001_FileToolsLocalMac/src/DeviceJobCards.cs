@@ -14,15 +14,15 @@ namespace FileToolsLocal.Mac;
 internal abstract class DeviceJobCard : Border
 {
     private readonly TextBlock _title = new() { FontWeight = FontWeight.SemiBold, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap };
-    private readonly TextBlock _detail = new() { Foreground = new SolidColorBrush(Color.Parse("#AEB8C2")), FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    private readonly TextBlock _detail = new() { Foreground = AppBrushes.Secondary, FontSize = 12, TextWrapping = TextWrapping.Wrap };
     protected readonly StackPanel Actions = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
 
     protected DeviceJobCard(DeviceJob job, string subject)
     {
         Job = job;
         Subject = subject;
-        Background = new SolidColorBrush(Color.Parse("#14171C"));
-        BorderBrush = new SolidColorBrush(Color.Parse("#283039"));
+        Background = AppBrushes.Card;
+        BorderBrush = AppBrushes.Border;
         BorderThickness = new Thickness(1);
         CornerRadius = new CornerRadius(8);
         Padding = new Thickness(12);
