@@ -68,7 +68,7 @@ public sealed partial class ProjectHubWindow
             MinHeight = 400,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = Brush("#0E1013"),
-            Content = Scroll(BuildDevicePanel(accessOnly: true))
+            Content = Scroll(BuildDevicePanel())
         };
         window.Show(this);
     }
@@ -79,6 +79,13 @@ public sealed partial class ProjectHubWindow
         using var lease = await FenviTiaProjectWorkLock.AcquireAsync(project, token);
         token.ThrowIfCancellationRequested();
         await operation();
+    }
+
+    /// <summary>Shared by the paired and known device rows of one device list.</summary>
+    private sealed class DeviceRowsContext
+    {
+        public ProjectHubWindow window;
+        public FenviTiaProject[] owned;
     }
 
     private sealed partial class DevicePanelState
