@@ -459,7 +459,9 @@ public sealed partial class ProjectHubWindow : Window
 
     private void RemoveSelectedConnector()
     {
-        if (_currentProject == null || SelectedConnector() is not { } connector)
+        // A failed run saves and reloads the project without rebinding the list, so the selected
+        // connector is looked up by Id in the current project.
+        if (_currentProject == null || _currentProject.CloudSources.Connectors.FirstOrDefault(item => item.Id == SelectedConnector()?.Id) is not { } connector)
         {
             AppendLog("Select a connector first.");
             return;

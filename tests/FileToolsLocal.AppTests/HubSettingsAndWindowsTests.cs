@@ -215,6 +215,10 @@ public sealed class HubSettingsAndWindowsTests
         Assert.Contains("Start sign-in first.", Log(hub));
         // Syncing with no drive service: its safety preview fails and nothing is downloaded.
         Assert.Equal(["Cloud sync safety check failed"], await AnswerAsync(Call(hub, "SyncSelectedConnectorAsync")));
+        // A failed cloud run (the preview) reloads the project; Remove still takes the connector out of project.json.
+        await AnswerAsync(Call(hub, "PreviewCloudChangesAsync"));
+        Call(hub, "RemoveSelectedConnector");
+        Assert.Empty(_host.Registry.LoadProject(_host.Registry.GetProjectFilePath(project)).CloudSources.Connectors);
 
         // Embedding provider: a custom endpoint is stored with the project.
         Field<ComboBox>(hub, "_embeddingProviderCombo").SelectedItem = "Custom";
