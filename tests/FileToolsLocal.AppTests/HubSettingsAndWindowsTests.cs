@@ -254,6 +254,8 @@ public sealed class HubSettingsAndWindowsTests
 
         Assert.Equal(["MCP files ready"], await AnswerAsync(Call(hub, "DeployMcpAsync")));
         Assert.True(File.Exists(Path.Combine(project.ProjectFolder, "mcp", "claude-desktop-mcp-config.json")));
+        // The files exist, so Agent Connections' Claude buttons take clicks.
+        Assert.True(Field<Button>(hub, "_connectClaudeMcpButton").IsEffectivelyEnabled && Field<Button>(hub, "_removeClaudeMcpButton").IsEffectivelyEnabled);
         foreach (var (add, remove, config) in new[] { ("ConnectCopilotMcpAsync", "RemoveCopilotMcpAsync", copilot),
                      ("ConnectClaudeMcpAsync", "RemoveClaudeMcpAsync", claude), ("ConnectChatGptMcpAsync", "RemoveChatGptMcpAsync", codex) })
         {
