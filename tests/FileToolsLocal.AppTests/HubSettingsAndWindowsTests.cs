@@ -364,22 +364,48 @@ public sealed class HubSettingsAndWindowsTests
         Assert.False(_host.IsPaused);
         tasks.Close();
 
-        // The overlay shows a running job; its buttons pause, cancel it and open the app.
+        // The overlay shows a running job; its buttons cancel it and open the app.
         var cancelled = false;
-        _host.ReportForegroundActivity(new ActivitySnapshot { Id = "job1", ProjectName = project.Name, Message = "Indexing", State = ActivityState.Working, CanCancel = true, CanPause = true }, () => cancelled = true);
+        _host.ReportForegroundActivity(new ActivitySnapshot { Id = "job1", ProjectName = project.Name, Message = "Indexing", State = ActivityState.Working, CanCancel = true }, () => cancelled = true);
         var overlay = Field<ActivityOverlayWindow>(_host, "_overlay");
         Pump();
         Assert.True(overlay.IsVisible);
-        await ClickAsync(overlay, "Pause");
-        Assert.True(_host.IsPaused);
-        await ClickAsync(overlay, "Resume");
-        Assert.False(_host.IsPaused);
         await ClickAsync(overlay, "Cancel job");
         Assert.True(cancelled);
         hub.Hide();
         await ClickAsync(overlay, "Open app");
         Assert.True(_host.OpenMainWindow().IsVisible);
         _host.ClearForegroundActivity();
+    });
+
+    [Fact]
+    public Task BackgroundIndexingShowsInTheOverlayAndPauses() => AppSession.RunAsync(async () =>
+    {
+        var (hub, project) = await OpenHubAsync("Pine Ledger");
+        var overlay = Field<ActivityOverlayWindow>(_host!, "_overlay");
+        var pause = Field<Button>(overlay, "_pause");
+        var seen = "";
+        // Posted after the host's own update, so it runs while the overlay shows the file being indexed.
+        EventHandler<IndexCoordinatorUpdateEventArgs> whileIndexing = (_, e) => Dispatcher.UIThread.Post(() =>
+        {
+            if (e.Operation != IndexQueueOperations.Upsert || e.ProjectId != project.ProjectId || seen != "") return;
+            seen = overlay.CurrentSnapshot.Message + " · " + pause.IsVisible;
+            pause.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            seen += " · " + pause.Content;
+        });
+        _host!.IndexCoordinator.StatusChanged += whileIndexing;
+        File.WriteAllText(Path.Combine(project.SourceFolder, "pines.txt"), "The pines on the ridge were planted in 1962.");
+        await IndexedAsync(hub, project, "pines.txt");
+        _host.IndexCoordinator.StatusChanged -= whileIndexing;
+        Assert.Matches(@"^Indexing \d+ changed file\(s\)\. · True · Resume$", seen);
+        _host.ShowScheduledTasks();
+        var tasks = Field<ScheduledTasksWindow>(_host, "_scheduledTasks");
+        await Task.Delay(300);
+        Pump();
+        Assert.StartsWith("Paused.", Field<TextBlock>(tasks, "_state").Text);
+        await ClickAsync(tasks, "Resume background work");
+        Assert.False(_host.IsPaused);
+        tasks.Close();
     });
 
     private static async Task<Window> DialogAsync(string title)
