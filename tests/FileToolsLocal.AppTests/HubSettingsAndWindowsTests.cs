@@ -215,6 +215,10 @@ public sealed class HubSettingsAndWindowsTests
         Assert.Contains("Start sign-in first.", Log(hub));
         // Syncing with no drive service: its safety preview fails and nothing is downloaded.
         Assert.Equal(["Cloud sync safety check failed"], await AnswerAsync(Call(hub, "SyncSelectedConnectorAsync")));
+        // A failed cloud run (the preview) reloads the project; Remove still takes the connector out of project.json.
+        await AnswerAsync(Call(hub, "PreviewCloudChangesAsync"));
+        Call(hub, "RemoveSelectedConnector");
+        Assert.Empty(_host.Registry.LoadProject(_host.Registry.GetProjectFilePath(project)).CloudSources.Connectors);
 
         // Embedding provider: a custom endpoint is stored with the project.
         Field<ComboBox>(hub, "_embeddingProviderCombo").SelectedItem = "Custom";
@@ -250,6 +254,8 @@ public sealed class HubSettingsAndWindowsTests
 
         Assert.Equal(["MCP files ready"], await AnswerAsync(Call(hub, "DeployMcpAsync")));
         Assert.True(File.Exists(Path.Combine(project.ProjectFolder, "mcp", "claude-desktop-mcp-config.json")));
+        // The files exist, so Agent Connections' Claude buttons take clicks.
+        Assert.True(Field<Button>(hub, "_connectClaudeMcpButton").IsEffectivelyEnabled && Field<Button>(hub, "_removeClaudeMcpButton").IsEffectivelyEnabled);
         foreach (var (add, remove, config) in new[] { ("ConnectCopilotMcpAsync", "RemoveCopilotMcpAsync", copilot),
                      ("ConnectClaudeMcpAsync", "RemoveClaudeMcpAsync", claude), ("ConnectChatGptMcpAsync", "RemoveChatGptMcpAsync", codex) })
         {
@@ -358,22 +364,48 @@ public sealed class HubSettingsAndWindowsTests
         Assert.False(_host.IsPaused);
         tasks.Close();
 
-        // The overlay shows a running job; its buttons pause, cancel it and open the app.
+        // The overlay shows a running job; its buttons cancel it and open the app.
         var cancelled = false;
-        _host.ReportForegroundActivity(new ActivitySnapshot { Id = "job1", ProjectName = project.Name, Message = "Indexing", State = ActivityState.Working, CanCancel = true, CanPause = true }, () => cancelled = true);
+        _host.ReportForegroundActivity(new ActivitySnapshot { Id = "job1", ProjectName = project.Name, Message = "Indexing", State = ActivityState.Working, CanCancel = true }, () => cancelled = true);
         var overlay = Field<ActivityOverlayWindow>(_host, "_overlay");
         Pump();
         Assert.True(overlay.IsVisible);
-        await ClickAsync(overlay, "Pause");
-        Assert.True(_host.IsPaused);
-        await ClickAsync(overlay, "Resume");
-        Assert.False(_host.IsPaused);
         await ClickAsync(overlay, "Cancel job");
         Assert.True(cancelled);
         hub.Hide();
         await ClickAsync(overlay, "Open app");
         Assert.True(_host.OpenMainWindow().IsVisible);
         _host.ClearForegroundActivity();
+    });
+
+    [Fact]
+    public Task BackgroundIndexingShowsInTheOverlayAndPauses() => AppSession.RunAsync(async () =>
+    {
+        var (hub, project) = await OpenHubAsync("Pine Ledger");
+        var overlay = Field<ActivityOverlayWindow>(_host!, "_overlay");
+        var pause = Field<Button>(overlay, "_pause");
+        var seen = "";
+        // Posted after the host's own update, so it runs while the overlay shows the file being indexed.
+        EventHandler<IndexCoordinatorUpdateEventArgs> whileIndexing = (_, e) => Dispatcher.UIThread.Post(() =>
+        {
+            if (e.Operation != IndexQueueOperations.Upsert || e.ProjectId != project.ProjectId || seen != "") return;
+            seen = overlay.CurrentSnapshot.Message + " · " + pause.IsVisible;
+            pause.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            seen += " · " + pause.Content;
+        });
+        _host!.IndexCoordinator.StatusChanged += whileIndexing;
+        File.WriteAllText(Path.Combine(project.SourceFolder, "pines.txt"), "The pines on the ridge were planted in 1962.");
+        await IndexedAsync(hub, project, "pines.txt");
+        _host.IndexCoordinator.StatusChanged -= whileIndexing;
+        Assert.Matches(@"^Indexing \d+ changed file\(s\)\. · True · Resume$", seen);
+        _host.ShowScheduledTasks();
+        var tasks = Field<ScheduledTasksWindow>(_host, "_scheduledTasks");
+        await Task.Delay(300);
+        Pump();
+        Assert.StartsWith("Paused.", Field<TextBlock>(tasks, "_state").Text);
+        await ClickAsync(tasks, "Resume background work");
+        Assert.False(_host.IsPaused);
+        tasks.Close();
     });
 
     private static async Task<Window> DialogAsync(string title)
