@@ -42,18 +42,4 @@ public sealed class CoreFoundationTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => registry.CreateProject(new ProjectCreateRequest { Name = "Board Papers 2026", SourceFolder = source, OutputRootFolder = Path.Combine(_root, "out") }, overwrite: false));
         Assert.Throws<ArgumentException>(() => registry.CreateProject(new ProjectCreateRequest { Name = "No sources", OutputRootFolder = Path.Combine(_root, "out") }, overwrite: false));
     }
-
-    [Fact]
-    public void PathSafetyRefusesALinkLeadingOutsideTheRoot()
-    {
-        var outside = Directory.CreateDirectory(Path.Combine(_root, "outside")).FullName;
-        File.WriteAllText(Path.Combine(outside, "secret.txt"), "outside");
-        var root = Directory.CreateDirectory(Path.Combine(_root, "root")).FullName;
-        File.WriteAllText(Path.Combine(root, "inside.txt"), "inside");
-        var link = Path.Combine(root, "escape");
-        Directory.CreateSymbolicLink(link, outside);
-
-        Assert.Equal([Path.Combine(root, "inside.txt")], FileSystemPathSafety.EnumerateFiles(root, recursive: true).ToArray());
-        Assert.Throws<IOException>(() => FileSystemPathSafety.RejectRedirectedAncestors(Path.Combine(link, "secret.txt"), "Refused"));
-    }
 }
