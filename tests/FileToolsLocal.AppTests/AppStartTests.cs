@@ -3,12 +3,12 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FileToolsLocal.Core;
 using FileToolsLocal.Mac;
 using Xunit;
+using static FileToolsLocal.AppTests.AppUi;
 
 namespace FileToolsLocal.AppTests;
 
@@ -33,12 +33,12 @@ public sealed class AppStartTests
         gate.Show();
         var box = Find<TextBox>(gate).Single();
 
-        Click(gate, "Activate");
+        await ClickAsync(gate, "Activate");
         Assert.Contains("Paste a license key first.", Texts(gate));
 
         box.Text = "MADE-UP-KEY-0000";
-        Click(gate, "Activate");
-        await WaitUntil(() => !Texts(gate).Contains("Activating this device..."));
+        await ClickAsync(gate, "Activate");
+        await WaitAsync(() => !Texts(gate).Contains("Activating this device..."));
         Assert.Contains("We could not verify the license right now. Check the network connection and try again.", Texts(gate));
         Assert.False(accepted);
         Assert.Equal("", LicenseStorage.LoadLicenseKey());
@@ -87,8 +87,8 @@ public sealed class AppStartTests
                 ("Project Overview", "A clean read on the project before you start work.")
             })
             {
-                Click(hub, button);
-                await WaitUntil(() => Texts(hub).Contains(marker), () => string.Join(" | ", Texts(hub)));
+                await ClickAsync(hub, button);
+                await WaitAsync(() => Texts(hub).Contains(marker), describe: () => string.Join(" | ", Texts(hub)));
                 Assert.DoesNotContain("Settings need attention.", Texts(hub));
             }
             Assert.Empty(errors);
@@ -138,18 +138,4 @@ public sealed class AppStartTests
 
     private static List<string> Texts(Window window)
         => Find<TextBlock>(window).Select(block => block.Text ?? "").ToList();
-
-    /// <summary>Clicks the first shown button with this caption, as a person would.</summary>
-    private static void Click(Window window, string caption)
-        => Find<Button>(window).First(button => button.IsEffectivelyVisible && Equals(button.Content, caption))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static async Task WaitUntil(Func<bool> done, Func<string>? describe = null)
-    {
-        for (var wait = 0; wait < 300 && !done(); wait++)
-        {
-            await Task.Delay(100);
-        }
-        Assert.True(done(), describe?.Invoke());
-    }
 }

@@ -8,6 +8,7 @@ using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using Xunit;
+using static FileToolsLocal.AppTests.AppUi;
 
 namespace FileToolsLocal.AppTests;
 
@@ -223,10 +224,7 @@ public sealed class CommandModeTests
         var guestFolder = Path.Combine(Home, "guest-lan");
         var guestLan = new SecureLanSettingsStore(guestFolder);
         using var guest = SecureLanIdentityStore.LoadOrCreate(guestLan);
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         ownerLan.Update(settings =>
         {
             settings.Enabled = true; settings.Port = port; settings.DeviceName = "Owner";

@@ -1,13 +1,10 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using FileToolsLocal.Core;
 using FileToolsLocal.Mac;
 using Xunit;
+using static FileToolsLocal.AppTests.AppUi;
 
 namespace FileToolsLocal.AppTests;
 
@@ -63,7 +60,7 @@ public sealed class HubMoreJobsTests
             await WaitAsync(() => (review = hub.OwnedWindows.LastOrDefault(w => w.Title!.StartsWith("Review sensitive findings") && w.IsVisible)!) is not null);
             review.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.Items.Contains("All findings")).SelectedItem = "All findings";
             await ClickAsync(review, button);
-            await WaitAsync(() => Shown(review).Contains(said));
+            await WaitAsync(() => Texts(review).Contains(said));
         }
         await Run();
         await Decide("Keep identical matches visible", "will remain visible to your AI");
@@ -80,7 +77,7 @@ public sealed class HubMoreJobsTests
         Assert.Equal("2", Decision()); // DecideLater
         // An empty protection rule is refused with its message and no rule is written.
         await ClickAsync(review, "Add protection rule");
-        Assert.Contains("Enter the exact text you want protected first.", Shown(review));
+        Assert.Contains("Enter the exact text you want protected first.", Texts(review));
         Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(decisions)!, "protected-terms.json")));
         review.Close();
         Close(host, hub);
@@ -166,68 +163,4 @@ public sealed class HubMoreJobsTests
         Assert.Equal(cache, Reload(host, project).CloudSources.Connectors.Single().LocalFolder);
         Close(host, hub);
     });
-
-    // ---- helpers
-
-    private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project) => host.Registry.LoadProject(host.Registry.GetProjectFilePath(project));
-
-    /// <summary>A project with one text file, and the hub opened on it as Home's "Open" does.</summary>
-    private static async Task<(ApplicationBackgroundHost, ProjectHubWindow, FenviTiaProject)> OpenHubAsync(string prefix, string text = "The tomatoes go by the south fence.", bool protect = false)
-    {
-        var (registry, source) = (new FenviTiaRegistryService(""), Folder("src"));
-        File.WriteAllText(Path.Combine(source, "garden.txt"), text);
-        var project = registry.CreateProject(new ProjectCreateRequest { Name = prefix + " " + Guid.NewGuid().ToString("N")[..6], SourceFolder = source, SourceFolders = [source], OutputRootFolder = Folder("out") }, false);
-        project.AutomaticIndexing.Enabled = false;
-        registry.SaveProject(project);
-        if (protect) await new FenviTiaWorkflowService(registry).SaveRedactionSettingsAsync(project, new LocalRedactionSettings { Enabled = true, Emails = true });
-        // Behind the gate: what App does once the licence was accepted.
-        var lifetime = new ClassicDesktopStyleApplicationLifetime();
-        var host = new ApplicationBackgroundHost(lifetime);
-        _ = host.StartAsync(false);
-        await Settle();
-        var hub = Assert.IsType<ProjectHubWindow>(lifetime.MainWindow);
-        Call(hub, "RefreshProjectList");
-        Call(hub, "SelectProject", project.ProjectId);
-        await (Task)Call(hub, "NavigateAsync", Enum.Parse(typeof(ProjectHubWindow).GetNestedType("HubRoute", BindingFlags.NonPublic)!, "Project"), "overview")!;
-        await Settle();
-        return (host, hub, project);
-    }
-
-    private static void Close(ApplicationBackgroundHost host, Window hub) { hub.Close(); host.Dispose(); }
-
-    private static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("ftl-hub4-").FullName, name)).FullName;
-
-    private static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
-
-    private static object? Call(object target, string name, params object?[] args)
-    {
-        var method = target.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
-            .First(m => m.Name == name && m.GetParameters().Length >= args.Length && m.GetParameters().Skip(args.Length).All(p => p.HasDefaultValue));
-        return method.Invoke(target, args.Concat(method.GetParameters().Skip(args.Length).Select(p => p.DefaultValue)).ToArray());
-    }
-
-    private static string Text(object? c) => c switch { string s => s, TextBlock t => t.Text ?? "", ContentControl x => Text(x.Content), Panel p => string.Join(" ", p.Children.Select(Text)), _ => "" };
-
-    private static string Shown(Window w) => string.Join("\n", w.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
-
-    private static async Task ClickAsync(Window window, string text)
-    {
-        bool Match(Button b) => Text(b.Content).Trim() == text && b.IsEffectivelyVisible;
-        try { await WaitAsync(() => window.GetLogicalDescendants().OfType<Button>().Any(Match), 10); } catch (TimeoutException) { }
-        var button = window.GetLogicalDescendants().OfType<Button>().First(Match);
-        Assert.True(button.IsEnabled, text);
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Settle();
-    }
-
-    private static async Task WaitAsync(Func<bool> done, int seconds = 30)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(25))
-            if (DateTime.UtcNow > until) throw new TimeoutException("The hub did not finish the job in time.");
-    }
-
-    private static async Task Settle()
-    {
-        for (var i = 0; i < 4; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
-    }
 }

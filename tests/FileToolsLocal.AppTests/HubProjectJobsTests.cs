@@ -1,13 +1,11 @@
 using System.Text.Json.Nodes;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using FileToolsLocal.Core;
 using FileToolsLocal.Mac;
 using Xunit;
+using static FileToolsLocal.AppTests.AppUi;
 
 namespace FileToolsLocal.AppTests;
 
@@ -250,7 +248,7 @@ public sealed class HubProjectJobsTests
         await ClickAsync(hub, "Export Inventory");
         Window? dialog = null;
         await WaitAsync(() => (dialog = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Export " + project.Name + " inventory")) is not null);
-        var said = string.Join("\n", dialog!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        var said = Texts(dialog!);
         Assert.Contains("Your live inventory is already generated at:", said);
         var path = said.Split("generated at:\n")[1].Split('\n')[0];
         // "Choose location & export CSV" opens a save picker; the living inventory is written by the
@@ -261,9 +259,6 @@ public sealed class HubProjectJobsTests
     });
 
     // ---- helpers
-
-    private static FenviTiaProject Reload(ApplicationBackgroundHost host, FenviTiaProject project)
-        => host.Registry.LoadProject(host.Registry.GetProjectFilePath(project));
 
     /// <summary>A project made for the test: one text file, all steps checked, automatic indexing off.</summary>
     private static FenviTiaProject MakeProject(string prefix, string text = "The tomatoes go by the south fence. Beans climb the north trellis.")
@@ -287,44 +282,6 @@ public sealed class HubProjectJobsTests
         return project;
     }
 
-    private static T Field<T>(object target, string name)
-        => (T)target.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(target)!;
-
-    private static object? Call(object target, string name, params object[] args)
-        => target.GetType().GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(target, args);
-
-    /// <summary>Clicks the first of these buttons that sits with the text (a project's card or row).</summary>
-    private static async Task ClickAsync(Window window, string near, params string[] texts)
-    {
-        ILogical? card = window.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == near && t.IsEffectivelyVisible)
-            ?? throw new Xunit.Sdk.XunitException($"No '{near}' shown: " + string.Join(" | ", window.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text)));
-        Button? button = null;
-        while (button is null && (card = card!.LogicalParent) is not null)
-        {
-            button = card.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => texts.Contains(Text(b.Content).Trim()));
-        }
-        button!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Settle();
-    }
-
-    private static string Folder(string name) => Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory("ftl-hub1-").FullName, name)).FullName;
-
-    private static async Task<(ApplicationBackgroundHost, ProjectHubWindow)> OpenHubAsync()
-    {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime();
-        // Behind the gate: what App does once the licence was accepted.
-        var host = new ApplicationBackgroundHost(lifetime);
-        _ = host.StartAsync(false);
-        await Settle();
-        return (host, Assert.IsType<ProjectHubWindow>(lifetime.MainWindow));
-    }
-
-    private static void Close(ApplicationBackgroundHost host, Window hub)
-    {
-        hub.Close();
-        host.Dispose();
-    }
-
     private static void SetNewProjectFields(Window hub, string name, string source, string output)
     {
         var boxes = hub.GetLogicalDescendants().OfType<TextBox>().Where(b => b.IsEffectivelyVisible).ToList();
@@ -333,57 +290,13 @@ public sealed class HubProjectJobsTests
         boxes[2].Text = output;
     }
 
-    private static string Text(object? content) => content switch
-    {
-        string s => s,
-        TextBlock t => t.Text ?? "",
-        ContentControl c => Text(c.Content),
-        Panel p => string.Join(" ", p.Children.Select(Text)),
-        _ => ""
-    };
-
-    private static Button FindButton(Window window, string text)
-        => window.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => Text(b.Content).Trim() == text && b.IsEffectivelyVisible)
-           ?? throw new Xunit.Sdk.XunitException($"No button '{text}' in {window.Title}: " + string.Join(" | ", window.GetLogicalDescendants().OfType<Button>().Select(b => Text(b.Content))));
-
-    private static async Task ClickAsync(Window window, string text)
-    {
-        // A screen the last click opens may still be loading.
-        try { await WaitAsync(() => window.GetLogicalDescendants().OfType<Button>().Any(b => Text(b.Content).Trim() == text && b.IsEffectivelyVisible), 10); }
-        catch (TimeoutException) { }
-        FindButton(window, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Settle();
-    }
-
     /// <summary>Finds the dialog the hub opened with this button, clicks it and returns the dialog's text.</summary>
     private static async Task<string> AnswerAsync(Window hub, string button)
     {
         Window? dialog = null;
         await WaitAsync(() => (dialog = hub.OwnedWindows.LastOrDefault(w => w.GetLogicalDescendants().OfType<Button>().Any(b => Text(b.Content) == button))) is not null);
-        var said = string.Join("\n", dialog!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        var said = Texts(dialog!);
         await ClickAsync(dialog, button);
         return said;
-    }
-
-    private static async Task WaitAsync(Func<bool> done, int seconds = 30)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            if (DateTime.UtcNow > until)
-            {
-                throw new TimeoutException("The hub did not finish the job in time.");
-            }
-            await Task.Delay(25);
-        }
-    }
-
-    private static async Task Settle()
-    {
-        for (var i = 0; i < 4; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
     }
 }

@@ -1,5 +1,4 @@
 using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
@@ -8,6 +7,7 @@ using Avalonia.Threading;
 using FileToolsLocal.Core;
 using FileToolsLocal.Mac;
 using Xunit;
+using static FileToolsLocal.AppTests.AppUi;
 
 namespace FileToolsLocal.AppTests;
 
@@ -17,76 +17,11 @@ namespace FileToolsLocal.AppTests;
 /// </summary>
 public sealed class HubSettingsAndWindowsTests
 {
-    private static ClassicDesktopStyleApplicationLifetime? _lifetime;
-    private static ApplicationBackgroundHost? _host;
-
-    // Behind the gate: what App.ShowMainWindow does after the licence was accepted.
-    private static async Task<(ProjectHubWindow Hub, FenviTiaProject Project)> OpenHubAsync(string name)
-    {
-        if (_host == null)
-        {
-            _lifetime = new ClassicDesktopStyleApplicationLifetime();
-            // The session's Application is initialised already, so its lifetime can't be set;
-            // the host gets its own, as App.ShowMainWindow hands it the desktop lifetime.
-            _host = new ApplicationBackgroundHost(_lifetime);
-            await _host.StartAsync(false);
-        }
-        var root = Directory.CreateTempSubdirectory("hub2-").FullName;
-        var source = Directory.CreateDirectory(Path.Combine(root, "source")).FullName;
-        File.WriteAllText(Path.Combine(source, "notes.txt"), "The blue heron nests by the river each spring.");
-        File.WriteAllText(Path.Combine(source, "plan.md"), "# Plan\n\nBuild the shed before winter.");
-        var project = _host.Registry.CreateProject(new ProjectCreateRequest
-        {
-            Name = name,
-            SourceFolder = source,
-            OutputRootFolder = Path.Combine(root, "out")
-        }, false);
-        var hub = _host.OpenMainWindow();
-        Call(hub, "RefreshProjectList");
-        Call(hub, "SelectProject", project.ProjectId);
-        Pump();
-        Assert.Equal(project.ProjectId, Field<FenviTiaProject>(hub, "_currentProject").ProjectId);
-        return (hub, project);
-    }
+    // The app of the test, opened by OpenHubAsync.
+    private static ClassicDesktopStyleApplicationLifetime? _lifetime => AppLifetime;
+    private static ApplicationBackgroundHost? _host => AppHost;
 
     private static void Pump() => Dispatcher.UIThread.RunJobs();
-
-    private static T Field<T>(object target, string name)
-    {
-        for (var type = target.GetType(); type != null; type = type.BaseType)
-        {
-            var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            if (field != null) return (T)field.GetValue(target)!;
-        }
-        throw new MissingFieldException(target.GetType().Name, name);
-    }
-
-    private static object? Call(object target, string name, params object?[] args)
-    {
-        var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
-            .First(m => m.Name == name && m.GetParameters().Length >= args.Length
-                && m.GetParameters().Skip(args.Length).All(p => p.HasDefaultValue));
-        var full = args.Concat(method.GetParameters().Skip(args.Length).Select(p => p.DefaultValue)).ToArray();
-        return method.Invoke(target, full);
-    }
-
-    private static async Task CallAsync(object target, string name, params object?[] args)
-    {
-        if (Call(target, name, args) is Task task) await task;
-    }
-
-    /// <summary>Presses the button with this caption in the window, as a user would.</summary>
-    private static async Task ClickAsync(Control root, string caption)
-    {
-        Pump();
-        var buttons = root.GetLogicalDescendants().OfType<Button>().ToList();
-        var button = buttons.FirstOrDefault(b =>
-            Equals(b.Content, caption) || (b.Content as TextBlock)?.Text == caption
-            || (b.Content as Control)?.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == caption) == true)
-            ?? throw new InvalidOperationException("No button " + caption + " among: " + string.Join(", ", buttons.Select(b => b.Content)));
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        for (var i = 0; i < 4; i++) { Pump(); await Task.Delay(20); }
-    }
 
     /// <summary>
     /// Runs a handler to its end, answering each dialog it opens with its last button other than
@@ -112,13 +47,6 @@ public sealed class HubSettingsAndWindowsTests
         }
         await task;
         return seen;
-    }
-
-    /// <summary>Opens one panel of the project screen, as its rail button does.</summary>
-    private static Task OpenPanelAsync(ProjectHubWindow hub, string panel)
-    {
-        var route = Enum.Parse(typeof(ProjectHubWindow).GetNestedType("HubRoute", BindingFlags.NonPublic)!, "Project");
-        return CallAsync(hub, "NavigateAsync", route, panel);
     }
 
     /// <summary>
@@ -191,7 +119,7 @@ public sealed class HubSettingsAndWindowsTests
 
         // Schedule and automatic indexing, on the settings screen.
         await OpenPanelAsync(hub, "settings");
-        await IndexedAsync(hub, saved, "notes.txt");
+        await IndexedAsync(hub, saved, "garden.txt");
         Assert.DoesNotContain("Automatic index check failed", Log(hub));
         Assert.StartsWith("Automatic indexing is", Field<TextBlock>(hub, "_indexStatusText").Text);
         await CallAsync(hub, "RetryFailedIndexWorkAsync");
@@ -271,18 +199,20 @@ public sealed class HubSettingsAndWindowsTests
         await AnswerAsync(Call(hub, "VerifyLocalContinuityAsync"));
         Assert.Contains("Local check failed.", Field<TextBlock>(hub, "_continuityStatusText").Text);
 
-        // Publish targets and the Postgres schema, on the .ci/services Postgres (JSONB target).
+        // Publish targets and the Postgres schema, on the .ci/services Postgres (JSONB target); FTL_TEST_POSTGRES (host:port) points elsewhere.
+        var address = Environment.GetEnvironmentVariable("FTL_TEST_POSTGRES") is { Length: > 0 } value ? value : "127.0.0.1:55433";
+        var postgres = $"Host={address[..address.LastIndexOf(':')]};Port={address[(address.LastIndexOf(':') + 1)..]};Username=postgres;Database=postgres";
         var schema = "hub2_" + Guid.NewGuid().ToString("N")[..8];
         Field<CheckBox>(hub, "_targetPgJsonb").IsChecked = true;
         Field<TextBox>(hub, "_postgresSchemaText").Text = schema;
-        Field<TextBox>(hub, "_secretText").Text = "POSTGRES_CONNECTION_STRING=Host=127.0.0.1;Port=55433;Username=postgres;Database=postgres";
+        Field<TextBox>(hub, "_secretText").Text = "POSTGRES_CONNECTION_STRING=" + postgres;
         Assert.Equal(["Publish Target Test"], await AnswerAsync(Call(hub, "TestPublishTargetsAsync")));
         Assert.Contains("Connected, but the table does not exist yet.", Log(hub));
         await AnswerAsync(Call(hub, "InitializePostgresAsync"));
         Assert.Contains("Postgres schema initialized.", Log(hub));
         await AnswerAsync(Call(hub, "TestPublishTargetsAsync"));
         Assert.Contains("All enabled publish targets are ready.", Log(hub));
-        await using var db = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Port=55433;Username=postgres;Database=postgres");
+        await using var db = new Npgsql.NpgsqlConnection(postgres);
         await db.OpenAsync();
         await using var query = new Npgsql.NpgsqlCommand("select count(*) from information_schema.tables where table_schema = @schema", db);
         query.Parameters.AddWithValue("schema", schema);
@@ -388,8 +318,6 @@ public sealed class HubSettingsAndWindowsTests
         throw new TimeoutException("No dialog " + title);
     }
 
-    private static string Texts(Control root) => string.Join("\n", root.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
-
     [Fact]
     public Task CentralBrainSettingsJobsWork() => AppSession.RunAsync(async () =>
     {
@@ -437,9 +365,6 @@ public sealed class HubSettingsAndWindowsTests
         await unbind;
         Assert.True(hub.IsVisible);
     });
-
-    private static Window? OpenWindowOrNull(string title)
-        => _lifetime!.Windows.Concat(_host!.OpenMainWindow().OwnedWindows).LastOrDefault(w => w.Title == title && w.IsVisible);
 
     private static Window OpenWindow(string title)
         => _lifetime!.Windows.Concat(_host!.OpenMainWindow().OwnedWindows).LastOrDefault(w => w.Title == title && w.IsVisible)

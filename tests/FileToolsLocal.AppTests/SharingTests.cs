@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -9,6 +8,7 @@ using Avalonia.Threading;
 using FileToolsLocal.Core;
 using FileToolsLocal.Mac;
 using Xunit;
+using static FileToolsLocal.AppTests.AppUi;
 
 namespace FileToolsLocal.AppTests;
 
@@ -61,15 +61,6 @@ public sealed class SharingTests
             Host.Dispose();
             await Task.CompletedTask;
         }
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private static T Find<T>(Control root, Func<T, bool>? match = null) where T : class =>
