@@ -132,13 +132,13 @@ public static class AppUi
 
     /// <summary>
     /// Clicks the first shown, enabled button with this caption, as a person would; a screen the last click opened may
-    /// still be loading. Where none is shown within 10 s, a hidden one (the activity overlay's Cancel job).
+    /// still be loading.
     /// </summary>
     public static async Task ClickAsync(Control root, string text)
     {
         try { await WaitAsync(() => root.GetLogicalDescendants().OfType<Button>().Any(b => b.IsEffectivelyVisible && Captioned(b, text)), 10); }
         catch (TimeoutException) { }
-        var button = root.GetLogicalDescendants().OfType<Button>().Where(b => Captioned(b, text)).OrderBy(b => !b.IsEffectivelyVisible).FirstOrDefault() ?? FindButton(root, text);
+        var button = FindButton(root, text);
         Assert.True(button.IsEnabled, text);
         Press(button);
         await Settle();

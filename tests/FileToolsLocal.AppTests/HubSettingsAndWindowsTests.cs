@@ -300,6 +300,7 @@ public sealed class HubSettingsAndWindowsTests
         var overlay = Field<ActivityOverlayWindow>(_host, "_overlay");
         Pump();
         Assert.True(overlay.IsVisible);
+        await ClickAsync(overlay, "Details");
         await ClickAsync(overlay, "Cancel job");
         Assert.True(cancelled);
         hub.Hide();
