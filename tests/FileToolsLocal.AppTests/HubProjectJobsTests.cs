@@ -120,6 +120,32 @@ public sealed class HubProjectJobsTests
     });
 
     [Fact]
+    public Task RunProjectReadsAScannedPdfWithOcr() => AppSession.RunAsync(async () =>
+    {
+        var project = MakeProject("Scan");
+        // A scanned page: the words are pixels of an image; the PDF has no text layer.
+        using (var surface = SkiaSharp.SKSurface.Create(new SkiaSharp.SKImageInfo(1000, 200)))
+        using (var pdf = SkiaSharp.SKDocument.CreatePdf(Path.Combine(project.SourceFolder, "scan.pdf")))
+        {
+            surface.Canvas.Clear(SkiaSharp.SKColors.White);
+            surface.Canvas.DrawText("Plant the marrows early", 40, 120, new SkiaSharp.SKFont(SkiaSharp.SKTypeface.Default, 64), new SkiaSharp.SKPaint());
+            pdf.BeginPage(500, 100).DrawImage(surface.Snapshot(), new SkiaSharp.SKRect(0, 0, 500, 100));
+            pdf.EndPage();
+        }
+        // Under the test host the PDF text worker is the app's own program, as the app runs it.
+        PdfTextExtraction.WorkerHostPath = Path.Combine(AppContext.BaseDirectory, "LorraNor.FenviTia.dll");
+        var (host, hub) = await OpenHubAsync();
+        await ClickAsync(hub, "Home");
+        await ClickAsync(hub, project.Name, "Open");
+        await ClickAsync(hub, "Run Project");
+        await ClickAsync(hub, "Run project");
+        await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Contains("Run receipt: ") && !Field<bool>(hub, "_isBusy"), 60);
+        var prepared = Directory.EnumerateFiles(project.ProjectFolder, "scan.llm.txt", SearchOption.AllDirectories).Single();
+        Assert.Contains("marrows", File.ReadAllText(prepared));
+        Close(host, hub);
+    });
+
+    [Fact]
     public Task FilesAndAssetsScansFileStatusAndReEmbedsTheSelectedFile() => AppSession.RunAsync(async () =>
     {
         var project = MakeProject("Files");
