@@ -99,8 +99,7 @@ public sealed partial class ProjectHubWindow : Avalonia.Controls.Window
 
     private void DisconnectSelectedConnector()
     {
-        // Looked up by Id, as in RemoveSelectedConnector, so the status lands on the saved project.
-        if (_currentProject is null || _currentProject.CloudSources.Connectors.FirstOrDefault(item => item.Id == SelectedConnector()?.Id) is not CloudSourceConnector connector)
+        if (_currentProject is null || SelectedConnector() is not CloudSourceConnector connector)
         {
             AppendLog("Select a connector first.");
             return;

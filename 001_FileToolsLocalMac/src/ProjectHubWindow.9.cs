@@ -403,7 +403,9 @@ public sealed partial class ProjectHubWindow : Window
 
     private CloudSourceConnector? SelectedConnector()
     {
-        return _connectorList.SelectedItem as CloudSourceConnector;
+        // A failed run saves and reloads the project without rebinding the list, so the selected
+        // connector is looked up by Id in the current project.
+        return _currentProject?.CloudSources.Connectors.FirstOrDefault(item => item.Id == (_connectorList.SelectedItem as CloudSourceConnector)?.Id);
     }
 
     private void AddConnector(string provider)
@@ -459,9 +461,7 @@ public sealed partial class ProjectHubWindow : Window
 
     private void RemoveSelectedConnector()
     {
-        // A failed run saves and reloads the project without rebinding the list, so the selected
-        // connector is looked up by Id in the current project.
-        if (_currentProject == null || _currentProject.CloudSources.Connectors.FirstOrDefault(item => item.Id == SelectedConnector()?.Id) is not { } connector)
+        if (_currentProject == null || SelectedConnector() is not { } connector)
         {
             AppendLog("Select a connector first.");
             return;
