@@ -6,10 +6,8 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Avalonia.Input.Platform;
 using FileToolsLocal.Core;
 
 namespace FileToolsLocal.Mac;
@@ -61,22 +59,8 @@ public sealed partial class ProjectHubWindow : Window
 
     private static Border Section(string title, params Control[] controls) => Section(title, (IReadOnlyCollection<Control>)controls);
 
-    /// <summary>
-    /// Opens a file or folder with the desktop's default application: Windows by shell execute,
-    /// macOS through open, Linux through xdg-open.
-    /// </summary>
-    private static void OpenWithDesktop(string target)
-    {
-        ProcessStartInfo start;
-        if (OperatingSystem.IsWindows())
-            start = new ProcessStartInfo(target) { UseShellExecute = true };
-        else
-        {
-            start = new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open") { UseShellExecute = false, CreateNoWindow = true };
-            start.ArgumentList.Add(target);
-        }
-        Process.Start(start);
-    }
+    /// <summary>Opens a file or folder with the desktop's default application.</summary>
+    private static void OpenWithDesktop(string target) => Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
 
     /// <summary>Opens a folder; a file path opens its containing folder. A missing folder is created first.</summary>
     private void OpenPath(string path)
@@ -176,7 +160,7 @@ public sealed partial class ProjectHubWindow : Window
             ? WindowsUpdateService.IsEnabled ? "Check for Windows Updates (" + WindowsUpdateService.UpdateUrl + ")" : "Microsoft Store or the external installer"
             : "the platform's supported update path"));
         text.AppendLine("Support log: " + AppSupportLog.LogPath);
-        await ShowTextAsync("About Central Brain", text.ToString());
+        await ShowNoticeAsync("About Central Brain", text.ToString());
     }
 
     /// <summary>Checks the release feed, then downloads and restarts after the user agrees.</summary>
@@ -200,31 +184,6 @@ public sealed partial class ProjectHubWindow : Window
             SetStatus("Update check failed", 0);
             AppendLog("Windows update failed: " + ex.Message);
         }
-    }
-
-    /// <summary>Shows read-only, selectable text and completes when the window closes.</summary>
-    private async Task ShowTextAsync(string title, string text)
-    {
-        var closed = new TaskCompletionSource<bool>();
-        var window = new Window
-        {
-            Title = title,
-            Width = 720,
-            Height = 520,
-            MinWidth = 480,
-            MinHeight = 300,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = Brush("#0E1013")
-        };
-        var body = new SelectableTextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = Brush("#D7DEE6") };
-        var panel = new StackPanel { Margin = new Thickness(18), Spacing = 14 };
-        panel.Children.Add(new TextBlock { Text = title, FontSize = 20, FontWeight = FontWeight.Bold, Foreground = Brushes.White });
-        panel.Children.Add(body);
-        panel.Children.Add(Row(Button("Copy", async (_, _) => { if (window.Clipboard is { } clipboard) await clipboard.SetTextAsync(text); }), Button("Close", (_, _) => window.Close())));
-        window.Content = Scroll(panel);
-        window.Closed += delegate { closed.TrySetResult(true); };
-        window.Show(this);
-        await closed.Task;
     }
 
     /// <summary>
