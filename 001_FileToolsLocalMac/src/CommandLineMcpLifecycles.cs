@@ -46,13 +46,11 @@ internal sealed class OpenClawMcpLifecycle
             throw new InvalidOperationException("OpenClaw saved the MCP entry, but it could not be read back. " + CommandLineMcpSupport.Output(show));
         var probe = await CommandLineMcpSupport.RunAsync(_runner, cliPath, ["mcp", "probe", server.Name], token);
         var ready = probe.ExitCode == 0;
-        var message = "OpenClaw MCP entry \"" + server.Name + "\" was saved with `openclaw mcp set`" + scopeText + "." + Environment.NewLine +
-                      "Config: " + configPath + Environment.NewLine +
-                      (backup.Length > 0 ? "Backup: " + backup + Environment.NewLine : "") +
-                      (ready
-                          ? "`openclaw mcp probe` reached the server."
-                          : "`openclaw mcp probe` did not confirm the server: " + CommandLineMcpSupport.Output(probe)) + Environment.NewLine +
-                      "Restart or reload an already-running OpenClaw gateway/session so it loads the entry.";
+        var message = CommandLineMcpSupport.Report("OpenClaw MCP entry \"" + server.Name + "\" was saved with `openclaw mcp set`" + scopeText + ".", configPath, backup,
+            (ready
+                ? "`openclaw mcp probe` reached the server."
+                : "`openclaw mcp probe` did not confirm the server: " + CommandLineMcpSupport.Output(probe)) + Environment.NewLine +
+            "Restart or reload an already-running OpenClaw gateway/session so it loads the entry.");
         return new CommandLineMcpLifecycleResult(configPath, ready, message);
     }
 
@@ -65,12 +63,10 @@ internal sealed class OpenClawMcpLifecycle
         var show = await CommandLineMcpSupport.RunAsync(_runner, cliPath, ["mcp", "show", server.Name], token);
         if (show.ExitCode == 0)
             throw new InvalidOperationException("OpenClaw still lists the MCP entry \"" + server.Name + "\". " + CommandLineMcpSupport.Output(unset));
-        var message = (unset.ExitCode == 0
-                          ? "OpenClaw MCP entry \"" + server.Name + "\" was removed with `openclaw mcp unset`."
-                          : "OpenClaw had no MCP entry \"" + server.Name + "\".") + Environment.NewLine +
-                      "Config: " + configPath + Environment.NewLine +
-                      (backup.Length > 0 ? "Backup: " + backup + Environment.NewLine : "") +
-                      "Restart or reload an already-running OpenClaw gateway/session.";
+        var message = CommandLineMcpSupport.Report(unset.ExitCode == 0
+                ? "OpenClaw MCP entry \"" + server.Name + "\" was removed with `openclaw mcp unset`."
+                : "OpenClaw had no MCP entry \"" + server.Name + "\".", configPath, backup,
+            "Restart or reload an already-running OpenClaw gateway/session.");
         return new CommandLineMcpLifecycleResult(configPath, false, message);
     }
 
@@ -107,7 +103,7 @@ internal sealed class HermesMcpLifecycle
     {
         var configPath = await ConfigPathAsync(cliPath, token);
         var backup = await CommandLineMcpSupport.BackupAsync(configPath, backupFolder, "hermes-config", token);
-        var lines = File.Exists(configPath) ? (await File.ReadAllTextAsync(configPath, token)).Replace("\r\n", "\n").Split('\n').ToList() : new List<string>();
+        var lines = await ReadLinesAsync(configPath, token);
         var entry = new List<string>
         {
             "command: " + JsonSerializer.Serialize(server.Command),
@@ -118,17 +114,15 @@ internal sealed class HermesMcpLifecycle
         if (tools is { Count: > 0 }) entry.Add("tools: {include: " + JsonSerializer.Serialize(tools) + "}");
         SetServer(lines, server.Name, entry);
         await CommandLineMcpSupport.WriteAsync(configPath, string.Join("\n", lines), token);
-        if (!ServerIndex(lines, server.Name, out _, out _))
+        if (!ServerIndex(await ReadLinesAsync(configPath, token), server.Name, out _, out _))
             throw new InvalidOperationException("The Hermes config was written, but the MCP entry could not be verified.");
         var test = await CommandLineMcpSupport.RunAsync(_runner, cliPath, ["mcp", "test", server.Name], token);
         var ready = test.ExitCode == 0;
-        var message = "Hermes MCP entry \"" + server.Name + "\" was saved in the active Hermes config" + scopeText + "." + Environment.NewLine +
-                      "Config: " + configPath + Environment.NewLine +
-                      (backup.Length > 0 ? "Backup: " + backup + Environment.NewLine : "") +
-                      (ready
-                          ? "`hermes mcp test` reached the server."
-                          : "`hermes mcp test` did not confirm the server: " + CommandLineMcpSupport.Output(test)) + Environment.NewLine +
-                      "Start a new Hermes session so it loads the tools.";
+        var message = CommandLineMcpSupport.Report("Hermes MCP entry \"" + server.Name + "\" was saved in the active Hermes config" + scopeText + ".", configPath, backup,
+            (ready
+                ? "`hermes mcp test` reached the server."
+                : "`hermes mcp test` did not confirm the server: " + CommandLineMcpSupport.Output(test)) + Environment.NewLine +
+            "Start a new Hermes session so it loads the tools.");
         return new CommandLineMcpLifecycleResult(configPath, ready, message);
     }
 
@@ -136,23 +130,20 @@ internal sealed class HermesMcpLifecycle
     {
         var configPath = await ConfigPathAsync(cliPath, token);
         var backup = await CommandLineMcpSupport.BackupAsync(configPath, backupFolder, "hermes-config", token);
-        var lines = File.Exists(configPath) ? (await File.ReadAllTextAsync(configPath, token)).Replace("\r\n", "\n").Split('\n').ToList() : new List<string>();
+        var lines = await ReadLinesAsync(configPath, token);
         var removed = ServerIndex(lines, server.Name, out var start, out var end);
         if (removed)
         {
             lines.RemoveRange(start, end - start);
             await CommandLineMcpSupport.WriteAsync(configPath, string.Join("\n", lines), token);
-            var reread = (await File.ReadAllTextAsync(configPath, token)).Replace("\r\n", "\n").Split('\n').ToList();
-            if (ServerIndex(reread, server.Name, out _, out _))
+            if (ServerIndex(await ReadLinesAsync(configPath, token), server.Name, out _, out _))
                 throw new InvalidOperationException("The Hermes config still lists the MCP entry \"" + server.Name + "\".");
         }
 
-        var message = (removed
-                          ? "Hermes MCP entry \"" + server.Name + "\" was removed from the active Hermes config."
-                          : "The active Hermes config had no MCP entry \"" + server.Name + "\".") + Environment.NewLine +
-                      "Config: " + configPath + Environment.NewLine +
-                      (backup.Length > 0 ? "Backup: " + backup + Environment.NewLine : "") +
-                      "Start a new Hermes session.";
+        var message = CommandLineMcpSupport.Report(removed
+                ? "Hermes MCP entry \"" + server.Name + "\" was removed from the active Hermes config."
+                : "The active Hermes config had no MCP entry \"" + server.Name + "\".", configPath, backup,
+            "Start a new Hermes session.");
         return new CommandLineMcpLifecycleResult(configPath, false, message);
     }
 
@@ -163,6 +154,9 @@ internal sealed class HermesMcpLifecycle
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".hermes");
         return CommandLineMcpSupport.ActiveConfigPathAsync(_runner, cliPath, ["config", "path"], Path.Combine(home, "config.yaml"), token);
     }
+
+    private static async Task<List<string>> ReadLinesAsync(string path, CancellationToken token)
+        => File.Exists(path) ? (await File.ReadAllTextAsync(path, token)).Replace("\r\n", "\n").Split('\n').ToList() : new List<string>();
 
     // The top-level mcp_servers block runs from its key to the next unindented, non-comment line.
     private static int BlockEnd(List<string> lines, int key)
@@ -257,8 +251,8 @@ internal static class CommandLineMcpSupport
         try
         {
             var result = await RunAsync(runner, cliPath, arguments, token);
-            var reported = result.StandardOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? "";
-            if (result.ExitCode == 0 && Path.IsPathRooted(reported)) return Path.GetFullPath(reported);
+            var reported = ProjectHubWindow.ExtractConfigPathFromCommandOutput(result.StandardOutput);
+            if (result.ExitCode == 0 && reported.Length > 0) return reported;
         }
         catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or System.ComponentModel.Win32Exception)
         {
@@ -266,6 +260,9 @@ internal static class CommandLineMcpSupport
 
         return Path.GetFullPath(fallback);
     }
+
+    public static string Report(string head, string configPath, string backup, string tail)
+        => head + Environment.NewLine + "Config: " + configPath + Environment.NewLine + (backup.Length > 0 ? "Backup: " + backup + Environment.NewLine : "") + tail;
 
     /// <summary>Copies the config into the private backup folder; returns "" when there is none yet.</summary>
     public static async Task<string> BackupAsync(string configPath, string backupFolder, string label, CancellationToken token)

@@ -399,7 +399,7 @@ namespace FileToolsLocal.Mac
                 : Path.Combine(home, ".hermes", "config.yaml");
         }
 
-        private static string ExtractConfigPathFromCommandOutput(string output)
+        internal static string ExtractConfigPathFromCommandOutput(string output)
         {
             var normalized = StripTerminalFormatting(output);
             var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
