@@ -418,16 +418,13 @@ public sealed partial class ProjectHubWindow : Window
                 if (inbox is null || selected.Count == 0) { status.Text = "Select one or more finding groups first."; return Task.CompletedTask; }
                 var requests = selected.Select(request).ToArray();
                 var revision = inbox.Revision;
-                return RunAsync(async () =>
+                // Every request of one call carries the same decision.
+                return RunAsync(() => _workflow.ApplyProtectionReviewAsync(project, revision, requests.Select(r => r.GroupId).ToArray(), requests[0].Decision switch
                 {
-                    foreach (var decision in requests.GroupBy(r => r.Decision))
-                        await _workflow.ApplyProtectionReviewAsync(project, revision, decision.Select(r => r.GroupId).ToArray(), decision.Key switch
-                        {
-                            "redact" => ProtectionReviewDecision.Protect,
-                            "keep" => ProtectionReviewDecision.KeepVisible,
-                            _ => ProtectionReviewDecision.DecideLater
-                        }, stopping.Token);
-                }, "Your decision was saved. Updated AI content is queued.");
+                    "redact" => ProtectionReviewDecision.Protect,
+                    "keep" => ProtectionReviewDecision.KeepVisible,
+                    _ => ProtectionReviewDecision.DecideLater
+                }, stopping.Token), "Your decision was saved. Updated AI content is queued.");
             }
             async Task AddManualRuleAsync()
             {
