@@ -10,7 +10,8 @@ using FileToolsLocal.Core;
 
 namespace FileToolsLocal.Mac;
 
-// Helpers the inline device access and jobs builders (ProjectHubWindow.22.cs) call.
+// Helpers only the inline device access and jobs builders (ProjectHubWindow.22.cs BuildDeviceAccessPanel,
+// BuildDeviceJobsPanel) call; nothing opens those builders now.
 public sealed partial class ProjectHubWindow
 {
     /// <summary>Enables or disables every input inside a panel.</summary>

@@ -107,8 +107,9 @@ public sealed partial class ProjectHubWindow
     }
 
     /// <summary>
-    /// Shared processing offered to every requester listed in the fleet settings' allowed
-    /// requesters; the Share Brain route shows BuildSharedResources instead.
+    /// Shared processing offered to one paired computer: enabling it makes this computer a worker
+    /// with that computer as coordinator (CoordinatorDeviceId), as ResourceSharing.ApplyResourceSettings
+    /// does; the Share Brain route shows BuildSharedResources instead.
     /// </summary>
     private Control BuildSharedResourcesByRequester()
     {
