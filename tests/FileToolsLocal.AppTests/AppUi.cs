@@ -164,6 +164,14 @@ public static class AppUi
             if (DateTime.UtcNow > until) throw new TimeoutException(describe?.Invoke() ?? "The hub did not finish the job in time.");
     }
 
+    /// <summary>Waits for the shown window with this title that the owner opened, and returns it.</summary>
+    public static async Task<Window> OwnedAsync(Window owner, string title)
+    {
+        Window? window = null;
+        await WaitAsync(() => (window = owner.OwnedWindows.LastOrDefault(w => w.Title == title && w.IsVisible)) is not null);
+        return window!;
+    }
+
     /// <summary>Lets the UI thread run what the last step queued.</summary>
     public static async Task Settle()
     {

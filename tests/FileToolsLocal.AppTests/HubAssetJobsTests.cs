@@ -30,7 +30,7 @@ public sealed class HubAssetJobsTests
         async Task Add(string path, ProjectAssetSelectionKind kind, params string[] buttons)
         {
             var shown = AssetBatchReviewDialog.ShowAsync(project, await workflow.PreviewAssetsAsync(project, [new() { SourcePath = path, Kind = kind }]), kind, [path], hub);
-            foreach (var button in buttons) await ClickAsync(await Owned(hub, "Add assets to " + project.Name), button);
+            foreach (var button in buttons) await ClickAsync(await OwnedAsync(hub, "Add assets to " + project.Name), button);
             if (await shown is { } review)
                 Assert.All((await workflow.CommitAssetsAsync(project, review.Decisions, default, review.Watches)).Outcomes, o => Assert.True(o.Succeeded, o.Error));
         }
@@ -95,7 +95,7 @@ public sealed class HubAssetJobsTests
         await ClickAsync(hub, "Files & Assets");
         await ClickAsync(hub, "Open Assets");
         await ClickAsync(hub, "Original File Retention");
-        var review = await Owned(hub, "Original file retention");
+        var review = await OwnedAsync(hub, "Original file retention");
         string Said() => string.Join("\n", review.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
         await ClickAsync(review, "Check missing originals");
         await WaitAsync(() => Said().Contains("1 originals are missing"));
@@ -107,7 +107,7 @@ public sealed class HubAssetJobsTests
 
         review.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content is string s && s.Contains(gone)).IsChecked = true;
         await ClickAsync(review, "Remove selected from project");
-        await ClickAsync(await Owned(hub, "Remove selected project assets"), "Remove selected assets");
+        await ClickAsync(await OwnedAsync(hub, "Remove selected project assets"), "Remove selected assets");
         await WaitAsync(() => Said().Contains("1 removed from this project; 0 need attention."));
         Assert.Null(assets.FindBySourcePath(gone));
         await ClickAsync(review, "Close");
@@ -137,11 +137,4 @@ public sealed class HubAssetJobsTests
     // ---- helpers
 
     private static bool Busy(Window hub) => Field<bool>(hub, "_isBusy");
-
-    private static async Task<Window> Owned(Window owner, string title)
-    {
-        Window? window = null;
-        await WaitAsync(() => (window = owner.OwnedWindows.FirstOrDefault(w => w.Title == title)) is not null);
-        return window!;
-    }
 }

@@ -60,7 +60,7 @@ public sealed class HubMoreJobsTests
         {
             await ClickAsync(hub, "Project Overview");
             await ClickAsync(hub, "Review sensitive information");
-            await WaitAsync(() => (review = hub.OwnedWindows.LastOrDefault(w => w.Title!.StartsWith("Review sensitive findings") && w.IsVisible)!) is not null);
+            review = await OwnedAsync(hub, "Review sensitive findings · " + project.Name);
             review.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.Items.Contains("All findings")).SelectedItem = "All findings";
             await ClickAsync(review, button);
             await WaitAsync(() => Texts(review).Contains(said));

@@ -90,10 +90,7 @@ public sealed class HubProjectJobsTests
     [Fact]
     public Task RunProjectPreparesChunksAndPublishesTheCheckedSteps() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Run");
-        var (host, hub) = await OpenHubAsync();
-        await ClickAsync(hub, "Home");
-        await ClickAsync(hub, project.Name, "Open");
+        var (host, hub, project) = await OpenHubAsync("Run");
         await ClickAsync(hub, "Run Project");
         // A second click while the run is active only says so.
         FindButton(hub, "Run project").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -120,7 +117,7 @@ public sealed class HubProjectJobsTests
     [Fact]
     public Task RunProjectReadsAScannedPdfWithOcr() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Scan");
+        var (host, hub, project) = await OpenHubAsync("Scan");
         // A scanned page: the words are pixels of an image; the PDF has no text layer.
         using (var surface = SkiaSharp.SKSurface.Create(new SkiaSharp.SKImageInfo(1000, 200)))
         using (var pdf = SkiaSharp.SKDocument.CreatePdf(Path.Combine(project.SourceFolder, "scan.pdf")))
@@ -132,9 +129,6 @@ public sealed class HubProjectJobsTests
         }
         // Under the test host the PDF text worker is the app's own program, as the app runs it.
         PdfTextExtraction.WorkerHostPath = Path.Combine(AppContext.BaseDirectory, "LorraNor.FenviTia.dll");
-        var (host, hub) = await OpenHubAsync();
-        await ClickAsync(hub, "Home");
-        await ClickAsync(hub, project.Name, "Open");
         await ClickAsync(hub, "Run Project");
         await ClickAsync(hub, "Run project");
         await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Contains("Run receipt: ") && !Field<bool>(hub, "_isBusy"), 60);
@@ -146,10 +140,7 @@ public sealed class HubProjectJobsTests
     [Fact]
     public Task FilesAndAssetsScansFileStatusAndReEmbedsTheSelectedFile() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Files");
-        var (host, hub) = await OpenHubAsync();
-        await ClickAsync(hub, "Home");
-        await ClickAsync(hub, project.Name, "Open");
+        var (host, hub, project) = await OpenHubAsync("Files");
         await ClickAsync(hub, "Files & Assets");
         await ClickAsync(hub, "Open File Status");
         var log = Field<TextBox>(hub, "_logText");
@@ -173,9 +164,8 @@ public sealed class HubProjectJobsTests
         // Remove the document through its wizard (tick the confirmation, then remove), then undo.
         files.SelectedItem = files.Items.OfType<ProjectFileState>().Single(f => f.RelativePath.EndsWith("garden.txt"));
         await ClickAsync(hub, "Remove Selected Document");
-        Window? wizard = null;
-        await WaitAsync(() => (wizard = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Remove Document")) is not null);
-        var confirm = wizard!.GetLogicalDescendants().OfType<CheckBox>().Single();
+        var wizard = await OwnedAsync(hub, "Remove Document");
+        var confirm = wizard.GetLogicalDescendants().OfType<CheckBox>().Single();
         confirm.IsChecked = true;
         confirm.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await ClickAsync(wizard, "Remove From Project");
@@ -196,14 +186,10 @@ public sealed class HubProjectJobsTests
     [Fact]
     public Task ProtectionSettingsSaveTheChosenCategoriesAndAnEmptyChoiceIsRefused() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Protect");
-        var (host, hub) = await OpenHubAsync();
-        await ClickAsync(hub, "Home");
-        await ClickAsync(hub, project.Name, "Open");
+        var (host, hub, project) = await OpenHubAsync("Protect");
         await ClickAsync(hub, "Protection settings");
-        Window? dialog = null;
-        await WaitAsync(() => (dialog = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Sensitive information protection")) is not null);
-        var boxes = dialog!.GetLogicalDescendants().OfType<CheckBox>().ToList();
+        var dialog = await OwnedAsync(hub, "Sensitive information protection");
+        var boxes = dialog.GetLogicalDescendants().OfType<CheckBox>().ToList();
         CheckBox Box(string text) => boxes.Single(b => Text(b.Content) == text);
         var status = dialog.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text!.StartsWith("Choose the categories"));
         // On, with no category: refused with its message, nothing saved.
@@ -226,11 +212,7 @@ public sealed class HubProjectJobsTests
     [Fact]
     public Task ProtectionReviewDecidesFindingsAndAddsAManualRule() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Review", "Write to alice@example.com about the south fence.");
-        await new FenviTiaWorkflowService(new FenviTiaRegistryService("")).SaveRedactionSettingsAsync(project, new LocalRedactionSettings { Enabled = true, Emails = true });
-        var (host, hub) = await OpenHubAsync();
-        await ClickAsync(hub, "Home");
-        await ClickAsync(hub, project.Name, "Open");
+        var (host, hub, project) = await OpenHubAsync("Review", "Write to alice@example.com about the south fence.", protect: true);
         await ClickAsync(hub, "Run Project");
         await ClickAsync(hub, "Run project");
         await WaitAsync(() => Field<TextBox>(hub, "_logText").Text!.Contains("Run receipt: ") && !Field<bool>(hub, "_isBusy"), 60);
@@ -239,21 +221,14 @@ public sealed class HubProjectJobsTests
         await Task.Delay(300);
         Assert.DoesNotContain(hub.OwnedWindows, w => w.Title == "Leave this screen?");
         await ClickAsync(hub, "Review sensitive information");
-        Window? review = null;
-        await WaitAsync(() => (review = hub.OwnedWindows.FirstOrDefault(w => w.Title!.StartsWith("Review sensitive findings"))) is not null);
-        string Shown() => string.Join("\n", review!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        var review = await OwnedAsync(hub, "Review sensitive findings · " + project.Name);
+        string Shown() => string.Join("\n", review.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
         await WaitAsync(() => Shown().Contains("1 occurrence across 1 identical-value group"));
         // Nothing selected: the bulk action only says so.
-        await ClickAsync(review!, "Protect selected");
+        await ClickAsync(review, "Protect selected");
         Assert.Contains("Select one or more finding groups first.", Shown());
 
-        // The e-mail address is protected already; show all findings and keep it visible.
-        review!.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.Items.Contains("All findings")).SelectedItem = "All findings";
-        await WaitAsync(() => review!.GetLogicalDescendants().OfType<Button>().Any(b => Text(b.Content) == "Keep identical matches visible"));
-        await ClickAsync(review!, "Keep identical matches visible");
-        await WaitAsync(() => Shown().Contains("will remain visible to your AI"));
-
-        review!.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark?.StartsWith("Paste an exact phrase") == true).Text = "south fence";
+        review.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Watermark?.StartsWith("Paste an exact phrase") == true).Text = "south fence";
         await ClickAsync(review, "Add protection rule");
         await WaitAsync(() => Shown().Contains("Your exact-text protection rule was saved"));
         Assert.Contains(Directory.EnumerateFiles(project.ProjectFolder, "*", SearchOption.AllDirectories),
@@ -265,16 +240,12 @@ public sealed class HubProjectJobsTests
     [Fact]
     public Task ExportInventoryShowsTheProjectsLivingInventory() => AppSession.RunAsync(async () =>
     {
-        var project = MakeProject("Inventory");
-        var (host, hub) = await OpenHubAsync();
-        await ClickAsync(hub, "Home");
-        await ClickAsync(hub, project.Name, "Open");
+        var (host, hub, project) = await OpenHubAsync("Inventory");
         await ClickAsync(hub, "Files & Assets");
         await ClickAsync(hub, "Open Assets");
         await ClickAsync(hub, "Export Inventory");
-        Window? dialog = null;
-        await WaitAsync(() => (dialog = hub.OwnedWindows.FirstOrDefault(w => w.Title == "Export " + project.Name + " inventory")) is not null);
-        var said = Texts(dialog!);
+        var dialog = await OwnedAsync(hub, "Export " + project.Name + " inventory");
+        var said = Texts(dialog);
         Assert.Contains("Your live inventory is already generated at:", said);
         var path = said.Split("generated at:\n")[1].Split('\n')[0];
         // "Choose location & export CSV" opens a save picker; the living inventory is written by the
@@ -285,28 +256,6 @@ public sealed class HubProjectJobsTests
     });
 
     // ---- helpers
-
-    /// <summary>A project made for the test: one text file, all steps checked, automatic indexing off.</summary>
-    private static FenviTiaProject MakeProject(string prefix, string text = "The tomatoes go by the south fence. Beans climb the north trellis.")
-    {
-        var registry = new FenviTiaRegistryService("");
-        var source = Folder("src");
-        File.WriteAllText(Path.Combine(source, "garden.txt"), text);
-        var project = registry.CreateProject(new ProjectCreateRequest
-        {
-            Name = prefix + " " + Guid.NewGuid().ToString("N")[..6],
-            SourceFolder = source,
-            SourceFolders = [source],
-            OutputRootFolder = Folder("out")
-        }, overwrite: false);
-        project.Workflow.PrepareFiles = true;
-        project.Workflow.ChunkAndEmbed = true;
-        project.Workflow.Publish = true;
-        project.Publish.LocalJsonlEnabled = true;
-        project.AutomaticIndexing.Enabled = false;
-        registry.SaveProject(project);
-        return project;
-    }
 
     private static void SetNewProjectFields(Window hub, string name, string source, string output)
     {

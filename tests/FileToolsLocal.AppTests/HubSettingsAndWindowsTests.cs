@@ -73,24 +73,6 @@ public sealed class HubSettingsAndWindowsTests
 
     private static string Log(ProjectHubWindow hub) => Field<TextBox>(hub, "_logText").Text ?? "";
 
-    /// <summary>Waits for a dialog with the title to open, then presses its button.</summary>
-    private static async Task AnswerDialogAsync(string title, string button)
-    {
-        for (var i = 0; i < 200; i++)
-        {
-            Pump();
-            var dialog = _host!.OpenMainWindow().OwnedWindows.LastOrDefault(w => w.Title == title && w.IsVisible);
-            var target = dialog?.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => Equals(b.Content, button));
-            if (target != null)
-            {
-                target.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                return;
-            }
-            await Task.Delay(25);
-        }
-        throw new TimeoutException("No dialog " + title);
-    }
-
     [Fact]
     public Task HealthEditAndSettingsJobsWork() => AppSession.RunAsync(async () =>
     {
@@ -250,11 +232,11 @@ public sealed class HubSettingsAndWindowsTests
         // Mistake: Cancel in the delete confirmation keeps the note.
         var delete = notes.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Delete"));
         delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await AnswerDialogAsync("Delete this note?", "Cancel");
+        await ClickAsync(await OwnedAsync(hub, "Delete this note?"), "Cancel");
         Pump();
         Assert.Equal(3, store.Count);
         delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await AnswerDialogAsync("Delete this note?", "Remove");
+        await ClickAsync(await OwnedAsync(hub, "Delete this note?"), "Remove");
         Pump();
         Assert.Equal(2, store.Count);
         Assert.Empty(store.Search("heron"));
@@ -339,18 +321,6 @@ public sealed class HubSettingsAndWindowsTests
         tasks.Close();
     });
 
-    private static async Task<Window> DialogAsync(string title)
-    {
-        for (var i = 0; i < 200; i++)
-        {
-            Pump();
-            var dialog = _host!.OpenMainWindow().OwnedWindows.LastOrDefault(w => w.Title == title && w.IsVisible);
-            if (dialog != null) return dialog;
-            await Task.Delay(25);
-        }
-        throw new TimeoutException("No dialog " + title);
-    }
-
     [Fact]
     public Task CentralBrainSettingsJobsWork() => AppSession.RunAsync(async () =>
     {
@@ -359,13 +329,13 @@ public sealed class HubSettingsAndWindowsTests
         // Background and overlay preferences: Cancel keeps them, Save stores them.
         var before = _host!.Preferences;
         var job = (Task)Call(hub, "ConfigureBackgroundAsync")!;
-        var dialog = await DialogAsync("Background & Activity");
+        var dialog = await OwnedAsync(hub, "Background & Activity");
         dialog.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedIndex = 2;
         await ClickAsync(dialog, "Cancel");
         await job;
         Assert.Equal(before.OverlayMode, _host.Preferences.OverlayMode);
         job = (Task)Call(hub, "ConfigureBackgroundAsync")!;
-        dialog = await DialogAsync("Background & Activity");
+        dialog = await OwnedAsync(hub, "Background & Activity");
         dialog.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedIndex = 2;
         dialog.GetLogicalDescendants().OfType<CheckBox>().First().IsChecked = false;
         await ClickAsync(dialog, "Save");
@@ -379,7 +349,7 @@ public sealed class HubSettingsAndWindowsTests
         Assert.True(File.Exists(exported[(exported.IndexOf("exported: ") + 10)..].Trim()));
 
         var about = (Task)Call(hub, "ShowAboutThisBuildAsync")!;
-        var aboutWindow = await DialogAsync("About Central Brain");
+        var aboutWindow = await OwnedAsync(hub, "About Central Brain");
         Assert.Contains("License check: required at start", Texts(aboutWindow));
         aboutWindow.Close();
         await about;
@@ -390,7 +360,7 @@ public sealed class HubSettingsAndWindowsTests
 
         // Unbind: no licence was ever activated here, so nothing is released and the app stays.
         var unbind = (Task)Call(hub, "UnbindMachineAsync")!;
-        var unbindWindow = await DialogAsync("Unbind from this machine");
+        var unbindWindow = await OwnedAsync(hub, "Unbind from this machine");
         await ClickAsync(unbindWindow, "Unbind and close Central Brain");
         for (var i = 0; i < 400 && unbindWindow.GetLogicalDescendants().OfType<Button>().Any(b => !b.IsEnabled); i++) { Pump(); await Task.Delay(50); }
         Assert.Contains("No saved license key is available on this machine.", Texts(unbindWindow));
