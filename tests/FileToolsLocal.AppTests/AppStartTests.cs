@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -109,26 +107,6 @@ public sealed class AppStartTests
             host.Dispose();
         }
     });
-
-    [Fact]
-    public async Task TheLicenceStatusSwitchPrintsTheUnlicensedVerdict()
-    {
-        var home = Directory.CreateTempSubdirectory("ftl-status-home-").FullName;
-        var start = new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "LorraNor.FenviTia.dll"), "--license-status" },
-            RedirectStandardOutput = true
-        };
-        start.Environment["HOME"] = home;
-        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
-        start.Environment["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
-        using var process = Process.Start(start)!;
-        var output = await process.StandardOutput.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        Assert.Equal(0, process.ExitCode);
-        using var json = JsonDocument.Parse(output);
-        Assert.False(json.RootElement.GetProperty("licensed").GetBoolean());
-    }
 
     private static IEnumerable<T> Find<T>(Window window) where T : Visual
     {

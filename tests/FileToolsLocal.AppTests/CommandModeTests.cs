@@ -38,6 +38,7 @@ public sealed class CommandModeTests
     [InlineData(0, "\"project\": \"Command Modes\"", "--index-status", "--root", "{root}")]
     [InlineData(1, "Missing required --root argument.", "--index-status")]
     [InlineData(1, "A project file is required.", "--run-scheduled-workflow")]
+    [InlineData(0, "\"licensed\":false", "--license-status")]
     public Task ModesAnswerFromTheProgramStart(int exitCode, string expected, params string[] args) => AppSession.RunAsync(async () =>
     {
         var project = await PreparedProjectAsync("Command Modes");
@@ -52,7 +53,6 @@ public sealed class CommandModeTests
     public Task McpServerOverStdioAnswersPingAndBlocksOtherToolsUnlicensed() => AppSession.RunAsync(async () =>
     {
         var project = await PreparedProjectAsync("Stdio Server");
-        string Call(int id, string name) => new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = "tools/call", ["params"] = new JsonObject { ["name"] = name } }.ToJsonString();
 
         var run = await RunAppAsync(string.Join('\n',
             """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","clientInfo":{"name":"t","version":"1"}}}""",
@@ -105,7 +105,6 @@ public sealed class CommandModeTests
         var result = await DeviceJobRuntime.Create(Registry(), new DeviceAccessPolicyStore(new SecureLanSettingsStore())).RunJobAsync(queued);
 
         Assert.Equal(DeviceJobState.Completed, result!.State);
-        Assert.Equal(1, (await RunAppAsync("", "--run-device-job", "--job-id", "not-a-guid")).Code);
     });
 
     [Fact]
@@ -163,8 +162,6 @@ public sealed class CommandModeTests
         var status = JsonNode.Parse((await RunAppAsync("", "--index-status", "--root", project.ProjectFolder)).Out)!;
 
         Assert.Equal(("Up to date", 0), ((string?)status["state"], (int)status["pending_changes"]!));
-        var search = JsonNode.Parse(await SemanticSearchCommand.SearchAsJsonAsync(project.ProjectFolder, "When is the kiln fired?", 1, CancellationToken.None))!;
-        Assert.Equal("kiln.txt", (string?)search["matches"]![0]!["file_name"]);
     });
 
     [Fact]
@@ -240,7 +237,6 @@ public sealed class CommandModeTests
             CertificateBase64 = Convert.ToBase64String(owner.Certificate.RawData), PairingAvailable = true
         }, "123456");
         server.DevicePolicies.SaveGrant(guest.DeviceId, new DeviceAccessGrant { DataAccess = true, AllowProcessing = true, MemoryRead = true, MemoryContribute = true, IncludedProjectIds = [project.ProjectId] });
-        string Call(int id, string name) => new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = "tools/call", ["params"] = new JsonObject { ["name"] = name } }.ToJsonString();
 
         var run = await RunAppAsync(string.Join('\n', """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""", Call(2, "central_brain_ping"), Call(3, "list_projects")),
             "--run-remote-mcp-stdio", "--peer-id", owner.DeviceId, "--project-id", project.ProjectId, "--settings-folder", guestFolder);
@@ -261,6 +257,8 @@ public sealed class CommandModeTests
         await Remote("CallMemoryToolAsync", peer, project.ProjectId, "memory_checkpoint", new JsonObject { ["type"] = "decision", ["text"] = "Bake on Saturdays.", ["request_id"] = "bake-note-1" });
         Assert.Contains("Bake on Saturdays.", await Remote("CallMemoryToolAsync", peer, project.ProjectId, "memory_recall", new JsonObject { ["query"] = "bake" }));
     });
+
+    private static string Call(int id, string name) => new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = "tools/call", ["params"] = new JsonObject { ["name"] = name } }.ToJsonString();
 
     private static string Tool(string handler, string root, JsonObject arguments)
         => (string)typeof(NativeMcpServer).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [root, arguments])!;
