@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using FileToolsLocal.Core;
 using Xunit;
 
@@ -27,10 +26,7 @@ public sealed class DeviceJobsAndFleetTests : IDisposable
     {
         var lan = new SecureLanSettingsStore(Path.Combine(_root, name, "lan"));
         var identity = SecureLanIdentityStore.LoadOrCreate(lan);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = PublishingTests.FreePort();
         lan.Update(s =>
         {
             s.Enabled = true; s.Port = port; s.DeviceName = name;
@@ -91,16 +87,22 @@ public sealed class DeviceJobsAndFleetTests : IDisposable
         return jobs;
     }
 
-    [Fact]
-    public async Task AJobSubmittedFromTheGuestRunsOnTheOwnerAndItsResultComesBack()
+    /// <summary>The owner's project and job service, and the session of a paired guest allowed to process the project.</summary>
+    private async Task<(FenviTiaProject, DeviceJobService, SecureLanClientSession)> GuestMayProcessAsync(string text)
     {
         Device owner = Start("owner"), guest = Start("guest");
-        var project = await ProjectAsync(owner, "The board approved the annual budget.");
+        var project = await ProjectAsync(owner, text);
         var jobs = Jobs(owner);
         var peer = await PairAsync(guest, owner);
         owner.Server.DevicePolicies.SaveGrant(guest.Id, new DeviceAccessGrant { AllowProcessing = true, IncludedProjectIds = [project.ProjectId] });
+        return (project, jobs, await new SecureLanClient(guest.Lan, guest.Identity).ConnectAsync(peer));
+    }
 
-        await using var session = await new SecureLanClient(guest.Lan, guest.Identity).ConnectAsync(peer);
+    [Fact]
+    public async Task AJobSubmittedFromTheGuestRunsOnTheOwnerAndItsResultComesBack()
+    {
+        var (project, jobs, connected) = await GuestMayProcessAsync("The board approved the annual budget.");
+        await using var session = connected;
         var submitted = await session.SubmitJobAsync(new DeviceJobRequest { RequestId = "prepare-1", ProjectId = project.ProjectId, Kind = DeviceJobKind.PrepareProject });
         Assert.Equal(DeviceJobState.Queued, submitted.State);
 
@@ -114,13 +116,8 @@ public sealed class DeviceJobsAndFleetTests : IDisposable
     [Fact]
     public async Task CancellingAQueuedJobOverTheLanCancelsItAndNothingRuns()
     {
-        Device owner = Start("owner"), guest = Start("guest");
-        var project = await ProjectAsync(owner, "Minutes");
-        var jobs = Jobs(owner);
-        var peer = await PairAsync(guest, owner);
-        owner.Server.DevicePolicies.SaveGrant(guest.Id, new DeviceAccessGrant { AllowProcessing = true, IncludedProjectIds = [project.ProjectId] });
-
-        await using var session = await new SecureLanClient(guest.Lan, guest.Identity).ConnectAsync(peer);
+        var (project, jobs, connected) = await GuestMayProcessAsync("Minutes");
+        await using var session = connected;
         var submitted = await session.SubmitJobAsync(new DeviceJobRequest { RequestId = "index-1", ProjectId = project.ProjectId, Kind = DeviceJobKind.IndexProject });
         Assert.Equal(DeviceJobState.Cancelled, (await session.CancelJobAsync(submitted.JobId, project.ProjectId)).State);
 

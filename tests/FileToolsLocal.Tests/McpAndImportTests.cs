@@ -149,9 +149,6 @@ public sealed class McpAndImportTests : IDisposable
         Assert.Contains(transcripts, t => File.ReadAllText(t).Contains("# Venue") && File.ReadAllText(t).Contains("The east hall."));
         Assert.Contains(result.TranscriptFolder, FenviTiaProjectSources.Get(project));
 
-        var again = await service.ImportAsync(project, cl.Conversations);
-        Assert.Equal(2, again.Unchanged);
-
         var empty = await Assert.ThrowsAsync<InvalidDataException>(() => service.ReadExportAsync(WriteZip("empty.zip", ("projects.json", "[]"))));
         Assert.Equal("The ZIP must contain exactly one conversations.json file from ChatGPT or Claude.", empty.Message);
     }

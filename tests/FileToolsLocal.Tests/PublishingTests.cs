@@ -71,24 +71,13 @@ public sealed class PublishingTests : IDisposable
     {
         var (project, chunks) = await PreparedProjectAsync();
         project.Publish.RedisMode = "Redis connection string";
-        var secrets = Secrets(project, new() { ["REDIS_CONNECTION_STRING"] = Redis });
-        var request = new PublishRequest { LocalJsonl = false, RedisStructured = true };
-
-        Assert.Equal("Ready", (await _workflow.TestPublishTargetsAsync(project, secrets, request)).Single().Status);
-        var target = (await _workflow.PublishProjectAsync(project, secrets, request)).Targets.Single();
-        using var redis = await ConnectionMultiplexer.ConnectAsync(Redis);
-        var keys = RedisKeys(redis, project);
-        await _workflow.PublishProjectAsync(project, secrets, request);
-
-        Assert.True(target.Status == "Published", target.Error);
-        Assert.Equal(keys, RedisKeys(redis, project));
-        var db = redis.GetDatabase();
-        var prefix = _unique + ":" + project.ProjectId;
-        Assert.Equal(chunks, await db.SetLengthAsync(prefix + ":chunks"));
-        var rows = await db.SetMembersAsync(prefix + ":table_rows");
-        Assert.Equal(2, rows.Length);
-        Assert.Contains(rows, row => db.StringGet(row.ToString()).ToString().Contains("snow leopard"));
-        Assert.Equal(chunks + 1 + 2 + 3, keys);
+        await PublishTwiceToRedisAsync(project, chunks, Secrets(project, new() { ["REDIS_CONNECTION_STRING"] = Redis }), (db, prefix) =>
+        {
+            Assert.Equal(chunks, db.SetLength(prefix + ":chunks"));
+            var rows = db.SetMembers(prefix + ":table_rows");
+            Assert.Equal(2, rows.Length);
+            Assert.Contains(rows, row => db.StringGet(row.ToString()).ToString().Contains("snow leopard"));
+        });
     }
 
     [Fact]
@@ -97,23 +86,13 @@ public sealed class PublishingTests : IDisposable
         var (project, chunks) = await PreparedProjectAsync();
         using var upstash = new UpstashStubServer("upstash-token", FreePort(), Redis);
         var secrets = Secrets(project, new() { ["UPSTASH_REDIS_REST_URL"] = upstash.RestUrl, ["UPSTASH_REDIS_REST_TOKEN"] = "upstash-token" });
-        var request = new PublishRequest { LocalJsonl = false, RedisStructured = true };
-
-        Assert.Equal("Ready", (await _workflow.TestPublishTargetsAsync(project, secrets, request)).Single().Status);
-        var target = (await _workflow.PublishProjectAsync(project, secrets, request)).Targets.Single();
-        using var redis = await ConnectionMultiplexer.ConnectAsync(Redis);
-        var keys = RedisKeys(redis, project);
-        await _workflow.PublishProjectAsync(project, secrets, request);
-
-        Assert.True(target.Status == "Published", target.Error);
-        Assert.Equal(keys, RedisKeys(redis, project));
-        var db = redis.GetDatabase();
-        var prefix = _unique + ":" + project.ProjectId;
-        Assert.Equal(chunks, System.Text.Json.JsonDocument.Parse(db.StringGet(prefix + ":chunks:index").ToString()).RootElement.GetArrayLength());
-        var rows = System.Text.Json.JsonSerializer.Deserialize<string[]>(db.StringGet(prefix + ":table_rows:index").ToString())!;
-        Assert.Equal(2, rows.Length);
-        Assert.Contains(rows, row => db.StringGet(row).ToString().Contains("snow leopard"));
-        Assert.Equal(chunks + 1 + 2 + 3, keys);
+        await PublishTwiceToRedisAsync(project, chunks, secrets, (db, prefix) =>
+        {
+            Assert.Equal(chunks, System.Text.Json.JsonDocument.Parse(db.StringGet(prefix + ":chunks:index").ToString()).RootElement.GetArrayLength());
+            var rows = System.Text.Json.JsonSerializer.Deserialize<string[]>(db.StringGet(prefix + ":table_rows:index").ToString())!;
+            Assert.Equal(2, rows.Length);
+            Assert.Contains(rows, row => db.StringGet(row).ToString().Contains("snow leopard"));
+        });
     }
 
     [Fact]
@@ -179,6 +158,22 @@ public sealed class PublishingTests : IDisposable
         return store.LoadSecrets(project);
     }
 
+    /// <summary>Tests and publishes the structured Redis target twice: the republish keeps the key count; check reads what was written.</summary>
+    private async Task PublishTwiceToRedisAsync(FenviTiaProject project, int chunks, Dictionary<string, string> secrets, Action<IDatabase, string> check)
+    {
+        var request = new PublishRequest { LocalJsonl = false, RedisStructured = true };
+        Assert.Equal("Ready", (await _workflow.TestPublishTargetsAsync(project, secrets, request)).Single().Status);
+        var target = (await _workflow.PublishProjectAsync(project, secrets, request)).Targets.Single();
+        using var redis = await ConnectionMultiplexer.ConnectAsync(Redis);
+        var keys = RedisKeys(redis, project);
+        await _workflow.PublishProjectAsync(project, secrets, request);
+
+        Assert.True(target.Status == "Published", target.Error);
+        Assert.Equal(keys, RedisKeys(redis, project));
+        check(redis.GetDatabase(), _unique + ":" + project.ProjectId);
+        Assert.Equal(chunks + 1 + 2 + 3, keys);
+    }
+
     private int RedisKeys(ConnectionMultiplexer redis, FenviTiaProject project) =>
         redis.GetServer(redis.GetEndPoints()[0]).Keys(pattern: _unique + ":" + project.ProjectId + ":*").Count();
 
@@ -205,7 +200,7 @@ public sealed class PublishingTests : IDisposable
         return $"Host={address[..colon]};Port={address[(colon + 1)..]};Username=postgres;Database=postgres";
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using FileToolsLocal.Core;
 using Xunit;
 
@@ -23,10 +22,7 @@ public sealed class SecureLanServerTests : IDisposable
         _guestStore = new SecureLanSettingsStore(Path.Combine(_root, "guest"));
         _owner = SecureLanIdentityStore.LoadOrCreate(_ownerStore);
         _guest = SecureLanIdentityStore.LoadOrCreate(_guestStore);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = PublishingTests.FreePort();
         _ownerStore.Update(s =>
         {
             s.Enabled = true; s.Port = port; s.DeviceName = "Owner";
