@@ -162,6 +162,8 @@ public sealed class CommandModeTests
         var status = JsonNode.Parse((await RunAppAsync("", "--index-status", "--root", project.ProjectFolder)).Out)!;
 
         Assert.Equal(("Up to date", 0), ((string?)status["state"], (int)status["pending_changes"]!));
+        var search = JsonNode.Parse(await SemanticSearchCommand.SearchAsJsonAsync(project.ProjectFolder, "When is the kiln fired?", 1, CancellationToken.None))!;
+        Assert.Equal("kiln.txt", (string?)search["matches"]![0]!["file_name"]);
     });
 
     [Fact]
