@@ -667,7 +667,7 @@ public sealed class FenviTiaStateStore
         Execute(connection, $"ALTER TABLE {table} ADD COLUMN {column} {definition};");
     }
 
-    private static string GetRelativePath(string root, string path)
+    internal static string GetRelativePath(string root, string path)
     {
         if (string.IsNullOrWhiteSpace(root))
             return Path.GetFileName(path);
@@ -686,7 +686,7 @@ public sealed class FenviTiaStateStore
     /// "_sources/source-2/...". Files under the project's cloud-sources folder go under "_cloud",
     /// and anything else falls back to the bare file name.
     /// </summary>
-    private static string GetProjectRelativePath(FenviTiaProject project, string path)
+    internal static string GetProjectRelativePath(FenviTiaProject project, string path)
     {
         var sources = FenviTiaProjectSources.Get(project);
         for (int i = 0; i < sources.Count; i++)

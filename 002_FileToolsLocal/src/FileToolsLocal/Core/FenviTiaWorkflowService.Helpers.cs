@@ -59,25 +59,12 @@ public sealed partial class FenviTiaWorkflowService
     {
         if (string.IsNullOrWhiteSpace(sourcePath)) return "";
         var asset = new ProjectAssetService(project.ProjectFolder).FindBySourcePath(sourcePath);
-        if (asset is not null && !asset.IsRemoved)
-            return Path.Combine("_assets", asset.Id, asset.CurrentRevisionId, Path.GetFileName(asset.SourcePath));
-        var sources = FenviTiaProjectSources.Get(project);
-        for (var i = 0; i < sources.Count; i++)
-        {
-            if (!IsPathInside(sources[i], sourcePath)) continue;
-            var relative = Path.GetRelativePath(ProjectAssetService.NormalizePath(sources[i]), ProjectAssetService.NormalizePath(sourcePath));
-            return i == 0 ? relative : Path.Combine("_sources", "source-" + (i + 1).ToString(CultureInfo.InvariantCulture), relative);
-        }
-        var cloudRoot = Path.Combine(project.ProjectFolder, FenviTiaDefaults.CloudSourcesFolderName);
-        return IsPathInside(cloudRoot, sourcePath)
-            ? Path.Combine("_cloud", Path.GetRelativePath(ProjectAssetService.NormalizePath(cloudRoot), ProjectAssetService.NormalizePath(sourcePath)))
-            : Path.GetFileName(sourcePath);
+        return asset is not null
+            ? Path.Combine("_assets", asset.Id, asset.CurrentRevisionId, Path.GetFileName(asset.SourcePath))
+            : FenviTiaStateStore.GetProjectRelativePath(project, sourcePath);
     }
 
-    private static string GetRelativePath(string root, string path) =>
-        IsPathInside(root, path)
-            ? Path.GetRelativePath(ProjectAssetService.NormalizePath(root), ProjectAssetService.NormalizePath(path))
-            : Path.GetFileName(path);
+    private static string GetRelativePath(string root, string path) => FenviTiaStateStore.GetRelativePath(root, path);
 
     /// <summary>The upper-case extension without its dot, as the state store records file types.</summary>
     private static string GetFileKind(string path) =>
