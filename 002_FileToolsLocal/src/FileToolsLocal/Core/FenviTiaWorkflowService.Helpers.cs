@@ -157,13 +157,12 @@ public sealed partial class FenviTiaWorkflowService
     private static JToken ParseFps(string rate)
     {
         var parts = (rate ?? "").Split('/');
+        var denominator = 1d;
         if (parts.Length is 1 or 2
             && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var numerator)
-            && (parts.Length == 1 || double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
-        {
-            var denominator = parts.Length == 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) : 1;
-            if (denominator > 0 && numerator > 0) return Math.Round(numerator / denominator, 3);
-        }
+            && (parts.Length == 1 || double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out denominator))
+            && denominator > 0 && numerator > 0)
+            return Math.Round(numerator / denominator, 3);
         return JValue.CreateNull();
     }
 
@@ -369,7 +368,7 @@ public sealed partial class FenviTiaWorkflowService
             {
                 ["title"] = FirstNonEmpty(TokenString(details, "title"), Path.GetFileNameWithoutExtension(sourcePath)),
                 ["author"] = FirstNonEmpty(TokenString(details, "author"), TokenString(details, "creator")),
-                ["keywords"] = SplitKeywords(FirstNonEmpty(TokenString(details, "keywords"))),
+                ["keywords"] = SplitKeywords(TokenString(details, "keywords")),
                 ["pageCount"] = extension == ".pdf"
                     ? FirstPositive(record.OcrPageCount, CountPdfPageMarkers(record.PreparedTextPath))
                     : TokenInt(details, "pages"),
@@ -389,9 +388,10 @@ public sealed partial class FenviTiaWorkflowService
         }
         Directory.CreateDirectory(metadataDir);
         var metadataPath = Path.Combine(metadataDir, $"{outputBaseName}.metadata.json");
-        await File.WriteAllTextAsync(metadataPath, metadata.ToString(Formatting.Indented), new UTF8Encoding(false), cancellationToken);
+        var json = metadata.ToString(Formatting.Indented);
+        await File.WriteAllTextAsync(metadataPath, json, new UTF8Encoding(false), cancellationToken);
         record.MetadataJsonPath = metadataPath;
-        record.ExtractedMetadataJson = await File.ReadAllTextAsync(metadataPath, Encoding.UTF8, cancellationToken);
+        record.ExtractedMetadataJson = json;
     }
 
     /// <summary>Extracts one file into the project's output folders.</summary>
