@@ -105,6 +105,40 @@ public sealed class WorkflowTests : IDisposable
     }
 
     [Fact]
+    public async Task AQueuedReconcileIsScannedByTheLoopsNextIdlePass()
+    {
+        var project = CreateProject();
+        Write("ledger.txt", "The ledger records every invoice paid to suppliers in March.");
+        using var coordinator = new FenviTiaIndexCoordinator(_registry, new FenviTiaIndexCoordinatorOptions
+        {
+            EnableWatchers = false,
+            ForceImmediateChanges = true,
+            WorkLeaseRoot = _leases,
+            SecretsStore = new ProjectSecretsStore(Path.Combine(_root, "appdata")),
+            ProcessInterval = TimeSpan.FromMilliseconds(50),
+            ChangePollInterval = TimeSpan.FromHours(1),
+            IdleProcessInterval = TimeSpan.FromMilliseconds(100)
+        });
+        var reconciles = 0;
+        var queued = false;
+        coordinator.StatusChanged += (_, update) =>
+        {
+            if (update.Operation == IndexQueueOperations.Reconcile) Interlocked.Increment(ref reconciles);
+            // Once the first pass is done, a Reconcile is queued as an asset change queues it.
+            else if (update.Message == "Search index is up to date." && !queued)
+            {
+                queued = true;
+                new FenviTiaIndexQueueStore(_registry).Enqueue(project, "*", IndexQueueOperations.Reconcile, DateTime.UtcNow, 5);
+            }
+        };
+
+        await coordinator.StartAsync();
+        for (var waited = 0; Volatile.Read(ref reconciles) < 2 && waited < 300; waited++) await Task.Delay(100);
+
+        Assert.Equal(2, Volatile.Read(ref reconciles));
+    }
+
+    [Fact]
     public async Task ADueScheduleRunsItsStagesAndAdvancesWhileANotDueOneDoesNothing()
     {
         var project = CreateProject();

@@ -249,7 +249,9 @@ public sealed class FenviTiaIndexCoordinator : IDisposable
         try
         {
             var fingerprint = FenviTiaIndexFingerprint.Compute(project);
-            if (reconcile) await ReconcileAsync(project, fingerprint, forceImmediate, token).ConfigureAwait(false);
+            // A queued Reconcile item (asset changes, undo) asks for a scan in any pass.
+            if (reconcile || _queue.GetDue(project, DateTime.UtcNow, 500).Any(item => item.Operation == IndexQueueOperations.Reconcile))
+                await ReconcileAsync(project, fingerprint, forceImmediate, token).ConfigureAwait(false);
             await ProcessDueAsync(project, fingerprint, token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
@@ -449,7 +451,7 @@ public sealed class FenviTiaIndexCoordinator : IDisposable
                 _projects[item.ProjectId] = slot = new ProjectSlot(item.ProjectFilePath);
             slot.ProjectFilePath = item.ProjectFilePath;
             slot.Dirty = true;
-            if (_loop is not null || _stopping is not null) slot.Watch(_options.EnableWatchers ? WatchedFolders(item) : [], Wake);
+            if (_stopping is not null) slot.Watch(_options.EnableWatchers ? WatchedFolders(item) : [], Wake);
         }
         foreach (var gone in _projects.Keys.Where(id => !seen.Contains(id)).ToList())
         {
