@@ -59,25 +59,12 @@ public sealed partial class FenviTiaWorkflowService
     {
         if (string.IsNullOrWhiteSpace(sourcePath)) return "";
         var asset = new ProjectAssetService(project.ProjectFolder).FindBySourcePath(sourcePath);
-        if (asset is not null && !asset.IsRemoved)
-            return Path.Combine("_assets", asset.Id, asset.CurrentRevisionId, Path.GetFileName(asset.SourcePath));
-        var sources = FenviTiaProjectSources.Get(project);
-        for (var i = 0; i < sources.Count; i++)
-        {
-            if (!IsPathInside(sources[i], sourcePath)) continue;
-            var relative = Path.GetRelativePath(ProjectAssetService.NormalizePath(sources[i]), ProjectAssetService.NormalizePath(sourcePath));
-            return i == 0 ? relative : Path.Combine("_sources", "source-" + (i + 1).ToString(CultureInfo.InvariantCulture), relative);
-        }
-        var cloudRoot = Path.Combine(project.ProjectFolder, FenviTiaDefaults.CloudSourcesFolderName);
-        return IsPathInside(cloudRoot, sourcePath)
-            ? Path.Combine("_cloud", Path.GetRelativePath(ProjectAssetService.NormalizePath(cloudRoot), ProjectAssetService.NormalizePath(sourcePath)))
-            : Path.GetFileName(sourcePath);
+        return asset is not null
+            ? Path.Combine("_assets", asset.Id, asset.CurrentRevisionId, Path.GetFileName(asset.SourcePath))
+            : FenviTiaStateStore.GetProjectRelativePath(project, sourcePath);
     }
 
-    private static string GetRelativePath(string root, string path) =>
-        IsPathInside(root, path)
-            ? Path.GetRelativePath(ProjectAssetService.NormalizePath(root), ProjectAssetService.NormalizePath(path))
-            : Path.GetFileName(path);
+    private static string GetRelativePath(string root, string path) => FenviTiaStateStore.GetRelativePath(root, path);
 
     /// <summary>The upper-case extension without its dot, as the state store records file types.</summary>
     private static string GetFileKind(string path) =>
@@ -170,13 +157,12 @@ public sealed partial class FenviTiaWorkflowService
     private static JToken ParseFps(string rate)
     {
         var parts = (rate ?? "").Split('/');
+        var denominator = 1d;
         if (parts.Length is 1 or 2
             && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var numerator)
-            && (parts.Length == 1 || double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
-        {
-            var denominator = parts.Length == 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) : 1;
-            if (denominator > 0 && numerator > 0) return Math.Round(numerator / denominator, 3);
-        }
+            && (parts.Length == 1 || double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out denominator))
+            && denominator > 0 && numerator > 0)
+            return Math.Round(numerator / denominator, 3);
         return JValue.CreateNull();
     }
 
@@ -382,7 +368,7 @@ public sealed partial class FenviTiaWorkflowService
             {
                 ["title"] = FirstNonEmpty(TokenString(details, "title"), Path.GetFileNameWithoutExtension(sourcePath)),
                 ["author"] = FirstNonEmpty(TokenString(details, "author"), TokenString(details, "creator")),
-                ["keywords"] = SplitKeywords(FirstNonEmpty(TokenString(details, "keywords"))),
+                ["keywords"] = SplitKeywords(TokenString(details, "keywords")),
                 ["pageCount"] = extension == ".pdf"
                     ? FirstPositive(record.OcrPageCount, CountPdfPageMarkers(record.PreparedTextPath))
                     : TokenInt(details, "pages"),
@@ -402,9 +388,10 @@ public sealed partial class FenviTiaWorkflowService
         }
         Directory.CreateDirectory(metadataDir);
         var metadataPath = Path.Combine(metadataDir, $"{outputBaseName}.metadata.json");
-        await File.WriteAllTextAsync(metadataPath, metadata.ToString(Formatting.Indented), new UTF8Encoding(false), cancellationToken);
+        var json = metadata.ToString(Formatting.Indented);
+        await File.WriteAllTextAsync(metadataPath, json, new UTF8Encoding(false), cancellationToken);
         record.MetadataJsonPath = metadataPath;
-        record.ExtractedMetadataJson = await File.ReadAllTextAsync(metadataPath, Encoding.UTF8, cancellationToken);
+        record.ExtractedMetadataJson = json;
     }
 
     /// <summary>Extracts one file into the project's output folders.</summary>
