@@ -49,6 +49,11 @@ public sealed class HubAssetJobsTests
         await Add(folder, ProjectAssetSelectionKind.FolderWatch, "Replace All Conflicts", "Apply Changes");
         Assert.Single(assets.GetCatalog().Watches);
         Assert.Equal("apples and plums", File.ReadAllText(assets.GetProcessingPath(assets.FindBySourcePath(a)!)));
+        // Scan Assets lists each asset's row by its file name.
+        await ClickAsync(hub, "Scan Assets");
+        await WaitAsync(() => !Busy(hub));
+        hub.UpdateLayout();
+        Assert.Contains("b.txt · ", Texts(Field<ListBox>(hub, "_assetList")));
         Close(host, hub);
     });
 

@@ -44,4 +44,8 @@ public sealed class ProjectFileState
             catch (Newtonsoft.Json.JsonException) { return new(); }
         }
     }
+
+    /// <summary>A list row: the file's name (of SourcePath, else RelativePath) and its status, e.g. "notes.txt · Embedded".</summary>
+    public override string ToString() =>
+        (string.IsNullOrWhiteSpace(SourcePath) ? RelativePath : Path.GetFileName(SourcePath)) + " · " + Status;
 }
