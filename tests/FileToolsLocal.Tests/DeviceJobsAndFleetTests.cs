@@ -145,6 +145,16 @@ public sealed class DeviceJobsAndFleetTests : IDisposable
         var job = Assert.Single(await fleet.ListJobsAsync());
         Assert.True(job.State == FleetJobState.Ready, job.Message);
         Assert.Contains("the budget passed", File.ReadAllText(Path.Combine(project.ProjectFolder, ".lorranor", "fleet-results", job.JobId, "prepared.txt")));
+
+        // A copy of the project lists the worker's text under the original file's name.
+        using var owner = PortableProjectIdentity.LoadOrCreate(Path.Combine(_root, "owner-profile"));
+        project.Portable = PortableProjectSync.CreateOwner(project.ProjectFolder, "", owner, project.ProjectId);
+        var archive = Path.Combine(_root, "board.cbportable");
+        using (var packages = new PortableProjectPackageService(owner)) packages.Export(project, archive, "copy passphrase");
+        using var reader = PortableProjectIdentity.LoadOrCreate(Path.Combine(_root, "reader-profile"));
+        using var importer = new PortableProjectPackageService(reader);
+        var copy = importer.Import(archive, Path.Combine(_root, "copy"), "copy passphrase").Project;
+        Assert.Contains("minutes.txt · Prepared", new FenviTiaWorkflowService(coordinator.Registry).ListProjectFiles(copy).Select(f => f.ToString()));
     }
 
     [Fact]

@@ -415,12 +415,17 @@ public static class PortableProjectFiles
         var prepared = FenviTiaDefaults.PreparedFolderName + "/";
         // Text a fleet worker prepared is kept under .lorranor/fleet-results/<job>/prepared.txt.
         var fleet = FenviTiaDefaults.ProjectFolderName + "/fleet-results/";
+        // Such a document is named by its original file: the copy's prepared manifest holds the record whose prepared text it is.
+        var records = FenviTiaWorkflowService.LoadPreparedManifest(project).Files;
         return manifest.Files.Where(f => f.Path.StartsWith(prepared, StringComparison.Ordinal) || (f.Path.StartsWith(fleet, StringComparison.Ordinal) && f.Path.EndsWith("/prepared.txt", StringComparison.Ordinal))).Select(f =>
         {
             var full = Path.Combine(project.ProjectFolder, f.Path);
+            var original = f.Path.StartsWith(fleet, StringComparison.Ordinal)
+                ? records.FirstOrDefault(r => r.PreparedTextPath.Replace('\\', '/').EndsWith("/" + f.Path, StringComparison.Ordinal))?.SourcePath
+                : null;
             return new ProjectFileState
             {
-                SourcePath = full, RelativePath = f.Path[(f.Path.StartsWith(prepared, StringComparison.Ordinal) ? prepared : fleet).Length..], Status = "Prepared", FileType = Path.GetExtension(f.Path).TrimStart('.').ToLowerInvariant(),
+                SourcePath = original ?? full, RelativePath = f.Path[(f.Path.StartsWith(prepared, StringComparison.Ordinal) ? prepared : fleet).Length..], Status = "Prepared", FileType = Path.GetExtension(f.Path).TrimStart('.').ToLowerInvariant(),
                 SourceBytes = f.Length, SourceSha256 = f.Sha256, PreparedTextPath = full, EmbeddingProvider = manifest.EmbeddingProvider, EmbeddingModel = manifest.EmbeddingModel,
                 EmbeddingDimensions = manifest.EmbeddingDimensions, OriginalSourceUnavailable = true
             };
