@@ -60,16 +60,21 @@ public sealed class DeviceJobsAndFleetTests : IDisposable
         { Name = "Board", SourceFolder = source, OutputRootFolder = Path.Combine(_root, device.Id, "out") }, overwrite: false);
         project.Memory.Enabled = true;
         device.Registry.SaveProject(project);
-        var assets = new ProjectAssetService(project.ProjectFolder);
-        var preview = await assets.PreviewAsync([new ProjectAssetSelection { SourcePath = file, Kind = ProjectAssetSelectionKind.File }]);
-        await assets.CommitAsync(preview.Select(c => new ProjectAssetDecision
-        { SourcePath = c.SourcePath, Action = ProjectAssetAction.Add, StorageMode = c.StorageMode, ExpectedContentHash = c.ContentHash }));
+        await AddFileAsync(project, file);
         device.Projects.Add(new LanSharedProject
         {
             ProjectId = project.ProjectId, Name = project.Name, ProjectFolder = project.ProjectFolder,
             SourceFolder = project.SourceFolder, IsLocallyOwned = true, Sharing = project.LanSharing ?? new LanProjectSharingSettings()
         });
         return project;
+    }
+
+    private static async Task AddFileAsync(FenviTiaProject project, string file)
+    {
+        var assets = new ProjectAssetService(project.ProjectFolder);
+        var preview = await assets.PreviewAsync([new ProjectAssetSelection { SourcePath = file, Kind = ProjectAssetSelectionKind.File }]);
+        await assets.CommitAsync(preview.Select(c => new ProjectAssetDecision
+        { SourcePath = c.SourcePath, Action = ProjectAssetAction.Add, StorageMode = c.StorageMode, ExpectedContentHash = c.ContentHash }));
     }
 
     /// <summary>The owner's job service, authorising requesters by the server's device policies as the app does.</summary>
@@ -146,7 +151,11 @@ public sealed class DeviceJobsAndFleetTests : IDisposable
         Assert.True(job.State == FleetJobState.Ready, job.Message);
         Assert.Contains("the budget passed", File.ReadAllText(Path.Combine(project.ProjectFolder, ".lorranor", "fleet-results", job.JobId, "prepared.txt")));
 
-        // A copy of the project lists the worker's text under the original file's name.
+        // The owner adds a file and runs the project again; a copy still lists every document under its original file's name.
+        var roof = Path.Combine(project.SourceFolder, "roof.txt");
+        File.WriteAllText(roof, "The roof repair starts in May.");
+        await AddFileAsync(project, roof);
+        await new FenviTiaWorkflowService(coordinator.Registry).PrepareProjectAsync(project);
         using var owner = PortableProjectIdentity.LoadOrCreate(Path.Combine(_root, "owner-profile"));
         project.Portable = PortableProjectSync.CreateOwner(project.ProjectFolder, "", owner, project.ProjectId);
         var archive = Path.Combine(_root, "board.cbportable");
@@ -154,7 +163,9 @@ public sealed class DeviceJobsAndFleetTests : IDisposable
         using var reader = PortableProjectIdentity.LoadOrCreate(Path.Combine(_root, "reader-profile"));
         using var importer = new PortableProjectPackageService(reader);
         var copy = importer.Import(archive, Path.Combine(_root, "copy"), "copy passphrase").Project;
-        Assert.Contains("minutes.txt · Prepared", new FenviTiaWorkflowService(coordinator.Registry).ListProjectFiles(copy).Select(f => f.ToString()));
+        var rows = new FenviTiaWorkflowService(coordinator.Registry).ListProjectFiles(copy).Select(f => f.ToString()).ToList();
+        Assert.Contains("minutes.txt · Prepared", rows);
+        Assert.Contains("roof.txt · Prepared", rows);
     }
 
     [Fact]

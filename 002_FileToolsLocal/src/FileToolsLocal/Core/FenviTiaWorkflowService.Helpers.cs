@@ -43,7 +43,7 @@ public sealed partial class FenviTiaWorkflowService
     /// <summary>
     /// The last prepared manifest, or an empty one when the project was never prepared.
     /// </summary>
-    internal static PreparedFileManifest LoadPreparedManifest(FenviTiaProject project)
+    private static PreparedFileManifest LoadPreparedManifest(FenviTiaProject project)
     {
         var path = GetPreparedManifestPath(project);
         return File.Exists(path)

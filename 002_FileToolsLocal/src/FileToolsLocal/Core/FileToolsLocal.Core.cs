@@ -93,7 +93,7 @@ namespace FileToolsLocal.Core
             // Imported portable projects list their files from the portable data rather than from
             // local state.
             if (project?.Portable?.Enabled == true && project.Portable.Imported)
-                return PortableProjectFiles.List(project);
+                return PortableProjectFiles.List(project, _state.ListFiles(project));
 
             List<ProjectFileState> files = _state.ListFiles(project);
             ProjectAssetCatalog assets = new ProjectAssetService(project.ProjectFolder).GetCatalog();

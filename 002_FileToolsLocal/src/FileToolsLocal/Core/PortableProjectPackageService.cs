@@ -407,7 +407,7 @@ public sealed class PortableProjectPackageService : IDisposable
 /// <summary>Lists the prepared documents of an opened project copy from its verified package manifest.</summary>
 public static class PortableProjectFiles
 {
-    public static List<ProjectFileState> List(FenviTiaProject project)
+    public static List<ProjectFileState> List(FenviTiaProject project, List<ProjectFileState> states)
     {
         var path = Path.Combine(project.ProjectFolder, PortableProjectPackageService.InstalledManifestPath);
         if (!File.Exists(path)) return new List<ProjectFileState>();
@@ -415,14 +415,11 @@ public static class PortableProjectFiles
         var prepared = FenviTiaDefaults.PreparedFolderName + "/";
         // Text a fleet worker prepared is kept under .lorranor/fleet-results/<job>/prepared.txt.
         var fleet = FenviTiaDefaults.ProjectFolderName + "/fleet-results/";
-        // Such a document is named by its original file: the copy's prepared manifest holds the record whose prepared text it is.
-        var records = FenviTiaWorkflowService.LoadPreparedManifest(project).Files;
         return manifest.Files.Where(f => f.Path.StartsWith(prepared, StringComparison.Ordinal) || (f.Path.StartsWith(fleet, StringComparison.Ordinal) && f.Path.EndsWith("/prepared.txt", StringComparison.Ordinal))).Select(f =>
         {
             var full = Path.Combine(project.ProjectFolder, f.Path);
-            var original = f.Path.StartsWith(fleet, StringComparison.Ordinal)
-                ? records.FirstOrDefault(r => r.PreparedTextPath.Replace('\\', '/').EndsWith("/" + f.Path, StringComparison.Ordinal))?.SourcePath
-                : null;
+            // A document is named by its original file: the copy's file state holds the source whose prepared text it is.
+            var original = states.FirstOrDefault(r => r.PreparedTextPath.Replace('\\', '/').EndsWith("/" + f.Path, StringComparison.Ordinal))?.SourcePath;
             return new ProjectFileState
             {
                 SourcePath = original ?? full, RelativePath = f.Path[(f.Path.StartsWith(prepared, StringComparison.Ordinal) ? prepared : fleet).Length..], Status = "Prepared", FileType = Path.GetExtension(f.Path).TrimStart('.').ToLowerInvariant(),
