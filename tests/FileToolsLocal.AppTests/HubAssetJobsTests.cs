@@ -52,8 +52,11 @@ public sealed class HubAssetJobsTests
         // Scan Assets lists each asset's row by its file name.
         await ClickAsync(hub, "Scan Assets");
         await WaitAsync(() => !Busy(hub));
+        // The list shows only the rows in view, so the page is scrolled to it as a user would.
+        var list = Field<ListBox>(hub, "_assetList");
+        list.BringIntoView();
         hub.UpdateLayout();
-        Assert.Contains("b.txt · ", Texts(Field<ListBox>(hub, "_assetList")));
+        Assert.Contains("b.txt · ", Texts(list));
         Close(host, hub);
     });
 
