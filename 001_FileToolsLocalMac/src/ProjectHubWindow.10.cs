@@ -385,8 +385,8 @@ public sealed partial class ProjectHubWindow : Window
         _connectorFolderPathText.Text = selected.Path ?? "";
         // Google Drive always takes the picked folder ID, even a blank one, because it targets
         // folders by ID only. For other providers a blank ID leaves the existing ID field
-        // untouched.
-        if (!string.IsNullOrWhiteSpace(selected.FolderId) || isGoogle)
+        // untouched, unless the path is blank too (the root choice), which clears it.
+        if (!string.IsNullOrWhiteSpace(selected.FolderId) || isGoogle || string.IsNullOrWhiteSpace(selected.Path))
             _connectorFolderIdText.Text = selected.FolderId ?? "";
         // A blank drive ID never overwrites a drive ID the user already entered.
         if (!string.IsNullOrWhiteSpace(selected.DriveId))
