@@ -168,7 +168,7 @@ public sealed partial class ProjectHubWindow : Window
     /// <summary>
     /// Accepts two framings of tool-server output. One is newline-delimited JSON, one object per
     /// line. The other is "Content-Length:" headers, each followed by a blank line and a body of
-    /// exactly that many characters. Which one is used depends only on whether the trimmed output
+    /// exactly that many UTF-8 bytes. Which one is used depends only on whether the trimmed output
     /// starts with that header.
     /// </summary>
     private static List<JsonObject> ParseMcpMessages(string output)
@@ -213,12 +213,13 @@ public sealed partial class ProjectHubWindow : Window
             }
 
             var contentStart = headerEnd + separatorLength;
-            var contentEnd = contentStart + contentLength;
+            var remainingBytes = Encoding.UTF8.GetBytes(output.Substring(contentStart));
             // A body shorter than its declared length means the output was cut off; that partial
             // message is dropped rather than parsed.
-            if (contentEnd > output.Length) break;
-            AddMcpMessage(messages, output.Substring(contentStart, contentLength));
-            offset = contentEnd;
+            if (contentLength > remainingBytes.Length) break;
+            var content = Encoding.UTF8.GetString(remainingBytes, 0, contentLength);
+            AddMcpMessage(messages, content);
+            offset = contentStart + content.Length;
         }
 
         return messages;
