@@ -132,15 +132,19 @@ namespace FileToolsLocal.Mac
                         // The result is parsed once per render and disposed with the document;
                         // only string-valued properties are read, so other shapes of the same keys
                         // are ignored.
-                        using var doc=JsonDocument.Parse(job.ResultJson);var p=doc.RootElement;
-                        if(p.TryGetProperty("detail",out var d)&&d.ValueKind==JsonValueKind.String)
-                            line+="\n"+d.GetString();
-                        if(p.TryGetProperty("workInputHash",out var w)&&w.ValueKind==JsonValueKind.String)
-                            line+="\nWork: "+w.GetString()![..12];
-                        if(p.TryGetProperty("proposedOutputHash",out var h)&&h.ValueKind==JsonValueKind.String)
-                            line+="\nResult: "+h.GetString()![..12];
-                        if(p.TryGetProperty("checkedUtc",out var ch)&&ch.ValueKind==JsonValueKind.String)
-                            line+="\nChecked: "+ch.GetString();
+                        try
+                        {
+                            using var doc=JsonDocument.Parse(job.ResultJson);var p=doc.RootElement;
+                            if(p.TryGetProperty("detail",out var d)&&d.ValueKind==JsonValueKind.String)
+                                line+="\n"+d.GetString();
+                            if(p.TryGetProperty("workInputHash",out var w)&&w.ValueKind==JsonValueKind.String)
+                                line+="\nWork: "+w.GetString()![..12];
+                            if(p.TryGetProperty("proposedOutputHash",out var h)&&h.ValueKind==JsonValueKind.String)
+                                line+="\nResult: "+h.GetString()![..12];
+                            if(p.TryGetProperty("checkedUtc",out var ch)&&ch.ValueKind==JsonValueKind.String)
+                                line+="\nChecked: "+ch.GetString();
+                        }
+                        catch(JsonException){}
                     }
                     if(!string.IsNullOrWhiteSpace(job.LastError))line+="\nReason: "+DeviceJobError.ReadableMessage(job.LastError);
                     var actions=new List<Control>();
