@@ -272,7 +272,7 @@ public sealed partial class ProjectHubWindow : Window
             var remembered = service.GetSavedDestinations();
             foreach (var row in _chatProjectRows)
                 if (remembered.TryGetValue(row.Source.Key, out var path))
-                    row.Destination = ChatProjectDestinationChoices().First(d => d.ProjectFilePath == path);
+                    row.Destination = ChatProjectDestinationChoices().FirstOrDefault(d => d.ProjectFilePath == path) ?? row.Destination;
             // Setting ItemsSource to null first forces the list to rebuild its rows, which are
             // built from each row's destination when created.
             _chatSourceProjectList.ItemsSource = null;
