@@ -85,10 +85,9 @@ internal void RefreshDevices()
                 stack.Children.Add(Row(Button("Save access",(s,e)=>{try{
                             IReadOnlyList<string> proposed=rows.Where(r=>r.Box.IsChecked==true).Select(r=>r.ProjectId).ToArray();
                             // The current scope is compared against the boxes ticked now: with All
-                            // ticked it is every owned project minus exclusions, otherwise the
-                            // grant's explicit list. The All state is read from the checkbox as it
-                            // is at save time.
-                            IReadOnlyList<string> current=effective==null?Array.Empty<string>():all.IsChecked==true?owned.Select(p=>p.ProjectId).Where(x=>!effective.ExcludedProjectIds.Contains(x)).ToArray():effective.IncludedProjectIds;
+                            // saved it is every owned project minus exclusions, otherwise the
+                            // grant's explicit list. The All state is read from the saved grant.
+                            IReadOnlyList<string> current=effective==null?Array.Empty<string>():effective.AllOwnedProjects?owned.Select(p=>p.ProjectId).Where(x=>!effective.ExcludedProjectIds.Contains(x)).ToArray():effective.IncludedProjectIds;
                                         // With no usable grant every proposed project counts as
                                         // changed; otherwise only projects whose membership
                                         // differs between current and proposed. Example: current
@@ -99,7 +98,7 @@ internal void RefreshDevices()
                                         // Only a change in project scope needs the acknowledgement
                                         // dialog, and the save happens in its callback.
                                         // Permission-only changes save straight away.
-                                        if(changed.Count>0){
+                                        if(changed.Count>0||(effective!=null&&effective.AllOwnedProjects!=(all.IsChecked==true))){
                                             epk.ouy(BillboardMessage,BillboardTitle,"I Read This and Understand",BillboardBody+"\n\nAccess scope changed:\n"+summaryText,(_,_)=>{
                                                 try{
                                                     // The third argument is true when the device came
