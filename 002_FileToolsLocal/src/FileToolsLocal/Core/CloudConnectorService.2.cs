@@ -85,6 +85,7 @@ public sealed class CloudConnectorService
             : await ListMicrosoftFilesAsync(connector, token, cancellationToken);
 
         result.SeenFiles = remoteFiles.Count;
+        var usedLocalPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < remoteFiles.Count; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -98,6 +99,11 @@ public sealed class CloudConnectorService
             }
 
             var localPath = Path.Combine(localRoot, localRelative);
+            if (!usedLocalPaths.Add(localPath))
+            {
+                localPath = Path.Combine(Path.GetDirectoryName(localPath) ?? localRoot, Path.GetFileNameWithoutExtension(localPath) + "-" + SafeFileName(remote.Id) + Path.GetExtension(localPath));
+                usedLocalPaths.Add(localPath);
+            }
             // Second guard after SafeRelativePath: even with every segment sanitised, the combined
             // path is compared against the connector root, and any item that would land outside it
             // is reported as an error and skipped, not written.
