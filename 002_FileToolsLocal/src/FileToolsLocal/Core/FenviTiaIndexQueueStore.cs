@@ -177,7 +177,7 @@ WHERE source_path = $path AND operation = $operation AND content_hash = $hash;
             unchangedCommand.Parameters.AddWithValue("$path", sourcePath);
             unchangedCommand.Parameters.AddWithValue("$operation", operation);
             unchangedCommand.Parameters.AddWithValue("$hash", contentHash ?? "");
-            if (Convert.ToInt32(unchangedCommand.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture) > 0)
+            if (!resetExisting && Convert.ToInt32(unchangedCommand.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture) > 0)
             {
                 return;
             }
