@@ -67,6 +67,20 @@ public sealed class PublishingTests : IDisposable
     }
 
     [Fact]
+    public async Task AProtectedProjectPublishesToJsonbWithoutItsName()
+    {
+        var (project, chunks) = await PreparedProjectAsync(new LocalRedactionSettings { Enabled = true });
+        var secrets = Secrets(project, new() { ["POSTGRES_CONNECTION_STRING"] = PostgresJsonb });
+
+        var target = (await _workflow.PublishProjectAsync(project, secrets, new PublishRequest { LocalJsonl = false, PostgresJsonb = true })).Targets.Single();
+
+        Assert.True(target.Status == "Published", target.Error);
+        var rows = await QueryAsync(PostgresJsonb, $"SELECT project_name, metadata->>'project_name' FROM {_unique}.central_brain_documents");
+        Assert.Equal(chunks, rows.Count);
+        Assert.All(rows, row => Assert.DoesNotContain(project.Name, (string)row[0] + (string)row[1]));
+    }
+
+    [Fact]
     public async Task RedisGetsChunkMarkdownAndTableRowKeysAndRepublishKeepsTheKeyCount()
     {
         var (project, chunks) = await PreparedProjectAsync();
@@ -135,7 +149,7 @@ public sealed class PublishingTests : IDisposable
     }
 
     /// <summary>A project with one Markdown file holding a two-row table, prepared, chunked and embedded.</summary>
-    private async Task<(FenviTiaProject Project, int Chunks)> PreparedProjectAsync()
+    private async Task<(FenviTiaProject Project, int Chunks)> PreparedProjectAsync(LocalRedactionSettings? redaction = null)
     {
         var source = Directory.CreateDirectory(Path.Combine(_root, "source")).FullName;
         File.WriteAllText(Path.Combine(source, "species.md"),
@@ -143,6 +157,7 @@ public sealed class PublishingTests : IDisposable
         var project = _registry.CreateProject(new ProjectCreateRequest { Name = "Publish " + _unique, SourceFolder = source, OutputRootFolder = Path.Combine(_root, "out") }, overwrite: false);
         project.Publish.PostgresSchema = _unique;
         project.Publish.RedisKeyPrefix = _unique;
+        project.Redaction = redaction ?? project.Redaction;
         _registry.SaveProject(project);
         await _workflow.PrepareProjectAsync(project);
         var chunks = await _workflow.ChunkAndEmbedProjectAsync(project, new Dictionary<string, string>());

@@ -363,7 +363,7 @@ ON CONFLICT (id) DO UPDATE SET
         // A record without metadata gets a new object, so every later write has a place to go.
         if (obj["metadata"] is not JObject metadata) obj["metadata"] = metadata = new JObject();
         metadata["project_id"] = project.ProjectId;
-        metadata["project_name"] = project.Name;
+        metadata["project_name"] = project.Redaction?.Enabled == true ? metadata.Value<string>("project_name") ?? "[PROTECTED_PROJECT]" : project.Name;
         metadata["project_slug"] = project.Slug;
         // Fallback order: explicit original_* keys first, then the generic source_path or
         // relative_path, then an empty string.
