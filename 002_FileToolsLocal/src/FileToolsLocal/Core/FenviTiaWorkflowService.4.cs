@@ -472,10 +472,11 @@ public sealed partial class FenviTiaWorkflowService
                 ArgumentList = { "-v", "error", "-print_format", "json", "-show_format", "-show_streams", path }
             });
             if (process == null) return null;
+            _ = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
             // The 7-second limit only starts once standard output has been read to its end, so a
             // probe that stalls while still writing blocks on the read above and never reaches
-            // this timeout. Standard error is redirected but never read.
+            // this timeout. Standard error is read in the background and discarded.
             if (!process.WaitForExit(7000))
             {
                 // Kill can throw if the process has already exited between the wait and this call;
