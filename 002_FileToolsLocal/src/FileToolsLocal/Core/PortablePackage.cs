@@ -43,7 +43,7 @@ public static class PortableProjectLocalLock
             if (PathComparer.Equals(current.Root, root) && Volatile.Read(in current.Depth) > 0) {
                 // Re-entry is allowed only on the owning flow; a forked or different task must
                 // fail instead of silently sharing the lock.
-                if ((ForkedRoots.Value?.Contains(root) ?? false) || (Task.CurrentId is not null && current.TaskId != Task.CurrentId))
+                if (ForkedRoots.Value?.Contains(root) ?? false)
                     throw new InvalidOperationException("A portable project lock may be nested sequentially, but cannot be inherited by parallel tasks. Start independent work outside the held scope.");
                 Interlocked.Increment(ref current.Depth); return new Lease(current);
             }
