@@ -98,7 +98,7 @@ public sealed class SecureLanServerTests : IDisposable
     [Fact]
     public async Task PairedDeviceListsReadsAndSearchesAGrantedProjectAndIsRefusedOutsideIt()
     {
-        Project("board", ("minutes/2026-03.txt", "The board approved the annual budget of 40,000."));
+        var board = Project("board", ("minutes/2026-03.txt", "The board approved the annual budget of 40,000."));
         var other = Project("private", ("secret.txt", "not for the guest"));
         var client = new SecureLanClient(_guestStore, _guest);
         var peer = await client.QuickConnectAsync(OwnerBeacon(), "123456");
@@ -113,6 +113,11 @@ public sealed class SecureLanServerTests : IDisposable
         var outside = SecureLanFileCatalog.GetFileId(other.ProjectId, "source", "secret.txt");
         var refused = await Assert.ThrowsAsync<SecureLanRemoteException>(() => session.ReadTextFileAsync("private", outside));
         Assert.Equal("project_not_shared", refused.ErrorCode);
+
+        // An asset catalog of an unknown schema hides the project's files rather than failing the listing.
+        Directory.CreateDirectory(Path.Combine(board.ProjectFolder, ".lorranor", "assets"));
+        File.WriteAllText(Path.Combine(board.ProjectFolder, ".lorranor", "assets", "catalog.json"), "{\"SchemaVersion\":2,\"Assets\":[],\"Exclusions\":[],\"Operations\":[]}");
+        Assert.Empty(await session.ListFilesAsync("board"));
     }
 
     [Fact]

@@ -140,7 +140,7 @@ public static class ProjectAssetVisibility
             // folder itself (three segments) is shown when that asset is live.
             return parts.Length == 3 || parts[3] == asset.ActiveRevisionId;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException or ArgumentException or NullReferenceException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException or InvalidOperationException or ArgumentException or NullReferenceException)
         {
             // No authoritative catalog or an unreadable one means project-owned
             // generated content cannot be classified; fail closed rather than
