@@ -11,7 +11,7 @@ public static class SecureLanFileCatalog
     /// scope and then case-insensitive path before redaction so the output order is stable.
     /// </summary>
     public static IReadOnlyList<LanFileEntry> Build(LanSharedProject project, bool includeHashes) { var entries = new List<LanFileEntry>(); if (!project.Sharing.Enabled || !project.Sharing.AllowReadOnlyAccess) return entries; if (project.Sharing.ShareSourceFiles) AddRoot(entries, project, "source", project.SourceFolder, includeHashes); if (project.Sharing.ShareProcessedFiles) AddRoot(entries, project, "processed", project.ProjectFolder, includeHashes); return LocalRedactionVisibility.SanitizeMetadata(project.ProjectFolder, entries.OrderBy(x => x.Scope).ThenBy(x => x.RelativePath, StringComparer.OrdinalIgnoreCase).ToList()); }
-    public static bool IsQuerySourceAllowed(LanSharedProject project, string sourcePath) { if (project is null || !project.Sharing.Enabled || !project.Sharing.AllowReadOnlyAccess || string.IsNullOrWhiteSpace(sourcePath)) return false; return project.Sharing.ShareSourceFiles && IsSafeExistingPath(project.SourceFolder, sourcePath) || project.Sharing.ShareProcessedFiles && IsSafeExistingPath(project.ProjectFolder, sourcePath); }
+    public static bool IsQuerySourceAllowed(LanSharedProject project, string sourcePath) { if (project is null || !project.Sharing.Enabled || !project.Sharing.AllowReadOnlyAccess || string.IsNullOrWhiteSpace(sourcePath)) return false; return (project.Sharing.ShareSourceFiles && IsSafeExistingPath(project.SourceFolder, sourcePath) || project.Sharing.ShareProcessedFiles && IsSafeExistingPath(project.ProjectFolder, sourcePath)) && IsLanVisible(project.ProjectFolder, sourcePath, project.CollectionFolder) && !(project.ExcludePrivateConfiguration && IsPrivateConfiguration(project, sourcePath)); }
     /// <summary>
     /// Comparing through GetRelativePath instead of a string prefix keeps a sibling such as "root2"
     /// from passing as a child of "root"; a relative result that is still fully qualified means
@@ -176,7 +176,7 @@ public static class SecureLanFileCatalog
         }
     }
     /// <summary>
-    /// Opens with read sharing so other readers are not blocked, and returns lowercase hex.
+    /// Opens with read and write sharing so other readers and writers are not blocked, and returns lowercase hex.
     /// </summary>
-    private static string HashFile(string path) { using var stream = new FileStream(path, new FileStreamOptions { Mode = FileMode.Open, Access = FileAccess.Read, Share = FileShare.Read, BufferSize = 131072, Options = FileOptions.SequentialScan }); return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant(); }
+    private static string HashFile(string path) { using var stream = new FileStream(path, new FileStreamOptions { Mode = FileMode.Open, Access = FileAccess.Read, Share = FileShare.ReadWrite, BufferSize = 131072, Options = FileOptions.SequentialScan }); return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant(); }
 }
