@@ -454,9 +454,9 @@ public static class GenericGraphBuilder
 
     private static string MakeNodeId(string docId, string label)
     {
-        var safe = Regex.Replace(label.ToLowerInvariant(), "[^a-z0-9]+", "_").Trim('_');
+        var safe = Regex.Replace(label.ToLowerInvariant(), @"[^\p{L}\p{N}]+", "_").Trim('_');
         if (string.IsNullOrEmpty(safe))
-            safe = Guid.NewGuid().ToString("N");
+            safe = "x" + string.Concat(label.Select(ch => ((int)ch).ToString("x4")));
         return docId + ":" + safe;
     }
 
