@@ -61,7 +61,8 @@ namespace PDFExtractor
         }
         /// <summary>
         /// Fuses runs of two or more tokens of one or two letters each, and only when the joined
-        /// text is a dictionary word. For example "g r o c e r y" becomes "grocery".
+        /// text is a dictionary word and not every token is one already. For example
+        /// "g r o c e r y" becomes "grocery", while "be at" stays apart.
         /// </summary>
         public static List<string> FixOverspacedWords(List<string> tokens, SpellHelper spell)
         {
@@ -81,7 +82,8 @@ namespace PDFExtractor
                 // A run of one token is never fused. If the whole run is not a word, only its
                 // first token is emitted and the scan restarts one token later, so shorter runs
                 // are never tried.
-                if (j - start >= 2)
+                if (j - start >= 2 &&
+                    !tokens.GetRange(start, j - start).All(t => IsProbablyEnglishWord(t, spell)))
                 {
                     var fused = string.Concat(tokens.GetRange(start, j - start));
                     if (IsProbablyEnglishWord(fused, spell))
