@@ -45,7 +45,7 @@ internal static class Program
             {
                 var size = document.PageSizes[pageIndex];
                 var (width, height) = FileToolsLocal.PdfRenderer.Windows.PdfRenderBudget.GetDimensions(size.Width, size.Height, dpi);
-                using var image = document.Render(pageIndex, width, height, dpi, dpi, PdfRenderFlags.Annotations | PdfRenderFlags.CorrectFromDpi);
+                using var image = document.Render(pageIndex, width, height, dpi, dpi, PdfRenderFlags.Annotations);
                 // Pages are numbered from 1 and padded to four digits, so names sort in page
                 // order.
                 var pagePath = Path.Combine(outputFolder, "page-" + (pageIndex + 1).ToString("D4", CultureInfo.InvariantCulture) + ".png");

@@ -7,7 +7,5 @@ public enum PdfRenderFlags
 {
     None = 0,
     /// <summary>Draws the page's annotations too.</summary>
-    Annotations = 0x1,
-    /// <summary>The width and height asked for are pixels already worked out from the dpi.</summary>
-    CorrectFromDpi = 0x2
+    Annotations = 0x1
 }
