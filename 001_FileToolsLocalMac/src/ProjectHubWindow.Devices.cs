@@ -14,7 +14,7 @@ public sealed partial class ProjectHubWindow
     {
 internal string BuildStateSignature()
         {
-            SecureLanSettings s=epk._lanSharing.Store.Load();
+            SecureLanSettings s=hub._lanSharing.Store.Load();
             // The signature covers each trusted device's identity fields, known peer ids and grant
             // epochs, all sorted by id, so the same state always gives the same string. Any change
             // to pairing, peers or grants changes it and triggers a rebuild.
@@ -25,10 +25,10 @@ internal void RefreshDevices()
             devices.Children.Clear();
             FenviTiaProject[] owned=new FenviTiaProject[0];
             try{
-                SecureLanSettings s=epk._lanSharing.Store.Load();
+                SecureLanSettings s=hub._lanSharing.Store.Load();
                 // A project file that fails to load is skipped, so one broken project does not
                 // hide the device list.
-                owned=epk._registry.ListProjects().Select(item=>{try{return epk._registry.LoadProject(item.ProjectFilePath);}catch{return null;}}).Where(p=>p!=null).ToArray();
+                owned=hub._registry.ListProjects().Select(item=>{try{return hub._registry.LoadProject(item.ProjectFilePath);}catch{return null;}}).Where(p=>p!=null).ToArray();
                 foreach(LanTrustedDevice d in s.TrustedDevices.OrderBy(x=>x.DeviceName))
                 {
                     // Pending pairings and restricted project or Companion connections get only a
@@ -99,12 +99,12 @@ internal void RefreshDevices()
                                         // dialog, and the save happens in its callback.
                                         // Permission-only changes save straight away.
                                         if(changed.Count>0||(effective!=null&&effective.AllOwnedProjects!=(all.IsChecked==true))){
-                                            epk.ouy(BillboardMessage,BillboardTitle,"I Read This and Understand",BillboardBody+"\n\nAccess scope changed:\n"+summaryText,(_,_)=>{
+                                            hub.ShowAcknowledgement(AccessChangeMessage,AccessChangeTitle,"I Read This and Understand",AccessChangeBody+"\n\nAccess scope changed:\n"+summaryText,(_,_)=>{
                                                 try{
                                                     // The third argument is true when the device came
                                                     // from a project invitation or the current
                                                     // invitation asks for every project ("*").
-                                                    host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.Store.Load().PendingInvitationProjectId=="*",all.IsChecked==true,proposed,process.IsChecked==true,data.IsChecked==true,memoryRead.IsChecked==true,memoryContribute.IsChecked==true);
+                                                    host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||hub._lanSharing.Store.Load().PendingInvitationProjectId=="*",all.IsChecked==true,proposed,process.IsChecked==true,data.IsChecked==true,memoryRead.IsChecked==true,memoryContribute.IsChecked==true);
                                                     // A save rebuilds the whole list, which replaces
                                                     // these controls with fresh ones read from the
                                                     // stored state.
@@ -114,13 +114,13 @@ internal void RefreshDevices()
                                                 }
                                             });
                                         }
-                                        else{host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.Store.Load().PendingInvitationProjectId=="*",all.IsChecked==true,proposed,process.IsChecked==true,data.IsChecked==true,memoryRead.IsChecked==true,memoryContribute.IsChecked==true);
+                                        else{host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||hub._lanSharing.Store.Load().PendingInvitationProjectId=="*",all.IsChecked==true,proposed,process.IsChecked==true,data.IsChecked==true,memoryRead.IsChecked==true,memoryContribute.IsChecked==true);
                                     rowFeedback.Text="This device's access was saved. Existing connections are signed out. Active work, if any, stops at its next step.";RefreshDevices();}
-                    }catch(Exception ex){rowFeedback.Text="This device's access needs attention: "+ex.Message;}}),Button("Turn off all access",(s,e)=>{try{epk.ouy(BillboardMessage,BillboardTitle,"I Read This and Understand","Turn off all access for this computer:\n• No projects\n• Library off\n• Processing off\n• Shared memory read off\n• Shared memory add off",(_,_)=>{host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||epk._lanSharing.Store.Load().PendingInvitationProjectId=="*",false,Array.Empty<string>(),false,false,false,false);rowFeedback.Text="This device's access was saved. Existing connections are signed out. Active work, if any, stops at its next step.";RefreshDevices();});}catch(Exception ex){rowFeedback.Text="Could not turn access off: "+ex.Message;}})));
+                    }catch(Exception ex){rowFeedback.Text="This device's access needs attention: "+ex.Message;}}),Button("Turn off all access",(s,e)=>{try{hub.ShowAcknowledgement(AccessChangeMessage,AccessChangeTitle,"I Read This and Understand","Turn off all access for this computer:\n• No projects\n• Library off\n• Processing off\n• Shared memory read off\n• Shared memory add off",(_,_)=>{host.SaveDeviceAccess(d.DeviceId,null,!String.IsNullOrEmpty(d.InvitationProjectId)||hub._lanSharing.Store.Load().PendingInvitationProjectId=="*",false,Array.Empty<string>(),false,false,false,false);rowFeedback.Text="This device's access was saved. Existing connections are signed out. Active work, if any, stops at its next step.";RefreshDevices();});}catch(Exception ex){rowFeedback.Text="Could not turn access off: "+ex.Message;}})));
                 stack.Children.Add(rowFeedback);
                 var sectionChildren=new List<Control>{summary};
                 if(s.KnownPeers.Any(p=>p.DeviceId==d.DeviceId))sectionChildren.Add(Button("Browse shared projects",(ss,ev)=>BrowseSharedProjects(d.DeviceId)));
-                sectionChildren.Add(new Expander{Header=effective==null?"Grant library access":"Edit access",IsExpanded=epk._focusedAccessDeviceId==d.DeviceId||effective==null,Content=stack});
+                sectionChildren.Add(new Expander{Header=effective==null?"Grant library access":"Edit access",IsExpanded=hub._focusedAccessDeviceId==d.DeviceId||effective==null,Content=stack});
                 devices.Children.Add(Section(d.DeviceName,sectionChildren));
                 }
                 }
@@ -140,7 +140,7 @@ internal void RefreshDevices()
 internal void UpdateQuickCodeExpiry()
         {
             if(!quickExpiresUtc.HasValue)return;
-            SecureLanSettings s=epk._lanSharing.Store.Load();
+            SecureLanSettings s=hub._lanSharing.Store.Load();
             // The shown code is void once the stored settings drop Quick Connect or hold a
             // different expiry, because it was used or replaced by a newer code or invitation.
             if(!s.QuickConnectCode||s.AccessCodeExpiresAtUtc!=quickExpiresUtc) {quickCode.Text="";quickExpiry.Text="Code used or replaced. Create another Quick Connect code for the next computer.";quickExpiresUtc=null;return;}
@@ -158,7 +158,7 @@ internal async void CreateQuickConnectCode(object sender,Avalonia.Interactivity.
             invitationPanel.IsEnabled=false;
             if(sender is Button button)button.IsEnabled=false;
             try{
-                var created=await epk._lanSharing.CreateQuickConnectInvitationAsync();
+                var created=await hub._lanSharing.CreateQuickConnectInvitationAsync();
                 // A Quick Connect code replaces any private invitation, so the invitation is
                 // dropped and cannot be copied afterwards.
                 invitation=null;pairingCode.Text="";quickCode.Text=created.AccessCode;quickExpiresUtc=created.ExpiresAtUtc;UpdateQuickCodeExpiry();feedback.Text="Find this computer on the other computer, enter the code, then compare the verification numbers on both screens. Only approve if they match.";
@@ -172,7 +172,7 @@ internal async void CreatePairingInvitation(object sender,Avalonia.Interactivity
             invitationPanel.IsEnabled=false;
             if(sender is Button button)button.IsEnabled=false;
             try{
-                invitation=await epk._lanSharing.CreateDevicePairingInvitationAsync();
+                invitation=await hub._lanSharing.CreateDevicePairingInvitationAsync();
                 quickExpiresUtc=null;quickCode.Text="";quickExpiry.Text="Quick Connect code replaced by the private invitation.";
                 pairingCode.Text="Private code: "+invitation.AccessCode;
                 // The clipboard can be null when there is no top level; the invitation then stays
@@ -203,7 +203,7 @@ internal async void CopyAccessCode(object _, Avalonia.Interactivity.RoutedEventA
 internal void BrowseSharedProjects(string id)
         {
             // Setting the focused device keeps its access editor expanded on the next rebuild.
-            epk._focusedAccessDeviceId=id;
+            hub._focusedAccessDeviceId=id;
             feedback.Text="Connected. Library access is approved on the computer holding those projects.";
             RefreshDevices();
         }

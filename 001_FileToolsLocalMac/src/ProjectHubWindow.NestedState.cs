@@ -12,9 +12,9 @@ namespace FileToolsLocal.Mac;
 // The fields the nested screen states read, and the few members they call that had no body.
 public sealed partial class ProjectHubWindow
 {
-    private const string BillboardTitle = "Review device access";
-    private const string BillboardMessage = "Project access for this computer is changing";
-    private const string BillboardBody = "Saving signs out this computer's existing connections. Work it is doing for the projects that lose access stops at its next step. Your original files are never changed or deleted by this.";
+    private const string AccessChangeTitle = "Review device access";
+    private const string AccessChangeMessage = "Project access for this computer is changing";
+    private const string AccessChangeBody = "Saving signs out this computer's existing connections. Work it is doing for the projects that lose access stops at its next step. Your original files are never changed or deleted by this.";
 
     /// <summary>The signature of the device access panel last rendered by the device rows.</summary>
     private string observedState = "";
@@ -23,7 +23,7 @@ public sealed partial class ProjectHubWindow
     /// Shows an acknowledgement sheet: heading, body and one confirming button. The callback runs
     /// only when that button is pressed; closing the sheet changes nothing.
     /// </summary>
-    private void ouy(string message, string title, string confirmText, string body, EventHandler<Avalonia.Interactivity.RoutedEventArgs> confirmed)
+    private void ShowAcknowledgement(string message, string title, string confirmText, string body, EventHandler<Avalonia.Interactivity.RoutedEventArgs> confirmed)
     {
         var window = new Window
         {
@@ -90,7 +90,7 @@ public sealed partial class ProjectHubWindow
 
     private sealed partial class DevicePanelState
     {
-        public ProjectHubWindow epk;
+        public ProjectHubWindow hub;
         public ApplicationBackgroundHost host;
         public StackPanel content;
         public StackPanel devices;

@@ -178,7 +178,7 @@ public sealed partial class ProjectHubWindow
         var peers = _lanSharing.Store.Load().KnownPeers.OrderBy(p => p.DeviceName).ToArray();
         var state = new DevicePanelState
         {
-            epk = this,
+            hub = this,
             host = _backgroundHost,
             content = content,
             devices = new StackPanel { Spacing = 10 },
