@@ -8,7 +8,7 @@ using static FileToolsLocal.AppTests.AppUi;
 
 namespace FileToolsLocal.AppTests;
 
-/// <summary>More hub jobs of issue 12, in a hub opened as ApplicationBackgroundHost opens it behind the licence gate.</summary>
+/// <summary>More hub jobs, in a hub opened as ApplicationBackgroundHost opens it behind the licence gate.</summary>
 public sealed class HubMoreJobsTests
 {
     [Fact]
