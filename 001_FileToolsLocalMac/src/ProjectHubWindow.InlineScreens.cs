@@ -10,7 +10,7 @@ using FileToolsLocal.Core;
 
 namespace FileToolsLocal.Mac;
 
-// Helpers only the inline device access and jobs builders (ProjectHubWindow.22.cs BuildDeviceAccessPanel,
+// Helpers only the inline device access and jobs builders (ProjectHubWindow.InlineDevicePanels.cs BuildDeviceAccessPanel,
 // BuildDeviceJobsPanel) call; nothing opens those builders now.
 public sealed partial class ProjectHubWindow
 {

@@ -12,7 +12,7 @@ namespace FileToolsLocal.Mac;
 
 // Builders for the screens whose state lives in the nested classes (FleetSetupPanel,
 // FleetPageState, JobQueuePanel, DeletionReview, ...). The routes show these versions; the
-// older inline Fleet and inventory builders (ProjectHubWindow.23.cs) are left out of the build.
+// older inline Fleet and inventory builders (ProjectHubWindow.InlineFleetScreens.cs) are left out of the build.
 public sealed partial class ProjectHubWindow
 {
     /// <summary>
