@@ -1,5 +1,5 @@
 // Stands in for PdfiumViewer's PdfDocument (the PdfiumViewer package is not served): only the members
-// 003_FileToolsLocal's Program.cs calls. PDFium does the work through the PDFtoImage package; the
+// FileToolsLocal.PdfRenderer's Program.cs calls. PDFium does the work through the PDFtoImage package; the
 // rendered SkiaSharp bitmap is copied into a System.Drawing image, the type PdfiumViewer hands back.
 using System.Drawing;
 using System.Drawing.Imaging;

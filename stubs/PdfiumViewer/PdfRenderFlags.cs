@@ -1,5 +1,5 @@
 // Stands in for PdfiumViewer's PdfRenderFlags (the PdfiumViewer package is not served): only the flags
-// 003_FileToolsLocal's Program.cs passes.
+// FileToolsLocal.PdfRenderer's Program.cs passes.
 namespace PdfiumViewer;
 
 [Flags]

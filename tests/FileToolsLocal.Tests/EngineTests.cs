@@ -46,7 +46,7 @@ public sealed class EngineTests : IDisposable
             return;
         var pages = Path.Combine(_folder, "pages");
         var render = Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-            [BuiltFile("003_FileToolsLocal", "fenvitia-pdf-renderer.dll"), WritePdf(28, "INVOICE PAID IN FULL"), pages, "200"]);
+            [BuiltFile("FileToolsLocal.PdfRenderer", "fenvitia-pdf-renderer.dll"), WritePdf(28, "INVOICE PAID IN FULL"), pages, "200"]);
         render.WaitForExit();
 
         var ocr = await OcrService.TryRunAsync(Path.Combine(pages, "page-0001.png"), new ProcessingSettings(), Path.Combine(_folder, "ocr"), "scan", CancellationToken.None);

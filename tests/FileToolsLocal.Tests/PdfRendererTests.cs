@@ -48,7 +48,7 @@ public sealed class PdfRendererTests : IDisposable
         while (!File.Exists(Path.Combine(root.FullName, "FileToolsLocal.sln")))
             root = root.Parent!;
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(root.FullName, "003_FileToolsLocal", "bin", bin.Parent!.Name, bin.Name, "fenvitia-pdf-renderer.dll"));
+        start.ArgumentList.Add(Path.Combine(root.FullName, "FileToolsLocal.PdfRenderer", "bin", bin.Parent!.Name, bin.Name, "fenvitia-pdf-renderer.dll"));
         foreach (var arg in args)
             start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;

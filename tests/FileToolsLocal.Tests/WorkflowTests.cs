@@ -201,7 +201,7 @@ public sealed class WorkflowTests : IDisposable
         // The PNG with printed text is a page the project's renderer drew from a PDF.
         var pages = Path.Combine(_root, "pages");
         Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-            [BuiltFile("003_FileToolsLocal", "fenvitia-pdf-renderer.dll"), WritePdf(Path.Combine(_root, "sign.pdf"), 28, "HARBOR LIGHT"), pages, "200"])!.WaitForExit();
+            [BuiltFile("FileToolsLocal.PdfRenderer", "fenvitia-pdf-renderer.dll"), WritePdf(Path.Combine(_root, "sign.pdf"), 28, "HARBOR LIGHT"), pages, "200"])!.WaitForExit();
         File.Copy(Path.Combine(pages, "page-0001.png"), Path.Combine(_source, "sign.png"));
         return CreateProject();
     }

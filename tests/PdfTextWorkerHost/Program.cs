@@ -1,4 +1,4 @@
-// Stands in for the app's Program.cs (001_FileToolsLocalMac/src/Program.cs) in tests: the PDF text
+// Stands in for the app's Program.cs (FileToolsLocal.Mac/src/Program.cs) in tests: the PDF text
 // worker is the first command mode there, and the only one here.
 using FileToolsLocal.Core;
 
