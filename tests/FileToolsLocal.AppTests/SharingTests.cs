@@ -291,11 +291,34 @@ public sealed class SharingTests
     });
 
     [Fact]
+    public Task WideningSavedProjectAccessToAllProjectsWaitsForTheAcknowledgement() => AppSession.RunAsync(async () =>
+    {
+        await using var devices = await Devices.StartAsync();
+        var project = await ProjectWithAFileAsync(devices, "Scope");
+        using (Answer("Pair computer", "Pair computer"))
+            await devices.Peer.Client.PairAsync((await devices.Host.LanSharing.CreateDevicePairingInvitationAsync()).Encode());
+        var peerId = devices.Peer.Identity.DeviceId;
+        devices.Host.SaveDeviceAccess(peerId, null, false, false, [project.ProjectId], false, true, false, false);
+
+        var hub = (ProjectHubWindow)devices.Lifetime.MainWindow!;
+        Click(hub, "Share Brain");
+        await Until(() => HasButton(hub, "Save access"), hub);
+        Find<CheckBox>(hub, c => c.Content as string == "All my projects, including new ones").IsChecked = true;
+        using (Answer("Review device access", "I Read This and Understand"))
+        {
+            Click(hub, "Save access");
+            Assert.False(devices.Host.DevicePolicies.GetGrant(peerId)!.AllOwnedProjects);
+            await Until(() => devices.Host.DevicePolicies.GetGrant(peerId)!.AllOwnedProjects, hub);
+        }
+    });
+
+    [Fact]
     public Task APrivateProjectCodeOpensTheProjectOnTheOtherDeviceUntilItIsRemovedFromTheProject() => AppSession.RunAsync(async () =>
     {
         await using var devices = await Devices.StartAsync();
         var project = await ProjectWithAFileAsync(devices, "Invited");
         var window = devices.Show(new LanSharingWindow(devices.Host.LanSharing, devices.Host.Registry, () => project));
+        Assert.Contains(Field<TextBlock>(window, "_remoteStatus"), window.GetLogicalDescendants());
         Click(window, "Create Private Code");
         var invitation = Find<TextBox>(window, t => t.IsReadOnly);
         await Until(() => invitation.Text?.StartsWith(LanInvitation.Prefix) == true, window);
