@@ -96,6 +96,20 @@ public sealed class SecureLanServerTests : IDisposable
     }
 
     [Fact]
+    public async Task FiveWrongAccessStringsLockTheAddressEvenForTheRightOne()
+    {
+        const string code = "ABCD-EFGH-JKLM-NPQR";
+        _ownerStore.Update(s => SecureLanSettingsStore.ConfigureAccessCode(s, code, DateTime.UtcNow.AddMinutes(5), quickConnect: false));
+        string Invitation(string accessCode) => new LanInvitation { Host = "127.0.0.1", Port = _ownerStore.Load().Port, CertificateSha256 = _owner.CertificateSha256, AccessCode = accessCode, ExpiresAtUtc = DateTime.UtcNow.AddMinutes(5) }.Encode();
+        var client = new SecureLanClient(_guestStore, _guest);
+
+        for (var attempt = 0; attempt < 5; attempt++)
+            Assert.Equal("wrong_pairing_string", (await Assert.ThrowsAsync<SecureLanRemoteException>(() => client.PairAsync(Invitation("WXYZ-WXYZ-WXYZ-WXYZ")))).ErrorCode);
+        Assert.Equal("pairing_locked", (await Assert.ThrowsAsync<SecureLanRemoteException>(() => client.PairAsync(Invitation(code)))).ErrorCode);
+        Assert.Empty(_ownerStore.Load().TrustedDevices);
+    }
+
+    [Fact]
     public async Task PairedDeviceListsReadsAndSearchesAGrantedProjectAndIsRefusedOutsideIt()
     {
         var board = Project("board", ("minutes/2026-03.txt", "The board approved the annual budget of 40,000."));

@@ -437,7 +437,7 @@ public sealed class SecureLanServer : IDisposable
         if (!pakeAuthenticated && !SecureLanCrypto.VerifyAccessCode(request.AccessCode, settings.AccessCodeSalt, settings.AccessCodeHash))
         {
             if (!_pairingFailures.TryGetValue(remoteAddress, out failure)
-                || failure.LockedUntilUtc <= DateTime.UtcNow.AddMinutes(-5))
+                || failure.LockedUntilUtc != default && failure.LockedUntilUtc <= DateTime.UtcNow.AddMinutes(-5))
             {
                 failure = new FailureWindow();
             }
