@@ -114,6 +114,7 @@ public sealed class EngineTests : IDisposable
 
         Assert.True(LocalRedactionVisibility.IsProtected(_folder));
         Assert.Equal("Write to [EMAIL] today", LocalRedactionVisibility.SanitizeText(_folder, "Write to bob@example.com today"));
+        Assert.Equal("{\"born\":\"1990-05-04T10:30:00+02:00\",\"note\":\"Write to [EMAIL]\"}", LocalRedactionVisibility.SanitizeResponseText(_folder, "{\"born\":\"1990-05-04T10:30:00+02:00\",\"note\":\"Write to bob@example.com\"}"));
     }
 
     private string WritePdf(int fontSize, params string[] pageTexts)

@@ -96,7 +96,7 @@ public static class LocalRedactionVisibility
     // else is redacted as plain text.
     if (!IsProtected(root) || string.IsNullOrWhiteSpace(value)) return value;
     JToken stored;
-    try { stored = JToken.Parse(value); }
+    try { stored = JsonConvert.DeserializeObject<JToken>(value, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!; }
     catch (JsonException) { return SanitizeText(root, value); }
     return SanitizeMetadata(root, stored).ToString(Formatting.None);
   }
@@ -119,7 +119,7 @@ public static class LocalRedactionVisibility
         var text = (string?)leaf.Value;
         if (string.IsNullOrWhiteSpace(text) || !text.StartsWith("[", StringComparison.Ordinal) && !text.StartsWith("{", StringComparison.Ordinal)) continue;
         JToken nested;
-        try { nested = JToken.Parse(text); }
+        try { nested = JsonConvert.DeserializeObject<JToken>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!; }
         catch (JsonException) { continue; }
         trees.Add(nested);
         Expand(nested, depth + 1);
