@@ -212,9 +212,10 @@ public static class ConnectorProcessSupport
             await process.WaitForExitAsync(timeoutSource.Token);
             return new ConnectorProcessResult(process.ExitCode, await stdoutTask, await stderrTask, false);
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
             process.Kill(entireProcessTree: true);
+            if (cancellationToken.IsCancellationRequested) throw;
             try { await Task.WhenAll(stdoutTask, stderrTask); } catch (ObjectDisposedException) { }
             // On a timeout the output is discarded. If the killed process had not exited, 1 stands
             // in as the exit code.

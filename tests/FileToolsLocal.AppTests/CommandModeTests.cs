@@ -151,6 +151,17 @@ public sealed class CommandModeTests
     });
 
     [Fact]
+    public async Task AWorkerRunStopsWithItsCallersCancellation()
+    {
+        var marker = Path.Combine(Home, "worker-" + Guid.NewGuid().ToString("N"));
+        using var stopping = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ConnectorProcessSupport.RunProcessCaptureAsync("sh", ["-c", "sleep 2; touch \"$0\"", marker], stopping.Token, Timeout.InfiniteTimeSpan));
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        Assert.False(File.Exists(marker));
+    }
+
+    [Fact]
     public Task IndexMaintenanceBehindTheGateIsReportedByIndexStatus() => AppSession.RunAsync(async () =>
     {
         var registry = Registry();
