@@ -171,11 +171,8 @@ public static class ConnectorProcessSupport
                 : Environment.GetEnvironmentVariable("COMSPEC") ?? "cmd.exe";
             startInfo.FileName = shell;
             // /d skips AutoRun commands. /s together with /c makes cmd strip only the outer quotes
-            // of the single command string.
-            startInfo.ArgumentList.Add("/d");
-            startInfo.ArgumentList.Add("/s");
-            startInfo.ArgumentList.Add("/c");
-            startInfo.ArgumentList.Add(BuildBatchCommand(fileName, arguments));
+            // of the single command string, which is passed as written since cmd reads no \" escapes.
+            startInfo.Arguments = "/d /s /c \"" + BuildBatchCommand(fileName, arguments) + "\"";
         }
         else
         {
@@ -232,14 +229,13 @@ public static class ConnectorProcessSupport
     }
 
     /// <summary>
-    /// Escapes for cmd: ^ becomes ^^, % becomes %% and " becomes ^". Each value is then wrapped in
-    /// quotes, and null becomes "".
+    /// Escapes for cmd inside quotes, where ^ is literal: % becomes %%cd:~,% (a percent sign and an
+    /// empty expansion) and " becomes "". Each value is then wrapped in quotes, and null becomes "".
     /// </summary>
     private static string QuoteForCommandShell(string? value) =>
         "\"" + (value ?? "")
-            .Replace("^", "^^", StringComparison.Ordinal)
-            .Replace("%", "%%", StringComparison.Ordinal)
-            .Replace("\"", "^\"", StringComparison.Ordinal) + "\"";
+            .Replace("%", "%%cd:~,%", StringComparison.Ordinal)
+            .Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
 
     /// <summary>
     /// Lowercases letters and digits and collapses each run of other characters into one dash,
