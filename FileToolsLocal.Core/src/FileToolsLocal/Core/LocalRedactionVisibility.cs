@@ -7,6 +7,9 @@ namespace FileToolsLocal.Core;
 /// <summary>Enforces the convenient-access boundary for clients and automation.</summary>
 public static class LocalRedactionVisibility
 {
+  /// <summary>Parses JSON with ISO date strings kept as text, so they are redacted and written back as they came.</summary>
+  private static readonly JsonSerializerSettings DateTextSettings = new() { DateParseHandling = DateParseHandling.None };
+
   public static FenviTiaProject ReadProject(string root)
   {
     const int materialMetadataLimit = 4 * 1024 * 1024;
@@ -96,7 +99,7 @@ public static class LocalRedactionVisibility
     // else is redacted as plain text.
     if (!IsProtected(root) || string.IsNullOrWhiteSpace(value)) return value;
     JToken stored;
-    try { stored = JsonConvert.DeserializeObject<JToken>(value, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!; }
+    try { stored = JsonConvert.DeserializeObject<JToken>(value, DateTextSettings)!; }
     catch (JsonException) { return SanitizeText(root, value); }
     return SanitizeMetadata(root, stored).ToString(Formatting.None);
   }
@@ -119,7 +122,7 @@ public static class LocalRedactionVisibility
         var text = (string?)leaf.Value;
         if (string.IsNullOrWhiteSpace(text) || !text.StartsWith("[", StringComparison.Ordinal) && !text.StartsWith("{", StringComparison.Ordinal)) continue;
         JToken nested;
-        try { nested = JsonConvert.DeserializeObject<JToken>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })!; }
+        try { nested = JsonConvert.DeserializeObject<JToken>(text, DateTextSettings)!; }
         catch (JsonException) { continue; }
         trees.Add(nested);
         Expand(nested, depth + 1);
